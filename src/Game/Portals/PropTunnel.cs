@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using PortalGun.Core;
 using UnityEngine;
 using Vector3 = UnityEngine.Vector3;
 
