@@ -109,7 +109,7 @@ namespace PortalGun
                     Vector2 perp = ModeAppliedPerp(dir, data, perpOverride);
                     // A solid tile at this distance is the wall; the tile one step back must be
                     // the open air the portal sits in.
-                    if (room2.GetTile(room2.GetTilePosition(new Vector2(pos.x, pos.y) * 20 + dir * iteration)).Terrain == Room.Tile.TerrainType.Solid)
+                    if (room2.GetTile(room2.GetTilePosition(new Vector2(pos.x, pos.y) * 20 + dir * iteration)).Terrain == global::Room.Tile.TerrainType.Solid)
                     {
                         remove.Add(dir);
                         int offSideA = 0;
@@ -120,7 +120,7 @@ namespace PortalGun
                         {
                             Room.Tile tileA = room2.GetTile(room2.GetTilePosition(new Vector2(pos.x, pos.y) * 20 + dir * (iteration - 1) - perp * i));
                             Room.Tile tileB = room2.GetTile(room2.GetTilePosition(new Vector2(pos.x, pos.y) * 20 + dir * (iteration) - perp * i));
-                            if (!(tileA.Terrain == Room.Tile.TerrainType.Air && tileB.Terrain == Room.Tile.TerrainType.Solid) || ignoreTiles.Contains(tileB))
+                            if (!(tileA.Terrain == global::Room.Tile.TerrainType.Air && tileB.Terrain == global::Room.Tile.TerrainType.Solid) || ignoreTiles.Contains(tileB))
                             {
                                 offSideA = i - 1;
                                 break;
@@ -145,7 +145,7 @@ namespace PortalGun
                         {
                             Room.Tile tileA = room2.GetTile(room2.GetTilePosition(new Vector2(pos.x, pos.y) * 20 + dir * (iteration - 1) + perp * i));
                             Room.Tile tileB = room2.GetTile(room2.GetTilePosition(new Vector2(pos.x, pos.y) * 20 + dir * (iteration) + perp * i));
-                            if (!(tileA.Terrain == Room.Tile.TerrainType.Air && tileB.Terrain == Room.Tile.TerrainType.Solid) || ignoreTiles.Contains(tileB))
+                            if (!(tileA.Terrain == global::Room.Tile.TerrainType.Air && tileB.Terrain == global::Room.Tile.TerrainType.Solid) || ignoreTiles.Contains(tileB))
                             {
                                 offSideA2 = i - 1;
                                 break;

@@ -1,0 +1,91 @@
+// Stand-in for BepInEx 5 (BepInEx.dll): the plugin attributes, BaseUnityPlugin with Logger and Config,
+// Paths, and Bootstrap.Chainloader.ManagerObject. The loader itself is the host's part.
+using System;
+using System.IO;
+using BepInEx.Configuration;
+using BepInEx.Logging;
+using UnityEngine;
+
+namespace BepInEx
+{
+    [AttributeUsage(AttributeTargets.Class)]
+    public class BepInPlugin : Attribute
+    {
+        public string GUID { get; protected set; }
+        public string Name { get; protected set; }
+        public Version Version { get; protected set; }
+        public BepInPlugin(string GUID, string Name, string Version)
+        {
+            this.GUID = GUID; this.Name = Name;
+            try { this.Version = new Version(Version); } catch (Exception) { this.Version = null; }
+        }
+        internal static BepInPlugin FromType(Type t) => (BepInPlugin)GetCustomAttribute(t, typeof(BepInPlugin));
+    }
+
+    [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
+    public class BepInDependency : Attribute
+    {
+        [Flags] public enum DependencyFlags { HardDependency = 1, SoftDependency = 2 }
+        public string DependencyGUID { get; protected set; }
+        public DependencyFlags Flags { get; protected set; }
+        public BepInDependency(string DependencyGUID, DependencyFlags Flags = DependencyFlags.HardDependency) { this.DependencyGUID = DependencyGUID; this.Flags = Flags; }
+        public BepInDependency(string guid, string version) { DependencyGUID = guid; Flags = DependencyFlags.HardDependency; }
+    }
+
+    [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
+    public class BepInProcess : Attribute { public string ProcessName { get; protected set; } public BepInProcess(string ProcessName) { this.ProcessName = ProcessName; } }
+
+    [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
+    public class BepInIncompatibility : Attribute { public string IncompatibilityGUID { get; protected set; } public BepInIncompatibility(string IncompatibilityGUID) { this.IncompatibilityGUID = IncompatibilityGUID; } }
+
+    public class PluginInfo
+    {
+        public BepInPlugin Metadata { get; internal set; }
+        public BaseUnityPlugin Instance { get; internal set; }
+        public string Location { get; internal set; }
+        public override string ToString() => Metadata?.Name + " " + Metadata?.Version;
+    }
+
+    public abstract class BaseUnityPlugin : MonoBehaviour
+    {
+        protected BaseUnityPlugin()
+        {
+            var meta = BepInPlugin.FromType(GetType());
+            if (meta == null) throw new InvalidOperationException("Plugin " + GetType().FullName + " has no [BepInPlugin] attribute.");
+            Info = new PluginInfo { Metadata = meta, Instance = this, Location = GetType().Assembly.Location };
+            Logger = Logging.Logger.CreateLogSource(meta.Name);
+            Config = new ConfigFile(Paths.ConfigPath == null ? null : Path.Combine(Paths.ConfigPath, meta.GUID + ".cfg"), false, meta);
+            Bootstrap.Chainloader.PluginInfos[meta.GUID] = Info;
+        }
+        public PluginInfo Info { get; }
+        protected ManualLogSource Logger { get; }
+        public ConfigFile Config { get; }
+    }
+
+    public static class Paths
+    {
+        /// <summary>Folder of the .cfg files. Null (the stand-in's default) keeps every config in memory only.</summary>
+        public static string ConfigPath { get; set; }
+        public static string BepInExRootPath { get; set; } = Path.Combine(Path.GetTempPath(), "BepInEx");
+        public static string PluginPath { get; set; } = Path.Combine(Path.GetTempPath(), "BepInEx", "plugins");
+        public static string GameRootPath { get; set; } = Path.GetTempPath();
+        public static string ExecutablePath { get; set; } = Path.Combine(Path.GetTempPath(), "Game.exe");
+        public static string ProcessName => Path.GetFileNameWithoutExtension(ExecutablePath);
+        public static string ManagedPath { get; set; } = Path.GetTempPath();
+    }
+}
+
+namespace BepInEx.Bootstrap
+{
+    public static class Chainloader
+    {
+        static GameObject s_Manager;
+        /// <summary>The GameObject that carries the plugins (the host adds them to it; created on first use).</summary>
+        public static GameObject ManagerObject
+        {
+            get { if (s_Manager == null) { s_Manager = new GameObject("BepInEx_Manager"); UnityEngine.Object.DontDestroyOnLoad(s_Manager); } return s_Manager; }
+            set => s_Manager = value;
+        }
+        public static System.Collections.Generic.Dictionary<string, PluginInfo> PluginInfos { get; } = new System.Collections.Generic.Dictionary<string, PluginInfo>();
+    }
+}

@@ -1,0 +1,118 @@
+// Stand-in for Rain World's AI data: AImap, AItile, AImapper, MovementConnection, PathCost,
+// PathFinder, ArtificialIntelligence, PathfindingVisualizer and RoomRealizer. The data is real, the
+// algorithms are not stood in. The AImapper constructor carries the IL shape the mod's IL hook matches.
+using System.Collections.Generic;
+using System.Runtime.CompilerServices;
+using RWCustom;
+
+public class AItile
+{
+    public enum Accessibility { Floor, Corridor, Climb, Wall, Ceiling, Air, Solid }
+    public Accessibility acc;
+    public List<MovementConnection> incomingPaths = new List<MovementConnection>();
+    public List<MovementConnection> outgoingPaths = new List<MovementConnection>();
+    public AItile(Accessibility acc) { this.acc = acc; }
+}
+
+public class AImap
+{
+    public Room room;
+    public AItile[,] map;
+    /// <summary>Solid tiles are solid, the rest air: the game's finer accessibility is not stood in.</summary>
+    public AImap(Room room, int width, int height)
+    {
+        this.room = room;
+        map = new AItile[width, height];
+        for (int x = 0; x < width; x++)
+            for (int y = 0; y < height; y++)
+                map[x, y] = new AItile(room.GetTile(x, y).Terrain == Room.Tile.TerrainType.Solid ? AItile.Accessibility.Solid : AItile.Accessibility.Air);
+    }
+    public AItile getAItile(int x, int y) => map[x, y];
+    public AItile getAItile(IntVector2 pos) => getAItile(pos.x, pos.y);
+    public AItile getAItile(WorldCoordinate pos) => getAItile(pos.x, pos.y);
+}
+
+public class AImapper
+{
+    public Room room;
+    public AImap map;
+    public int x, y, pass;
+    public bool done;
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public AImapper(Room room)
+    {
+        this.room = room;
+        map = new AImap(room, room.TileWidth, room.TileHeight);
+    }
+
+    protected void FindAccessibilityOfCurrentTile() => map.map[x, y].acc = room.GetTile(x, y).Terrain == Room.Tile.TerrainType.Solid ? AItile.Accessibility.Solid : AItile.Accessibility.Air;
+    /// <summary>The game's passage and fall-risk searches are not stood in.</summary>
+    protected void FindPassagesOfCurrentTile() { }
+    protected void FindFallRiskOfCurrentTile() { }
+}
+
+public class MovementConnection
+{
+    public enum MovementType { Standard, ReachOverGap, ReachUp, DoubleReachUp, ReachDown, SemiDiagonalReach, DropToFloor, DropToClimb, DropToWater, ShortCut, NPCTransportation, RegionTransportation, BetweenRooms, OffScreenMovement, OffScreenUnallowed }
+    public MovementType type;
+    public WorldCoordinate startCoord, destinationCoord;
+    public int distance;
+    public MovementConnection(MovementType type, WorldCoordinate startCoord, WorldCoordinate destinationCoord, int distance)
+    {
+        this.type = type; this.startCoord = startCoord; this.destinationCoord = destinationCoord; this.distance = distance;
+    }
+}
+
+public struct PathCost
+{
+    public enum Legality { Allowed, Unwanted, IllegalConnection, IllegalTile, SolidTile, Unallowed }
+    public float resistance;
+    public Legality legality;
+    public PathCost(float resistance, Legality legality) { this.resistance = resistance; this.legality = legality; }
+}
+
+public class ArtificialIntelligence
+{
+    public PathFinder pathFinder;
+}
+
+public class PathFinder
+{
+    public class PathingCell
+    {
+        public WorldCoordinate worldCoordinate;
+        public bool reachable, possibleToGetBackFrom;
+        public PathCost costToGoal;
+        public PathCost heuristicValue;
+        public int generation;
+        public PathingCell(WorldCoordinate coord) { worldCoordinate = coord; }
+    }
+
+    public ArtificialIntelligence AI;
+    public World world;
+    public AbstractCreature creature;
+    public Room realizedRoom;
+    public PathingCell[,] CurrentRoomCells;
+    public IntRect coveredArea;
+    public bool visualize;
+
+    public PathFinder(ArtificialIntelligence AI, World world, AbstractCreature creature) { this.AI = AI; this.world = world; this.creature = creature; }
+    public void InitiAccessibilityMapping(WorldCoordinate origin, IntVector2[] accessibleTiles) { }
+
+    /// <summary>Costs a connection by its length.</summary>
+    public PathCost CheckConnectionCost(PathingCell start, PathingCell goal, MovementConnection connection, bool followingPath) => On.PathFinder.CheckConnectionCost_((self, s, g, c, f) => new PathCost(c.distance, PathCost.Legality.Allowed), this, start, goal, connection, followingPath);
+}
+
+public class PathfindingVisualizer
+{
+    public Room room;
+}
+
+public class RoomRealizer
+{
+    public class RealizedRoomTracker
+    {
+        public AbstractRoom room;
+    }
+}

@@ -1,0 +1,84 @@
+// Stand-in for Unity's GPU buffer API (UnityEngine.GraphicsBuffer, UnityEngine.Rendering.AsyncGPUReadback,
+// Unity.Collections.NativeArray): a mesh's vertex and index buffers are packed from its arrays, and a readback
+// completes at once with those bytes.
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Runtime.InteropServices;
+using UnityEngine.Rendering;
+
+namespace Unity.Collections
+{
+    public enum Allocator { Invalid, None, Temp, TempJob, Persistent }
+    public enum NativeArrayOptions { UninitializedMemory, ClearMemory }
+
+    public struct NativeArray<T> : IDisposable, IEnumerable<T> where T : struct
+    {
+        T[] m_Items;
+        public NativeArray(T[] array, Allocator allocator) { m_Items = (T[])array.Clone(); }
+        public NativeArray(int length, Allocator allocator, NativeArrayOptions options = NativeArrayOptions.ClearMemory) { m_Items = new T[length]; }
+        public int Length => m_Items?.Length ?? 0;
+        public bool IsCreated => m_Items != null;
+        public T this[int index] { get => m_Items[index]; set => m_Items[index] = value; }
+        public T[] ToArray() => m_Items == null ? new T[0] : (T[])m_Items.Clone();
+        public void CopyTo(T[] array) => Array.Copy(m_Items, array, Length);
+        public void CopyFrom(T[] array) => Array.Copy(array, m_Items, Length);
+        public void Dispose() { m_Items = null; }
+        public IEnumerator<T> GetEnumerator() => ((IEnumerable<T>)(m_Items ?? new T[0])).GetEnumerator();
+        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
+    }
+}
+
+namespace UnityEngine
+{
+    public sealed class GraphicsBuffer : IDisposable
+    {
+        [Flags] public enum Target { Vertex = 1, Index = 2, CopySource = 4, CopyDestination = 8, Structured = 16, Raw = 32, Append = 64, Counter = 128, IndirectArguments = 256, Constant = 512 }
+        internal byte[] m_Data;
+        public Target target { get; }
+        public int count { get; }
+        public int stride { get; }
+        public GraphicsBuffer(Target target, int count, int stride) { this.target = target; this.count = count; this.stride = stride; m_Data = new byte[count * stride]; }
+        internal GraphicsBuffer(Target target, byte[] data, int stride) { this.target = target; m_Data = data; this.stride = stride; count = stride > 0 ? data.Length / stride : 0; }
+        public bool IsValid() => m_Data != null;
+        public void SetData(Array data) => Buffer.BlockCopy(data, 0, m_Data, 0, Math.Min(m_Data.Length, Buffer.ByteLength(data)));
+        public void GetData(Array data) => Buffer.BlockCopy(m_Data, 0, data, 0, Math.Min(m_Data.Length, Buffer.ByteLength(data)));
+        public void Release() { m_Data = null; }
+        public void Dispose() => Release();
+    }
+}
+
+namespace UnityEngine.Rendering
+{
+    public struct AsyncGPUReadbackRequest
+    {
+        internal byte[] m_Data;
+        public bool done => true;
+        public bool hasError => m_Data == null;
+        public int layerCount => 1;
+        public int layerDataSize => m_Data?.Length ?? 0;
+        public int width => m_Data?.Length ?? 0;
+        public int height => 1;
+        public int depth => 1;
+        public void Update() { }
+        public void WaitForCompletion() { }
+        public Unity.Collections.NativeArray<T> GetData<T>(int layer = 0) where T : struct
+        {
+            var bytes = m_Data ?? new byte[0];
+            var arr = MemoryMarshal.Cast<byte, T>(bytes.AsSpan()).ToArray();
+            return new Unity.Collections.NativeArray<T>(arr, Unity.Collections.Allocator.None);
+        }
+    }
+
+    public static class AsyncGPUReadback
+    {
+        public static AsyncGPUReadbackRequest Request(GraphicsBuffer buffer) => new AsyncGPUReadbackRequest { m_Data = buffer?.m_Data == null ? null : (byte[])buffer.m_Data.Clone() };
+        public static AsyncGPUReadbackRequest Request(GraphicsBuffer buffer, Action<AsyncGPUReadbackRequest> callback) { var r = Request(buffer); callback?.Invoke(r); return r; }
+        public static AsyncGPUReadbackRequest Request(Texture src, int mipIndex = 0)
+        {
+            if (src is Texture2D t) return new AsyncGPUReadbackRequest { m_Data = t.GetRawTextureData() };
+            return new AsyncGPUReadbackRequest { m_Data = new byte[Math.Max(0, src.width * src.height * 4)] };
+        }
+        public static void WaitAllRequests() { }
+    }
+}

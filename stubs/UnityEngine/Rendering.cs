@@ -1,0 +1,984 @@
+// Stand-in for Unity's rendering API (UnityEngine.CoreModule rendering, ImageConversionModule, AssetBundleModule,
+// UnityEngine.Rendering and UnityEngine.Experimental.Rendering): cameras with real matrices and callbacks and a
+// render count, materials and property blocks that keep what is set, shaders by name, textures with a pixel store
+// (PNG decoding through StbImageSharp), render textures, sprites, meshes, renderers and lights. Nothing is drawn.
+using System;
+using System.Collections.Generic;
+using UnityEngine.Rendering;
+using UnityEngine.Experimental.Rendering;
+
+namespace UnityEngine.Rendering
+{
+    public enum ShadowCastingMode { Off, On, TwoSided, ShadowsOnly }
+    public enum ShaderPropertyType { Color, Vector, Float, Range, Texture, Int }
+    public enum VertexAttribute { Position, Normal, Tangent, Color, TexCoord0, TexCoord1, TexCoord2, TexCoord3, TexCoord4, TexCoord5, TexCoord6, TexCoord7, BlendWeight, BlendIndices }
+    public enum VertexAttributeFormat { Float32, Float16, UNorm8, SNorm8, UNorm16, SNorm16, UInt8, SInt8, UInt16, SInt16, UInt32, SInt32 }
+    public enum IndexFormat { UInt16, UInt32 }
+    public enum BlendMode { Zero, One, DstColor, SrcColor, OneMinusDstColor, SrcAlpha, OneMinusSrcColor, DstAlpha, OneMinusDstAlpha, SrcAlphaSaturate, OneMinusSrcAlpha }
+    public enum CullMode { Off, Front, Back }
+    public enum CompareFunction { Disabled, Never, Less, Equal, LessEqual, Greater, NotEqual, GreaterEqual, Always }
+    public enum RenderQueue { Background = 1000, Geometry = 2000, AlphaTest = 2450, GeometryLast = 2500, Transparent = 3000, Overlay = 4000 }
+    public enum GraphicsDeviceType { OpenGL2 = 0, Direct3D11 = 2, Null = 4, OpenGLCore = 17, Direct3D12 = 18, Vulkan = 21, Metal = 16 }
+    public enum TextureDimension { Unknown = -1, None = 0, Any = 1, Tex2D = 2, Tex3D = 3, Cube = 4, Tex2DArray = 5, CubeArray = 6 }
+    public enum LightShadowResolution { FromQualitySettings = -1, Low, Medium, High, VeryHigh }
+    public enum ReflectionProbeUsage { Off, BlendProbes, BlendProbesAndSkybox, Simple }
+    public enum LightProbeUsage { Off, BlendProbes, UseProxyVolume = 2, CustomProvided = 4 }
+    public struct VertexAttributeDescriptor
+    {
+        public VertexAttribute attribute { get; set; }
+        public VertexAttributeFormat format { get; set; }
+        public int dimension { get; set; }
+        public int stream { get; set; }
+        public VertexAttributeDescriptor(VertexAttribute attribute = VertexAttribute.Position, VertexAttributeFormat format = VertexAttributeFormat.Float32, int dimension = 3, int stream = 0) { this.attribute = attribute; this.format = format; this.dimension = dimension; this.stream = stream; }
+    }
+    public struct SubMeshDescriptor
+    {
+        public int indexStart { get; set; }
+        public int indexCount { get; set; }
+        public MeshTopology topology { get; set; }
+        public int baseVertex { get; set; }
+        public int firstVertex { get; set; }
+        public int vertexCount { get; set; }
+        public Bounds bounds { get; set; }
+        public SubMeshDescriptor(int indexStart, int indexCount, MeshTopology topology = MeshTopology.Triangles) { this.indexStart = indexStart; this.indexCount = indexCount; this.topology = topology; }
+    }
+}
+
+namespace UnityEngine.Experimental.Rendering
+{
+    public enum DefaultFormat { LDR, HDR, DepthStencil, Shadow, Video }
+    public enum GraphicsFormat { None = 0, R8G8B8A8_SRGB = 8, R8G8B8A8_UNorm = 4, R16G16B16A16_SFloat = 48, D16_UNorm = 90, D24_UNorm_S8_UInt = 92, D32_SFloat = 93, D32_SFloat_S8_UInt = 94 }
+    [Flags] public enum FormatUsage { Sample = 0, Linear = 1, Render = 3 }
+}
+
+namespace UnityEngine
+{
+    public enum CameraClearFlags { Skybox = 1, Color = 2, SolidColor = 2, Depth = 3, Nothing = 4 }
+    [Flags] public enum DepthTextureMode { None = 0, Depth = 1, DepthNormals = 2, MotionVectors = 4 }
+    public enum RenderingPath { UsePlayerSettings = -1, VertexLit = 0, Forward = 1, DeferredLighting = 2, DeferredShading = 3 }
+    public enum OpaqueSortMode { Default, FrontToBack, NoDistanceSort }
+    public enum TextureFormat { Alpha8 = 1, ARGB4444 = 2, RGB24 = 3, RGBA32 = 4, ARGB32 = 5, RGB565 = 7, R16 = 9, DXT1 = 10, DXT5 = 12, RGBA4444 = 13, BGRA32 = 14, RHalf = 15, RGHalf = 16, RGBAHalf = 17, RFloat = 18, RGFloat = 19, RGBAFloat = 20, R8 = 63 }
+    public enum RenderTextureFormat { ARGB32 = 0, Depth = 1, ARGBHalf = 2, Shadowmap = 3, RGB565 = 4, ARGB4444 = 5, ARGB1555 = 6, Default = 7, ARGB2101010 = 8, DefaultHDR = 9, ARGBFloat = 11, RGFloat = 12, RGHalf = 13, RFloat = 14, RHalf = 15, R8 = 16 }
+    public enum RenderTextureReadWrite { Default, Linear, sRGB }
+    public enum FilterMode { Point, Bilinear, Trilinear }
+    public enum TextureWrapMode { Repeat, Clamp, Mirror, MirrorOnce }
+    public enum MeshTopology { Triangles = 0, Quads = 2, Lines = 3, LineStrip = 4, Points = 5 }
+    public enum LightType { Spot, Directional, Point, Area, Rectangle = 3, Disc }
+    public enum LightShadows { None, Hard, Soft }
+    public enum LightRenderMode { Auto, ForcePixel, ForceVertex }
+    public enum SpriteDrawMode { Simple, Sliced, Tiled }
+    public enum SpriteMeshType { FullRect, Tight }
+    public enum SkinQuality { Auto = 0, Bone1 = 1, Bone2 = 2, Bone4 = 4 }
+    [Flags] public enum MaterialGlobalIlluminationFlags { None = 0, RealtimeEmissive = 1, BakedEmissive = 2, EmissiveIsBlack = 4, AnyEmissive = 3 }
+
+    public class Camera : Behaviour
+    {
+        public delegate void CameraCallback(Camera cam);
+        public static CameraCallback onPreCull, onPreRender, onPostRender;
+        static Camera s_Main;
+        /// <summary>The camera tagged "MainCamera" (or the one the host sets).</summary>
+        public static Camera main
+        {
+            get
+            {
+                if (s_Main != null && s_Main.isActiveAndEnabled) return s_Main;
+                foreach (var c in Object.Live<Camera>(false)) if (c.CompareTag("MainCamera")) return c;
+                return null;
+            }
+            set => s_Main = value;
+        }
+        public static Camera current { get; private set; }
+        public static Camera[] allCameras => new List<Camera>(Object.Live<Camera>(false)).ToArray();
+        public static int allCamerasCount => allCameras.Length;
+        public static int GetAllCameras(Camera[] cameras) { var a = allCameras; int n = Math.Min(a.Length, cameras.Length); Array.Copy(a, cameras, n); return n; }
+        internal static void ResetAll() { onPreCull = onPreRender = onPostRender = null; s_Main = null; current = null; }
+        // The frame loop renders every enabled camera that has no target texture, as the engine does each frame.
+        internal static void RenderAll() { foreach (var c in allCameras) if (c.targetTexture == null) c.Render(); }
+
+        public float fieldOfView { get; set; } = 60f;
+        public float nearClipPlane { get; set; } = 0.3f;
+        public float farClipPlane { get; set; } = 1000f;
+        float m_Aspect = -1f;
+        public float aspect { get => m_Aspect > 0f ? m_Aspect : (float)pixelWidth / pixelHeight; set => m_Aspect = value; }
+        public void ResetAspect() => m_Aspect = -1f;
+        public bool orthographic { get; set; }
+        public float orthographicSize { get; set; } = 5f;
+        public float depth { get; set; }
+        public int cullingMask { get; set; } = -1;
+        public int eventMask { get; set; } = -1;
+        public CameraClearFlags clearFlags { get; set; } = CameraClearFlags.Skybox;
+        public Color backgroundColor { get; set; } = new Color(0.19f, 0.3f, 0.47f, 0f);
+        public bool allowHDR { get; set; } = true;
+        public bool allowMSAA { get; set; } = true;
+        public bool allowDynamicResolution { get; set; }
+        public bool useOcclusionCulling { get; set; } = true;
+        public DepthTextureMode depthTextureMode { get; set; }
+        public RenderingPath renderingPath { get; set; } = RenderingPath.UsePlayerSettings;
+        public RenderingPath actualRenderingPath => renderingPath == RenderingPath.UsePlayerSettings ? RenderingPath.Forward : renderingPath;
+        public OpaqueSortMode opaqueSortMode { get; set; }
+        public RenderTexture targetTexture { get; set; }
+        public RenderTexture activeTexture => targetTexture;
+        public int targetDisplay { get; set; }
+        public Rect rect { get; set; } = new Rect(0, 0, 1, 1);
+        public Rect pixelRect => new Rect(0, 0, pixelWidth, pixelHeight);
+        public int pixelWidth => targetTexture != null ? targetTexture.width : Screen.width;
+        public int pixelHeight => targetTexture != null ? targetTexture.height : Screen.height;
+        public int scaledPixelWidth => pixelWidth;
+        public int scaledPixelHeight => pixelHeight;
+        public float[] layerCullDistances { get; set; } = new float[32];
+        public bool layerCullSpherical { get; set; }
+        public bool forceIntoRenderTexture { get; set; }
+        public bool stereoEnabled => false;
+        /// <summary>Stand-in only: how many times this camera has rendered, and the target of the last render.</summary>
+        public int renderCount { get; private set; }
+        public RenderTexture lastRenderTarget { get; private set; }
+
+        Matrix4x4? m_Projection, m_WorldToCamera, m_Culling;
+        public Matrix4x4 projectionMatrix
+        {
+            get => m_Projection ?? (orthographic ? Matrix4x4.Ortho(-orthographicSize * aspect, orthographicSize * aspect, -orthographicSize, orthographicSize, nearClipPlane, farClipPlane) : Matrix4x4.Perspective(fieldOfView, aspect, nearClipPlane, farClipPlane));
+            set => m_Projection = value;
+        }
+        public Matrix4x4 nonJitteredProjectionMatrix { get => projectionMatrix; set => projectionMatrix = value; }
+        public void ResetProjectionMatrix() => m_Projection = null;
+        public Matrix4x4 worldToCameraMatrix
+        {
+            get => m_WorldToCamera ?? Matrix4x4.Scale(new Vector3(1f, 1f, -1f)) * Matrix4x4.TRS(transform.position, transform.rotation, Vector3.one).inverse;
+            set => m_WorldToCamera = value;
+        }
+        public void ResetWorldToCameraMatrix() => m_WorldToCamera = null;
+        public Matrix4x4 cameraToWorldMatrix => worldToCameraMatrix.inverse;
+        public Matrix4x4 cullingMatrix { get => m_Culling ?? projectionMatrix * worldToCameraMatrix; set => m_Culling = value; }
+        public void ResetCullingMatrix() => m_Culling = null;
+        public Matrix4x4 previousViewProjectionMatrix => projectionMatrix * worldToCameraMatrix;
+        // Oblique near plane: the clip plane (camera space) replaces the near plane of the projection.
+        public Matrix4x4 CalculateObliqueMatrix(Vector4 clipPlane)
+        {
+            var m = projectionMatrix;
+            var q = m.inverse * new Vector4(Math.Sign(clipPlane.x), Math.Sign(clipPlane.y), 1f, 1f);
+            var c = clipPlane * (2f / Vector4.Dot(clipPlane, q));
+            m[2] = c.x - m[3]; m[6] = c.y - m[7]; m[10] = c.z - m[11]; m[14] = c.w - m[15];
+            return m;
+        }
+        public void CopyFrom(Camera other)
+        {
+            fieldOfView = other.fieldOfView; nearClipPlane = other.nearClipPlane; farClipPlane = other.farClipPlane; m_Aspect = other.m_Aspect; orthographic = other.orthographic;
+            orthographicSize = other.orthographicSize; depth = other.depth; cullingMask = other.cullingMask; clearFlags = other.clearFlags; backgroundColor = other.backgroundColor;
+            allowHDR = other.allowHDR; allowMSAA = other.allowMSAA; depthTextureMode = other.depthTextureMode; renderingPath = other.renderingPath; rect = other.rect;
+            useOcclusionCulling = other.useOcclusionCulling; targetTexture = other.targetTexture; m_Projection = other.m_Projection;
+            transform.SetPositionAndRotation(other.transform.position, other.transform.rotation);
+        }
+        public void Render()
+        {
+            var prev = current; current = this;
+            try { onPreCull?.Invoke(this); EngineLoop.SendAll(gameObject, "OnPreCull"); onPreRender?.Invoke(this); EngineLoop.SendAll(gameObject, "OnPreRender"); renderCount++; lastRenderTarget = targetTexture; onPostRender?.Invoke(this); EngineLoop.SendAll(gameObject, "OnPostRender"); }
+            finally { current = prev; }
+        }
+        public void RenderWithShader(Shader shader, string replacementTag) => Render();
+        public Vector3 WorldToViewportPoint(Vector3 p)
+        {
+            var v = projectionMatrix * (Vector4)(worldToCameraMatrix.MultiplyPoint(p)); var w = new Vector4(v.x, v.y, v.z, 1f);
+            var cs = worldToCameraMatrix.MultiplyPoint(p); var clip = projectionMatrix * new Vector4(cs.x, cs.y, cs.z, 1f);
+            return new Vector3((clip.x / clip.w + 1f) * 0.5f, (clip.y / clip.w + 1f) * 0.5f, -cs.z);
+        }
+        public Vector3 WorldToScreenPoint(Vector3 p) { var v = WorldToViewportPoint(p); return new Vector3(v.x * pixelWidth, v.y * pixelHeight, v.z); }
+        public Vector3 ViewportToWorldPoint(Vector3 v)
+        {
+            var inv = (projectionMatrix * worldToCameraMatrix).inverse; float ndcX = v.x * 2f - 1f, ndcY = v.y * 2f - 1f;
+            var near = inv.MultiplyPoint(new Vector3(ndcX, ndcY, -1f)); var far = inv.MultiplyPoint(new Vector3(ndcX, ndcY, 1f));
+            var dir = (far - near).normalized; var fwd = transform.forward; float cos = Vector3.Dot(dir, fwd);
+            var origin = orthographic ? near - fwd * nearClipPlane : transform.position;
+            return orthographic ? origin + fwd * v.z + (near - fwd * Vector3.Dot(near - transform.position, fwd) - transform.position) : origin + dir * (v.z / Mathf.Max(cos, 1e-6f));
+        }
+        public Vector3 ScreenToWorldPoint(Vector3 p) => ViewportToWorldPoint(new Vector3(p.x / pixelWidth, p.y / pixelHeight, p.z));
+        public Vector3 ScreenToViewportPoint(Vector3 p) => new Vector3(p.x / pixelWidth, p.y / pixelHeight, p.z);
+        public Vector3 ViewportToScreenPoint(Vector3 p) => new Vector3(p.x * pixelWidth, p.y * pixelHeight, p.z);
+        public Ray ViewportPointToRay(Vector3 v) { var o = transform.position; var far = ViewportToWorldPoint(new Vector3(v.x, v.y, farClipPlane)); return new Ray(o, far - o); }
+        public Ray ScreenPointToRay(Vector3 p) => ViewportPointToRay(ScreenToViewportPoint(p));
+    }
+
+    public static class Screen
+    {
+        public static int width { get; set; } = 1920;
+        public static int height { get; set; } = 1080;
+        public static float dpi => 96f;
+        public static bool fullScreen { get; set; }
+        public static void SetResolution(int w, int h, bool fullscreen) { width = w; height = h; fullScreen = fullscreen; }
+    }
+
+    public enum CursorLockMode { None, Locked, Confined }
+    public static class Cursor { public static bool visible { get; set; } = true; public static CursorLockMode lockState { get; set; } }
+
+    public static class QualitySettings
+    {
+        public static int antiAliasing { get; set; }
+        public static int vSyncCount { get; set; }
+        public static float lodBias { get; set; } = 1f;
+        public static int pixelLightCount { get; set; } = 4;
+        public static float shadowDistance { get; set; } = 150f;
+        public static int GetQualityLevel() => 0;
+        public static ColorSpace activeColorSpace => ColorSpace.Linear;
+    }
+    public enum ColorSpace { Uninitialized = -1, Gamma, Linear }
+
+    public static class SystemInfo
+    {
+        public static GraphicsDeviceType graphicsDeviceType => GraphicsDeviceType.Null;
+        public static string graphicsDeviceName => "Null Device";
+        public static string graphicsDeviceVersion => "NULL 1.0";
+        public static int graphicsMemorySize => 0;
+        public static int graphicsShaderLevel => 50;
+        public static string operatingSystem => Environment.OSVersion.ToString();
+        public static int processorCount => Environment.ProcessorCount;
+        public static int systemMemorySize => 8192;
+        public static string deviceModel => "stand-in";
+        public static string deviceUniqueIdentifier => "stand-in";
+        public static bool supportsComputeShaders => false;
+        public static bool supportsAsyncGPUReadback => false;
+        public static bool usesReversedZBuffer => false;
+        public static int maxTextureSize => 16384;
+        public static int supportedRenderTargetCount => 8;
+        public static bool SupportsRenderTextureFormat(RenderTextureFormat format) => true;
+        public static bool SupportsTextureFormat(TextureFormat format) => true;
+        public static bool IsFormatSupported(GraphicsFormat format, FormatUsage usage) => true;
+        public static GraphicsFormat GetGraphicsFormat(DefaultFormat format) => format == DefaultFormat.DepthStencil ? GraphicsFormat.D32_SFloat_S8_UInt : format == DefaultFormat.HDR ? GraphicsFormat.R16G16B16A16_SFloat : GraphicsFormat.R8G8B8A8_SRGB;
+    }
+
+    public sealed class Shader : Object
+    {
+        static readonly Dictionary<string, Shader> s_ByName = new Dictionary<string, Shader>();
+        static readonly Dictionary<string, int> s_Ids = new Dictionary<string, int>();
+        static readonly List<string> s_IdNames = new List<string>();
+        internal static void ResetAll() => s_ByName.Clear();
+        /// <summary>Any name finds a shader (the stand-in has every shader); it declares _Color and _MainTex.</summary>
+        public static Shader Find(string name)
+        {
+            if (string.IsNullOrEmpty(name)) return null;
+            if (!s_ByName.TryGetValue(name, out var s) || s == null) s_ByName[name] = s = new Shader { name = name };
+            return s;
+        }
+        public static int PropertyToID(string name) { if (!s_Ids.TryGetValue(name, out var id)) { id = s_IdNames.Count; s_IdNames.Add(name); s_Ids[name] = id; } return id; }
+        internal static string IdName(int id) => id >= 0 && id < s_IdNames.Count ? s_IdNames[id] : "#" + id;
+        internal readonly List<KeyValuePair<string, ShaderPropertyType>> m_Props = new List<KeyValuePair<string, ShaderPropertyType>>
+        { new KeyValuePair<string, ShaderPropertyType>("_Color", ShaderPropertyType.Color), new KeyValuePair<string, ShaderPropertyType>("_MainTex", ShaderPropertyType.Texture) };
+        public bool isSupported => true;
+        public int renderQueue { get; set; } = 2000;
+        public int maximumLOD { get; set; } = -1;
+        public int passCount => 1;
+        public static int globalMaximumLOD { get; set; } = int.MaxValue;
+        public int GetPropertyCount() => m_Props.Count;
+        public string GetPropertyName(int propertyIndex) => m_Props[propertyIndex].Key;
+        public ShaderPropertyType GetPropertyType(int propertyIndex) => m_Props[propertyIndex].Value;
+        public int GetPropertyNameId(int propertyIndex) => PropertyToID(m_Props[propertyIndex].Key);
+        public int FindPropertyIndex(string propertyName) => m_Props.FindIndex(p => p.Key == propertyName);
+        /// <summary>Stand-in only: declares a property on this shader.</summary>
+        public void AddProperty(string name, ShaderPropertyType type) { if (FindPropertyIndex(name) < 0) m_Props.Add(new KeyValuePair<string, ShaderPropertyType>(name, type)); }
+        static readonly Dictionary<string, object> s_Globals = new Dictionary<string, object>();
+        public static void SetGlobalFloat(string name, float value) => s_Globals[name] = value;
+        public static void SetGlobalColor(string name, Color value) => s_Globals[name] = value;
+        public static void SetGlobalVector(string name, Vector4 value) => s_Globals[name] = value;
+        public static void SetGlobalTexture(string name, Texture value) => s_Globals[name] = value;
+        public static void SetGlobalMatrix(string name, Matrix4x4 value) => s_Globals[name] = value;
+        public static float GetGlobalFloat(string name) => s_Globals.TryGetValue(name, out var v) && v is float f ? f : 0f;
+        public static void EnableKeyword(string keyword) { }
+        public static void DisableKeyword(string keyword) { }
+    }
+
+    // Property store shared by Material and MaterialPropertyBlock.
+    public class PropertyStore
+    {
+        internal readonly Dictionary<string, object> m_Values = new Dictionary<string, object>();
+        internal T Get<T>(string n, T def) => m_Values.TryGetValue(n, out var v) && v is T t ? t : def;
+        internal PropertyStore CopyStore() { var p = new PropertyStore(); foreach (var kv in m_Values) p.m_Values[kv.Key] = kv.Value; return p; }
+    }
+
+    public class Material : Object
+    {
+        internal PropertyStore m_Store = new PropertyStore();
+        HashSet<string> m_Keywords = new HashSet<string>();
+        Dictionary<string, string> m_Tags = new Dictionary<string, string>();
+        Dictionary<string, bool> m_Passes = new Dictionary<string, bool>();
+        int m_RenderQueue = -1;
+        public Material(Shader shader) { this.shader = shader; name = ""; }
+        public Material(Material source)
+        {
+            shader = source.shader; name = source.name; m_Store = source.m_Store.CopyStore(); m_Keywords = new HashSet<string>(source.m_Keywords);
+            m_Tags = new Dictionary<string, string>(source.m_Tags); m_Passes = new Dictionary<string, bool>(source.m_Passes); m_RenderQueue = source.m_RenderQueue;
+        }
+        internal override Object CloneAsset() { var m = new Material(this); return m; }
+        public Shader shader { get; set; }
+        public int renderQueue { get => m_RenderQueue >= 0 ? m_RenderQueue : shader != null ? shader.renderQueue : 2000; set => m_RenderQueue = value; }
+        public int passCount => 1;
+        public bool enableInstancing { get; set; }
+        public bool doubleSidedGI { get; set; }
+        public MaterialGlobalIlluminationFlags globalIlluminationFlags { get; set; }
+        public Color color { get => GetColor("_Color"); set => SetColor("_Color", value); }
+        public Texture mainTexture { get => GetTexture("_MainTex"); set => SetTexture("_MainTex", value); }
+        public Vector2 mainTextureOffset { get => GetTextureOffset("_MainTex"); set => SetTextureOffset("_MainTex", value); }
+        public Vector2 mainTextureScale { get => GetTextureScale("_MainTex"); set => SetTextureScale("_MainTex", value); }
+        public string[] shaderKeywords { get => new List<string>(m_Keywords).ToArray(); set => m_Keywords = new HashSet<string>(value ?? new string[0]); }
+        public void EnableKeyword(string keyword) => m_Keywords.Add(keyword);
+        public void DisableKeyword(string keyword) => m_Keywords.Remove(keyword);
+        public bool IsKeywordEnabled(string keyword) => m_Keywords.Contains(keyword);
+        public bool HasProperty(string name) => m_Store.m_Values.ContainsKey(name) || shader != null && shader.FindPropertyIndex(name) >= 0;
+        public bool HasProperty(int nameID) => HasProperty(Shader.IdName(nameID));
+        public bool HasFloat(string name) => HasProperty(name);
+        public bool HasColor(string name) => HasProperty(name);
+        public bool HasTexture(string name) => HasProperty(name);
+        public void SetFloat(string name, float value) => m_Store.m_Values[name] = value;
+        public void SetFloat(int nameID, float value) => SetFloat(Shader.IdName(nameID), value);
+        public float GetFloat(string name) => m_Store.m_Values.TryGetValue(name, out var v) ? (v is float f ? f : v is int i ? i : 0f) : 0f;
+        public float GetFloat(int nameID) => GetFloat(Shader.IdName(nameID));
+        public void SetInt(string name, int value) => m_Store.m_Values[name] = (float)value;
+        public void SetInt(int nameID, int value) => SetInt(Shader.IdName(nameID), value);
+        public int GetInt(string name) => (int)GetFloat(name);
+        public int GetInt(int nameID) => GetInt(Shader.IdName(nameID));
+        public void SetInteger(string name, int value) => m_Store.m_Values[name] = value;
+        public void SetInteger(int nameID, int value) => SetInteger(Shader.IdName(nameID), value);
+        public int GetInteger(string name) => m_Store.m_Values.TryGetValue(name, out var v) ? (v is int i ? i : v is float f ? (int)f : 0) : 0;
+        public int GetInteger(int nameID) => GetInteger(Shader.IdName(nameID));
+        public void SetColor(string name, Color value) => m_Store.m_Values[name] = value;
+        public void SetColor(int nameID, Color value) => SetColor(Shader.IdName(nameID), value);
+        public Color GetColor(string name) => m_Store.m_Values.TryGetValue(name, out var v) ? (v is Color c ? c : v is Vector4 w ? (Color)w : Color.white) : Color.white;
+        public Color GetColor(int nameID) => GetColor(Shader.IdName(nameID));
+        public void SetVector(string name, Vector4 value) => m_Store.m_Values[name] = value;
+        public void SetVector(int nameID, Vector4 value) => SetVector(Shader.IdName(nameID), value);
+        public Vector4 GetVector(string name) => m_Store.m_Values.TryGetValue(name, out var v) ? (v is Vector4 w ? w : v is Color c ? (Vector4)c : Vector4.zero) : Vector4.zero;
+        public Vector4 GetVector(int nameID) => GetVector(Shader.IdName(nameID));
+        public void SetMatrix(string name, Matrix4x4 value) => m_Store.m_Values[name] = value;
+        public Matrix4x4 GetMatrix(string name) => m_Store.Get(name, Matrix4x4.identity);
+        public void SetTexture(string name, Texture value) => m_Store.m_Values[name] = value;
+        public void SetTexture(int nameID, Texture value) => SetTexture(Shader.IdName(nameID), value);
+        public Texture GetTexture(string name) => m_Store.Get<Texture>(name, null);
+        public Texture GetTexture(int nameID) => GetTexture(Shader.IdName(nameID));
+        public void SetTextureOffset(string name, Vector2 value) => m_Store.m_Values[name + "_ST.offset"] = value;
+        public Vector2 GetTextureOffset(string name) => m_Store.Get(name + "_ST.offset", Vector2.zero);
+        public void SetTextureScale(string name, Vector2 value) => m_Store.m_Values[name + "_ST.scale"] = value;
+        public Vector2 GetTextureScale(string name) => m_Store.Get(name + "_ST.scale", Vector2.one);
+        public void SetFloatArray(string name, float[] values) => m_Store.m_Values[name] = values;
+        public void SetVectorArray(string name, Vector4[] values) => m_Store.m_Values[name] = values;
+        public void SetBuffer(string name, object value) => m_Store.m_Values[name] = value;
+        public string[] GetTexturePropertyNames() { var l = new List<string>(); foreach (var kv in m_Store.m_Values) if (kv.Value is Texture) l.Add(kv.Key); return l.ToArray(); }
+        public void SetOverrideTag(string tag, string val) => m_Tags[tag] = val;
+        public string GetTag(string tag, bool searchFallbacks) => GetTag(tag, searchFallbacks, "");
+        public string GetTag(string tag, bool searchFallbacks, string defaultValue) => m_Tags.TryGetValue(tag, out var v) ? v : defaultValue;
+        public string GetPassName(int pass) => pass == 0 ? "FORWARD" : "";
+        public int FindPass(string passName) => passName == "FORWARD" ? 0 : -1;
+        public void SetShaderPassEnabled(string passName, bool enabled) => m_Passes[passName] = enabled;
+        public bool GetShaderPassEnabled(string passName) => !m_Passes.TryGetValue(passName, out var e) || e;
+        public bool SetPass(int pass) => true;
+        public void CopyPropertiesFromMaterial(Material mat) { foreach (var kv in mat.m_Store.m_Values) m_Store.m_Values[kv.Key] = kv.Value; }
+        public void Lerp(Material start, Material end, float t) { }
+    }
+
+    public sealed class MaterialPropertyBlock
+    {
+        internal readonly PropertyStore m_Store = new PropertyStore();
+        public bool isEmpty => m_Store.m_Values.Count == 0;
+        public void Clear() => m_Store.m_Values.Clear();
+        public void SetFloat(string name, float value) => m_Store.m_Values[name] = value;
+        public void SetFloat(int nameID, float value) => SetFloat(Shader.IdName(nameID), value);
+        public float GetFloat(string name) => m_Store.Get(name, 0f);
+        public float GetFloat(int nameID) => GetFloat(Shader.IdName(nameID));
+        public void SetInt(string name, int value) => m_Store.m_Values[name] = (float)value;
+        public void SetInt(int nameID, int value) => SetInt(Shader.IdName(nameID), value);
+        public void SetColor(string name, Color value) => m_Store.m_Values[name] = value;
+        public void SetColor(int nameID, Color value) => SetColor(Shader.IdName(nameID), value);
+        public Color GetColor(string name) => m_Store.Get(name, Color.clear);
+        public Color GetColor(int nameID) => GetColor(Shader.IdName(nameID));
+        public void SetVector(string name, Vector4 value) => m_Store.m_Values[name] = value;
+        public void SetVector(int nameID, Vector4 value) => SetVector(Shader.IdName(nameID), value);
+        public Vector4 GetVector(string name) => m_Store.Get(name, Vector4.zero);
+        public Vector4 GetVector(int nameID) => GetVector(Shader.IdName(nameID));
+        public void SetTexture(string name, Texture value) => m_Store.m_Values[name] = value;
+        public void SetTexture(int nameID, Texture value) => SetTexture(Shader.IdName(nameID), value);
+        public Texture GetTexture(string name) => m_Store.Get<Texture>(name, null);
+        public Texture GetTexture(int nameID) => GetTexture(Shader.IdName(nameID));
+        public void SetMatrix(string name, Matrix4x4 value) => m_Store.m_Values[name] = value;
+        public bool HasProperty(string name) => m_Store.m_Values.ContainsKey(name);
+        public bool HasProperty(int nameID) => HasProperty(Shader.IdName(nameID));
+        public bool HasFloat(string name) => HasProperty(name);
+        public bool HasColor(string name) => HasProperty(name);
+        public bool HasTexture(string name) => HasProperty(name);
+        public bool HasVector(string name) => HasProperty(name);
+        internal void CopyFrom(MaterialPropertyBlock o) { m_Store.m_Values.Clear(); foreach (var kv in o.m_Store.m_Values) m_Store.m_Values[kv.Key] = kv.Value; }
+    }
+
+    public class Texture : Object
+    {
+        public virtual int width { get; set; }
+        public virtual int height { get; set; }
+        public FilterMode filterMode { get; set; } = FilterMode.Bilinear;
+        public TextureWrapMode wrapMode { get; set; } = TextureWrapMode.Repeat;
+        public TextureWrapMode wrapModeU { get => wrapMode; set => wrapMode = value; }
+        public TextureWrapMode wrapModeV { get => wrapMode; set => wrapMode = value; }
+        public int anisoLevel { get; set; } = 1;
+        public float mipMapBias { get; set; }
+        public int mipmapCount { get; internal set; } = 1;
+        public virtual bool isReadable => true;
+        public virtual GraphicsFormat graphicsFormat { get; internal set; } = GraphicsFormat.R8G8B8A8_SRGB;
+        public virtual TextureDimension dimension { get; set; } = TextureDimension.Tex2D;
+        public Vector2 texelSize => new Vector2(width > 0 ? 1f / width : 0f, height > 0 ? 1f / height : 0f);
+        public IntPtr GetNativeTexturePtr() => IntPtr.Zero;
+        public uint updateCount { get; internal set; }
+        public void IncrementUpdateCount() => updateCount++;
+    }
+
+    public class Texture2D : Texture
+    {
+        internal Color[] m_Pixels;
+        bool m_Readable = true;
+        public TextureFormat format { get; private set; }
+        public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, true, false) { }
+        public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain) : this(width, height, textureFormat, mipChain, false) { }
+        public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain, bool linear) : this(width, height, textureFormat, mipChain ? -1 : 1, linear) { }
+        public Texture2D(int width, int height, TextureFormat textureFormat, int mipCount, bool linear)
+        {
+            this.width = width; this.height = height; format = textureFormat; mipmapCount = mipCount < 0 ? 1 + (int)Math.Floor(Math.Log(Math.Max(1, Math.Max(width, height)), 2)) : mipCount;
+            m_Pixels = new Color[Math.Max(0, width * height)];
+            var init = new Color(0.804f, 0.804f, 0.804f, 1f); for (int i = 0; i < m_Pixels.Length; i++) m_Pixels[i] = init;
+        }
+        public Texture2D(int width, int height, GraphicsFormat format, Experimental.Rendering.TextureCreationFlags flags) : this(width, height, TextureFormat.RGBA32, (flags & Experimental.Rendering.TextureCreationFlags.MipChain) != 0, false) { graphicsFormat = format; }
+        internal override Object CloneAsset() { var t = (Texture2D)base.CloneAsset(); t.m_Pixels = (Color[])m_Pixels.Clone(); return t; }
+        static Texture2D s_Black, s_White, s_Gray;
+        static Texture2D Solid(ref Texture2D t, Color c, string n) { if (t == null) { t = new Texture2D(4, 4) { name = n }; t.Fill(c); } return t; }
+        public static Texture2D blackTexture => Solid(ref s_Black, new Color(0, 0, 0, 0), "BlackTexture");
+        public static Texture2D whiteTexture => Solid(ref s_White, Color.white, "WhiteTexture");
+        public static Texture2D grayTexture => Solid(ref s_Gray, Color.gray, "GrayTexture");
+        public static Texture2D normalTexture => Solid(ref s_Gray, Color.gray, "NormalTexture");
+        internal void Fill(Color c) { for (int i = 0; i < m_Pixels.Length; i++) m_Pixels[i] = c; }
+        public override bool isReadable => m_Readable;
+        void CheckReadable() { if (!m_Readable) throw new UnityException("Texture '" + name + "' is not readable, the texture memory can not be accessed from scripts."); }
+
+        int Index(int x, int y)
+        {
+            if (wrapMode == TextureWrapMode.Repeat) { x = ((x % width) + width) % width; y = ((y % height) + height) % height; }
+            else { x = Mathf.Clamp(x, 0, width - 1); y = Mathf.Clamp(y, 0, height - 1); }
+            return y * width + x;
+        }
+        public Color GetPixel(int x, int y) { CheckReadable(); return m_Pixels.Length == 0 ? Color.clear : m_Pixels[Index(x, y)]; }
+        public Color GetPixel(int x, int y, int mipLevel) => GetPixel(x, y);
+        public void SetPixel(int x, int y, Color color) { CheckReadable(); if (x >= 0 && y >= 0 && x < width && y < height) m_Pixels[y * width + x] = color; }
+        public void SetPixel(int x, int y, Color color, int mipLevel) => SetPixel(x, y, color);
+        public Color GetPixelBilinear(float u, float v)
+        {
+            CheckReadable(); if (m_Pixels.Length == 0) return Color.clear;
+            float x = u * width - 0.5f, y = v * height - 0.5f; int x0 = Mathf.FloorToInt(x), y0 = Mathf.FloorToInt(y); float fx = x - x0, fy = y - y0;
+            var a = Color.LerpUnclamped(m_Pixels[Index(x0, y0)], m_Pixels[Index(x0 + 1, y0)], fx);
+            var b = Color.LerpUnclamped(m_Pixels[Index(x0, y0 + 1)], m_Pixels[Index(x0 + 1, y0 + 1)], fx);
+            return Color.LerpUnclamped(a, b, fy);
+        }
+        public Color GetPixelBilinear(float u, float v, int mipLevel) => GetPixelBilinear(u, v);
+        public Color[] GetPixels() { CheckReadable(); return (Color[])m_Pixels.Clone(); }
+        public Color[] GetPixels(int miplevel) => GetPixels();
+        public Color[] GetPixels(int x, int y, int blockWidth, int blockHeight)
+        {
+            CheckReadable(); var r = new Color[blockWidth * blockHeight];
+            for (int j = 0; j < blockHeight; j++) for (int i = 0; i < blockWidth; i++) r[j * blockWidth + i] = m_Pixels[(y + j) * width + x + i];
+            return r;
+        }
+        public Color[] GetPixels(int x, int y, int blockWidth, int blockHeight, int miplevel) => GetPixels(x, y, blockWidth, blockHeight);
+        public void SetPixels(Color[] colors) { CheckReadable(); Array.Copy(colors, m_Pixels, Math.Min(colors.Length, m_Pixels.Length)); }
+        public void SetPixels(Color[] colors, int miplevel) => SetPixels(colors);
+        public void SetPixels(int x, int y, int blockWidth, int blockHeight, Color[] colors)
+        {
+            CheckReadable();
+            for (int j = 0; j < blockHeight; j++) for (int i = 0; i < blockWidth; i++) m_Pixels[(y + j) * width + x + i] = colors[j * blockWidth + i];
+        }
+        public void SetPixels(int x, int y, int blockWidth, int blockHeight, Color[] colors, int miplevel) => SetPixels(x, y, blockWidth, blockHeight, colors);
+        public Color32[] GetPixels32() { CheckReadable(); var r = new Color32[m_Pixels.Length]; for (int i = 0; i < r.Length; i++) r[i] = m_Pixels[i]; return r; }
+        public Color32[] GetPixels32(int miplevel) => GetPixels32();
+        public void SetPixels32(Color32[] colors) { CheckReadable(); for (int i = 0; i < Math.Min(colors.Length, m_Pixels.Length); i++) m_Pixels[i] = colors[i]; }
+        public void SetPixels32(Color32[] colors, int miplevel) => SetPixels32(colors);
+        public void SetPixels32(int x, int y, int blockWidth, int blockHeight, Color32[] colors)
+        {
+            CheckReadable();
+            for (int j = 0; j < blockHeight; j++) for (int i = 0; i < blockWidth; i++) m_Pixels[(y + j) * width + x + i] = colors[j * blockWidth + i];
+        }
+        public void SetPixels32(int x, int y, int blockWidth, int blockHeight, Color32[] colors, int miplevel) => SetPixels32(x, y, blockWidth, blockHeight, colors);
+        /// <summary>Stand-in only: how many times Apply ran.</summary>
+        public int applyCount { get; private set; }
+        public void Apply() => Apply(true, false);
+        public void Apply(bool updateMipmaps) => Apply(updateMipmaps, false);
+        public void Apply(bool updateMipmaps, bool makeNoLongerReadable) { applyCount++; IncrementUpdateCount(); if (makeNoLongerReadable) m_Readable = false; }
+        public bool Reinitialize(int width, int height) { this.width = width; this.height = height; m_Pixels = new Color[width * height]; return true; }
+        public bool Reinitialize(int width, int height, TextureFormat format, bool hasMipMap) { this.format = format; return Reinitialize(width, height); }
+        public bool Resize(int width, int height) => Reinitialize(width, height);
+        public void ReadPixels(Rect source, int destX, int destY) => ReadPixels(source, destX, destY, true);
+        public void ReadPixels(Rect source, int destX, int destY, bool recalculateMipMaps)
+        {
+            var rt = RenderTexture.active;
+            for (int j = 0; j < (int)source.height; j++) for (int i = 0; i < (int)source.width; i++)
+                    SetPixel(destX + i, destY + j, rt != null ? rt.m_Clear : Color.black);
+        }
+        public byte[] GetRawTextureData()
+        {
+            var r = new byte[m_Pixels.Length * 4];
+            for (int i = 0; i < m_Pixels.Length; i++) { Color32 c = m_Pixels[i]; r[i * 4] = c.r; r[i * 4 + 1] = c.g; r[i * 4 + 2] = c.b; r[i * 4 + 3] = c.a; }
+            return r;
+        }
+        public void LoadRawTextureData(byte[] data) { for (int i = 0; i < m_Pixels.Length && i * 4 + 3 < data.Length; i++) m_Pixels[i] = new Color32(data[i * 4], data[i * 4 + 1], data[i * 4 + 2], data[i * 4 + 3]); }
+        public bool LoadImage(byte[] data) => ImageConversion.LoadImage(this, data, false);
+        public bool LoadImage(byte[] data, bool markNonReadable) => ImageConversion.LoadImage(this, data, markNonReadable);
+        public byte[] EncodeToPNG() => ImageConversion.EncodeToPNG(this);
+        public void Compress(bool highQuality) { }
+    }
+
+    public class UnityException : Exception { public UnityException() { } public UnityException(string message) : base(message) { } }
+
+    public static class ImageConversion
+    {
+        // Decodes PNG/JPG/BMP/TGA through StbImageSharp into the texture (bottom row first, as the engine stores it).
+        public static bool LoadImage(this Texture2D tex, byte[] data, bool markNonReadable)
+        {
+            if (tex == null || data == null || data.Length == 0) return false;
+            StbImageSharp.ImageResult img;
+            try { img = StbImageSharp.ImageResult.FromMemory(data, StbImageSharp.ColorComponents.RedGreenBlueAlpha); }
+            catch (Exception) { tex.Reinitialize(8, 8); tex.Fill(Color.red); return false; }
+            if (img == null) return false;
+            tex.Reinitialize(img.Width, img.Height);
+            var px = tex.m_Pixels; var d = img.Data;
+            for (int y = 0; y < img.Height; y++)
+                for (int x = 0; x < img.Width; x++)
+                {
+                    int s = ((img.Height - 1 - y) * img.Width + x) * 4;
+                    px[y * img.Width + x] = new Color32(d[s], d[s + 1], d[s + 2], d[s + 3]);
+                }
+            tex.Apply(false, markNonReadable);
+            return true;
+        }
+        public static bool LoadImage(this Texture2D tex, byte[] data) => LoadImage(tex, data, false);
+        /// <summary>Inert: returns an empty array (the stand-in has no encoder).</summary>
+        public static byte[] EncodeToPNG(this Texture2D tex) => new byte[0];
+        public static byte[] EncodeToJPG(this Texture2D tex) => new byte[0];
+        public static byte[] EncodeToJPG(this Texture2D tex, int quality) => new byte[0];
+    }
+
+    public struct RenderTextureDescriptor
+    {
+        public int width { get; set; }
+        public int height { get; set; }
+        public int depthBufferBits { get; set; }
+        public int msaaSamples { get; set; }
+        public RenderTextureFormat colorFormat { get; set; }
+        public GraphicsFormat graphicsFormat { get; set; }
+        public GraphicsFormat depthStencilFormat { get; set; }
+        public bool useMipMap { get; set; }
+        public bool sRGB { get; set; }
+        public TextureDimension dimension { get; set; }
+        public RenderTextureDescriptor(int width, int height) : this(width, height, RenderTextureFormat.Default, 0) { }
+        public RenderTextureDescriptor(int width, int height, RenderTextureFormat colorFormat, int depthBufferBits) : this()
+        { this.width = width; this.height = height; this.colorFormat = colorFormat; this.depthBufferBits = depthBufferBits; msaaSamples = 1; dimension = TextureDimension.Tex2D; }
+    }
+
+    public class RenderTexture : Texture
+    {
+        public static RenderTexture active { get; set; }
+        internal Color m_Clear = Color.black;
+        bool m_Created;
+        public RenderTexture(int width, int height, int depth) : this(width, height, depth, RenderTextureFormat.Default) { }
+        public RenderTexture(int width, int height, int depth, RenderTextureFormat format) : this(width, height, depth, format, RenderTextureReadWrite.Default) { }
+        public RenderTexture(int width, int height, int depth, RenderTextureFormat format, RenderTextureReadWrite readWrite) { this.width = width; this.height = height; this.depth = depth; this.format = format; }
+        public RenderTexture(int width, int height, int depth, GraphicsFormat format) { this.width = width; this.height = height; this.depth = depth; graphicsFormat = format; }
+        public RenderTexture(RenderTextureDescriptor desc) { width = desc.width; height = desc.height; depth = desc.depthBufferBits; format = desc.colorFormat; antiAliasing = Math.Max(1, desc.msaaSamples); }
+        public RenderTexture(RenderTexture textureToCopy) : this(textureToCopy.descriptor) { }
+        public int depth { get; set; }
+        public RenderTextureFormat format { get; set; }
+        public new GraphicsFormat graphicsFormat { get => base.graphicsFormat; set => base.graphicsFormat = value; }
+        public GraphicsFormat depthStencilFormat { get; set; } = GraphicsFormat.D32_SFloat_S8_UInt;
+        public int antiAliasing { get; set; } = 1;
+        public bool useMipMap { get; set; }
+        public bool autoGenerateMips { get; set; } = true;
+        public bool enableRandomWrite { get; set; }
+        public bool sRGB => true;
+        public int volumeDepth { get; set; } = 1;
+        public RenderTextureDescriptor descriptor => new RenderTextureDescriptor(width, height, format, depth) { msaaSamples = antiAliasing };
+        public bool Create() { m_Created = true; return true; }
+        public void Release() { m_Created = false; }
+        public bool IsCreated() => m_Created;
+        public void DiscardContents() { }
+        public void MarkRestoreExpected() { }
+        public static RenderTexture GetTemporary(int width, int height) => GetTemporary(width, height, 0, RenderTextureFormat.Default, RenderTextureReadWrite.Default);
+        public static RenderTexture GetTemporary(int width, int height, int depthBuffer) => GetTemporary(width, height, depthBuffer, RenderTextureFormat.Default, RenderTextureReadWrite.Default);
+        public static RenderTexture GetTemporary(int width, int height, int depthBuffer, RenderTextureFormat format) => GetTemporary(width, height, depthBuffer, format, RenderTextureReadWrite.Default);
+        public static RenderTexture GetTemporary(int width, int height, int depthBuffer, RenderTextureFormat format, RenderTextureReadWrite readWrite) => new RenderTexture(width, height, depthBuffer, format, readWrite) { name = "TempBuffer" };
+        public static RenderTexture GetTemporary(int width, int height, int depthBuffer, RenderTextureFormat format, RenderTextureReadWrite readWrite, int antiAliasing) => new RenderTexture(width, height, depthBuffer, format, readWrite) { antiAliasing = antiAliasing, name = "TempBuffer" };
+        public static RenderTexture GetTemporary(RenderTextureDescriptor desc) => new RenderTexture(desc) { name = "TempBuffer" };
+        public static void ReleaseTemporary(RenderTexture temp) { if (temp != null) temp.Release(); }
+    }
+
+    public sealed class Sprite : Object
+    {
+        public Texture2D texture { get; private set; }
+        public Rect rect { get; private set; }
+        public Rect textureRect => rect;
+        public Vector2 pivot { get; private set; }
+        public float pixelsPerUnit { get; private set; }
+        public Vector4 border { get; private set; }
+        public Bounds bounds => new Bounds(new Vector3((rect.width * 0.5f - pivot.x) / pixelsPerUnit, (rect.height * 0.5f - pivot.y) / pixelsPerUnit, 0f), new Vector3(rect.width / pixelsPerUnit, rect.height / pixelsPerUnit, 0.2f));
+        public bool packed => false;
+        public Vector2[] uv => new[] { new Vector2(rect.xMin / texture.width, rect.yMax / texture.height), new Vector2(rect.xMax / texture.width, rect.yMax / texture.height), new Vector2(rect.xMin / texture.width, rect.yMin / texture.height), new Vector2(rect.xMax / texture.width, rect.yMin / texture.height) };
+        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot) => Create(texture, rect, pivot, 100f);
+        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit) => Create(texture, rect, pivot, pixelsPerUnit, 0, SpriteMeshType.Tight, Vector4.zero);
+        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit, uint extrude) => Create(texture, rect, pivot, pixelsPerUnit, extrude, SpriteMeshType.Tight, Vector4.zero);
+        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit, uint extrude, SpriteMeshType meshType) => Create(texture, rect, pivot, pixelsPerUnit, extrude, meshType, Vector4.zero);
+        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit, uint extrude, SpriteMeshType meshType, Vector4 border)
+        {
+            if (texture == null) return null;
+            return new Sprite { texture = texture, rect = rect, pivot = new Vector2(pivot.x * rect.width, pivot.y * rect.height), pixelsPerUnit = pixelsPerUnit, border = border, name = texture.name };
+        }
+    }
+
+    public sealed class Mesh : Object
+    {
+        Vector3[] m_Vertices = new Vector3[0], m_Normals = new Vector3[0];
+        Vector4[] m_Tangents = new Vector4[0];
+        Color[] m_Colors = new Color[0];
+        readonly List<Vector4>[] m_UVs = new List<Vector4>[8];
+        readonly List<int[]> m_SubMeshes = new List<int[]> { new int[0] };
+        readonly List<MeshTopology> m_Topology = new List<MeshTopology> { MeshTopology.Triangles };
+        public Mesh() { }
+        internal override Object CloneAsset()
+        {
+            var m = new Mesh(); m.m_Vertices = (Vector3[])m_Vertices.Clone(); m.m_Normals = (Vector3[])m_Normals.Clone(); m.m_Tangents = (Vector4[])m_Tangents.Clone(); m.m_Colors = (Color[])m_Colors.Clone();
+            for (int i = 0; i < 8; i++) m.m_UVs[i] = m_UVs[i] == null ? null : new List<Vector4>(m_UVs[i]);
+            m.m_SubMeshes.Clear(); foreach (var s in m_SubMeshes) m.m_SubMeshes.Add((int[])s.Clone());
+            m.m_Topology.Clear(); m.m_Topology.AddRange(m_Topology); m.bounds = bounds; m.indexFormat = indexFormat; return m;
+        }
+        public bool isReadable { get; set; } = true;
+        public IndexFormat indexFormat { get; set; }
+        public Bounds bounds { get; set; }
+        public int vertexCount => m_Vertices.Length;
+        public int subMeshCount
+        {
+            get => m_SubMeshes.Count;
+            set { while (m_SubMeshes.Count < value) { m_SubMeshes.Add(new int[0]); m_Topology.Add(MeshTopology.Triangles); } while (m_SubMeshes.Count > Math.Max(1, value)) { m_SubMeshes.RemoveAt(m_SubMeshes.Count - 1); m_Topology.RemoveAt(m_Topology.Count - 1); } }
+        }
+        public Vector3[] vertices { get => (Vector3[])m_Vertices.Clone(); set { m_Vertices = (Vector3[])(value ?? new Vector3[0]).Clone(); RecalculateBounds(); } }
+        public Vector3[] normals { get => (Vector3[])m_Normals.Clone(); set => m_Normals = (Vector3[])(value ?? new Vector3[0]).Clone(); }
+        public Vector4[] tangents { get => (Vector4[])m_Tangents.Clone(); set => m_Tangents = (Vector4[])(value ?? new Vector4[0]).Clone(); }
+        public Color[] colors { get => (Color[])m_Colors.Clone(); set => m_Colors = (Color[])(value ?? new Color[0]).Clone(); }
+        public Color32[] colors32 { get => Array.ConvertAll(m_Colors, c => (Color32)c); set => m_Colors = Array.ConvertAll(value ?? new Color32[0], c => (Color)c); }
+        Vector2[] UV(int ch) => m_UVs[ch] == null ? new Vector2[0] : m_UVs[ch].ConvertAll(v => (Vector2)v).ToArray();
+        void UV(int ch, Vector2[] v) => m_UVs[ch] = v == null ? null : new List<Vector2>(v).ConvertAll(x => (Vector4)x);
+        public Vector2[] uv { get => UV(0); set => UV(0, value); }
+        public Vector2[] uv2 { get => UV(1); set => UV(1, value); }
+        public Vector2[] uv3 { get => UV(2); set => UV(2, value); }
+        public Vector2[] uv4 { get => UV(3); set => UV(3, value); }
+        public int[] triangles
+        {
+            get { var l = new List<int>(); foreach (var s in m_SubMeshes) l.AddRange(s); return l.ToArray(); }
+            set { subMeshCount = 1; m_SubMeshes[0] = (int[])(value ?? new int[0]).Clone(); m_Topology[0] = MeshTopology.Triangles; }
+        }
+        public void Clear() => Clear(true);
+        public void Clear(bool keepVertexLayout) { m_Vertices = new Vector3[0]; m_Normals = new Vector3[0]; m_Tangents = new Vector4[0]; m_Colors = new Color[0]; Array.Clear(m_UVs, 0, 8); m_SubMeshes.Clear(); m_SubMeshes.Add(new int[0]); m_Topology.Clear(); m_Topology.Add(MeshTopology.Triangles); bounds = default; }
+        public void MarkDynamic() { }
+        public void MarkModified() { }
+        public void UploadMeshData(bool markNoLongerReadable) { if (markNoLongerReadable) isReadable = false; }
+        public void Optimize() { }
+        public void RecalculateBounds()
+        {
+            if (m_Vertices.Length == 0) { bounds = default; return; }
+            var b = new Bounds(m_Vertices[0], Vector3.zero); foreach (var v in m_Vertices) b.Encapsulate(v); bounds = b;
+        }
+        public void RecalculateNormals()
+        {
+            var n = new Vector3[m_Vertices.Length]; var t = triangles;
+            for (int i = 0; i + 2 < t.Length; i += 3) { var f = Vector3.Cross(m_Vertices[t[i + 1]] - m_Vertices[t[i]], m_Vertices[t[i + 2]] - m_Vertices[t[i]]); n[t[i]] += f; n[t[i + 1]] += f; n[t[i + 2]] += f; }
+            for (int i = 0; i < n.Length; i++) n[i] = n[i].normalized; m_Normals = n;
+        }
+        public void RecalculateTangents() { m_Tangents = new Vector4[m_Vertices.Length]; for (int i = 0; i < m_Tangents.Length; i++) m_Tangents[i] = new Vector4(1, 0, 0, 1); }
+        public void SetVertices(List<Vector3> inVertices) { m_Vertices = inVertices.ToArray(); RecalculateBounds(); }
+        public void SetVertices(Vector3[] inVertices) { vertices = inVertices; }
+        public void GetVertices(List<Vector3> vertices) { vertices.Clear(); vertices.AddRange(m_Vertices); }
+        public void SetNormals(List<Vector3> inNormals) => m_Normals = inNormals.ToArray();
+        public void SetNormals(Vector3[] inNormals) => normals = inNormals;
+        public void GetNormals(List<Vector3> normals) { normals.Clear(); normals.AddRange(m_Normals); }
+        public void SetTangents(List<Vector4> inTangents) => m_Tangents = inTangents.ToArray();
+        public void SetTangents(Vector4[] inTangents) => tangents = inTangents;
+        public void GetTangents(List<Vector4> tangents) { tangents.Clear(); tangents.AddRange(m_Tangents); }
+        public void SetColors(List<Color> inColors) => m_Colors = inColors.ToArray();
+        public void SetColors(Color[] inColors) => colors = inColors;
+        public void SetColors(List<Color32> inColors) => m_Colors = inColors.ConvertAll(c => (Color)c).ToArray();
+        public void GetColors(List<Color> colors) { colors.Clear(); colors.AddRange(m_Colors); }
+        public void SetUVs(int channel, List<Vector2> uvs) => m_UVs[channel] = uvs.ConvertAll(x => (Vector4)x);
+        public void SetUVs(int channel, Vector2[] uvs) => UV(channel, uvs);
+        public void SetUVs(int channel, List<Vector3> uvs) => m_UVs[channel] = uvs.ConvertAll(x => (Vector4)x);
+        public void SetUVs(int channel, List<Vector4> uvs) => m_UVs[channel] = new List<Vector4>(uvs);
+        public void SetUVs(int channel, Vector4[] uvs) => m_UVs[channel] = new List<Vector4>(uvs);
+        public void GetUVs(int channel, List<Vector2> uvs) { uvs.Clear(); if (m_UVs[channel] != null) uvs.AddRange(m_UVs[channel].ConvertAll(v => (Vector2)v)); }
+        public void GetUVs(int channel, List<Vector3> uvs) { uvs.Clear(); if (m_UVs[channel] != null) uvs.AddRange(m_UVs[channel].ConvertAll(v => (Vector3)v)); }
+        public void GetUVs(int channel, List<Vector4> uvs) { uvs.Clear(); if (m_UVs[channel] != null) uvs.AddRange(m_UVs[channel]); }
+        public int[] GetTriangles(int submesh) => (int[])m_SubMeshes[submesh].Clone();
+        public void GetTriangles(List<int> triangles, int submesh) { triangles.Clear(); triangles.AddRange(m_SubMeshes[submesh]); }
+        public int[] GetIndices(int submesh) => GetTriangles(submesh);
+        public void GetIndices(List<int> indices, int submesh) => GetTriangles(indices, submesh);
+        public uint GetIndexCount(int submesh) => (uint)m_SubMeshes[submesh].Length;
+        public uint GetIndexStart(int submesh) { uint s = 0; for (int i = 0; i < submesh; i++) s += (uint)m_SubMeshes[i].Length; return s; }
+        public MeshTopology GetTopology(int submesh) => m_Topology[submesh];
+        public SubMeshDescriptor GetSubMesh(int index) => new SubMeshDescriptor((int)GetIndexStart(index), m_SubMeshes[index].Length, m_Topology[index]);
+        public void SetTriangles(int[] triangles, int submesh) => SetTriangles(triangles, submesh, true);
+        public void SetTriangles(int[] triangles, int submesh, bool calculateBounds) { if (submesh >= subMeshCount) subMeshCount = submesh + 1; m_SubMeshes[submesh] = (int[])triangles.Clone(); m_Topology[submesh] = MeshTopology.Triangles; if (calculateBounds) RecalculateBounds(); }
+        public void SetTriangles(List<int> triangles, int submesh) => SetTriangles(triangles.ToArray(), submesh, true);
+        public void SetTriangles(List<int> triangles, int submesh, bool calculateBounds) => SetTriangles(triangles.ToArray(), submesh, calculateBounds);
+        public void SetIndices(int[] indices, MeshTopology topology, int submesh) { SetTriangles(indices, submesh); m_Topology[submesh] = topology; }
+        public void SetIndices(int[] indices, MeshTopology topology, int submesh, bool calculateBounds) { SetTriangles(indices, submesh, calculateBounds); m_Topology[submesh] = topology; }
+        public void SetIndices(List<int> indices, MeshTopology topology, int submesh, bool calculateBounds = true) => SetIndices(indices.ToArray(), topology, submesh, calculateBounds);
+        public bool HasVertexAttribute(VertexAttribute attr)
+        {
+            switch (attr)
+            {
+                case VertexAttribute.Position: return m_Vertices.Length > 0;
+                case VertexAttribute.Normal: return m_Normals.Length > 0;
+                case VertexAttribute.Tangent: return m_Tangents.Length > 0;
+                case VertexAttribute.Color: return m_Colors.Length > 0;
+                default: int ch = attr - VertexAttribute.TexCoord0; return ch >= 0 && ch < 8 && m_UVs[ch] != null && m_UVs[ch].Count > 0;
+            }
+        }
+        public VertexAttributeDescriptor[] GetVertexAttributes()
+        {
+            var l = new List<VertexAttributeDescriptor>();
+            for (var a = VertexAttribute.Position; a <= VertexAttribute.TexCoord7; a++)
+                if (HasVertexAttribute(a)) l.Add(new VertexAttributeDescriptor(a, a == VertexAttribute.Color ? VertexAttributeFormat.UNorm8 : VertexAttributeFormat.Float32, a == VertexAttribute.Tangent || a == VertexAttribute.Color ? 4 : a >= VertexAttribute.TexCoord0 ? 2 : 3));
+            return l.ToArray();
+        }
+        public int GetVertexAttributeDimension(VertexAttribute attr) { foreach (var d in GetVertexAttributes()) if (d.attribute == attr) return d.dimension; return 0; }
+        public void CombineMeshes(CombineInstance[] combine, bool mergeSubMeshes = true, bool useMatrices = true)
+        {
+            var v = new List<Vector3>(); var t = new List<int>();
+            foreach (var c in combine) { if (c.mesh == null) continue; int o = v.Count; foreach (var p in c.mesh.m_Vertices) v.Add(useMatrices ? c.transform.MultiplyPoint3x4(p) : p); foreach (var i in c.mesh.triangles) t.Add(i + o); }
+            m_Vertices = v.ToArray(); triangles = t.ToArray(); RecalculateBounds();
+        }
+        // GPU-side buffers, packed from the arrays: stream 0 holds the attributes of GetVertexAttributes in order.
+        public GraphicsBuffer.Target vertexBufferTarget { get; set; } = GraphicsBuffer.Target.Vertex;
+        public GraphicsBuffer.Target indexBufferTarget { get; set; } = GraphicsBuffer.Target.Index;
+        public int vertexBufferCount => 1;
+        static int Size(VertexAttributeDescriptor d) => d.format == VertexAttributeFormat.UNorm8 ? 4 : 4 * d.dimension;
+        public int GetVertexBufferStride(int stream) { int s = 0; if (stream == 0) foreach (var d in GetVertexAttributes()) s += Size(d); return s; }
+        public int GetVertexAttributeOffset(VertexAttribute attr) { int o = 0; foreach (var d in GetVertexAttributes()) { if (d.attribute == attr) return o; o += Size(d); } return -1; }
+        public int GetVertexAttributeStream(VertexAttribute attr) => HasVertexAttribute(attr) ? 0 : -1;
+        public VertexAttributeFormat GetVertexAttributeFormat(VertexAttribute attr) => attr == VertexAttribute.Color ? VertexAttributeFormat.UNorm8 : VertexAttributeFormat.Float32;
+        public GraphicsBuffer GetVertexBuffer(int index)
+        {
+            var attrs = GetVertexAttributes(); int stride = GetVertexBufferStride(0); var data = new byte[stride * vertexCount];
+            for (int v = 0; v < vertexCount; v++)
+            {
+                int o = v * stride;
+                foreach (var d in attrs)
+                {
+                    Vector4 val; switch (d.attribute)
+                    {
+                        case VertexAttribute.Position: val = m_Vertices[v]; break;
+                        case VertexAttribute.Normal: val = v < m_Normals.Length ? (Vector4)m_Normals[v] : Vector4.zero; break;
+                        case VertexAttribute.Tangent: val = v < m_Tangents.Length ? m_Tangents[v] : Vector4.zero; break;
+                        case VertexAttribute.Color: val = v < m_Colors.Length ? (Vector4)m_Colors[v] : Vector4.one; break;
+                        default: var uvs = m_UVs[d.attribute - VertexAttribute.TexCoord0]; val = v < uvs.Count ? uvs[v] : Vector4.zero; break;
+                    }
+                    if (d.format == VertexAttributeFormat.UNorm8) { Color32 c = (Color)val; data[o] = c.r; data[o + 1] = c.g; data[o + 2] = c.b; data[o + 3] = c.a; o += 4; }
+                    else for (int k = 0; k < d.dimension; k++) { BitConverter.GetBytes(val[k]).CopyTo(data, o); o += 4; }
+                }
+            }
+            return new GraphicsBuffer(vertexBufferTarget, data, Math.Max(1, stride));
+        }
+        public GraphicsBuffer GetIndexBuffer()
+        {
+            var all = triangles; bool wide = indexFormat == IndexFormat.UInt32; int w = wide ? 4 : 2; var data = new byte[all.Length * w];
+            for (int i = 0; i < all.Length; i++) { if (wide) BitConverter.GetBytes(all[i]).CopyTo(data, i * 4); else BitConverter.GetBytes((ushort)all[i]).CopyTo(data, i * 2); }
+            return new GraphicsBuffer(indexBufferTarget, data, w);
+        }
+        internal static Mesh Primitive(PrimitiveType type)
+        {
+            var ext = type == PrimitiveType.Capsule || type == PrimitiveType.Cylinder ? new Vector3(0.5f, 1f, 0.5f) : type == PrimitiveType.Plane ? new Vector3(5f, 0f, 5f) : type == PrimitiveType.Quad ? new Vector3(0.5f, 0.5f, 0f) : new Vector3(0.5f, 0.5f, 0.5f);
+            var m = new Mesh { name = type.ToString() };
+            var v = new Vector3[8]; for (int i = 0; i < 8; i++) v[i] = new Vector3((i & 1) != 0 ? ext.x : -ext.x, (i & 2) != 0 ? ext.y : -ext.y, (i & 4) != 0 ? ext.z : -ext.z);
+            m.vertices = v; m.triangles = new[] { 0, 2, 1, 1, 2, 3, 4, 5, 6, 5, 7, 6, 0, 1, 4, 1, 5, 4, 2, 6, 3, 3, 6, 7, 0, 4, 2, 2, 4, 6, 1, 3, 5, 3, 7, 5 };
+            m.uv = new[] { new Vector2(0, 0), new Vector2(1, 0), new Vector2(0, 1), new Vector2(1, 1), new Vector2(0, 0), new Vector2(1, 0), new Vector2(0, 1), new Vector2(1, 1) };
+            m.RecalculateNormals(); return m;
+        }
+    }
+    public struct CombineInstance { public Mesh mesh { get; set; } public int subMeshIndex { get; set; } public Matrix4x4 transform { get; set; } }
+
+    public class MeshFilter : Component
+    {
+        Mesh m_Mesh;
+        public Mesh sharedMesh { get => m_Mesh; set => m_Mesh = value; }
+        public Mesh mesh { get { if (m_Mesh != null && !m_MeshIsInstance) { m_Mesh = (Mesh)m_Mesh.CloneAsset(); m_MeshIsInstance = true; } return m_Mesh; } set { m_Mesh = value; m_MeshIsInstance = true; } }
+        bool m_MeshIsInstance;
+    }
+
+    public class Renderer : Component
+    {
+        Material[] m_Materials = new Material[0];
+        bool m_Instanced;
+        MaterialPropertyBlock m_Block;
+        public bool enabled { get; set; } = true;
+        public bool forceRenderingOff { get; set; }
+        public bool isVisible => enabled && gameObject.activeInHierarchy;
+        public ShadowCastingMode shadowCastingMode { get; set; } = ShadowCastingMode.On;
+        public bool receiveShadows { get; set; } = true;
+        public bool staticShadowCaster { get; set; }
+        public int sortingLayerID { get; set; }
+        public string sortingLayerName { get; set; } = "Default";
+        public int sortingOrder { get; set; }
+        public uint renderingLayerMask { get; set; } = 1;
+        public int rendererPriority { get; set; }
+        public int lightmapIndex { get; set; } = -1;
+        public bool allowOcclusionWhenDynamic { get; set; } = true;
+        public LightProbeUsage lightProbeUsage { get; set; } = LightProbeUsage.BlendProbes;
+        public ReflectionProbeUsage reflectionProbeUsage { get; set; } = ReflectionProbeUsage.BlendProbes;
+        public MotionVectorGenerationMode motionVectorGenerationMode { get; set; }
+        public Transform probeAnchor { get; set; }
+        public Matrix4x4 localToWorldMatrix => transform.localToWorldMatrix;
+        public Matrix4x4 worldToLocalMatrix => transform.worldToLocalMatrix;
+        internal virtual Bounds LocalBoundsInternal() { var mf = GetComponent<MeshFilter>(); return mf != null && mf.sharedMesh != null ? mf.sharedMesh.bounds : new Bounds(Vector3.zero, Vector3.zero); }
+        public Bounds localBounds { get => LocalBoundsInternal(); set { } }
+        public Bounds bounds
+        {
+            get
+            {
+                var lb = LocalBoundsInternal(); var m = transform.localToWorldMatrix; var b = new Bounds(m.MultiplyPoint3x4(lb.center), Vector3.zero);
+                for (int i = 0; i < 8; i++) b.Encapsulate(m.MultiplyPoint3x4(lb.center + Vector3.Scale(lb.extents, new Vector3((i & 1) != 0 ? 1 : -1, (i & 2) != 0 ? 1 : -1, (i & 4) != 0 ? 1 : -1))));
+                return b;
+            }
+            set { }
+        }
+        public Material sharedMaterial { get => m_Materials.Length > 0 ? m_Materials[0] : null; set { if (m_Materials.Length == 0) m_Materials = new Material[1]; else m_Materials = (Material[])m_Materials.Clone(); m_Materials[0] = value; m_Instanced = false; } }
+        public Material[] sharedMaterials { get => (Material[])m_Materials.Clone(); set { m_Materials = (Material[])(value ?? new Material[0]).Clone(); m_Instanced = false; } }
+        public Material material { get { Instance(); return sharedMaterial; } set => sharedMaterial = value; }
+        public Material[] materials { get { Instance(); return sharedMaterials; } set => sharedMaterials = value; }
+        void Instance()
+        {
+            if (m_Instanced) return; m_Instanced = true;
+            for (int i = 0; i < m_Materials.Length; i++) if (m_Materials[i] != null) { var m = new Material(m_Materials[i]); m.name = m_Materials[i].name + " (Instance)"; m_Materials[i] = m; }
+        }
+        public void GetSharedMaterials(List<Material> m) { m.Clear(); m.AddRange(m_Materials); }
+        public void GetMaterials(List<Material> m) { Instance(); GetSharedMaterials(m); }
+        public void SetSharedMaterials(List<Material> materials) => sharedMaterials = materials.ToArray();
+        public void SetMaterials(List<Material> materials) => sharedMaterials = materials.ToArray();
+        public bool HasPropertyBlock() => m_Block != null && !m_Block.isEmpty;
+        public void SetPropertyBlock(MaterialPropertyBlock properties) { if (properties == null) m_Block = null; else { m_Block = new MaterialPropertyBlock(); m_Block.CopyFrom(properties); } }
+        public void SetPropertyBlock(MaterialPropertyBlock properties, int materialIndex) => SetPropertyBlock(properties);
+        public void GetPropertyBlock(MaterialPropertyBlock dest) { dest.Clear(); if (m_Block != null) dest.CopyFrom(m_Block); }
+        public void GetPropertyBlock(MaterialPropertyBlock dest, int materialIndex) => GetPropertyBlock(dest);
+        public void ResetBounds() { }
+        public void ResetLocalBounds() { }
+    }
+    public enum MotionVectorGenerationMode { Camera, Object, ForceNoMotion }
+
+    public class MeshRenderer : Renderer { public Mesh additionalVertexStreams { get; set; } }
+
+    public class SkinnedMeshRenderer : Renderer
+    {
+        public Mesh sharedMesh { get; set; }
+        public bool updateWhenOffscreen { get; set; }
+        public Transform[] bones { get; set; } = new Transform[0];
+        public Transform rootBone { get; set; }
+        public SkinQuality quality { get; set; }
+        public bool skinnedMotionVectors { get; set; }
+        internal override Bounds LocalBoundsInternal() => sharedMesh != null ? sharedMesh.bounds : default;
+        public float GetBlendShapeWeight(int index) => 0f;
+        public void SetBlendShapeWeight(int index, float value) { }
+        public void BakeMesh(Mesh mesh) => BakeMesh(mesh, false);
+        public void BakeMesh(Mesh mesh, bool useScale)
+        {
+            if (mesh == null || sharedMesh == null) return;
+            var v = sharedMesh.vertices; if (useScale) { var s = transform.lossyScale; for (int i = 0; i < v.Length; i++) v[i] = Vector3.Scale(v[i], s); }
+            mesh.Clear(); mesh.vertices = v; mesh.normals = sharedMesh.normals; mesh.uv = sharedMesh.uv; mesh.colors = sharedMesh.colors;
+            mesh.subMeshCount = sharedMesh.subMeshCount; for (int i = 0; i < sharedMesh.subMeshCount; i++) mesh.SetTriangles(sharedMesh.GetTriangles(i), i);
+        }
+    }
+
+    public class SpriteRenderer : Renderer
+    {
+        public Sprite sprite { get; set; }
+        public Color color { get; set; } = Color.white;
+        public bool flipX { get; set; }
+        public bool flipY { get; set; }
+        public SpriteDrawMode drawMode { get; set; }
+        public Vector2 size { get; set; } = Vector2.one;
+        internal override Bounds LocalBoundsInternal() => sprite != null ? sprite.bounds : default;
+    }
+
+    public class Light : Behaviour
+    {
+        public LightType type { get; set; } = LightType.Point;
+        public Color color { get; set; } = Color.white;
+        public float intensity { get; set; } = 1f;
+        public float bounceIntensity { get; set; } = 1f;
+        public float range { get; set; } = 10f;
+        public float spotAngle { get; set; } = 30f;
+        public float innerSpotAngle { get; set; } = 21.8f;
+        public float colorTemperature { get; set; } = 6570f;
+        public bool useColorTemperature { get; set; }
+        public Texture cookie { get; set; }
+        public float cookieSize { get; set; } = 10f;
+        public LightShadows shadows { get; set; }
+        public float shadowStrength { get; set; } = 1f;
+        public float shadowBias { get; set; } = 0.05f;
+        public float shadowNormalBias { get; set; } = 0.4f;
+        public float shadowNearPlane { get; set; } = 0.2f;
+        public LightShadowResolution shadowResolution { get; set; } = LightShadowResolution.FromQualitySettings;
+        public LightRenderMode renderMode { get; set; }
+        public int cullingMask { get; set; } = -1;
+        public uint renderingLayerMask { get; set; } = 1;
+        public Flare flare { get; set; }
+    }
+    public sealed class Flare : Object { }
+
+    public struct RenderParams
+    {
+        public RenderParams(Material mat) : this() { material = mat; layer = 0; renderingLayerMask = 1; shadowCastingMode = ShadowCastingMode.On; receiveShadows = true; worldBounds = new Bounds(Vector3.zero, Vector3.zero); }
+        public Material material { get; set; }
+        public int layer { get; set; }
+        public uint renderingLayerMask { get; set; }
+        public int rendererPriority { get; set; }
+        public Bounds worldBounds { get; set; }
+        public Camera camera { get; set; }
+        public MotionVectorGenerationMode motionVectorMode { get; set; }
+        public ReflectionProbeUsage reflectionProbeUsage { get; set; }
+        public MaterialPropertyBlock matProps { get; set; }
+        public ShadowCastingMode shadowCastingMode { get; set; }
+        public bool receiveShadows { get; set; }
+        public LightProbeUsage lightProbeUsage { get; set; }
+    }
+
+    public static class Graphics
+    {
+        /// <summary>Stand-in only: a record of the draw and blit calls ("RenderMesh mesh-name", "Blit src->dst").</summary>
+        public static readonly List<string> Calls = new List<string>();
+        static void Rec(string s) { if (Calls.Count > 10000) Calls.RemoveRange(0, 5000); Calls.Add(s); }
+        public static void RenderMesh(in RenderParams rparams, Mesh mesh, int submeshIndex, Matrix4x4 objectToWorld, Matrix4x4? prevObjectToWorld = null) => Rec("RenderMesh " + mesh?.name);
+        public static void DrawMesh(Mesh mesh, Matrix4x4 matrix, Material material, int layer) => Rec("DrawMesh " + mesh?.name);
+        public static void DrawMesh(Mesh mesh, Matrix4x4 matrix, Material material, int layer, Camera camera) => Rec("DrawMesh " + mesh?.name);
+        public static void DrawMesh(Mesh mesh, Vector3 position, Quaternion rotation, Material material, int layer) => Rec("DrawMesh " + mesh?.name);
+        public static void Blit(Texture source, RenderTexture dest) => Rec("Blit " + source?.name + "->" + dest?.name);
+        public static void Blit(Texture source, RenderTexture dest, Material mat) => Rec("Blit " + source?.name + "->" + dest?.name);
+        public static void Blit(Texture source, RenderTexture dest, Material mat, int pass) => Rec("Blit " + source?.name + "->" + dest?.name);
+        public static void Blit(Texture source, Material mat) => Rec("Blit " + source?.name);
+        public static void CopyTexture(Texture src, Texture dst) => Rec("CopyTexture " + src?.name + "->" + dst?.name);
+        public static void SetRenderTarget(RenderTexture rt) => RenderTexture.active = rt;
+    }
+
+    public class AssetBundle : Object
+    {
+        /// <summary>Inert: the stand-in loads no bundles (returns null).</summary>
+        public static AssetBundle LoadFromMemory(byte[] binary) => null;
+        public static AssetBundle LoadFromMemory(byte[] binary, uint crc) => null;
+        public static AssetBundle LoadFromFile(string path) => null;
+        public static AssetBundle LoadFromStream(System.IO.Stream stream) => null;
+        public static AssetBundle[] GetAllLoadedAssetBundles() => new AssetBundle[0];
+        public Object[] LoadAllAssets() => new Object[0];
+        public T[] LoadAllAssets<T>() where T : Object => new T[0];
+        public T LoadAsset<T>(string name) where T : Object => null;
+        public Object LoadAsset(string name) => null;
+        public Object LoadAsset(string name, Type type) => null;
+        public string[] GetAllAssetNames() => new string[0];
+        public bool Contains(string name) => false;
+        public void Unload(bool unloadAllLoadedObjects) { }
+    }
+}
+
+namespace UnityEngine.Experimental.Rendering
+{
+    [Flags] public enum TextureCreationFlags { None = 0, MipChain = 1, Crunch = 64 }
+}
