@@ -587,7 +587,7 @@ namespace PortalGun
                     new AcceptableValueRange<int>(1, 6)));
             _recursionFallback = Config.Bind("Render", "RecursionFallback", RecursionFallback.Black,
                 "What the portal shows at the deepest recursion level: Black = solid black, " +
-                "LastFrame = its own image from the previous frame (smears when moving), " +
+                "PreviousFrame = its own image from the previous frame (smears when moving), " +
                 "Color = flat portal color.");
             // FloorSnap and GrabbableEdges are bound this late. Any subsystem that reads
             // Plugin.FloorSnap or Plugin.GrabbableEdges during its Install above would find a null

@@ -294,7 +294,7 @@ namespace PortalGun
                 }
                 // A creature with no target takes an image only if the player carries its scan
                 // tags and none of its ignore tags.
-                if (cur == null && want != null && bb == null && tgt != null && (!ObjectTagger.TagCheck(pl.gameObject, tgt.targetScanTags, ref owner) || owner.HasTagInList(tgt.targetIgnoreTags)))
+                if (cur == null && want != null && bb == null && tgt != null && (!ObjectTagger.TagCheck(pl.gameObject, tgt.targetScanTags, out owner) || owner.HasTagInList(tgt.targetIgnoreTags)))
                 {
                     want = null;
                 }

@@ -7,16 +7,11 @@ namespace UnityEngine
 {
     public enum AnimatorControllerParameterType { Float = 1, Int = 3, Bool = 4, Trigger = 9 }
     public enum AnimatorCullingMode { AlwaysAnimate, CullUpdateTransforms, CullCompletely }
-    public enum AnimatorUpdateMode { Normal, AnimatePhysics, UnscaledTime, Fixed = 1 }
 
     public class AnimatorControllerParameter
     {
         public string name { get; set; } = "";
         public AnimatorControllerParameterType type { get; set; }
-        public float defaultFloat { get; set; }
-        public int defaultInt { get; set; }
-        public bool defaultBool { get; set; }
-        public int nameHash => Animator.StringToHash(name);
     }
 
     public sealed class AnimationEvent
@@ -37,42 +32,24 @@ namespace UnityEngine
         public float frameRate { get; set; } = 60f;
         public bool isLooping { get; set; }
         public bool legacy { get; set; }
-        public WrapMode wrapMode { get; set; }
         public Bounds localBounds { get; set; }
         public AnimationEvent[] events { get; set; } = new AnimationEvent[0];
-        public void AddEvent(AnimationEvent evt) { var l = new List<AnimationEvent>(events) { evt }; events = l.ToArray(); }
         public void SampleAnimation(GameObject go, float time) { }
     }
 
     public class RuntimeAnimatorController : Object { public AnimationClip[] animationClips { get; set; } = new AnimationClip[0]; }
-    public class AnimatorOverrideController : RuntimeAnimatorController { public RuntimeAnimatorController runtimeAnimatorController { get; set; } }
 
-    public struct AnimatorStateInfo
-    {
-        public int fullPathHash { get; internal set; }
-        public int shortNameHash { get; internal set; }
-        public float normalizedTime { get; internal set; }
-        public float length { get; internal set; }
-        public bool IsName(string name) => Animator.StringToHash(name) == shortNameHash || Animator.StringToHash(name) == fullPathHash;
-        public bool IsTag(string tag) => false;
-    }
 
     public class Animator : Behaviour
     {
         readonly Dictionary<string, object> m_Values = new Dictionary<string, object>();
         public RuntimeAnimatorController runtimeAnimatorController { get; set; }
         public AnimatorControllerParameter[] parameters { get; set; } = new AnimatorControllerParameter[0];
-        public int parameterCount => parameters.Length;
         public int layerCount { get; set; } = 1;
         public bool applyRootMotion { get; set; }
         public bool fireEvents { get; set; } = true;
-        public bool keepAnimatorStateOnDisable { get; set; }
         public AnimatorCullingMode cullingMode { get; set; }
-        public AnimatorUpdateMode updateMode { get; set; }
         public float speed { get; set; } = 1f;
-        public bool isInitialized => runtimeAnimatorController != null;
-        public bool hasBoundPlayables => runtimeAnimatorController != null;
-        public Avatar avatar { get; set; }
         /// <summary>Stand-in only: the last state given to Play/CrossFade, and the triggers set.</summary>
         public string lastPlayed { get; private set; }
         public readonly List<string> triggers = new List<string>();
@@ -100,17 +77,7 @@ namespace UnityEngine
         public void Play(int stateNameHash, int layer = -1, float normalizedTime = float.NegativeInfinity) => lastPlayed = "#" + stateNameHash;
         public void CrossFade(string stateName, float normalizedTransitionDuration) => lastPlayed = stateName;
         public void CrossFade(string stateName, float normalizedTransitionDuration, int layer) => lastPlayed = stateName;
-        public void CrossFadeInFixedTime(string stateName, float fixedTransitionDuration) => lastPlayed = stateName;
-        public AnimatorStateInfo GetCurrentAnimatorStateInfo(int layerIndex) => new AnimatorStateInfo { shortNameHash = StringToHash(lastPlayed ?? ""), fullPathHash = StringToHash(lastPlayed ?? "") };
-        public bool IsInTransition(int layerIndex) => false;
-        public string GetLayerName(int layerIndex) => layerIndex == 0 ? "Base Layer" : "Layer " + layerIndex;
-        public float GetLayerWeight(int layerIndex) => layerIndex == 0 ? 1f : 0f;
-        public void SetLayerWeight(int layerIndex, float weight) { }
         public void Rebind() { }
         public void Update(float deltaTime) { }
-        public void WriteDefaultValues() { }
-        public Transform GetBoneTransform(HumanBodyBones humanBoneId) => null;
     }
-    public class Avatar : Object { public bool isHuman => false; public bool isValid => true; }
-    public enum HumanBodyBones { Hips, LeftUpperLeg, RightUpperLeg, Spine = 7, Chest = 8, Neck = 9, Head = 10, LeftHand = 17, RightHand = 18 }
 }

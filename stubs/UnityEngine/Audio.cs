@@ -9,9 +9,6 @@ namespace UnityEngine
     public enum AudioRolloffMode { Logarithmic, Linear, Custom }
     public enum AudioSourceCurveType { CustomRolloff, SpatialBlend, ReverbZoneMix, Spread }
     public enum AudioVelocityUpdateMode { Auto, Fixed, Dynamic }
-    public enum AudioClipLoadType { DecompressOnLoad, CompressedInMemory, Streaming }
-    public enum AudioDataLoadState { Unloaded, Loading, Loaded, Failed }
-    public enum AudioType { UNKNOWN = 0, ACC = 1, AIFF = 2, MPEG = 13, OGGVORBIS = 14, WAV = 20 }
 
     public sealed class AudioClip : Object
     {
@@ -22,13 +19,6 @@ namespace UnityEngine
         public int channels { get; private set; } = 1;
         public int frequency { get; private set; } = 44100;
         public float length => frequency > 0 ? (float)samples / frequency : 0f;
-        public bool ambisonic => false;
-        public AudioClipLoadType loadType => AudioClipLoadType.DecompressOnLoad;
-        public AudioDataLoadState loadState => AudioDataLoadState.Loaded;
-        public bool preloadAudioData => true;
-        public bool loadInBackground => false;
-        public bool LoadAudioData() => true;
-        public bool UnloadAudioData() => true;
         public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream)
             => new AudioClip { name = name, samples = lengthSamples, channels = channels, frequency = frequency, m_Data = new float[Math.Max(0, lengthSamples * channels)] };
         public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream, PCMReaderCallback pcmreadercallback) => Create(name, lengthSamples, channels, frequency, stream);
@@ -70,7 +60,6 @@ namespace UnityEngine
         public float pitch { get; set; } = 1f;
         public float panStereo { get; set; }
         public float spatialBlend { get; set; }
-        public bool spatialize { get; set; }
         public float reverbZoneMix { get; set; } = 1f;
         public bool bypassEffects { get; set; }
         public bool bypassListenerEffects { get; set; }
@@ -82,7 +71,6 @@ namespace UnityEngine
         public float maxDistance { get; set; } = 500f;
         public AudioRolloffMode rolloffMode { get; set; }
         public bool playOnAwake { get; set; } = true;
-        public bool ignoreListenerVolume { get; set; }
         public bool ignoreListenerPause { get; set; }
         public AudioVelocityUpdateMode velocityUpdateMode { get; set; }
         /// <summary>Stand-in only: counts of Play and PlayOneShot calls, and the clips given to PlayOneShot.</summary>
@@ -91,7 +79,6 @@ namespace UnityEngine
         public readonly List<AudioClip> oneShots = new List<AudioClip>();
         float Now => Time.unscaledTime;
         public float time { get => m_StartTime < 0f ? 0f : (Now - m_StartTime) * Mathf.Abs(pitch) % Mathf.Max(1e-6f, clip != null ? clip.length : 1f); set => m_StartTime = Now - value / Mathf.Max(1e-6f, Mathf.Abs(pitch)); }
-        public int timeSamples { get => clip != null ? (int)(time * clip.frequency) : 0; set => time = clip != null ? (float)value / clip.frequency : 0f; }
         public bool isPlaying
         {
             get
@@ -101,22 +88,14 @@ namespace UnityEngine
                 float len = clip != null ? clip.length : 0f; return (Now - m_StartTime) * Mathf.Abs(pitch) < len;
             }
         }
-        public bool isVirtual => false;
         public void Play() { playCount++; m_StartTime = Now; m_Paused = false; }
         public void Play(ulong delay) => Play();
-        public void PlayDelayed(float delay) { Play(); m_StartTime += delay; }
-        public void PlayScheduled(double time) => Play();
-        public void SetScheduledStartTime(double time) { }
-        public void SetScheduledEndTime(double time) { }
         public void Stop() { m_StartTime = -1f; m_Paused = false; }
         public void Pause() { m_Paused = true; }
-        public void UnPause() { m_Paused = false; }
         public void PlayOneShot(AudioClip clip) => PlayOneShot(clip, 1f);
         public void PlayOneShot(AudioClip clip, float volumeScale) { playOneShotCount++; oneShots.Add(clip); }
         public AnimationCurve GetCustomCurve(AudioSourceCurveType type) => m_Curves.TryGetValue(type, out var c) ? c : new AnimationCurve(new Keyframe(0f, type == AudioSourceCurveType.CustomRolloff ? 1f : type == AudioSourceCurveType.ReverbZoneMix ? 1f : 0f));
         public void SetCustomCurve(AudioSourceCurveType type, AnimationCurve curve) => m_Curves[type] = curve;
-        public void GetOutputData(float[] samples, int channel) => Array.Clear(samples, 0, samples.Length);
-        public void GetSpectrumData(float[] samples, int channel, FFTWindow window) => Array.Clear(samples, 0, samples.Length);
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         public static void PlayClipAtPoint(AudioClip clip, Vector3 position) => PlayClipAtPoint(clip, position, 1f);
@@ -128,19 +107,9 @@ namespace UnityEngine
             Destroy(go, clip != null ? clip.length * (Time.timeScale < 0.01f ? 0.01f : Time.timeScale) : 0f);
         }
     }
-    public enum FFTWindow { Rectangular, Triangle, Hamming, Hanning, Blackman, BlackmanHarris }
 }
 
 namespace UnityEngine.Audio
 {
-    public class AudioMixer : Object
-    {
-        readonly Dictionary<string, float> m_Params = new Dictionary<string, float>();
-        public AudioMixerGroup outputAudioMixerGroup { get; set; }
-        public AudioMixerGroup[] FindMatchingGroups(string subPath) => new AudioMixerGroup[0];
-        public bool SetFloat(string name, float value) { m_Params[name] = value; return true; }
-        public bool GetFloat(string name, out float value) => m_Params.TryGetValue(name, out value);
-        public bool ClearFloat(string name) => m_Params.Remove(name);
-    }
-    public class AudioMixerGroup : Object { public AudioMixer audioMixer { get; set; } }
+    public class AudioMixerGroup : Object { }
 }

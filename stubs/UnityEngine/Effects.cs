@@ -8,7 +8,6 @@ namespace UnityEngine
     public enum LineAlignment { View, TransformZ }
     public enum LineTextureMode { Stretch, Tile, DistributePerSegment, RepeatPerSegment }
     public enum GradientMode { Blend, Fixed }
-    public enum WrapMode { Once = 1, Loop = 2, PingPong = 4, Default = 0, ClampForever = 8, Clamp = 1 }
     public enum ParticleSystemShapeType { Sphere = 0, Hemisphere = 2, Cone = 4, Box = 5, Mesh = 6, Circle = 10, Edge = 12, Rectangle = 18 }
     public enum ParticleSystemSimulationSpace { Local, World, Custom }
     public enum ParticleSystemScalingMode { Hierarchy, Local, Shape }
@@ -17,7 +16,6 @@ namespace UnityEngine
     public enum ParticleSystemCurveMode { Constant, Curve, TwoCurves, TwoConstants }
     public enum ParticleSystemGradientMode { Color, Gradient, TwoColors, TwoGradients, RandomColor }
     public enum ParticleSystemStopAction { None, Disable, Destroy, Callback }
-    public enum ParticleSystemEmitterVelocityMode { Transform, Rigidbody, Custom }
 
     [Serializable]
     public struct Keyframe
@@ -39,13 +37,8 @@ namespace UnityEngine
         public Keyframe[] keys { get => m_Keys.ToArray(); set { m_Keys = new List<Keyframe>(value ?? new Keyframe[0]); m_Keys.Sort((a, b) => a.time.CompareTo(b.time)); } }
         public Keyframe this[int index] => m_Keys[index];
         public int length => m_Keys.Count;
-        public WrapMode preWrapMode { get; set; }
-        public WrapMode postWrapMode { get; set; }
         public int AddKey(float time, float value) => AddKey(new Keyframe(time, value));
         public int AddKey(Keyframe key) { m_Keys.Add(key); m_Keys.Sort((a, b) => a.time.CompareTo(b.time)); return m_Keys.IndexOf(key); }
-        public int MoveKey(int index, Keyframe key) { m_Keys[index] = key; m_Keys.Sort((a, b) => a.time.CompareTo(b.time)); return m_Keys.IndexOf(key); }
-        public void RemoveKey(int index) => m_Keys.RemoveAt(index);
-        public void SmoothTangents(int index, float weight) { }
         // Linear between keys (tangents are kept but not used).
         public float Evaluate(float time)
         {
@@ -56,7 +49,6 @@ namespace UnityEngine
             return m_Keys[m_Keys.Count - 1].value;
         }
         public static AnimationCurve Linear(float timeStart, float valueStart, float timeEnd, float valueEnd) => new AnimationCurve(new Keyframe(timeStart, valueStart), new Keyframe(timeEnd, valueEnd));
-        public static AnimationCurve EaseInOut(float timeStart, float valueStart, float timeEnd, float valueEnd) => Linear(timeStart, valueStart, timeEnd, valueEnd);
         public static AnimationCurve Constant(float timeStart, float timeEnd, float value) => Linear(timeStart, value, timeEnd, value);
     }
 
@@ -85,7 +77,6 @@ namespace UnityEngine
         public int positionCount { get => m_Positions.Length; set => Array.Resize(ref m_Positions, Math.Max(0, value)); }
         public void SetPosition(int index, Vector3 position) => m_Positions[index] = position;
         public Vector3 GetPosition(int index) => m_Positions[index];
-        public void SetPositions(Vector3[] positions) { if (positions.Length > m_Positions.Length) positionCount = positions.Length; Array.Copy(positions, m_Positions, positions.Length); }
         public int GetPositions(Vector3[] positions) { int n = Math.Min(positions.Length, m_Positions.Length); Array.Copy(m_Positions, positions, n); return n; }
         public bool useWorldSpace { get; set; } = true;
         public bool loop { get; set; }
@@ -100,7 +91,6 @@ namespace UnityEngine
         public Gradient colorGradient { get; set; } = new Gradient();
         public int numCapVertices { get; set; }
         public int numCornerVertices { get; set; }
-        public bool generateLightingData { get; set; }
     }
 
     public class TrailRenderer : Renderer
@@ -125,7 +115,6 @@ namespace UnityEngine
         /// <summary>Stand-in only: how many times Clear ran.</summary>
         public int clearCount { get; private set; }
         public void AddPosition(Vector3 position) => m_Points.Add(position);
-        public void AddPositions(Vector3[] positions) => m_Points.AddRange(positions);
         public Vector3 GetPosition(int index) => m_Points[index];
         public void SetPosition(int index, Vector3 position) => m_Points[index] = position;
         public int GetPositions(Vector3[] positions) { int n = Math.Min(positions.Length, m_Points.Count); m_Points.CopyTo(0, positions, 0, n); return n; }
@@ -135,13 +124,7 @@ namespace UnityEngine
     public class ParticleSystemRenderer : Renderer
     {
         public ParticleSystemRenderMode renderMode { get; set; }
-        public Material trailMaterial { get; set; }
         public Mesh mesh { get; set; }
-        public float lengthScale { get; set; } = 2f;
-        public float velocityScale { get; set; }
-        public float minParticleSize { get; set; }
-        public float maxParticleSize { get; set; } = 0.5f;
-        public float sortingFudge { get; set; }
         public Vector3 pivot { get; set; }
     }
 
@@ -171,13 +154,8 @@ namespace UnityEngine
         public int clearCount { get; private set; }
         public int emittedCount { get; private set; }
         public bool isPlaying => m_Playing;
-        public bool isEmitting => m_Emitting;
-        public bool isStopped => !m_Playing;
-        public bool isPaused => false;
-        public int particleCount => m_Count;
         public float time { get; set; }
         public uint randomSeed { get; set; }
-        public bool useAutoRandomSeed { get; set; } = true;
         public void Play() => Play(true);
         public void Play(bool withChildren) { playCount++; m_Playing = m_Emitting = true; if (withChildren) foreach (var c in Children()) c.Play(false); }
         public void Stop() => Stop(true, ParticleSystemStopBehavior.StopEmitting);
@@ -193,8 +171,6 @@ namespace UnityEngine
         public bool IsAlive(bool withChildren = true) => m_Playing || m_Count > 0;
         public void Emit(int count) { emittedCount += count; m_Count = Math.Min(d.maxParticles, m_Count + count); m_Playing = true; }
         public void Emit(EmitParams emitParams, int count) => Emit(count);
-        public int GetParticles(Particle[] particles) => 0;
-        public void SetParticles(Particle[] particles, int size) { m_Count = size; }
         IEnumerable<ParticleSystem> Children() { foreach (var ps in gameObject.GetComponentsInChildren<ParticleSystem>(true)) if (ps != this) yield return ps; }
 
         public MainModule main => new MainModule(d);
@@ -203,11 +179,7 @@ namespace UnityEngine
         public VelocityOverLifetimeModule velocityOverLifetime => new VelocityOverLifetimeModule(d);
         public ColorOverLifetimeModule colorOverLifetime => new ColorOverLifetimeModule(d);
         public SizeOverLifetimeModule sizeOverLifetime => new SizeOverLifetimeModule(d);
-        public RotationOverLifetimeModule rotationOverLifetime => new RotationOverLifetimeModule(d);
-        public LimitVelocityOverLifetimeModule limitVelocityOverLifetime => new LimitVelocityOverLifetimeModule(d);
-        public NoiseModule noise => new NoiseModule(d);
         public TrailModule trails => new TrailModule(d);
-        public CollisionModule collision => new CollisionModule(d);
 
         public struct MainModule
         {
@@ -218,17 +190,13 @@ namespace UnityEngine
             public bool playOnAwake { get => d.playOnAwake; set => d.playOnAwake = value; }
             public MinMaxCurve startDelay { get => d.startDelay; set => d.startDelay = value.constant; }
             public MinMaxCurve startLifetime { get => d.startLifetime; set => d.startLifetime = value; }
-            public float startLifetimeMultiplier { get => d.startLifetime.constantMax; set => d.startLifetime = value; }
             public MinMaxCurve startSpeed { get => d.startSpeed; set => d.startSpeed = value; }
-            public float startSpeedMultiplier { get => d.startSpeed.constantMax; set => d.startSpeed = value; }
             public MinMaxCurve startSize { get => d.startSize; set => d.startSize = value; }
-            public float startSizeMultiplier { get => d.startSize.constantMax; set => d.startSize = value; }
             public bool startSize3D { get => d.startSize3D; set => d.startSize3D = value; }
             public MinMaxCurve startRotation { get => d.startRotation; set => d.startRotation = value; }
             public bool startRotation3D { get => d.startRotation3D; set => d.startRotation3D = value; }
             public MinMaxGradient startColor { get => d.startColor; set => d.startColor = value; }
             public MinMaxCurve gravityModifier { get => d.gravityModifier; set => d.gravityModifier = value.constant; }
-            public float gravityModifierMultiplier { get => d.gravityModifier; set => d.gravityModifier = value; }
             public ParticleSystemSimulationSpace simulationSpace { get => d.simulationSpace; set => d.simulationSpace = value; }
             public Transform customSimulationSpace { get => d.customSimulationSpace; set => d.customSimulationSpace = value; }
             public float simulationSpeed { get => d.simulationSpeed; set => d.simulationSpeed = value; }
@@ -255,14 +223,9 @@ namespace UnityEngine
             readonly Data d; internal EmissionModule(Data d) { this.d = d; }
             public bool enabled { get => d.emissionEnabled; set => d.emissionEnabled = value; }
             public MinMaxCurve rateOverTime { get => d.rateOverTime; set => d.rateOverTime = value; }
-            public float rateOverTimeMultiplier { get => d.rateOverTime.constantMax; set => d.rateOverTime = value; }
             public MinMaxCurve rateOverDistance { get => d.rateOverDistance; set => d.rateOverDistance = value; }
-            public int burstCount { get => d.bursts.Count; set { while (d.bursts.Count > value) d.bursts.RemoveAt(d.bursts.Count - 1); while (d.bursts.Count < value) d.bursts.Add(new Burst(0f, (short)0)); } }
             public void SetBursts(Burst[] bursts) { d.bursts.Clear(); d.bursts.AddRange(bursts); }
             public void SetBursts(Burst[] bursts, int size) { d.bursts.Clear(); for (int i = 0; i < size; i++) d.bursts.Add(bursts[i]); }
-            public int GetBursts(Burst[] bursts) { int n = Math.Min(bursts.Length, d.bursts.Count); d.bursts.CopyTo(0, bursts, 0, n); return n; }
-            public void SetBurst(int index, Burst burst) => d.bursts[index] = burst;
-            public Burst GetBurst(int index) => d.bursts[index];
         }
         public struct VelocityOverLifetimeModule
         {
@@ -272,7 +235,6 @@ namespace UnityEngine
             public MinMaxCurve x { get => d.volX; set => d.volX = value; }
             public MinMaxCurve y { get => d.volY; set => d.volY = value; }
             public MinMaxCurve z { get => d.volZ; set => d.volZ = value; }
-            public MinMaxCurve speedModifier { get => d.volSpeedMod; set => d.volSpeedMod = value; }
         }
         public struct ColorOverLifetimeModule
         {
@@ -285,27 +247,6 @@ namespace UnityEngine
             readonly Data d; internal SizeOverLifetimeModule(Data d) { this.d = d; }
             public bool enabled { get => d.solEnabled; set => d.solEnabled = value; }
             public MinMaxCurve size { get => d.solSize; set => d.solSize = value; }
-            public float sizeMultiplier { get => d.solSize.curveMultiplier; set => d.solSize.curveMultiplier = value; }
-        }
-        public struct RotationOverLifetimeModule
-        {
-            readonly Data d; internal RotationOverLifetimeModule(Data d) { this.d = d; }
-            public bool enabled { get => d.rotEnabled; set => d.rotEnabled = value; }
-            public MinMaxCurve z { get => d.rotZ; set => d.rotZ = value; }
-        }
-        public struct LimitVelocityOverLifetimeModule
-        {
-            readonly Data d; internal LimitVelocityOverLifetimeModule(Data d) { this.d = d; }
-            public bool enabled { get => d.limitEnabled; set => d.limitEnabled = value; }
-            public MinMaxCurve limit { get => d.limitSpeed; set => d.limitSpeed = value; }
-            public float dampen { get => d.limitDampen; set => d.limitDampen = value; }
-        }
-        public struct NoiseModule
-        {
-            readonly Data d; internal NoiseModule(Data d) { this.d = d; }
-            public bool enabled { get => d.noiseEnabled; set => d.noiseEnabled = value; }
-            public MinMaxCurve strength { get => d.noiseStrength; set => d.noiseStrength = value; }
-            public float frequency { get => d.noiseFrequency; set => d.noiseFrequency = value; }
         }
         public struct TrailModule
         {
@@ -313,15 +254,6 @@ namespace UnityEngine
             public bool enabled { get => d.trailsEnabled; set => d.trailsEnabled = value; }
             public float ratio { get => d.trailsRatio; set => d.trailsRatio = value; }
             public MinMaxCurve lifetime { get => d.trailsLifetime; set => d.trailsLifetime = value; }
-            public MinMaxCurve widthOverTrail { get => d.trailsWidth; set => d.trailsWidth = value; }
-            public bool worldSpace { get => d.trailsWorld; set => d.trailsWorld = value; }
-            public bool inheritParticleColor { get => d.trailsInheritColor; set => d.trailsInheritColor = value; }
-            public bool dieWithParticles { get => d.trailsDieWithParticles; set => d.trailsDieWithParticles = value; }
-        }
-        public struct CollisionModule
-        {
-            readonly Data d; internal CollisionModule(Data d) { this.d = d; }
-            public bool enabled { get => d.collisionEnabled; set => d.collisionEnabled = value; }
         }
 
         [Serializable]
@@ -334,7 +266,6 @@ namespace UnityEngine
             public float curveMultiplier { get; set; }
             public AnimationCurve curve { get; set; }
             public AnimationCurve curveMin { get; set; }
-            public AnimationCurve curveMax { get => curve; set => curve = value; }
             public MinMaxCurve(float constant) : this() { this.constant = constant; curveMultiplier = 1f; }
             public MinMaxCurve(float min, float max) : this() { constantMin = min; constantMax = max; mode = ParticleSystemCurveMode.TwoConstants; curveMultiplier = 1f; }
             public MinMaxCurve(float multiplier, AnimationCurve curve) : this() { curveMultiplier = multiplier; this.curve = curve; mode = ParticleSystemCurveMode.Curve; constantMax = multiplier; }
@@ -384,20 +315,8 @@ namespace UnityEngine
             public float startLifetime { get; set; }
             public Color32 startColor { get; set; }
             public float rotation { get; set; }
-            public Vector3 rotation3D { get; set; }
             public bool applyShapeToPosition { get; set; }
             public uint randomSeed { get; set; }
-            public void ResetPosition() { position = Vector3.zero; }
-            public void ResetVelocity() { velocity = Vector3.zero; }
-        }
-        public struct Particle
-        {
-            public Vector3 position { get; set; }
-            public Vector3 velocity { get; set; }
-            public float remainingLifetime { get; set; }
-            public float startLifetime { get; set; }
-            public float startSize { get; set; }
-            public Color32 startColor { get; set; }
         }
     }
 }

@@ -56,12 +56,10 @@ namespace UnityEngine.Rendering
         public bool done => true;
         public bool hasError => m_Data == null;
         public int layerCount => 1;
-        public int layerDataSize => m_Data?.Length ?? 0;
         public int width => m_Data?.Length ?? 0;
         public int height => 1;
         public int depth => 1;
         public void Update() { }
-        public void WaitForCompletion() { }
         public Unity.Collections.NativeArray<T> GetData<T>(int layer = 0) where T : struct
         {
             var bytes = m_Data ?? new byte[0];
@@ -79,6 +77,5 @@ namespace UnityEngine.Rendering
             if (src is Texture2D t) return new AsyncGPUReadbackRequest { m_Data = t.GetRawTextureData() };
             return new AsyncGPUReadbackRequest { m_Data = new byte[Math.Max(0, src.width * src.height * 4)] };
         }
-        public static void WaitAllRequests() { }
     }
 }

@@ -92,22 +92,14 @@ namespace UnityEngine
         public static bool GetKey(string name) => IsDown(Norm(name));
         public static bool GetKeyDown(string name) => WentDown(Norm(name));
         public static bool GetKeyUp(string name) => WentUp(Norm(name));
-        public static bool GetMouseButton(int button) => IsDown("mouse" + button);
-        public static bool GetMouseButtonDown(int button) => WentDown("mouse" + button);
-        public static bool GetMouseButtonUp(int button) => WentUp("mouse" + button);
-        public static bool GetButton(string buttonName) => IsDown(Norm(buttonName));
-        public static bool GetButtonDown(string buttonName) => WentDown(Norm(buttonName));
-        public static bool GetButtonUp(string buttonName) => WentUp(Norm(buttonName));
         static readonly Dictionary<string, float> s_Axes = new Dictionary<string, float>();
         /// <summary>Stand-in only: sets the value GetAxis/GetAxisRaw return for an axis name.</summary>
         public static void SetAxis(string axisName, float value) => s_Axes[axisName] = value;
         public static float GetAxis(string axisName) => s_Axes.TryGetValue(axisName, out var v) ? v : 0f;
         public static float GetAxisRaw(string axisName) => GetAxis(axisName);
         public static bool anyKey => s_Now.Count > 0;
-        public static bool anyKeyDown => s_Down.Count > 0;
         public static Vector3 mousePosition { get; set; }
         public static Vector2 mouseScrollDelta { get; set; }
-        public static string inputString => "";
     }
 }
 
@@ -132,11 +124,9 @@ namespace UnityEngine.InputSystem
         internal string m_Key;
         public bool isPressed => Input.IsDown(m_Key);
         public bool wasPressedThisFrame => Input.WentDown(m_Key);
-        public bool wasReleasedThisFrame => Input.WentUp(m_Key);
         public float ReadValue() => isPressed ? 1f : 0f;
     }
     public class KeyControl : ButtonControl { public Key keyCode { get; internal set; } }
-    public class Vector2Control : InputControl { internal Func<Vector2> m_Read; public Vector2 ReadValue() => m_Read(); }
 
     public class InputDevice : InputControl { public bool enabled => true; public int deviceId { get; internal set; } }
 
@@ -155,32 +145,6 @@ namespace UnityEngine.InputSystem
         }
         public ButtonControl anyKey => new AnyKey();
         sealed class AnyKey : ButtonControl { public new bool isPressed => Input.anyKey; }
-        public KeyControl spaceKey => this[Key.Space];
-        public KeyControl enterKey => this[Key.Enter];
-        public KeyControl escapeKey => this[Key.Escape];
-        public KeyControl tabKey => this[Key.Tab];
-        public KeyControl leftShiftKey => this[Key.LeftShift];
-        public KeyControl rightShiftKey => this[Key.RightShift];
-        public KeyControl leftCtrlKey => this[Key.LeftCtrl];
-        public KeyControl leftAltKey => this[Key.LeftAlt];
-        public KeyControl wKey => this[Key.W];
-        public KeyControl aKey => this[Key.A];
-        public KeyControl sKey => this[Key.S];
-        public KeyControl dKey => this[Key.D];
-        public KeyControl eKey => this[Key.E];
-        public KeyControl rKey => this[Key.R];
-        public KeyControl qKey => this[Key.Q];
     }
 
-    public class Mouse : InputDevice
-    {
-        static readonly Mouse s_Current = new Mouse { name = "Mouse" };
-        public static Mouse current => s_Current;
-        public ButtonControl leftButton { get; } = new ButtonControl { name = "leftButton", m_Key = "mouse0" };
-        public ButtonControl rightButton { get; } = new ButtonControl { name = "rightButton", m_Key = "mouse1" };
-        public ButtonControl middleButton { get; } = new ButtonControl { name = "middleButton", m_Key = "mouse2" };
-        public Vector2Control position { get; } = new Vector2Control { name = "position", m_Read = () => Input.mousePosition };
-        public Vector2Control delta { get; } = new Vector2Control { name = "delta", m_Read = () => Vector2.zero };
-        public Vector2Control scroll { get; } = new Vector2Control { name = "scroll", m_Read = () => Input.mouseScrollDelta };
-    }
 }

@@ -284,26 +284,18 @@ namespace UnityEngine
             }
         }
     }
-    public sealed class WaitUntil : CustomYieldInstruction { readonly Func<bool> m_P; public WaitUntil(Func<bool> predicate) { m_P = predicate; } public override bool keepWaiting => !m_P(); }
-    public sealed class WaitWhile : CustomYieldInstruction { readonly Func<bool> m_P; public WaitWhile(Func<bool> predicate) { m_P = predicate; } public override bool keepWaiting => m_P(); }
 
     public static class Time
     {
         public static float time { get; set; }
-        public static double timeAsDouble => time;
         public static float deltaTime { get; set; }
         public static float unscaledTime { get; set; }
         public static float unscaledDeltaTime { get; set; }
         public static float fixedTime { get; set; }
         public static float fixedUnscaledTime { get; set; }
         public static float fixedDeltaTime { get; set; } = 0.02f;
-        public static float fixedUnscaledDeltaTime => fixedDeltaTime;
         public static float timeScale { get; set; } = 1f;
-        public static float maximumDeltaTime { get; set; } = 0.3333333f;
-        public static float smoothDeltaTime => deltaTime;
         public static float realtimeSinceStartup { get; set; }
-        public static double realtimeSinceStartupAsDouble => realtimeSinceStartup;
-        public static float timeSinceLevelLoad => time - SceneManagement.SceneManager.s_LoadTime;
         public static int frameCount { get; set; }
         public static bool inFixedTimeStep { get; set; }
         internal static void ResetAll() { time = deltaTime = unscaledTime = unscaledDeltaTime = fixedTime = fixedUnscaledTime = realtimeSinceStartup = 0f; fixedDeltaTime = 0.02f; timeScale = 1f; frameCount = 0; inFixedTimeStep = false; }
@@ -313,7 +305,6 @@ namespace UnityEngine
 
     public static class Debug
     {
-        public static bool isDebugBuild => true;
         static void Write(LogType type, object message)
         {
             string s = message?.ToString() ?? "Null";
@@ -322,13 +313,10 @@ namespace UnityEngine
         }
         public static void Log(object message) => Write(LogType.Log, message);
         public static void Log(object message, Object context) => Write(LogType.Log, message);
-        public static void LogFormat(string format, params object[] args) => Write(LogType.Log, string.Format(format, args));
         public static void LogWarning(object message) => Write(LogType.Warning, message);
         public static void LogWarning(object message, Object context) => Write(LogType.Warning, message);
-        public static void LogWarningFormat(string format, params object[] args) => Write(LogType.Warning, string.Format(format, args));
         public static void LogError(object message) => Write(LogType.Error, message);
         public static void LogError(object message, Object context) => Write(LogType.Error, message);
-        public static void LogErrorFormat(string format, params object[] args) => Write(LogType.Error, string.Format(format, args));
         public static void LogException(Exception exception) => Write(LogType.Exception, exception);
         public static void LogException(Exception exception, Object context) => Write(LogType.Exception, exception);
         public static void Assert(bool condition) { if (!condition) Write(LogType.Assert, "Assertion failed"); }
@@ -340,8 +328,6 @@ namespace UnityEngine
         public static void Break() { }
     }
 
-    public enum RuntimePlatform { WindowsPlayer = 2, LinuxPlayer = 13 }
-    public enum SystemLanguage { English = 10 }
 
     public static class Application
     {
@@ -352,7 +338,6 @@ namespace UnityEngine
         public static string unityVersion => "6000.0.0f1";
         public static string productName { get; set; } = "Game";
         public static string companyName { get; set; } = "Company";
-        public static string identifier => companyName + "." + productName;
         static string s_Persistent;
         public static string persistentDataPath
         {
@@ -364,20 +349,10 @@ namespace UnityEngine
             set => s_Persistent = value;
         }
         public static string dataPath => System.IO.Path.Combine(persistentDataPath, "Data");
-        public static string streamingAssetsPath => System.IO.Path.Combine(dataPath, "StreamingAssets");
-        public static string temporaryCachePath => persistentDataPath;
         public static bool isPlaying => true;
-        public static bool isEditor => false;
-        public static bool isFocused => true;
-        public static bool isBatchMode => true;
-        public static bool runInBackground { get; set; } = true;
-        public static int targetFrameRate { get; set; } = -1;
-        public static RuntimePlatform platform => RuntimePlatform.LinuxPlayer;
-        public static SystemLanguage systemLanguage => SystemLanguage.English;
         public static bool QuitCalled { get; private set; }
         public static void Quit() { QuitCalled = true; }
         public static void Quit(int exitCode) { QuitCalled = true; }
-        public static void OpenURL(string url) { }
         internal static void ResetAll() { logMessageReceived = null; QuitCalled = false; }
     }
 
@@ -390,10 +365,7 @@ namespace UnityEngine
         public static int Range(int minInclusive, int maxExclusive) => maxExclusive <= minInclusive ? minInclusive : s_Rng.Next(minInclusive, maxExclusive);
         public static float Range(float minInclusive, float maxInclusive) => minInclusive + (maxInclusive - minInclusive) * value;
         public static Vector3 insideUnitSphere { get { Vector3 v; do v = new Vector3(Range(-1f, 1f), Range(-1f, 1f), Range(-1f, 1f)); while (v.sqrMagnitude > 1f); return v; } }
-        public static Vector2 insideUnitCircle { get { Vector2 v; do v = new Vector2(Range(-1f, 1f), Range(-1f, 1f)); while (v.sqrMagnitude > 1f); return v; } }
-        public static Vector3 onUnitSphere { get { Vector3 v; do v = insideUnitSphere; while (v.sqrMagnitude < 1e-6f); return v.normalized; } }
         public static Quaternion rotation => Quaternion.Euler(Range(0f, 360f), Range(0f, 360f), Range(0f, 360f));
-        public static Quaternion rotationUniform => rotation;
         public static Color ColorHSV() => Color.HSVToRGB(value, value, value);
         public static Color ColorHSV(float hueMin, float hueMax, float saturationMin, float saturationMax, float valueMin, float valueMax) => Color.HSVToRGB(Range(hueMin, hueMax), Range(saturationMin, saturationMax), Range(valueMin, valueMax));
     }
@@ -406,15 +378,12 @@ namespace UnityEngine
         public static Object Load(string path) => null;
         public static T[] LoadAll<T>(string path) where T : Object => new T[0];
         public static T GetBuiltinResource<T>(string path) where T : Object => null;
-        public static void UnloadAsset(Object assetToUnload) { }
-        public static AsyncOperation UnloadUnusedAssets() => new AsyncOperation();
     }
 
     public class AsyncOperation : YieldInstruction
     {
         public bool isDone { get; internal set; } = true;
         public float progress => isDone ? 1f : 0f;
-        public bool allowSceneActivation { get; set; } = true;
         public int priority { get; set; }
         public event Action<AsyncOperation> completed;
         internal void Complete() { isDone = true; completed?.Invoke(this); }
@@ -434,6 +403,5 @@ namespace UnityEngine
             if (ctor != null && !type.IsValueType) target = ctor.Invoke(null);
             return Json.Read(json, target);
         }
-        public static void FromJsonOverwrite(string json, object objectToOverwrite) => Json.Read(json, objectToOverwrite);
     }
 }

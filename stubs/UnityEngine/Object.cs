@@ -159,7 +159,6 @@ namespace UnityEngine
         public GameObject gameObject => this;
         public int layer { get; set; }
         public string tag { get; set; } = "Untagged";
-        public bool isStatic { get; set; }
         public bool activeSelf => m_ActiveSelf;
         public bool activeInHierarchy => m_ActiveSelf && !m_Destroyed && (m_Transform?.m_Parent == null || m_Transform.m_Parent.gameObject.activeInHierarchy);
         [Obsolete] public bool active { get => activeInHierarchy; set => SetActive(value); }
@@ -250,9 +249,7 @@ namespace UnityEngine
             return null;
         }
         static string PathOf(Transform t) => t.m_Parent == null ? t.name : PathOf(t.m_Parent) + "/" + t.name;
-        public static GameObject FindWithTag(string tag) => FindGameObjectWithTag(tag);
         public static GameObject FindGameObjectWithTag(string tag) { foreach (var g in Live<GameObject>(false)) if (g.tag == tag) return g; return null; }
-        public static GameObject[] FindGameObjectsWithTag(string tag) { var l = new List<GameObject>(); foreach (var g in Live<GameObject>(false)) if (g.tag == tag) l.Add(g); return l.ToArray(); }
 
         public static GameObject CreatePrimitive(PrimitiveType type)
         {
@@ -321,7 +318,6 @@ namespace UnityEngine
     public class MonoBehaviour : Behaviour
     {
         internal bool m_Awoken, m_OnEnableCalled, m_Started, m_Destroying;
-        public bool useGUILayout { get; set; } = true;
         public Coroutine StartCoroutine(IEnumerator routine) => EngineLoop.StartCoroutine(this, routine);
         public Coroutine StartCoroutine(string methodName) => StartCoroutine(methodName, null);
         public Coroutine StartCoroutine(string methodName, object value)
@@ -332,11 +328,7 @@ namespace UnityEngine
         public void StopCoroutine(Coroutine routine) => EngineLoop.StopCoroutines(this, c => c == routine || c.m_Root == routine);
         public void StopCoroutine(IEnumerator routine) => EngineLoop.StopCoroutines(this, c => c.m_Routine == routine || c.m_Root?.m_Routine == routine);
         public void StopCoroutine(string methodName) => EngineLoop.StopCoroutines(this, c => c.m_Method == methodName);
-        public void StopAllCoroutines() => EngineLoop.StopCoroutines(this, c => true);
         public void Invoke(string methodName, float time) => StartCoroutine(EngineLoop.InvokeLater(this, methodName, time, -1f));
-        public void InvokeRepeating(string methodName, float time, float repeatRate) => StartCoroutine(EngineLoop.InvokeLater(this, methodName, time, repeatRate));
-        public void CancelInvoke() => EngineLoop.StopCoroutines(this, c => c.m_Method == "<invoke>");
-        public bool IsInvoking() => EngineLoop.s_Coroutines.Exists(c => c.m_Owner == this && c.m_Method == "<invoke>" && !c.m_Done);
         public static void print(object message) => Debug.Log(message);
     }
 
@@ -384,8 +376,6 @@ namespace UnityEngine
         public Vector3 right { get => rotation * Vector3.right; set => rotation = Quaternion.FromToRotation(Vector3.right, value); }
         public Vector3 up { get => rotation * Vector3.up; set => rotation = Quaternion.FromToRotation(Vector3.up, value); }
         public void SetPositionAndRotation(Vector3 position, Quaternion rotation) { this.rotation = rotation; this.position = position; }
-        public void SetLocalPositionAndRotation(Vector3 localPosition, Quaternion localRotation) { this.localPosition = localPosition; this.localRotation = localRotation; }
-        public void GetPositionAndRotation(out Vector3 position, out Quaternion rotation) { position = this.position; rotation = this.rotation; }
 
         public Matrix4x4 localToWorldMatrix => m_Parent == null ? Matrix4x4.TRS(m_LocalPosition, m_LocalRotation, m_LocalScale) : m_Parent.localToWorldMatrix * Matrix4x4.TRS(m_LocalPosition, m_LocalRotation, m_LocalScale);
         public Matrix4x4 worldToLocalMatrix => localToWorldMatrix.inverse;
@@ -416,7 +406,6 @@ namespace UnityEngine
         public void Rotate(float x, float y, float z) => Rotate(new Vector3(x, y, z));
         public void Rotate(Vector3 axis, float angle) => Rotate(axis, angle, Space.Self);
         public void Rotate(Vector3 axis, float angle, Space relativeTo) { if (relativeTo == Space.Self) localRotation = m_LocalRotation * Quaternion.AngleAxis(angle, axis); else rotation = Quaternion.AngleAxis(angle, axis) * rotation; }
-        public void RotateAround(Vector3 point, Vector3 axis, float angle) { var q = Quaternion.AngleAxis(angle, axis); position = point + q * (position - point); rotation = q * rotation; }
         public void LookAt(Transform target) => LookAt(target.position, Vector3.up);
         public void LookAt(Transform target, Vector3 worldUp) => LookAt(target.position, worldUp);
         public void LookAt(Vector3 worldPosition) => LookAt(worldPosition, Vector3.up);
@@ -444,12 +433,9 @@ namespace UnityEngine
             hasChanged = true;
             if (m_GameObject != null) EngineLoop.RefreshSubtree(m_GameObject);
         }
-        public void DetachChildren() { foreach (var c in m_Children.ToArray()) c.SetParent(null, true); }
         public bool IsChildOf(Transform parent) { for (var t = this; t != null; t = t.m_Parent) if (t == parent) return true; return false; }
-        public int GetSiblingIndex() => m_Parent == null ? 0 : m_Parent.m_Children.IndexOf(this);
         public void SetSiblingIndex(int index) { if (m_Parent == null) return; var l = m_Parent.m_Children; l.Remove(this); l.Insert(Mathf.Clamp(index, 0, l.Count), this); }
         public void SetAsLastSibling() => SetSiblingIndex(int.MaxValue);
-        public void SetAsFirstSibling() => SetSiblingIndex(0);
         public Transform Find(string n)
         {
             var t = this;
@@ -461,22 +447,14 @@ namespace UnityEngine
             }
             return t;
         }
-        public Transform FindChild(string n) => Find(n);
         public IEnumerator GetEnumerator() => m_Children.ToArray().GetEnumerator();
     }
 
     public class RectTransform : Transform
     {
         public Vector2 sizeDelta { get; set; } = new Vector2(100, 100);
-        public Vector2 anchoredPosition { get => localPosition; set => localPosition = new Vector3(value.x, value.y, localPosition.z); }
-        public Vector2 anchorMin { get; set; } = new Vector2(0.5f, 0.5f);
-        public Vector2 anchorMax { get; set; } = new Vector2(0.5f, 0.5f);
         public Vector2 pivot { get; set; } = new Vector2(0.5f, 0.5f);
-        public Vector2 offsetMin { get; set; }
-        public Vector2 offsetMax { get; set; }
-        public Vector3 anchoredPosition3D { get => localPosition; set => localPosition = value; }
         public Rect rect => new Rect(-sizeDelta.x * pivot.x, -sizeDelta.y * pivot.y, sizeDelta.x, sizeDelta.y);
-        public void SetSizeWithCurrentAnchors(Axis axis, float size) { sizeDelta = axis == Axis.Horizontal ? new Vector2(size, sizeDelta.y) : new Vector2(sizeDelta.x, size); }
         public void GetWorldCorners(Vector3[] corners)
         {
             var r = rect; corners[0] = TransformPoint(new Vector3(r.xMin, r.yMin)); corners[1] = TransformPoint(new Vector3(r.xMin, r.yMax));

@@ -16,7 +16,6 @@ namespace UnityEngine.Rendering
     public enum IndexFormat { UInt16, UInt32 }
     public enum BlendMode { Zero, One, DstColor, SrcColor, OneMinusDstColor, SrcAlpha, OneMinusSrcColor, DstAlpha, OneMinusDstAlpha, SrcAlphaSaturate, OneMinusSrcAlpha }
     public enum CullMode { Off, Front, Back }
-    public enum CompareFunction { Disabled, Never, Less, Equal, LessEqual, Greater, NotEqual, GreaterEqual, Always }
     public enum RenderQueue { Background = 1000, Geometry = 2000, AlphaTest = 2450, GeometryLast = 2500, Transparent = 3000, Overlay = 4000 }
     public enum GraphicsDeviceType { OpenGL2 = 0, Direct3D11 = 2, Null = 4, OpenGLCore = 17, Direct3D12 = 18, Vulkan = 21, Metal = 16 }
     public enum TextureDimension { Unknown = -1, None = 0, Any = 1, Tex2D = 2, Tex3D = 3, Cube = 4, Tex2DArray = 5, CubeArray = 6 }
@@ -37,7 +36,6 @@ namespace UnityEngine.Rendering
         public int indexCount { get; set; }
         public MeshTopology topology { get; set; }
         public int baseVertex { get; set; }
-        public int firstVertex { get; set; }
         public int vertexCount { get; set; }
         public Bounds bounds { get; set; }
         public SubMeshDescriptor(int indexStart, int indexCount, MeshTopology topology = MeshTopology.Triangles) { this.indexStart = indexStart; this.indexCount = indexCount; this.topology = topology; }
@@ -89,8 +87,6 @@ namespace UnityEngine
         }
         public static Camera current { get; private set; }
         public static Camera[] allCameras => new List<Camera>(Object.Live<Camera>(false)).ToArray();
-        public static int allCamerasCount => allCameras.Length;
-        public static int GetAllCameras(Camera[] cameras) { var a = allCameras; int n = Math.Min(a.Length, cameras.Length); Array.Copy(a, cameras, n); return n; }
         internal static void ResetAll() { onPreCull = onPreRender = onPostRender = null; s_Main = null; current = null; }
         // The frame loop renders every enabled camera that has no target texture, as the engine does each frame.
         internal static void RenderAll() { foreach (var c in allCameras) if (c.targetTexture == null) c.Render(); }
@@ -100,35 +96,23 @@ namespace UnityEngine
         public float farClipPlane { get; set; } = 1000f;
         float m_Aspect = -1f;
         public float aspect { get => m_Aspect > 0f ? m_Aspect : (float)pixelWidth / pixelHeight; set => m_Aspect = value; }
-        public void ResetAspect() => m_Aspect = -1f;
         public bool orthographic { get; set; }
         public float orthographicSize { get; set; } = 5f;
         public float depth { get; set; }
         public int cullingMask { get; set; } = -1;
-        public int eventMask { get; set; } = -1;
         public CameraClearFlags clearFlags { get; set; } = CameraClearFlags.Skybox;
         public Color backgroundColor { get; set; } = new Color(0.19f, 0.3f, 0.47f, 0f);
         public bool allowHDR { get; set; } = true;
         public bool allowMSAA { get; set; } = true;
-        public bool allowDynamicResolution { get; set; }
         public bool useOcclusionCulling { get; set; } = true;
         public DepthTextureMode depthTextureMode { get; set; }
         public RenderingPath renderingPath { get; set; } = RenderingPath.UsePlayerSettings;
         public RenderingPath actualRenderingPath => renderingPath == RenderingPath.UsePlayerSettings ? RenderingPath.Forward : renderingPath;
-        public OpaqueSortMode opaqueSortMode { get; set; }
         public RenderTexture targetTexture { get; set; }
-        public RenderTexture activeTexture => targetTexture;
-        public int targetDisplay { get; set; }
         public Rect rect { get; set; } = new Rect(0, 0, 1, 1);
         public Rect pixelRect => new Rect(0, 0, pixelWidth, pixelHeight);
         public int pixelWidth => targetTexture != null ? targetTexture.width : Screen.width;
         public int pixelHeight => targetTexture != null ? targetTexture.height : Screen.height;
-        public int scaledPixelWidth => pixelWidth;
-        public int scaledPixelHeight => pixelHeight;
-        public float[] layerCullDistances { get; set; } = new float[32];
-        public bool layerCullSpherical { get; set; }
-        public bool forceIntoRenderTexture { get; set; }
-        public bool stereoEnabled => false;
         /// <summary>Stand-in only: how many times this camera has rendered, and the target of the last render.</summary>
         public int renderCount { get; private set; }
         public RenderTexture lastRenderTarget { get; private set; }
@@ -139,18 +123,12 @@ namespace UnityEngine
             get => m_Projection ?? (orthographic ? Matrix4x4.Ortho(-orthographicSize * aspect, orthographicSize * aspect, -orthographicSize, orthographicSize, nearClipPlane, farClipPlane) : Matrix4x4.Perspective(fieldOfView, aspect, nearClipPlane, farClipPlane));
             set => m_Projection = value;
         }
-        public Matrix4x4 nonJitteredProjectionMatrix { get => projectionMatrix; set => projectionMatrix = value; }
         public void ResetProjectionMatrix() => m_Projection = null;
         public Matrix4x4 worldToCameraMatrix
         {
             get => m_WorldToCamera ?? Matrix4x4.Scale(new Vector3(1f, 1f, -1f)) * Matrix4x4.TRS(transform.position, transform.rotation, Vector3.one).inverse;
             set => m_WorldToCamera = value;
         }
-        public void ResetWorldToCameraMatrix() => m_WorldToCamera = null;
-        public Matrix4x4 cameraToWorldMatrix => worldToCameraMatrix.inverse;
-        public Matrix4x4 cullingMatrix { get => m_Culling ?? projectionMatrix * worldToCameraMatrix; set => m_Culling = value; }
-        public void ResetCullingMatrix() => m_Culling = null;
-        public Matrix4x4 previousViewProjectionMatrix => projectionMatrix * worldToCameraMatrix;
         // Oblique near plane: the clip plane (camera space) replaces the near plane of the projection.
         public Matrix4x4 CalculateObliqueMatrix(Vector4 clipPlane)
         {
@@ -174,14 +152,12 @@ namespace UnityEngine
             try { onPreCull?.Invoke(this); EngineLoop.SendAll(gameObject, "OnPreCull"); onPreRender?.Invoke(this); EngineLoop.SendAll(gameObject, "OnPreRender"); renderCount++; lastRenderTarget = targetTexture; onPostRender?.Invoke(this); EngineLoop.SendAll(gameObject, "OnPostRender"); }
             finally { current = prev; }
         }
-        public void RenderWithShader(Shader shader, string replacementTag) => Render();
         public Vector3 WorldToViewportPoint(Vector3 p)
         {
             var v = projectionMatrix * (Vector4)(worldToCameraMatrix.MultiplyPoint(p)); var w = new Vector4(v.x, v.y, v.z, 1f);
             var cs = worldToCameraMatrix.MultiplyPoint(p); var clip = projectionMatrix * new Vector4(cs.x, cs.y, cs.z, 1f);
             return new Vector3((clip.x / clip.w + 1f) * 0.5f, (clip.y / clip.w + 1f) * 0.5f, -cs.z);
         }
-        public Vector3 WorldToScreenPoint(Vector3 p) { var v = WorldToViewportPoint(p); return new Vector3(v.x * pixelWidth, v.y * pixelHeight, v.z); }
         public Vector3 ViewportToWorldPoint(Vector3 v)
         {
             var inv = (projectionMatrix * worldToCameraMatrix).inverse; float ndcX = v.x * 2f - 1f, ndcY = v.y * 2f - 1f;
@@ -190,57 +166,28 @@ namespace UnityEngine
             var origin = orthographic ? near - fwd * nearClipPlane : transform.position;
             return orthographic ? origin + fwd * v.z + (near - fwd * Vector3.Dot(near - transform.position, fwd) - transform.position) : origin + dir * (v.z / Mathf.Max(cos, 1e-6f));
         }
-        public Vector3 ScreenToWorldPoint(Vector3 p) => ViewportToWorldPoint(new Vector3(p.x / pixelWidth, p.y / pixelHeight, p.z));
         public Vector3 ScreenToViewportPoint(Vector3 p) => new Vector3(p.x / pixelWidth, p.y / pixelHeight, p.z);
-        public Vector3 ViewportToScreenPoint(Vector3 p) => new Vector3(p.x * pixelWidth, p.y * pixelHeight, p.z);
         public Ray ViewportPointToRay(Vector3 v) { var o = transform.position; var far = ViewportToWorldPoint(new Vector3(v.x, v.y, farClipPlane)); return new Ray(o, far - o); }
-        public Ray ScreenPointToRay(Vector3 p) => ViewportPointToRay(ScreenToViewportPoint(p));
     }
 
     public static class Screen
     {
         public static int width { get; set; } = 1920;
         public static int height { get; set; } = 1080;
-        public static float dpi => 96f;
         public static bool fullScreen { get; set; }
-        public static void SetResolution(int w, int h, bool fullscreen) { width = w; height = h; fullScreen = fullscreen; }
     }
 
-    public enum CursorLockMode { None, Locked, Confined }
-    public static class Cursor { public static bool visible { get; set; } = true; public static CursorLockMode lockState { get; set; } }
 
     public static class QualitySettings
     {
         public static int antiAliasing { get; set; }
-        public static int vSyncCount { get; set; }
-        public static float lodBias { get; set; } = 1f;
-        public static int pixelLightCount { get; set; } = 4;
-        public static float shadowDistance { get; set; } = 150f;
-        public static int GetQualityLevel() => 0;
-        public static ColorSpace activeColorSpace => ColorSpace.Linear;
     }
     public enum ColorSpace { Uninitialized = -1, Gamma, Linear }
 
     public static class SystemInfo
     {
         public static GraphicsDeviceType graphicsDeviceType => GraphicsDeviceType.Null;
-        public static string graphicsDeviceName => "Null Device";
-        public static string graphicsDeviceVersion => "NULL 1.0";
-        public static int graphicsMemorySize => 0;
-        public static int graphicsShaderLevel => 50;
-        public static string operatingSystem => Environment.OSVersion.ToString();
-        public static int processorCount => Environment.ProcessorCount;
-        public static int systemMemorySize => 8192;
-        public static string deviceModel => "stand-in";
-        public static string deviceUniqueIdentifier => "stand-in";
-        public static bool supportsComputeShaders => false;
-        public static bool supportsAsyncGPUReadback => false;
-        public static bool usesReversedZBuffer => false;
-        public static int maxTextureSize => 16384;
-        public static int supportedRenderTargetCount => 8;
         public static bool SupportsRenderTextureFormat(RenderTextureFormat format) => true;
-        public static bool SupportsTextureFormat(TextureFormat format) => true;
-        public static bool IsFormatSupported(GraphicsFormat format, FormatUsage usage) => true;
         public static GraphicsFormat GetGraphicsFormat(DefaultFormat format) => format == DefaultFormat.DepthStencil ? GraphicsFormat.D32_SFloat_S8_UInt : format == DefaultFormat.HDR ? GraphicsFormat.R16G16B16A16_SFloat : GraphicsFormat.R8G8B8A8_SRGB;
     }
 
@@ -263,23 +210,14 @@ namespace UnityEngine
         { new KeyValuePair<string, ShaderPropertyType>("_Color", ShaderPropertyType.Color), new KeyValuePair<string, ShaderPropertyType>("_MainTex", ShaderPropertyType.Texture) };
         public bool isSupported => true;
         public int renderQueue { get; set; } = 2000;
-        public int maximumLOD { get; set; } = -1;
         public int passCount => 1;
-        public static int globalMaximumLOD { get; set; } = int.MaxValue;
         public int GetPropertyCount() => m_Props.Count;
         public string GetPropertyName(int propertyIndex) => m_Props[propertyIndex].Key;
         public ShaderPropertyType GetPropertyType(int propertyIndex) => m_Props[propertyIndex].Value;
-        public int GetPropertyNameId(int propertyIndex) => PropertyToID(m_Props[propertyIndex].Key);
         public int FindPropertyIndex(string propertyName) => m_Props.FindIndex(p => p.Key == propertyName);
         /// <summary>Stand-in only: declares a property on this shader.</summary>
         public void AddProperty(string name, ShaderPropertyType type) { if (FindPropertyIndex(name) < 0) m_Props.Add(new KeyValuePair<string, ShaderPropertyType>(name, type)); }
         static readonly Dictionary<string, object> s_Globals = new Dictionary<string, object>();
-        public static void SetGlobalFloat(string name, float value) => s_Globals[name] = value;
-        public static void SetGlobalColor(string name, Color value) => s_Globals[name] = value;
-        public static void SetGlobalVector(string name, Vector4 value) => s_Globals[name] = value;
-        public static void SetGlobalTexture(string name, Texture value) => s_Globals[name] = value;
-        public static void SetGlobalMatrix(string name, Matrix4x4 value) => s_Globals[name] = value;
-        public static float GetGlobalFloat(string name) => s_Globals.TryGetValue(name, out var v) && v is float f ? f : 0f;
         public static void EnableKeyword(string keyword) { }
         public static void DisableKeyword(string keyword) { }
     }
@@ -309,13 +247,8 @@ namespace UnityEngine
         public Shader shader { get; set; }
         public int renderQueue { get => m_RenderQueue >= 0 ? m_RenderQueue : shader != null ? shader.renderQueue : 2000; set => m_RenderQueue = value; }
         public int passCount => 1;
-        public bool enableInstancing { get; set; }
-        public bool doubleSidedGI { get; set; }
-        public MaterialGlobalIlluminationFlags globalIlluminationFlags { get; set; }
         public Color color { get => GetColor("_Color"); set => SetColor("_Color", value); }
         public Texture mainTexture { get => GetTexture("_MainTex"); set => SetTexture("_MainTex", value); }
-        public Vector2 mainTextureOffset { get => GetTextureOffset("_MainTex"); set => SetTextureOffset("_MainTex", value); }
-        public Vector2 mainTextureScale { get => GetTextureScale("_MainTex"); set => SetTextureScale("_MainTex", value); }
         public string[] shaderKeywords { get => new List<string>(m_Keywords).ToArray(); set => m_Keywords = new HashSet<string>(value ?? new string[0]); }
         public void EnableKeyword(string keyword) => m_Keywords.Add(keyword);
         public void DisableKeyword(string keyword) => m_Keywords.Remove(keyword);
@@ -346,7 +279,6 @@ namespace UnityEngine
         public Vector4 GetVector(string name) => m_Store.m_Values.TryGetValue(name, out var v) ? (v is Vector4 w ? w : v is Color c ? (Vector4)c : Vector4.zero) : Vector4.zero;
         public Vector4 GetVector(int nameID) => GetVector(Shader.IdName(nameID));
         public void SetMatrix(string name, Matrix4x4 value) => m_Store.m_Values[name] = value;
-        public Matrix4x4 GetMatrix(string name) => m_Store.Get(name, Matrix4x4.identity);
         public void SetTexture(string name, Texture value) => m_Store.m_Values[name] = value;
         public void SetTexture(int nameID, Texture value) => SetTexture(Shader.IdName(nameID), value);
         public Texture GetTexture(string name) => m_Store.Get<Texture>(name, null);
@@ -355,19 +287,11 @@ namespace UnityEngine
         public Vector2 GetTextureOffset(string name) => m_Store.Get(name + "_ST.offset", Vector2.zero);
         public void SetTextureScale(string name, Vector2 value) => m_Store.m_Values[name + "_ST.scale"] = value;
         public Vector2 GetTextureScale(string name) => m_Store.Get(name + "_ST.scale", Vector2.one);
-        public void SetFloatArray(string name, float[] values) => m_Store.m_Values[name] = values;
-        public void SetVectorArray(string name, Vector4[] values) => m_Store.m_Values[name] = values;
-        public void SetBuffer(string name, object value) => m_Store.m_Values[name] = value;
-        public string[] GetTexturePropertyNames() { var l = new List<string>(); foreach (var kv in m_Store.m_Values) if (kv.Value is Texture) l.Add(kv.Key); return l.ToArray(); }
         public void SetOverrideTag(string tag, string val) => m_Tags[tag] = val;
         public string GetTag(string tag, bool searchFallbacks) => GetTag(tag, searchFallbacks, "");
         public string GetTag(string tag, bool searchFallbacks, string defaultValue) => m_Tags.TryGetValue(tag, out var v) ? v : defaultValue;
         public string GetPassName(int pass) => pass == 0 ? "FORWARD" : "";
-        public int FindPass(string passName) => passName == "FORWARD" ? 0 : -1;
-        public void SetShaderPassEnabled(string passName, bool enabled) => m_Passes[passName] = enabled;
         public bool GetShaderPassEnabled(string passName) => !m_Passes.TryGetValue(passName, out var e) || e;
-        public bool SetPass(int pass) => true;
-        public void CopyPropertiesFromMaterial(Material mat) { foreach (var kv in mat.m_Store.m_Values) m_Store.m_Values[kv.Key] = kv.Value; }
         public void Lerp(Material start, Material end, float t) { }
     }
 
@@ -400,7 +324,6 @@ namespace UnityEngine
         public bool HasFloat(string name) => HasProperty(name);
         public bool HasColor(string name) => HasProperty(name);
         public bool HasTexture(string name) => HasProperty(name);
-        public bool HasVector(string name) => HasProperty(name);
         internal void CopyFrom(MaterialPropertyBlock o) { m_Store.m_Values.Clear(); foreach (var kv in o.m_Store.m_Values) m_Store.m_Values[kv.Key] = kv.Value; }
     }
 
@@ -410,16 +333,10 @@ namespace UnityEngine
         public virtual int height { get; set; }
         public FilterMode filterMode { get; set; } = FilterMode.Bilinear;
         public TextureWrapMode wrapMode { get; set; } = TextureWrapMode.Repeat;
-        public TextureWrapMode wrapModeU { get => wrapMode; set => wrapMode = value; }
-        public TextureWrapMode wrapModeV { get => wrapMode; set => wrapMode = value; }
-        public int anisoLevel { get; set; } = 1;
-        public float mipMapBias { get; set; }
         public int mipmapCount { get; internal set; } = 1;
         public virtual bool isReadable => true;
         public virtual GraphicsFormat graphicsFormat { get; internal set; } = GraphicsFormat.R8G8B8A8_SRGB;
         public virtual TextureDimension dimension { get; set; } = TextureDimension.Tex2D;
-        public Vector2 texelSize => new Vector2(width > 0 ? 1f / width : 0f, height > 0 ? 1f / height : 0f);
-        public IntPtr GetNativeTexturePtr() => IntPtr.Zero;
         public uint updateCount { get; internal set; }
         public void IncrementUpdateCount() => updateCount++;
     }
@@ -443,9 +360,6 @@ namespace UnityEngine
         static Texture2D s_Black, s_White, s_Gray;
         static Texture2D Solid(ref Texture2D t, Color c, string n) { if (t == null) { t = new Texture2D(4, 4) { name = n }; t.Fill(c); } return t; }
         public static Texture2D blackTexture => Solid(ref s_Black, new Color(0, 0, 0, 0), "BlackTexture");
-        public static Texture2D whiteTexture => Solid(ref s_White, Color.white, "WhiteTexture");
-        public static Texture2D grayTexture => Solid(ref s_Gray, Color.gray, "GrayTexture");
-        public static Texture2D normalTexture => Solid(ref s_Gray, Color.gray, "NormalTexture");
         internal void Fill(Color c) { for (int i = 0; i < m_Pixels.Length; i++) m_Pixels[i] = c; }
         public override bool isReadable => m_Readable;
         void CheckReadable() { if (!m_Readable) throw new UnityException("Texture '" + name + "' is not readable, the texture memory can not be accessed from scripts."); }
@@ -517,11 +431,9 @@ namespace UnityEngine
             for (int i = 0; i < m_Pixels.Length; i++) { Color32 c = m_Pixels[i]; r[i * 4] = c.r; r[i * 4 + 1] = c.g; r[i * 4 + 2] = c.b; r[i * 4 + 3] = c.a; }
             return r;
         }
-        public void LoadRawTextureData(byte[] data) { for (int i = 0; i < m_Pixels.Length && i * 4 + 3 < data.Length; i++) m_Pixels[i] = new Color32(data[i * 4], data[i * 4 + 1], data[i * 4 + 2], data[i * 4 + 3]); }
         public bool LoadImage(byte[] data) => ImageConversion.LoadImage(this, data, false);
         public bool LoadImage(byte[] data, bool markNonReadable) => ImageConversion.LoadImage(this, data, markNonReadable);
         public byte[] EncodeToPNG() => ImageConversion.EncodeToPNG(this);
-        public void Compress(bool highQuality) { }
     }
 
     public class UnityException : Exception { public UnityException() { } public UnityException(string message) : base(message) { } }
@@ -554,22 +466,6 @@ namespace UnityEngine
         public static byte[] EncodeToJPG(this Texture2D tex, int quality) => new byte[0];
     }
 
-    public struct RenderTextureDescriptor
-    {
-        public int width { get; set; }
-        public int height { get; set; }
-        public int depthBufferBits { get; set; }
-        public int msaaSamples { get; set; }
-        public RenderTextureFormat colorFormat { get; set; }
-        public GraphicsFormat graphicsFormat { get; set; }
-        public GraphicsFormat depthStencilFormat { get; set; }
-        public bool useMipMap { get; set; }
-        public bool sRGB { get; set; }
-        public TextureDimension dimension { get; set; }
-        public RenderTextureDescriptor(int width, int height) : this(width, height, RenderTextureFormat.Default, 0) { }
-        public RenderTextureDescriptor(int width, int height, RenderTextureFormat colorFormat, int depthBufferBits) : this()
-        { this.width = width; this.height = height; this.colorFormat = colorFormat; this.depthBufferBits = depthBufferBits; msaaSamples = 1; dimension = TextureDimension.Tex2D; }
-    }
 
     public class RenderTexture : Texture
     {
@@ -580,30 +476,21 @@ namespace UnityEngine
         public RenderTexture(int width, int height, int depth, RenderTextureFormat format) : this(width, height, depth, format, RenderTextureReadWrite.Default) { }
         public RenderTexture(int width, int height, int depth, RenderTextureFormat format, RenderTextureReadWrite readWrite) { this.width = width; this.height = height; this.depth = depth; this.format = format; }
         public RenderTexture(int width, int height, int depth, GraphicsFormat format) { this.width = width; this.height = height; this.depth = depth; graphicsFormat = format; }
-        public RenderTexture(RenderTextureDescriptor desc) { width = desc.width; height = desc.height; depth = desc.depthBufferBits; format = desc.colorFormat; antiAliasing = Math.Max(1, desc.msaaSamples); }
-        public RenderTexture(RenderTexture textureToCopy) : this(textureToCopy.descriptor) { }
         public int depth { get; set; }
         public RenderTextureFormat format { get; set; }
         public new GraphicsFormat graphicsFormat { get => base.graphicsFormat; set => base.graphicsFormat = value; }
         public GraphicsFormat depthStencilFormat { get; set; } = GraphicsFormat.D32_SFloat_S8_UInt;
         public int antiAliasing { get; set; } = 1;
         public bool useMipMap { get; set; }
-        public bool autoGenerateMips { get; set; } = true;
-        public bool enableRandomWrite { get; set; }
         public bool sRGB => true;
-        public int volumeDepth { get; set; } = 1;
-        public RenderTextureDescriptor descriptor => new RenderTextureDescriptor(width, height, format, depth) { msaaSamples = antiAliasing };
         public bool Create() { m_Created = true; return true; }
         public void Release() { m_Created = false; }
         public bool IsCreated() => m_Created;
-        public void DiscardContents() { }
-        public void MarkRestoreExpected() { }
         public static RenderTexture GetTemporary(int width, int height) => GetTemporary(width, height, 0, RenderTextureFormat.Default, RenderTextureReadWrite.Default);
         public static RenderTexture GetTemporary(int width, int height, int depthBuffer) => GetTemporary(width, height, depthBuffer, RenderTextureFormat.Default, RenderTextureReadWrite.Default);
         public static RenderTexture GetTemporary(int width, int height, int depthBuffer, RenderTextureFormat format) => GetTemporary(width, height, depthBuffer, format, RenderTextureReadWrite.Default);
         public static RenderTexture GetTemporary(int width, int height, int depthBuffer, RenderTextureFormat format, RenderTextureReadWrite readWrite) => new RenderTexture(width, height, depthBuffer, format, readWrite) { name = "TempBuffer" };
         public static RenderTexture GetTemporary(int width, int height, int depthBuffer, RenderTextureFormat format, RenderTextureReadWrite readWrite, int antiAliasing) => new RenderTexture(width, height, depthBuffer, format, readWrite) { antiAliasing = antiAliasing, name = "TempBuffer" };
-        public static RenderTexture GetTemporary(RenderTextureDescriptor desc) => new RenderTexture(desc) { name = "TempBuffer" };
         public static void ReleaseTemporary(RenderTexture temp) { if (temp != null) temp.Release(); }
     }
 
@@ -611,7 +498,6 @@ namespace UnityEngine
     {
         public Texture2D texture { get; private set; }
         public Rect rect { get; private set; }
-        public Rect textureRect => rect;
         public Vector2 pivot { get; private set; }
         public float pixelsPerUnit { get; private set; }
         public Vector4 border { get; private set; }
@@ -658,13 +544,10 @@ namespace UnityEngine
         public Vector3[] normals { get => (Vector3[])m_Normals.Clone(); set => m_Normals = (Vector3[])(value ?? new Vector3[0]).Clone(); }
         public Vector4[] tangents { get => (Vector4[])m_Tangents.Clone(); set => m_Tangents = (Vector4[])(value ?? new Vector4[0]).Clone(); }
         public Color[] colors { get => (Color[])m_Colors.Clone(); set => m_Colors = (Color[])(value ?? new Color[0]).Clone(); }
-        public Color32[] colors32 { get => Array.ConvertAll(m_Colors, c => (Color32)c); set => m_Colors = Array.ConvertAll(value ?? new Color32[0], c => (Color)c); }
         Vector2[] UV(int ch) => m_UVs[ch] == null ? new Vector2[0] : m_UVs[ch].ConvertAll(v => (Vector2)v).ToArray();
         void UV(int ch, Vector2[] v) => m_UVs[ch] = v == null ? null : new List<Vector2>(v).ConvertAll(x => (Vector4)x);
         public Vector2[] uv { get => UV(0); set => UV(0, value); }
         public Vector2[] uv2 { get => UV(1); set => UV(1, value); }
-        public Vector2[] uv3 { get => UV(2); set => UV(2, value); }
-        public Vector2[] uv4 { get => UV(3); set => UV(3, value); }
         public int[] triangles
         {
             get { var l = new List<int>(); foreach (var s in m_SubMeshes) l.AddRange(s); return l.ToArray(); }
@@ -673,9 +556,6 @@ namespace UnityEngine
         public void Clear() => Clear(true);
         public void Clear(bool keepVertexLayout) { m_Vertices = new Vector3[0]; m_Normals = new Vector3[0]; m_Tangents = new Vector4[0]; m_Colors = new Color[0]; Array.Clear(m_UVs, 0, 8); m_SubMeshes.Clear(); m_SubMeshes.Add(new int[0]); m_Topology.Clear(); m_Topology.Add(MeshTopology.Triangles); bounds = default; }
         public void MarkDynamic() { }
-        public void MarkModified() { }
-        public void UploadMeshData(bool markNoLongerReadable) { if (markNoLongerReadable) isReadable = false; }
-        public void Optimize() { }
         public void RecalculateBounds()
         {
             if (m_Vertices.Length == 0) { bounds = default; return; }
@@ -687,7 +567,6 @@ namespace UnityEngine
             for (int i = 0; i + 2 < t.Length; i += 3) { var f = Vector3.Cross(m_Vertices[t[i + 1]] - m_Vertices[t[i]], m_Vertices[t[i + 2]] - m_Vertices[t[i]]); n[t[i]] += f; n[t[i + 1]] += f; n[t[i + 2]] += f; }
             for (int i = 0; i < n.Length; i++) n[i] = n[i].normalized; m_Normals = n;
         }
-        public void RecalculateTangents() { m_Tangents = new Vector4[m_Vertices.Length]; for (int i = 0; i < m_Tangents.Length; i++) m_Tangents[i] = new Vector4(1, 0, 0, 1); }
         public void SetVertices(List<Vector3> inVertices) { m_Vertices = inVertices.ToArray(); RecalculateBounds(); }
         public void SetVertices(Vector3[] inVertices) { vertices = inVertices; }
         public void GetVertices(List<Vector3> vertices) { vertices.Clear(); vertices.AddRange(m_Vertices); }
@@ -700,7 +579,6 @@ namespace UnityEngine
         public void SetColors(List<Color> inColors) => m_Colors = inColors.ToArray();
         public void SetColors(Color[] inColors) => colors = inColors;
         public void SetColors(List<Color32> inColors) => m_Colors = inColors.ConvertAll(c => (Color)c).ToArray();
-        public void GetColors(List<Color> colors) { colors.Clear(); colors.AddRange(m_Colors); }
         public void SetUVs(int channel, List<Vector2> uvs) => m_UVs[channel] = uvs.ConvertAll(x => (Vector4)x);
         public void SetUVs(int channel, Vector2[] uvs) => UV(channel, uvs);
         public void SetUVs(int channel, List<Vector3> uvs) => m_UVs[channel] = uvs.ConvertAll(x => (Vector4)x);
@@ -742,22 +620,12 @@ namespace UnityEngine
                 if (HasVertexAttribute(a)) l.Add(new VertexAttributeDescriptor(a, a == VertexAttribute.Color ? VertexAttributeFormat.UNorm8 : VertexAttributeFormat.Float32, a == VertexAttribute.Tangent || a == VertexAttribute.Color ? 4 : a >= VertexAttribute.TexCoord0 ? 2 : 3));
             return l.ToArray();
         }
-        public int GetVertexAttributeDimension(VertexAttribute attr) { foreach (var d in GetVertexAttributes()) if (d.attribute == attr) return d.dimension; return 0; }
-        public void CombineMeshes(CombineInstance[] combine, bool mergeSubMeshes = true, bool useMatrices = true)
-        {
-            var v = new List<Vector3>(); var t = new List<int>();
-            foreach (var c in combine) { if (c.mesh == null) continue; int o = v.Count; foreach (var p in c.mesh.m_Vertices) v.Add(useMatrices ? c.transform.MultiplyPoint3x4(p) : p); foreach (var i in c.mesh.triangles) t.Add(i + o); }
-            m_Vertices = v.ToArray(); triangles = t.ToArray(); RecalculateBounds();
-        }
         // GPU-side buffers, packed from the arrays: stream 0 holds the attributes of GetVertexAttributes in order.
         public GraphicsBuffer.Target vertexBufferTarget { get; set; } = GraphicsBuffer.Target.Vertex;
         public GraphicsBuffer.Target indexBufferTarget { get; set; } = GraphicsBuffer.Target.Index;
-        public int vertexBufferCount => 1;
         static int Size(VertexAttributeDescriptor d) => d.format == VertexAttributeFormat.UNorm8 ? 4 : 4 * d.dimension;
         public int GetVertexBufferStride(int stream) { int s = 0; if (stream == 0) foreach (var d in GetVertexAttributes()) s += Size(d); return s; }
         public int GetVertexAttributeOffset(VertexAttribute attr) { int o = 0; foreach (var d in GetVertexAttributes()) { if (d.attribute == attr) return o; o += Size(d); } return -1; }
-        public int GetVertexAttributeStream(VertexAttribute attr) => HasVertexAttribute(attr) ? 0 : -1;
-        public VertexAttributeFormat GetVertexAttributeFormat(VertexAttribute attr) => attr == VertexAttribute.Color ? VertexAttributeFormat.UNorm8 : VertexAttributeFormat.Float32;
         public GraphicsBuffer GetVertexBuffer(int index)
         {
             var attrs = GetVertexAttributes(); int stride = GetVertexBufferStride(0); var data = new byte[stride * vertexCount];
@@ -796,7 +664,6 @@ namespace UnityEngine
             m.RecalculateNormals(); return m;
         }
     }
-    public struct CombineInstance { public Mesh mesh { get; set; } public int subMeshIndex { get; set; } public Matrix4x4 transform { get; set; } }
 
     public class MeshFilter : Component
     {
@@ -816,18 +683,13 @@ namespace UnityEngine
         public bool isVisible => enabled && gameObject.activeInHierarchy;
         public ShadowCastingMode shadowCastingMode { get; set; } = ShadowCastingMode.On;
         public bool receiveShadows { get; set; } = true;
-        public bool staticShadowCaster { get; set; }
         public int sortingLayerID { get; set; }
         public string sortingLayerName { get; set; } = "Default";
         public int sortingOrder { get; set; }
         public uint renderingLayerMask { get; set; } = 1;
         public int rendererPriority { get; set; }
-        public int lightmapIndex { get; set; } = -1;
-        public bool allowOcclusionWhenDynamic { get; set; } = true;
         public LightProbeUsage lightProbeUsage { get; set; } = LightProbeUsage.BlendProbes;
         public ReflectionProbeUsage reflectionProbeUsage { get; set; } = ReflectionProbeUsage.BlendProbes;
-        public MotionVectorGenerationMode motionVectorGenerationMode { get; set; }
-        public Transform probeAnchor { get; set; }
         public Matrix4x4 localToWorldMatrix => transform.localToWorldMatrix;
         public Matrix4x4 worldToLocalMatrix => transform.worldToLocalMatrix;
         internal virtual Bounds LocalBoundsInternal() { var mf = GetComponent<MeshFilter>(); return mf != null && mf.sharedMesh != null ? mf.sharedMesh.bounds : new Bounds(Vector3.zero, Vector3.zero); }
@@ -852,16 +714,11 @@ namespace UnityEngine
             for (int i = 0; i < m_Materials.Length; i++) if (m_Materials[i] != null) { var m = new Material(m_Materials[i]); m.name = m_Materials[i].name + " (Instance)"; m_Materials[i] = m; }
         }
         public void GetSharedMaterials(List<Material> m) { m.Clear(); m.AddRange(m_Materials); }
-        public void GetMaterials(List<Material> m) { Instance(); GetSharedMaterials(m); }
-        public void SetSharedMaterials(List<Material> materials) => sharedMaterials = materials.ToArray();
-        public void SetMaterials(List<Material> materials) => sharedMaterials = materials.ToArray();
         public bool HasPropertyBlock() => m_Block != null && !m_Block.isEmpty;
         public void SetPropertyBlock(MaterialPropertyBlock properties) { if (properties == null) m_Block = null; else { m_Block = new MaterialPropertyBlock(); m_Block.CopyFrom(properties); } }
         public void SetPropertyBlock(MaterialPropertyBlock properties, int materialIndex) => SetPropertyBlock(properties);
         public void GetPropertyBlock(MaterialPropertyBlock dest) { dest.Clear(); if (m_Block != null) dest.CopyFrom(m_Block); }
         public void GetPropertyBlock(MaterialPropertyBlock dest, int materialIndex) => GetPropertyBlock(dest);
-        public void ResetBounds() { }
-        public void ResetLocalBounds() { }
     }
     public enum MotionVectorGenerationMode { Camera, Object, ForceNoMotion }
 
@@ -871,13 +728,8 @@ namespace UnityEngine
     {
         public Mesh sharedMesh { get; set; }
         public bool updateWhenOffscreen { get; set; }
-        public Transform[] bones { get; set; } = new Transform[0];
-        public Transform rootBone { get; set; }
         public SkinQuality quality { get; set; }
-        public bool skinnedMotionVectors { get; set; }
         internal override Bounds LocalBoundsInternal() => sharedMesh != null ? sharedMesh.bounds : default;
-        public float GetBlendShapeWeight(int index) => 0f;
-        public void SetBlendShapeWeight(int index, float value) { }
         public void BakeMesh(Mesh mesh) => BakeMesh(mesh, false);
         public void BakeMesh(Mesh mesh, bool useScale)
         {
@@ -894,7 +746,6 @@ namespace UnityEngine
         public Color color { get; set; } = Color.white;
         public bool flipX { get; set; }
         public bool flipY { get; set; }
-        public SpriteDrawMode drawMode { get; set; }
         public Vector2 size { get; set; } = Vector2.one;
         internal override Bounds LocalBoundsInternal() => sprite != null ? sprite.bounds : default;
     }
@@ -904,26 +755,14 @@ namespace UnityEngine
         public LightType type { get; set; } = LightType.Point;
         public Color color { get; set; } = Color.white;
         public float intensity { get; set; } = 1f;
-        public float bounceIntensity { get; set; } = 1f;
         public float range { get; set; } = 10f;
         public float spotAngle { get; set; } = 30f;
-        public float innerSpotAngle { get; set; } = 21.8f;
-        public float colorTemperature { get; set; } = 6570f;
-        public bool useColorTemperature { get; set; }
         public Texture cookie { get; set; }
-        public float cookieSize { get; set; } = 10f;
         public LightShadows shadows { get; set; }
-        public float shadowStrength { get; set; } = 1f;
-        public float shadowBias { get; set; } = 0.05f;
-        public float shadowNormalBias { get; set; } = 0.4f;
-        public float shadowNearPlane { get; set; } = 0.2f;
-        public LightShadowResolution shadowResolution { get; set; } = LightShadowResolution.FromQualitySettings;
         public LightRenderMode renderMode { get; set; }
         public int cullingMask { get; set; } = -1;
         public uint renderingLayerMask { get; set; } = 1;
-        public Flare flare { get; set; }
     }
-    public sealed class Flare : Object { }
 
     public struct RenderParams
     {
@@ -934,7 +773,6 @@ namespace UnityEngine
         public int rendererPriority { get; set; }
         public Bounds worldBounds { get; set; }
         public Camera camera { get; set; }
-        public MotionVectorGenerationMode motionVectorMode { get; set; }
         public ReflectionProbeUsage reflectionProbeUsage { get; set; }
         public MaterialPropertyBlock matProps { get; set; }
         public ShadowCastingMode shadowCastingMode { get; set; }
@@ -956,7 +794,6 @@ namespace UnityEngine
         public static void Blit(Texture source, RenderTexture dest, Material mat, int pass) => Rec("Blit " + source?.name + "->" + dest?.name);
         public static void Blit(Texture source, Material mat) => Rec("Blit " + source?.name);
         public static void CopyTexture(Texture src, Texture dst) => Rec("CopyTexture " + src?.name + "->" + dst?.name);
-        public static void SetRenderTarget(RenderTexture rt) => RenderTexture.active = rt;
     }
 
     public class AssetBundle : Object
@@ -964,17 +801,12 @@ namespace UnityEngine
         /// <summary>Inert: the stand-in loads no bundles (returns null).</summary>
         public static AssetBundle LoadFromMemory(byte[] binary) => null;
         public static AssetBundle LoadFromMemory(byte[] binary, uint crc) => null;
-        public static AssetBundle LoadFromFile(string path) => null;
-        public static AssetBundle LoadFromStream(System.IO.Stream stream) => null;
-        public static AssetBundle[] GetAllLoadedAssetBundles() => new AssetBundle[0];
         public Object[] LoadAllAssets() => new Object[0];
         public T[] LoadAllAssets<T>() where T : Object => new T[0];
         public T LoadAsset<T>(string name) where T : Object => null;
         public Object LoadAsset(string name) => null;
         public Object LoadAsset(string name, Type type) => null;
-        public string[] GetAllAssetNames() => new string[0];
         public bool Contains(string name) => false;
-        public void Unload(bool unloadAllLoadedObjects) { }
     }
 }
 

@@ -16,10 +16,7 @@ namespace UnityEngine.SceneManagement
         public int handle => m_Handle;
         public string name => SceneManager.NameOf(m_Handle);
         public string path => m_Handle == DontDestroyHandle || name == null ? "" : "Assets/Scenes/" + name + ".unity";
-        public int buildIndex => m_Handle == DontDestroyHandle ? -1 : SceneManager.s_BuildIndex.TryGetValue(name ?? "", out var i) ? i : -1;
         public bool isLoaded => IsValid();
-        public bool isDirty => false;
-        public int rootCount => GetRootGameObjects().Length;
         public bool IsValid() => m_Handle != 0 && SceneManager.NameOf(m_Handle) != null;
         public GameObject[] GetRootGameObjects()
         {
@@ -48,14 +45,7 @@ namespace UnityEngine.SceneManagement
         public static event UnityAction<Scene> sceneUnloaded;
         public static event UnityAction<Scene, Scene> activeSceneChanged;
 
-        public static int sceneCount => 1;
-        public static int sceneCountInBuildSettings => s_BuildIndex.Count;
         public static Scene GetActiveScene() => new Scene(s_ActiveHandle);
-        public static bool SetActiveScene(Scene scene) { if (!scene.IsValid()) return false; var old = GetActiveScene(); s_ActiveHandle = scene.handle; activeSceneChanged?.Invoke(old, scene); return true; }
-        public static Scene GetSceneAt(int index) => GetActiveScene();
-        public static Scene GetSceneByName(string name) { foreach (var kv in s_Names) if (kv.Value == name && kv.Key != Scene.DontDestroyHandle) return new Scene(kv.Key); return default; }
-        public static Scene CreateScene(string sceneName) { int h = s_NextHandle++; s_Names[h] = sceneName; return new Scene(h); }
-        public static void MoveGameObjectToScene(GameObject go, Scene scene) { go.transform.root.gameObject.m_Scene = scene.handle; go.transform.root.gameObject.m_DontDestroy = scene.handle == Scene.DontDestroyHandle; }
 
         public static void LoadScene(string sceneName) => LoadScene(sceneName, LoadSceneMode.Single);
         public static void LoadScene(int sceneBuildIndex) { foreach (var kv in s_BuildIndex) if (kv.Value == sceneBuildIndex) { LoadScene(kv.Key); return; } LoadScene("Scene" + sceneBuildIndex); }
@@ -66,7 +56,6 @@ namespace UnityEngine.SceneManagement
         }
         public static AsyncOperation LoadSceneAsync(string sceneName) => LoadSceneAsync(sceneName, LoadSceneMode.Single);
         public static AsyncOperation LoadSceneAsync(string sceneName, LoadSceneMode mode) { var op = new AsyncOperation(); LoadScene(sceneName, mode); return op; }
-        public static AsyncOperation UnloadSceneAsync(string sceneName) => new AsyncOperation();
 
         internal static void RunPendingLoad()
         {
@@ -110,7 +99,6 @@ namespace UnityEngine.Events
         public int GetPersistentEventCount() => 0;
         public Object GetPersistentTarget(int index) => null;
         public string GetPersistentMethodName(int index) => "";
-        public void SetPersistentListenerState(int index, UnityEventCallState state) { }
         public abstract void RemoveAllListeners();
     }
     public enum UnityEventCallState { Off, EditorAndRuntime, RuntimeOnly }

@@ -2,7 +2,6 @@ using System;
 using System.Reflection;
 using BepInEx.Logging;
 using PortalGun.Game.Art;
-using PortalGun.Game.HandItem;
 
 namespace PortalGun.Game.Items;
 

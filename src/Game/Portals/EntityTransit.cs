@@ -5,7 +5,6 @@ using BepInEx.Logging;
 using HarmonyLib;
 using UnityEngine;
 using PortalGun.Core;
-using PortalGun.Render;
 using PortalGun.Game.Audio;
 
 namespace PortalGun.Game.Portals;

@@ -314,7 +314,7 @@ namespace PortalGun.Game.Portals
             _renderExitLevel = exitView.GetComponentInParent<M_Level>();
             // The exit portal stays hidden through all of this portal's passes and is restored in
             // the finally below, even when a render throws.
-            exitView.SetRenderersEnabled(false, whole: true);
+            exitView.SetRenderersEnabled(false, includeNearBox: true);
             try
             {
                 // Deepest first, so each ring's texture is finished before the shallower ring that
@@ -349,7 +349,7 @@ namespace PortalGun.Game.Portals
                         showOnPortal = false;
                     }
 
-                    view.SetRenderersEnabled(showOnPortal, whole: false);
+                    view.SetRenderersEnabled(showOnPortal, includeNearBox: false);
 
                     _rendering = true;
                     PortalLights.BeginPass((int)id, k);
@@ -367,8 +367,8 @@ namespace PortalGun.Game.Portals
             finally
             {
                 _rendering = false;
-                view.SetRenderersEnabled(true, whole: true);
-                exitView.SetRenderersEnabled(true, whole: true);
+                view.SetRenderersEnabled(true, includeNearBox: true);
+                exitView.SetRenderersEnabled(true, includeNearBox: true);
             }
 
             // Set only after the loop completes, so a pass that throws leaves the previous value.

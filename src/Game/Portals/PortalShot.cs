@@ -415,7 +415,8 @@ namespace PortalGun.Game.Portals
                 PortalSfx.PlayInvalid();
                 var other = _id == PortalId.A ? PortalPairCache.FrameB : PortalPairCache.FrameA;
                 PortalEffects.OnFail(_id, _pos,
-                    new Vector3(other.Forward.X, other.Forward.Y, other.Forward.Z));
+                    new Vector3(other.Forward.X, other.Forward.Y, other.Forward.Z),
+                    (_id == PortalId.A ? PortalPairCache.ViewB : PortalPairCache.ViewA).transform.parent);
                 EndImpact(false);
             }
             else if (surfaceHit)

@@ -5,7 +5,6 @@ using BepInEx.Logging;
 using HarmonyLib;
 using PortalGun.Core;
 using PortalGun.Game.Audio;
-using PortalGun.Game.Guns;
 using UnityEngine;
 using Vec3 = System.Numerics.Vector3;
 

@@ -201,7 +201,7 @@ internal static class ProjectileTransit
         if (view == null || !IsHost(view, c))
             return false;
         System.Numerics.Vector3 p = NumericsConvert.ToN(point);
-        return PortalGun.Core.PortalHole.Contains(frame, size, p, alongTol: 0f, planeTol: planeTol);
+        return PortalGun.Core.PortalHole.Contains(frame, size, p, inset: 0f, planeTol: planeTol);
     }
 
     private static bool IsHost(PortalView view, Collider c)

@@ -101,8 +101,8 @@ internal static class PropClone
 		public readonly MeshCache BCache = new() { Src = new SliceSource() };
 		// baked-mesh path for skinned renderers: one reused mesh per renderer
 		public Mesh Baked;
-		public Vector3[] BP, BN;
-		public Vector4[] BT;
+		public System.Numerics.Vector3[] BP, BN;
+		public System.Numerics.Vector4[] BT;
 		public bool OrigUpdateOffscreen;
 		// scale calibrated once from the baked bounds against the unscaled bake
 		public bool CalDone;

@@ -1,0 +1,49 @@
+// Stand-in for the White Knuckle game's terminals: a computer the player walks up to (OS_Computer_Interface)
+// and the operating system that pulls the player to the terminal's stand point while it activates (OS_Manager).
+using System.Collections;
+using UnityEngine;
+
+public class OS_Computer_Interface : MonoBehaviour
+{
+    public Transform playerPosition;
+    private OS_Manager os;
+
+    private void Awake() => os = GetComponentInChildren<OS_Manager>(true);
+
+    public void ActivateComputer()
+    {
+        if (os == null || OS_Manager.inUse) return;
+        OS_Manager.activeComputer = this;
+        OS_Manager.inUse = true;
+        os.StartCoroutine(os.ActivateComputer());
+    }
+
+    public void DeactivateComputer()
+    {
+        if (OS_Manager.activeComputer == this) OS_Manager.activeComputer = null;
+        OS_Manager.inUse = false;
+    }
+}
+
+public class OS_Manager : MonoBehaviour
+{
+    public static OS_Computer_Interface activeComputer;
+    public static bool inUse;
+    public float pullTime = 0.25f;
+
+    // Moves the player to the terminal's stand point and turns them to face it.
+    public IEnumerator ActivateComputer()
+    {
+        OS_Computer_Interface computer = activeComputer;
+        ENT_Player player = ENT_Player.playerObject;
+        if (computer == null || player == null) yield break;
+        Vector3 start = player.transform.position;
+        for (float t = 0f; t < pullTime; t += Time.deltaTime)
+        {
+            player.transform.position = Vector3.Lerp(start, computer.playerPosition.position, t / pullTime);
+            yield return null;
+        }
+        player.transform.position = computer.playerPosition.position;
+        player.transform.rotation = computer.playerPosition.rotation;
+    }
+}

@@ -1,0 +1,40 @@
+using System.Collections.Generic;
+using System.Linq;
+using BepInEx.Logging;
+using HarmonyLib;
+using UnityEngine;
+using Xunit;
+
+namespace PortalGun.Tests.Mod
+{
+    public class PluginStartTests
+    {
+        // Each subsystem whose Install patches the game, by the class that holds its patch methods.
+        private static readonly string[] Patchers =
+        {
+            "PortalTransit", "PortalGrip", "PortalGrabThrough", "PropTransit", "PropHold", "EntityTransit",
+            "PortalHoleCast", "FlierSteerThrough", "WalkerProbe", "PortalSightPatch", "PlayerImage",
+            "ProjectileTransit", "WeaponsThrough", "PortalThroughCast", "GrappleThrough", "PortalCameraTransit",
+            "PortalSound", "PortalTerminalThrough", "PlayerItemsThrough", "CraftCubeThrough", "PortalLights",
+        };
+
+        [Fact]
+        public void Awake_InstallsEverySubsystemOnTheGame()
+        {
+            // As the host does: the plug-in class added to a new GameObject runs Awake.
+            var plugin = new GameObject("BepInEx_Manager").AddComponent<Plugin>();
+
+            Assert.DoesNotContain(ManualLogSource.Captured, l => l.Contains("install failed"));
+            var owners = new HashSet<string>();
+            foreach (var m in Harmony.GetAllPatchedMethods())
+            {
+                Patches info = Harmony.GetPatchInfo(m);
+                foreach (Patch p in info.Prefixes.Concat(info.Postfixes).Concat(info.Transpilers).Concat(info.Finalizers))
+                    if (p.owner == "com.modder.whiteknuckle.portalgun") owners.Add(p.PatchMethod.DeclaringType.Name);
+            }
+            Assert.Empty(Patchers.Except(owners));
+            // MovingSurfaces patches nothing; its Install binds its settings.
+            Assert.True(plugin.Config.ContainsKey(new BepInEx.Configuration.ConfigDefinition("Placement", "RejectMovingSurfaces")));
+        }
+    }
+}
