@@ -259,7 +259,7 @@ namespace PortalGun
 
                 foreach (AbstractWorldEntity item in Room.entities)
                 {
-                    if (item is AbstractPortal abs && abs.data / 2 == data / 2)
+                    if (item is AbstractPortal abs && abs.data >= 0 && abs.data / 2 == data / 2)
                     {
                         abs.sisterPortal = this;
                         sisterPortal = abs;

@@ -46,7 +46,7 @@ namespace PortalGun
                 IntVector2 pointsTilePosition = room.GetTilePosition(this.pos);
                 // Hue is stored in degrees, 0 to 360, and scaled to 0 to 1 for HSVToRGB; 180 gives
                 // cyan.
-                AbstractPortal portalA = new AbstractPortal(room.abstractRoom.world, PortalFisob.Portal, null, new WorldCoordinate(room.abstractRoom.world.abstractRooms.IndexOf(room.abstractRoom), pointsTilePosition.x, pointsTilePosition.y, -1), room.abstractRoom.world.game.GetNewID(), Color.HSVToRGB(this.color / 360, 1f, 1f), Vector2.zero, Vector2.zero, false)
+                AbstractPortal portalA = new AbstractPortal(room.abstractRoom.world, PortalFisob.Portal, null, new WorldCoordinate(room.abstractRoom.index, pointsTilePosition.x, pointsTilePosition.y, -1), room.abstractRoom.world.game.GetNewID(), Color.HSVToRGB(this.color / 360, 1f, 1f), Vector2.zero, Vector2.zero, false)
                 {
                    perpMode = perpMode,
                    size = this.size,
@@ -56,7 +56,7 @@ namespace PortalGun
                 IntVector2 sistersTilePosition = room.GetTilePosition(this.sister.pos);
                 // The coordinate uses this marker's room index, even though the position comes
                 // from the sister.
-                AbstractPortal portalB = new AbstractPortal(this.sister.room.abstractRoom.world, PortalFisob.Portal, null, new WorldCoordinate(room.abstractRoom.world.abstractRooms.IndexOf(room.abstractRoom), sistersTilePosition.x, sistersTilePosition.y, -1), this.sister.room.abstractRoom.world.game.GetNewID(), Color.HSVToRGB(this.sister.color / 360, 1f, 1f), Vector2.zero, Vector2.zero, false)
+                AbstractPortal portalB = new AbstractPortal(this.sister.room.abstractRoom.world, PortalFisob.Portal, null, new WorldCoordinate(room.abstractRoom.index, sistersTilePosition.x, sistersTilePosition.y, -1), this.sister.room.abstractRoom.world.game.GetNewID(), Color.HSVToRGB(this.sister.color / 360, 1f, 1f), Vector2.zero, Vector2.zero, false)
                 {
                     perpMode = perpMode,
                     size = this.sister.size,

@@ -68,6 +68,7 @@ class Mod : BaseUnityPlugin
         IL.AImapper.ctor += mapperIL;
         On.ArenaGameSession.EndSession += endsessionhook;
         On.PathFinder.CheckConnectionCost += portalpathhook;
+        On.RoomRealizer.RealizedRoomTracker.DeletionFactor += DelectionHook;
     }
 
 

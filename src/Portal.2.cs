@@ -432,13 +432,12 @@ internal class PortalGun : Weapon
         // decide gun's colors
         Color[] colorM = { Color.red, Color.blue };
         // Each gun already alive shifts both colours, so guns placed at the same time differ. A
-        // channel that passes 1 has 1 taken off, wrapping it into range; for the first colour, b
-        // passing 1 reduces r instead.
+        // channel that passes 1 has 1 taken off, wrapping it into range.
         for (int i = Mod.ColorArray.Keys.Count; i > 0; i--)
         {
             colorM[0].b += 0.7f; colorM[0].g += 0.2f;
             colorM[1].r += 0.2f; colorM[1].g += 0.7f;
-            if (colorM[0].b > 1) colorM[0].r--;
+            if (colorM[0].b > 1) colorM[0].b--;
             if (colorM[0].g > 1) colorM[0].g--;
             if (colorM[1].r > 1) colorM[1].r--;
             if (colorM[1].g > 1) colorM[1].g--;

@@ -658,7 +658,7 @@ namespace PortalGun
                         }
                         if (room != sisterPortal.room)
                         {
-                            RoomWarp(obj, this.room, sisterPortal.room.abstractRoom);
+                            RoomWarp(eachObject, this.room, sisterPortal.room.abstractRoom);
                             Mod.Logger.LogDebug("teleported to another room.");
                         }
 

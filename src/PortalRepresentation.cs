@@ -82,6 +82,7 @@ namespace PortalGun
             {
                 otherPos = new Vector2(-20f, 20f);
                 panelPos = new Vector2(20f, 20f);
+                portalSize = ModOptions.portalSize.Value;
             }
 
             public override void FromString(string s)
@@ -211,7 +212,7 @@ namespace PortalGun
                             ((parentNode.parentNode as PortalRepresentation).pObj.data as AbstractPortalData).portalSize = (int)(nubPos * 40f);
                             break;
                         case "PortalPerp":
-                            ((parentNode.parentNode as PortalRepresentation).pObj.data as AbstractPortalData).portalPerpMode = (int)(nubPos * 4f);
+                            ((parentNode.parentNode as PortalRepresentation).pObj.data as AbstractPortalData).portalPerpMode = Mathf.RoundToInt(nubPos * 3f);
                             break;
                         case "PortalColor1":
                             ((parentNode.parentNode as PortalRepresentation).pObj.data as AbstractPortalData).portalColor1 = nubPos * 360f;

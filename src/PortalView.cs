@@ -57,6 +57,13 @@ namespace PortalGun
             view.fieldOfView = eye.fieldOfView;
             view.nearClipPlane = eye.nearClipPlane;
             view.farClipPlane = eye.farClipPlane;
+            // The near plane lies in the partner door's surface, so the wall it is cut into doesn't
+            // hide the far side.
+            view.ResetProjectionMatrix();
+            Matrix4x4 toView = view.worldToCameraMatrix;
+            Vector3 n = toView.MultiplyVector(other.Normal);
+            Vector3 o = toView.MultiplyPoint(other.transform.position);
+            view.projectionMatrix = view.CalculateObliqueMatrix(new Vector4(n.x, n.y, n.z, -Vector3.Dot(o, n)));
             // The view starts behind the partner door, so that door is hidden while it draws.
             other.SetHidden(true);
             view.Render();

@@ -7,7 +7,7 @@ using UnityEngine;
 
 public static class RainWorldLevel
 {
-    public static void SetUp()
+    public static RW::RainWorldGame SetUp()
     {
         RW::ModManager.RefreshModsLists(AppContext.BaseDirectory);
         var rainWorld = new GameObject("RainWorld").AddComponent<RW::RainWorld>();
@@ -18,12 +18,7 @@ public static class RainWorldLevel
         game.world = new RW::World(game, 0);
         var abstractRoom = new RW::AbstractRoom("ROOM", game.world, 0);
         game.world.abstractRooms = new[] { abstractRoom };
-        var room = new RW::Room(game, game.world, abstractRoom) { Tiles = new RW::Room.Tile[24, 16] };
-        for (int x = 0; x < 24; x++)
-            for (int y = 0; y < 16; y++)
-                room.Tiles[x, y] = new RW::Room.Tile(x, y, y < 2 || x >= 22 ? RW::Room.Tile.TerrainType.Solid : RW::Room.Tile.TerrainType.Air, false, false, false, 0, 0);
-        abstractRoom.realizedRoom = room;
-        room.Loaded();
+        var room = Realize(abstractRoom);
         game.cameras[0].MoveCamera(room, 0);
 
         var player = new RW::AbstractCreature(game.world, new RW::WorldCoordinate(0, 10, 3, -1), game.GetNewID());
@@ -40,6 +35,20 @@ public static class RainWorldLevel
         gun.realizedObject.Grabbed(grasp);
 
         new GameObject("RainWorldGame").AddComponent<GameLoop>().game = game;
+        return game;
+    }
+
+    /// <summary>Realizes a room as the game loads one: 24 by 16 tiles, a floor 2 tiles deep, a wall at the right, and its placed objects.</summary>
+    public static RW::Room Realize(RW::AbstractRoom abstractRoom, params RW::PlacedObject[] placedObjects)
+    {
+        var room = new RW::Room(abstractRoom.world.game, abstractRoom.world, abstractRoom) { Tiles = new RW::Room.Tile[24, 16] };
+        room.roomSettings.placedObjects.AddRange(placedObjects);
+        for (int x = 0; x < 24; x++)
+            for (int y = 0; y < 16; y++)
+                room.Tiles[x, y] = new RW::Room.Tile(x, y, y < 2 || x >= 22 ? RW::Room.Tile.TerrainType.Solid : RW::Room.Tile.TerrainType.Air, false, false, false, 0, 0);
+        abstractRoom.realizedRoom = room;
+        room.Loaded();
+        return room;
     }
 
     class GameLoop : MonoBehaviour

@@ -35,14 +35,17 @@ public static class TransitDetector
             && MathF.Abs(Vector3.Dot(rel, f.Up)) <= s.Height * 0.5f + margin;
     }
 
-    // The hole zone: the body reaches the plane (depth below `support`) but is not more than `depth` behind it,
-    // and its centre lies within the rectangle grown by `pad`.
+    // A body resting against a surface stops up to a controller's skin width (0.08 m by default) short of it.
+    public const float Touch = 0.1f;
+
+    // The hole zone: the body reaches the plane (depth below `support`, or touches it) but is not more than
+    // `depth` behind it, and its centre lies within the rectangle grown by `pad`.
     public static bool InTunnelZone(PortalFrame f, PortalSize s, Vector3 centre, float support, float depth,
         Vector2 pad = default)
     {
         var rel = centre - f.Position;
         float d = Vector3.Dot(rel, f.Forward);
-        return d < support && d > -depth
+        return d < support + Touch && d > -depth
             && MathF.Abs(Vector3.Dot(rel, f.Right)) <= s.Width * 0.5f + pad.X
             && MathF.Abs(Vector3.Dot(rel, f.Up)) <= s.Height * 0.5f + pad.Y;
     }

@@ -1,6 +1,7 @@
 // Stand-in for the Fisobs library (custom items for Rain World): Content.Register, Fisob, Icon,
 // SandboxUnlock, SandboxPerformanceCost and EntitySaveData. A registered fisob's object type parses
-// through the game's SaveState.AbstractPhysicalObjectFromString, and its resources load at mods-init.
+// through the game's SaveState.AbstractPhysicalObjectFromString, a sandbox icon of it spawns through
+// SandboxGameSession.SpawnEntity with its unlock, and its resources load at mods-init.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -55,6 +56,17 @@ namespace Fisobs.Core
                         return data?.Type == fisob.Type.value ? fisob.Parse(world, data.Value, null) : orig(world, objString);
                     };
                     On.RainWorld.OnModsInit += (orig, self) => { orig(self); fisob.LoadResources(self); };
+                    // A sandbox icon of the fisob's type is parsed with its unlock and realized in the arena's room.
+                    On.SandboxGameSession.SpawnEntity += (orig, self, placed) =>
+                    {
+                        if (placed.itemType != fisob.Type) { orig(self, placed); return; }
+                        AbstractRoom room = self.game.world.abstractRooms[0];
+                        Room realized = room.realizedRoom;
+                        var tile = realized.GetTilePosition(placed.pos);
+                        AbstractPhysicalObject apo = fisob.Parse(self.game.world, new EntitySaveData(fisob.Type.value, placed.ID, new WorldCoordinate(room.index, tile.x, tile.y, -1), ""), fisob.SandboxUnlocks.FirstOrDefault(u => u.Data == placed.intData));
+                        room.AddEntity(apo);
+                        apo.RealizeInRoom();
+                    };
                 }
             }
         }

@@ -98,7 +98,20 @@ public class PathFinder
     public bool visualize;
 
     public PathFinder(ArtificialIntelligence AI, World world, AbstractCreature creature) { this.AI = AI; this.world = world; this.creature = creature; }
-    public void InitiAccessibilityMapping(WorldCoordinate origin, IntVector2[] accessibleTiles) { }
+    /// <summary>Maps the creature's room anew: one cell a tile (kept while the room is the same), reachable where the AI map is not solid.</summary>
+    public void InitiAccessibilityMapping(WorldCoordinate origin, IntVector2[] accessibleTiles)
+    {
+        Room room = world.GetAbstractRoom(origin).realizedRoom;
+        if (room != realizedRoom) CurrentRoomCells = new PathingCell[room.TileWidth, room.TileHeight];
+        realizedRoom = room;
+        coveredArea = new IntRect(0, 0, room.TileWidth - 1, room.TileHeight - 1);
+        for (int x = 0; x < room.TileWidth; x++)
+            for (int y = 0; y < room.TileHeight; y++)
+            {
+                if (CurrentRoomCells[x, y] == null) CurrentRoomCells[x, y] = new PathingCell(new WorldCoordinate(origin.room, x, y, -1));
+                CurrentRoomCells[x, y].reachable = room.aimap.getAItile(x, y).acc != AItile.Accessibility.Solid;
+            }
+    }
 
     /// <summary>Costs a connection by its length.</summary>
     public PathCost CheckConnectionCost(PathingCell start, PathingCell goal, MovementConnection connection, bool followingPath) => On.PathFinder.CheckConnectionCost_((self, s, g, c, f) => new PathCost(c.distance, PathCost.Legality.Allowed), this, start, goal, connection, followingPath);
@@ -114,5 +127,8 @@ public class RoomRealizer
     public class RealizedRoomTracker
     {
         public AbstractRoom room;
+        public RealizedRoomTracker(AbstractRoom room) { this.room = room; }
+        /// <summary>How readily the realizer unloads this room (the highest goes first); the game's weighing is not stood in.</summary>
+        public float DeletionFactor() => On.RoomRealizer.RealizedRoomTracker.DeletionFactor_((self) => 1f, this);
     }
 }

@@ -122,6 +122,14 @@ namespace On
         internal static void EndSession_(orig_EndSession body, global::ArenaGameSession self) => Chain.Build(EndSession, body, (h, o) => s => h(o, s))(self);
     }
 
+    public static class SandboxGameSession
+    {
+        public delegate void orig_SpawnEntity(global::SandboxGameSession self, global::SandboxEditor.PlacedIconData placedObj);
+        public delegate void hook_SpawnEntity(orig_SpawnEntity orig, global::SandboxGameSession self, global::SandboxEditor.PlacedIconData placedObj);
+        public static event hook_SpawnEntity SpawnEntity;
+        internal static void SpawnEntity_(orig_SpawnEntity body, global::SandboxGameSession self, global::SandboxEditor.PlacedIconData placedObj) => Chain.Build(SpawnEntity, body, (h, o) => (s, p) => h(o, s, p))(self, placedObj);
+    }
+
     public static class PathFinder
     {
         public delegate PathCost orig_CheckConnectionCost(global::PathFinder self, global::PathFinder.PathingCell start, global::PathFinder.PathingCell goal, MovementConnection connection, bool followingPath);
@@ -164,6 +172,9 @@ namespace On
         public static class RealizedRoomTracker
         {
             public delegate float orig_DeletionFactor(global::RoomRealizer.RealizedRoomTracker self);
+            public delegate float hook_DeletionFactor(orig_DeletionFactor orig, global::RoomRealizer.RealizedRoomTracker self);
+            public static event hook_DeletionFactor DeletionFactor;
+            internal static float DeletionFactor_(orig_DeletionFactor body, global::RoomRealizer.RealizedRoomTracker self) => Chain.Build(DeletionFactor, body, (h, o) => s => h(o, s))(self);
         }
     }
 

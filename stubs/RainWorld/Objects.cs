@@ -248,6 +248,15 @@ public class GreenSparks
         public Vector2 dir, lastLastPos;
         public float lifeTime = 20f, depth;
         public GreenSpark(Vector2 pos) { this.pos = pos; lastPos = pos; lastLastPos = pos; }
+        /// <summary>A spark is one sprite at its position, in its colour.</summary>
+        public override void InitiateSprites(RoomCamera.SpriteLeaser sLeaser, RoomCamera rCam) => sLeaser.sprites = new[] { new FSprite("pixel") };
+        public override void DrawSprites(RoomCamera.SpriteLeaser sLeaser, RoomCamera rCam, float timeStacker, Vector2 camPos)
+        {
+            sLeaser.sprites[0].x = pos.x - camPos.x;
+            sLeaser.sprites[0].y = pos.y - camPos.y;
+            sLeaser.sprites[0].color = col;
+            if (slatedForDeletetion) sLeaser.CleanSpritesAndRemove();
+        }
         public override void Update(bool eu)
         {
             lastLastPos = lastPos;
@@ -258,7 +267,7 @@ public class GreenSparks
     }
 }
 
-/// <summary>An explosion hits every object in its room within its radius, once.</summary>
+/// <summary>An explosion pushes and hits every object in its room within its radius, once.</summary>
 public class Explosion : UpdatableAndDeletable
 {
     public Vector2 pos;
@@ -279,7 +288,10 @@ public class Explosion : UpdatableAndDeletable
                     continue;
                 PhysicalObject obj = room.physicalObjects[j][k];
                 if (Custom.DistLess(obj.firstChunk.pos, center, radius))
+                {
+                    obj.firstChunk.vel += (obj.firstChunk.pos - center).normalized * force;
                     obj.HitByExplosion(force, this, 0);
+                }
             }
         }
         Destroy();

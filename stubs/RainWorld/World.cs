@@ -1,5 +1,5 @@
 // Stand-in for Rain World's world model: the game and its mods-init (RainWorld, RainWorldGame,
-// ArenaGameSession, ModManager), the abstract layer (World, AbstractRoom, AbstractWorldEntity,
+// ArenaGameSession, SandboxGameSession, SandboxEditor, ModManager), the abstract layer (World, AbstractRoom, AbstractWorldEntity,
 // AbstractPhysicalObject, AbstractCreature, WorldCoordinate, EntityID), saving (SaveState, SaveUtils,
 // PlayerProgression) and the game's asset lookup (AssetManager).
 using System;
@@ -46,6 +46,26 @@ public class ArenaGameSession
     public RainWorldGame game;
     public ArenaGameSession(RainWorldGame game) { this.game = game; }
     public void EndSession() => On.ArenaGameSession.EndSession_((self) => { }, this);
+}
+
+/// <summary>An arena sandbox: the editor's placed icons are spawned as objects (the game's own item types only).</summary>
+public class SandboxGameSession : ArenaGameSession
+{
+    public SandboxGameSession(RainWorldGame game) : base(game) { }
+    public void SpawnEntity(SandboxEditor.PlacedIconData placedObj) => On.SandboxGameSession.SpawnEntity_((self, p) => { }, this, placedObj);
+}
+
+public class SandboxEditor
+{
+    /// <summary>An icon placed in the sandbox editor: the item type, the unlock's data, where and its ID.</summary>
+    public class PlacedIconData
+    {
+        public AbstractPhysicalObject.AbstractObjectType itemType;
+        public int intData;
+        public Vector2 pos;
+        public EntityID ID;
+        public PlacedIconData(AbstractPhysicalObject.AbstractObjectType itemType, int intData, Vector2 pos, EntityID ID) { this.itemType = itemType; this.intData = intData; this.pos = pos; this.ID = ID; }
+    }
 }
 
 /// <summary>The active mods, found as the game finds them: a folder holding a modinfo.json.</summary>

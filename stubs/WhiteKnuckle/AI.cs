@@ -76,7 +76,7 @@ namespace DarkMachine.AI
 
     public class AITargetComponent : MonoBehaviour
     {
-        public AITarget target;
+        public AITarget target = new AITarget();
         public List<string> targetScanTags = new List<string>();
         public List<string> targetIgnoreTags = new List<string>();
         public LayerMask targetScanMask = ~(1 << 2);
@@ -105,8 +105,6 @@ namespace DarkMachine.AI
         public void SetTarget(Transform t)
         {
             target = new AITarget { targetTransform = t };
-            AIGameEntity ai = GetComponent<AIGameEntity>();
-            if (ai != null) ai.target = t;
         }
 
         public class AITarget

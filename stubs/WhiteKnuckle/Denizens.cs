@@ -27,6 +27,8 @@ public class DenizenMovement_SimpleWalker : DenizenMovementModule
     public float speed = 2f, stepCheck = 1.5f;
     public LayerMask groundMask = ~(1 << 2);
 
+    private void Update() => MoveToTargetPosition();
+
     public void MoveToTargetPosition()
     {
         Vector3 to = targetPosition - transform.position;
@@ -109,7 +111,8 @@ public class DEN_BasicDenizen_Flier_Swarm : DEN_BasicDenizen
     }
 }
 
-// Scuttles along floors and walls toward its target; falls when nothing is under it.
+// Scuttles along floors and walls toward its target; falls when nothing is under it, and is despawned once it has
+// fallen 10 m below where it started.
 public class DEN_Roach : GameEntity
 {
     public float speed = 3f;
@@ -131,6 +134,7 @@ public class DEN_Roach : GameEntity
         velocity = onFloor ? Vector3.zero : velocity + Physics.gravity * Time.deltaTime;
         moveVel = Vector3.Lerp(moveVel, targetMoveVelocity, Time.deltaTime * 4f);
         transform.position += (velocity + moveVel) * Time.deltaTime;
+        if (startPos.y - transform.position.y > 10f) Destroy(gameObject);
     }
 }
 

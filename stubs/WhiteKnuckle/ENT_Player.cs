@@ -18,7 +18,7 @@ public class ENT_Player : GameEntity
     public Hand[] hands;
     public float interactDistance = 3f;
     public LayerMask interactMask = ~0;
-    public float gravity = 20f, friction = 8f, speed = 6f, jumpSpeed = 7f;
+    public float gravity = 20f, friction = 8f, airFriction = 0.5f, speed = 6f, jumpSpeed = 7f;
     public LayerMask jumpMask = ~(1 << 2), stepMask = ~(1 << 2), parentMask = ~(1 << 2), inventoryItemMask = 1 << 5;
     public Transform camRoot;
     public Camera overlayCam, inventoryCam;
@@ -58,6 +58,9 @@ public class ENT_Player : GameEntity
         if (playerObject == this) playerObject = null;
     }
 
+    // The camera root is a body of its own that follows the body's eye point (where it sat at the first step).
+    private Vector3? eyeOffset;
+
     private void Update()
     {
         for (int i = 0; i < hands.Length; i++)
@@ -75,8 +78,9 @@ public class ENT_Player : GameEntity
     {
         lastFixedPlayerPosition = transform.position;
         previousFixedCameraPosition = currentFixedCameraPosition;
+        if (camRoot != null && eyeOffset == null) eyeOffset = transform.InverseTransformPoint(camRoot.position);
         Movement();
-        currentFixedCameraPosition = camTransform != null ? camTransform.position : transform.position;
+        currentFixedCameraPosition = camRoot != null ? transform.TransformPoint(eyeOffset.Value) : camTransform != null ? camTransform.position : transform.position;
     }
 
     public ControllerColliderHit lastHit;
@@ -143,6 +147,7 @@ public class ENT_Player : GameEntity
     private void MouseLook()
     {
         transform.rotation = Quaternion.Euler(0f, yaw, 0f);
+        if (camRoot != null) camRoot.SetPositionAndRotation(currentFixedCameraPosition, transform.rotation);
         if (camTransform != null) camTransform.localRotation = Quaternion.Euler(pitch, 0f, roll);
     }
 
@@ -175,6 +180,7 @@ public class ENT_Player : GameEntity
                 if (v.y < 0f) v.y = 0f;
                 if (Input.GetKey("Space")) v.y = jumpSpeed;
             }
+            else v *= Mathf.Max(0f, 1f - airFriction * tempFrictionMult * dt);
             v.y -= gravity * dt;
         }
         tempFrictionMult = 1f;
@@ -203,13 +209,7 @@ public class ENT_Player : GameEntity
         }
     }
 
-    public bool IsGrounded(bool strict)
-    {
-        if (cCon == null) return false;
-        if (cCon.isGrounded) return true;
-        Bounds b = cCon.bounds;
-        return Physics.Raycast(b.center, Vector3.down, b.extents.y + 0.05f, ~(1 << 2), QueryTriggerInteraction.Ignore);
-    }
+    public bool IsGrounded(bool strict) => cCon != null && cCon.isGrounded;
 
     public bool IsHanging()
     {
@@ -325,6 +325,7 @@ public class ENT_Player : GameEntity
             holdLocal = target.InverseTransformPoint(worldspacePos);
             holdTarget = target;
             holdPosition = holdLocal;
+            currentInteract = hold;
             interactState = InteractType.Handhold;
         }
 
@@ -332,7 +333,7 @@ public class ENT_Player : GameEntity
         {
             handhold = null;
             holdTarget = null;
-            if (interactState == InteractType.Handhold) interactState = InteractType.None;
+            if (interactState == InteractType.Handhold) { interactState = InteractType.None; currentInteract = null; }
         }
 
         // Using the hand: its item if it has one.
@@ -352,24 +353,30 @@ public class ENT_Player : GameEntity
             public Collider[] sphereCheck = new Collider[8];
         }
 
-        // The interact cast: a ray from the camera, queued for ResolveQueuedHits.
+        // The interact cast: a ray from the camera, queued for ResolveQueuedHits. It meets triggers too (handholds).
         public void EnqueueInteractCast()
         {
             Transform c = player.cam.transform;
             var hits = new HandPhysicsHits { position = c.position, direction = c.forward };
-            if (Physics.Raycast(c.position, c.forward, out hits.directHit, player.interactDistance, player.interactMask, QueryTriggerInteraction.Ignore))
+            if (Physics.Raycast(c.position, c.forward, out hits.directHit, player.interactDistance, player.interactMask, QueryTriggerInteraction.Collide))
                 hits.lineHitCount = 1;
             queuedHits.Add(hits);
         }
 
-        // The queued casts grab the first hold they hit within reach.
+        // The queued casts grab the first hold or prop they hit within reach; a prop is interacted with.
         public void ResolveQueuedHits()
         {
             foreach (HandPhysicsHits hits in queuedHits)
             {
                 if (hits.directHit.collider == null) continue;
                 CL_Prop prop = hits.directHit.collider.GetComponentInParent<CL_Prop>();
-                if (prop != null) { grabTarget = prop; interactState = InteractType.Prop; break; }
+                if (prop != null)
+                {
+                    grabTarget = prop;
+                    interactState = InteractType.Prop;
+                    prop.Interact(new Clickable.InteractionInfo { hand = this });
+                    break;
+                }
                 GrabHold(hits.directHit.collider.transform, hits.directHit.point, null);
                 break;
             }

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.Events;
 
-public class CL_Handhold : MonoBehaviour
+public class CL_Handhold : Clickable
 {
     public bool active = true;
     public UnityEvent activeEvent = new UnityEvent(), stopEvent = new UnityEvent(), hammerEvent = new UnityEvent();

@@ -3,6 +3,7 @@
 using System.Collections.Generic;
 using UnityEngine;
 
+[System.Serializable]
 public class Item
 {
     public string prefabName, itemName, itemTag;
@@ -111,6 +112,26 @@ public class Inventory : MonoBehaviour
 
     public void AddItemToInventoryCenter(Item item) => items.Add(item);
     public List<Item> GetItems(bool inHands, bool inBag, bool inPockets) => new List<Item>(items);
+
+    // The number keys take the carried items into the left hand.
+    private void Update()
+    {
+        for (int i = 0; i < items.Count && i < 9; i++)
+            if (Input.GetKeyDown((i + 1).ToString())) TakeIntoHand(items[i], ENT_Player.playerObject.hands[0]);
+    }
+
+    // The hand shows the item and holds a copy of the item's hand item at the camera.
+    public void TakeIntoHand(Item item, ENT_Player.Hand hand)
+    {
+        if (hand.handItem != null) Destroy(hand.handItem.gameObject);
+        hand.inventoryHand.currentItem = item;
+        hand.handItem = null;
+        if (item == null || item.handItemAsset == null) return;
+        GameObject go = Instantiate(item.handItemAsset.gameObject, ENT_Player.playerObject.camTransform, false);
+        go.SetActive(true);
+        hand.handItem = go.GetComponent<HandItem>();
+        hand.handItem.item = item;
+    }
 }
 
 public class HandItem : MonoBehaviour
@@ -264,10 +285,10 @@ public class HandItem_Piton : HandItem
     private void PitonHit()
     {
         Transform cam = Camera.main.transform;
-        if (!Physics.Raycast(cam.position, cam.forward, out hit, placeDistance, hitMask)) return;
+        if (!Physics.Raycast(cam.position, cam.forward, out hit, placeDistance, hitMask) || !PitonRaycast()) return;
         GameObject piton = new GameObject("Piton");
         piton.transform.SetParent(hit.collider.transform, true);
-        piton.transform.SetPositionAndRotation(hit.point + hit.normal * placeOffset, Quaternion.LookRotation(-hit.normal));
+        piton.transform.SetPositionAndRotation(hit.collider.transform.TransformPoint(hitLocal), Quaternion.LookRotation(-hit.normal));
         piton.AddComponent<CL_Handhold>();
     }
 
@@ -366,18 +387,19 @@ public class HandItem_Melee : HandItem
     private RaycastHit hit;
     private bool hasHit;
 
+    // The swing: the cast, then the blow on what it found.
     public override void Use()
     {
         base.Use();
         HitCast();
+        if (hasHit) ApplyHit(hit, 10f);
     }
 
-    // A sphere swept from the camera: the first entity within range is struck.
+    // A sphere swept from the camera: the first entity within range is what the swing strikes.
     private void HitCast()
     {
         Transform cam = Camera.main.transform;
         hasHit = Physics.SphereCast(cam.position, sphereCastSize, cam.forward, out hit, range, hitMask, QueryTriggerInteraction.Ignore);
-        if (hasHit) ApplyHit(hit, 10f);
     }
 
     // The struck entity takes the damage and is knocked along the swing.

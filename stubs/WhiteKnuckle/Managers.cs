@@ -85,11 +85,21 @@ public class CL_SaveManager : MonoBehaviour
     private void Awake()
     {
         instance = this;
+        lastLoaded = null;
         if (loadSessionSaveOnLoad)
         {
             loadSessionSaveOnLoad = false;
             lastLoaded = LoadSessionFromFile();
         }
+    }
+
+    // A loaded session puts the player back where it was saved.
+    private void Start()
+    {
+        ENT_Player p = ENT_Player.playerObject;
+        if (lastLoaded == null || p == null) return;
+        p.Teleport(lastLoaded.playerPosition, p.transform.rotation, false);
+        p.health = lastLoaded.health;
     }
 
     [System.Serializable]

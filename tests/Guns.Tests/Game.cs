@@ -17,7 +17,9 @@ namespace Guns.Tests
         // load) and the smallest level.
         internal static ENT_Player Start()
         {
+            float now = Time.time;
             EngineLoop.Reset();
+            Time.time = now + 10f;           // the mod's timers are in game time, which never runs back
             new Harmony("zendelin.portalgun").UnpatchAll("zendelin.portalgun");
             BepInEx.Logging.ManualLogSource.Captured.Clear();
             AudioManager.played.Clear();
@@ -30,6 +32,13 @@ namespace Guns.Tests
         }
 
         internal static bool Logged(string part) => BepInEx.Logging.ManualLogSource.Captured.Any(l => l.Contains(part));
+
+        // The player moved there, the camera following on the next frame.
+        internal static void Put(Vector3 at)
+        {
+            Player.Teleport(at, Player.transform.rotation, false);
+            EngineLoop.Frame();
+        }
 
         // Turns the player's view to look at a point.
         internal static void LookAt(Vector3 at)
@@ -70,6 +79,26 @@ namespace Guns.Tests
             ShootAt(new Vector3(0f, 1.6f, 5.5f));
             ShootAt(new Vector3(0f, 1.6f, -5.5f));
             return (Portal.Open[0], Portal.Open[1]);
+        }
+    
+        // Into a door's doorway from the front, then (as a noclip would) to 2 m behind its surface, to
+        // one side of the opening, for a while.
+        internal static void Noclip(Portal door)
+        {
+            Vector3 floor = door.transform.position + Vector3.down * 0.57f;
+            Player.Teleport(floor + door.Normal * 0.7f, Player.transform.rotation, false);
+            EngineLoop.Frames(2);
+            Player.Teleport(floor - door.Normal * 2.1f + door.transform.right * 1.9f, Player.transform.rotation, false);
+            EngineLoop.Frames(20);
+        }
+    
+        // Walks towards a point until the test holds (or three seconds pass).
+        internal static void WalkInto(Vector3 at, System.Func<bool> until)
+        {
+            LookAt(at);
+            EngineLoop.Hold("W", true);
+            for (int i = 0; i < 150 && !until(); i++) EngineLoop.Frame();
+            EngineLoop.Hold("W", false);
         }
     }
 }

@@ -2,10 +2,7 @@ using System;
 using System.Linq;
 using System.Reflection;
 using PortalGun;
-using UnityEngine;
 using Xunit;
-
-[assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 public class ModStartTests
 {
@@ -14,10 +11,7 @@ public class ModStartTests
     [Fact]
     public void StartsAsTheHostStartsItWithEveryHookAndBothItems()
     {
-        EngineLoop.Reset();
-        new GameObject("BepInEx_Manager").AddComponent(typeof(Mod));
-        ModManager.RefreshModsLists(AppContext.BaseDirectory);
-        new GameObject("RainWorld").AddComponent<RainWorld>().OnModsInit();
+        Game.Start();
 
         Assert.All(new[]
         {
@@ -27,6 +21,7 @@ public class ModStartTests
             (typeof(On.Player), "Grabability"), (typeof(On.Player), "ThrowObject"), (typeof(On.RainWorld), "PostModsInit"),
             (typeof(On.RainWorld), "OnModsInit"), (typeof(On.PlayerProgression.MiscProgressionData), "GetTokenCollected_SandboxUnlockID"),
             (typeof(On.ArenaGameSession), "EndSession"), (typeof(On.PathFinder), "CheckConnectionCost"),
+            (typeof(On.RoomRealizer.RealizedRoomTracker), "DeletionFactor"),
         }, h => Assert.True(Hooked(h.Item1, h.Item2), h.Item2));
         Assert.Equal(new[] { "AImapper..ctor", "Explosion.Update", "Room.Loaded", "Room.Update" },
             IL.ILHooks.Applied.Select(a => a.method.DeclaringType.Name + "." + a.method.Name).OrderBy(n => n, StringComparer.Ordinal));

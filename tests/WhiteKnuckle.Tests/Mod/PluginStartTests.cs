@@ -3,6 +3,7 @@ using System.Linq;
 using BepInEx.Logging;
 using HarmonyLib;
 using UnityEngine;
+using PortalGun.Tests.Gun;
 using Xunit;
 
 namespace PortalGun.Tests.Mod
@@ -21,10 +22,11 @@ namespace PortalGun.Tests.Mod
         [Fact]
         public void Awake_InstallsEverySubsystemOnTheGame()
         {
-            // As the host does: the plug-in class added to a new GameObject runs Awake.
-            var plugin = new GameObject("BepInEx_Manager").AddComponent<Plugin>();
+            // As the host does: the plug-in class added to a new GameObject runs Awake (once per test process).
+            GunGame.Start();
+            var plugin = GunGame.Plugin;
 
-            Assert.DoesNotContain(ManualLogSource.Captured, l => l.Contains("install failed"));
+            Assert.DoesNotContain(GunGame.StartLog, l => l.Contains("install failed"));
             var owners = new HashSet<string>();
             foreach (var m in Harmony.GetAllPatchedMethods())
             {
