@@ -27,6 +27,7 @@ namespace PortalGun.Game.Portals
             public Projectile_Grapple Hook;
             public Vector3 Pos;
             public Quaternion Rot;
+            public GripMapping Back;
         }
 
         public static void Install(Harmony harmony, ManualLogSource log)
@@ -70,16 +71,19 @@ namespace PortalGun.Game.Portals
                     Cut(__instance, hook, "rope left the portal opening");
                     return;
                 }
-                __state = new State { Hook = hook, Pos = t.position, Rot = t.rotation };
+                __state = new State { Hook = hook, Pos = t.position, Rot = t.rotation, Back = back };
                 t.SetPositionAndRotation(image, back.TransformRotation(t.rotation.ToN()).ToU());
             }
             finally { EntityPerf.End(EntityPerf.Sys.Grapple, t0); }
         }
 
-        private static void UpdatePostfix(State __state)
+        private static void UpdatePostfix(HandItem_Shoot_Grapple __instance, State __state)
         {
             if (__state.Hook == null) return;
             __state.Hook.transform.SetPositionAndRotation(__state.Pos, __state.Rot);
+            // Latched in this update: the gun handed the hook to the hand as a hold, which is held where it is seen.
+            if (_hook(__instance) == null && __state.Hook.Latched)
+                PortalGrip.RegisterMapping(__state.Hook.transform, __state.Back);
         }
 
         // The rope's straight run from the tether to the hook's image crosses an opening's front.

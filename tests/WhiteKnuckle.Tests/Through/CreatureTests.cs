@@ -63,7 +63,7 @@ namespace PortalGun.Tests.Through
         public void CreatureSeesAcquiresChasesAndAimsAtThePlayersImageUntilTurnedOff()
         {
             Set("Entities", "DebugLog", true);
-            Player.gameObject.AddComponent<ObjectTagger>().tags.Add("Player");
+            Made(Player.gameObject.AddComponent<ObjectTagger>()).tags.Add("Player");
             Player.transform.position = new Vector3(1f, 1f, 0f);
             Place(PortalId.A, Player.cam.transform.position, new Vector3(0f, 1f, 5.5f));
             Place(PortalId.B, new Vector3(0f, 1f, -9f), new Vector3(0f, 1f, -6.5f));    // the back wall's far side
@@ -119,9 +119,7 @@ namespace PortalGun.Tests.Through
         [Fact]
         public void RiddenFlierSteersWhereThePlayerLooksThroughThePortal()
         {
-            Place(PortalId.A, Player.cam.transform.position, new Vector3(0f, 1f, 5.5f));
-            Place(PortalId.B, new Vector3(0f, 1f, -9f), new Vector3(0f, 1f, -6.5f));
-            Player.Teleport(new Vector3(0f, 1f, 4f), Quaternion.identity, false);
+            OpenFarPair();
             // A flier beyond the back wall; the player looks into A (+z) and out of B (-z) at its saddle.
             GameObject flier = Make("Flier", new Vector3(0f, 1.7f, -8f));
             var saddle = new GameObject("Saddle");

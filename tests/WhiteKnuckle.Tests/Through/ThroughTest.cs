@@ -43,6 +43,16 @@ namespace PortalGun.Tests.Through
         protected static void Place(PortalId id, Vector3 from, Vector3 at) =>
             Xunit.Assert.True(PortalManager.TryPlace(id, new Ray(from, (at - from).normalized), Plugin.Log), "portal " + id + " placed");
 
+        // Portal A on the wall ahead, B on the far side of the wall behind (facing -z); the player (1.5 m from A by
+        // default) looking into A: the view comes out of B along -z.
+        protected static void OpenFarPair(float playerZ = 4f)
+        {
+            Place(PortalId.A, Player.cam.transform.position, new Vector3(0f, 1f, 5.5f));
+            Place(PortalId.B, new Vector3(0f, 1f, -9f), new Vector3(0f, 1f, -6.5f));
+            Player.Teleport(new Vector3(0f, 1f, playerZ), Quaternion.identity, false);
+            EngineLoop.Frame();
+        }
+
         protected static bool Logged(string part) => GunGame.Logged(part);
 
         // Runs frames until the condition holds (at most n); true if it did.

@@ -54,15 +54,6 @@ namespace PortalGun.Tests.Through
             Assert.True(shot.transform.forward.z < -0.99f, "heading " + shot.transform.forward);
             Assert.True(Until(() => Vector3.Distance(shot.transform.position, Player.transform.position) < 0.5f, 80));
         }
-        // Portal A on the wall ahead, B on the far side of the wall behind (facing -z); the player 1.5 m from A,
-        // looking into it: the view comes out of B along -z.
-        void OpenFarPair()
-        {
-            Place(PortalId.A, Player.cam.transform.position, new Vector3(0f, 1f, 5.5f));
-            Place(PortalId.B, new Vector3(0f, 1f, -9f), new Vector3(0f, 1f, -6.5f));
-            Player.Teleport(new Vector3(0f, 1f, 4f), Quaternion.identity, false);
-            EngineLoop.Frame();
-        }
 
         // A creature standing beyond B, in line with the view out of it.
         GameEntity Target(float z)
@@ -87,16 +78,16 @@ namespace PortalGun.Tests.Through
             turret.sight = sight;
             turret.target = Player.transform;
 
+            float health = Player.health;
             EngineLoop.Press("Mouse0");
             EngineLoop.Frames(2);
             Assert.Equal(90f, target.health);
-            Assert.Equal(90f, Player.health);
+            Assert.Equal(health - 10f, Player.health);
         }
         [Fact]
         public void MeleeSwingReachesThroughAndKnocksAlongTheViewOutOfB()
         {
-            OpenFarPair();
-            Player.Teleport(new Vector3(0f, 1f, 4.5f), Quaternion.identity, false);
+            OpenFarPair(4.5f);
             GameEntity target = Target(-7.2f);                                   // 1 m to A, then 0.45 m beyond B
             Hold<HandItem_Melee>("Item_Hammer");
 
@@ -133,6 +124,27 @@ namespace PortalGun.Tests.Through
             Assert.NotNull(piton);
             Made(piton.gameObject);
             Assert.True(Vector3.Distance(new Vector3(0f, 1.7f, -7.45f), piton.position) < 0.02f, "at " + piton.position);
+        }
+        [Fact]
+        public void RapierLungeDoesNotBounceOffAPortalAndAreaAttacksReachBeyondIt()
+        {
+            OpenFarPair(4.8f);                                                       // A is 0.7 m ahead
+            GameEntity target = Target(-7.2f);                                       // 0.45 m beyond B
+            var rapier = Hold<HandItem_Melee_Rapier>("Item_Rapier");
+            rapier.range = 0.5f;                                                     // its stab ends short of A
+            EngineLoop.Press("Mouse0");
+            EngineLoop.Frames(2);
+            Assert.False(rapier.pogoed);                                             // the opening is no surface
+            Set("Weapons", "RapierThrough", false);
+            EngineLoop.Press("Mouse0");
+            EngineLoop.Frames(2);
+            Assert.True(rapier.pogoed);
+
+            var flash = Hold<HandItem_Shoot>("Item_Flashgun");
+            flash.attackType = HandItem_Shoot.AttackType.Area;
+            EngineLoop.Press("Mouse0");
+            EngineLoop.Frame();
+            Assert.Equal(90f, target.health);
         }
     }
 }

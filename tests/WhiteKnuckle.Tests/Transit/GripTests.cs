@@ -95,5 +95,126 @@ namespace PortalGun.Tests.Transit
             EngineLoop.Frame();
             Assert.False(GrabAt(new Vector3(0f, 1.7f, 5.5f)).IsHanging());
         }
+
+        // In portal A's hole (its lips off), the player takes a hold beside it and climbs on in (the game moves a
+        // climbing body by its controller) until moved out of B; true on a transit.
+        static bool ClimbThroughHanging(ENT_Player player, out ENT_Player.Hand hand)
+        {
+            TransitGame.Setting<bool>("Funnel", "WallLips").Value = false;
+            Assert.True(TransitGame.Place(PortalId.A, TransitGame.WallPoint));
+            Assert.True(TransitGame.Place(PortalId.B, TransitGame.SidePoint));
+            Hold("Ledge", new Vector3(0.75f, 1.9f, 5.35f));
+            EngineLoop.Hold("W", true);
+            for (int i = 0; i < 60 && player.transform.position.z < 5.2f; i++) EngineLoop.Frame();
+            EngineLoop.Hold("W", false);
+            hand = GrabAt(new Vector3(0.75f, 1.9f, 5.25f));
+            Assert.True(hand.IsHanging());
+            for (int i = 0; i < 10 && TransitGame.Transits == 0; i++)
+            {
+                player.cCon.Move(new Vector3(0f, 0f, 0.1f));
+                EngineLoop.Frame();
+            }
+            return TransitGame.Transits == 1;
+        }
+
+        [Fact]
+        public void AGripIsKeptThroughATransitAndHeldWhereItIsSeenThroughTheExit()
+        {
+            ENT_Player player = TransitGame.Start();
+            Assert.True(ClimbThroughHanging(player, out ENT_Player.Hand hand));
+
+            // Still hanging from the ledge, which now is seen behind portal B: the hand is there, and the hang pull
+            // is aimed at a point in front of B.
+            Assert.True(hand.IsHanging());
+            Assert.Equal("Ledge", hand.handhold.name);
+            EngineLoop.Frame();
+            Assert.True(Vector3.Distance(hand.handPosition, new Vector3(5.75f, 1.9f, 0.75f)) < 0.1f, hand.handPosition.ToString());
+            Assert.True(TransitGame.Logged("PortalGrip: pull target clamped in front of B"));
+
+            // With the pull clamp off the pull goes straight at the ledge's image.
+            player = TransitGame.Start();
+            TransitGame.Setting<bool>("Transit", "GripPullClamp").Value = false;
+            Assert.True(ClimbThroughHanging(player, out hand));
+            Assert.True(hand.IsHanging());
+            EngineLoop.Frame();
+            Assert.False(TransitGame.Logged("pull target clamped"));
+
+            // Without KeepGrip the hand is left on the ledge itself, across the room behind portal A.
+            player = TransitGame.Start();
+            TransitGame.Setting<bool>("Transit", "KeepGrip").Value = false;
+            Assert.True(ClimbThroughHanging(player, out hand));
+            EngineLoop.Frame();
+            Assert.False(TransitGame.Logged("mapped handhold"));
+            Assert.True(Vector3.Distance(hand.handPosition, new Vector3(0.75f, 1.9f, 5.25f)) < 0.1f, hand.handPosition.ToString());
+        }
+
+        // The grapple gun in the left hand, its hook a prefab as the game keeps it, fired at portal A with portal B
+        // on the side wall and a far wall across the room beyond B.
+        static Projectile_Grapple FireGrappleIntoA(ENT_Player player)
+        {
+            TransitGame.Box("FarWall", new Vector3(-6f, 4f, 0f), new Vector3(1f, 8f, 20f));
+            Assert.True(TransitGame.Place(PortalId.A, TransitGame.WallPoint));
+            Assert.True(TransitGame.Place(PortalId.B, TransitGame.SidePoint));
+            GameObject prefab = TransitGame.Track(new GameObject("Projectile_Grapple"));
+            prefab.SetActive(false);
+            prefab.AddComponent<Projectile_Grapple>();
+            var go = TransitGame.Track(new GameObject("Item_GrapplingHook"));
+            go.transform.SetParent(player.camTransform, false);
+            var gun = go.AddComponent<HandItem_Shoot_Grapple>();
+            gun.item = new Item { prefabName = "Item_GrapplingHook" };
+            gun.projectilePrefab = prefab;
+            gun.tetherPosition = go.transform;
+            player.hands[0].handItem = gun;
+            player.SetPlayerRotation(Vector3.zero);
+            EngineLoop.Press("Mouse0");
+            EngineLoop.Frame();
+            Projectile_Grapple hook = Object.FindObjectsByType<Projectile_Grapple>(FindObjectsSortMode.None).Single();
+            TransitGame.Track(hook.gameObject);
+            return hook;
+        }
+
+        [Fact]
+        public void AGrappleHookFliesThroughLatchesBeyondIsHeldThroughThePortalsAndLetsGoOffTheOpening()
+        {
+            // Through A and out of B, across the room to the far wall: the hand holds the hook where it is seen
+            // through the portals, 11 m behind A, so the hang pulls toward portal A.
+            ENT_Player player = TransitGame.Start();
+            Projectile_Grapple hook = FireGrappleIntoA(player);
+            EngineLoop.Frames(25);
+            Assert.True(hook.Latched);
+            Assert.Equal(-5.5f, hook.transform.position.x, 1);
+            ENT_Player.Hand hand = player.hands[0];
+            Assert.True(hand.IsHanging());
+            EngineLoop.Frame();
+            Assert.True(Vector3.Distance(hand.handPosition, new Vector3(0f, 1.7f, 16.35f)) < 0.05f, hand.handPosition.ToString());
+
+            // In flight, the player steps aside so the rope from the gun to the hook's image misses portal A: the
+            // hook lets go.
+            player = TransitGame.Start();
+            hook = FireGrappleIntoA(player);
+            EngineLoop.Frames(7);
+            Assert.True(hook.transform.position.x > 4f);                   // out of B
+            player.Teleport(new Vector3(-4f, 1f, 4.5f), Quaternion.identity, false);
+            EngineLoop.Frames(2);
+            Assert.True(hook == null);
+            Assert.True(TransitGame.Logged("hook released (rope left the portal opening)"));
+
+            // Unless cutting at the edge is off: then it flies on and latches.
+            player = TransitGame.Start();
+            TransitGame.Setting<bool>("Weapons", "GrappleCutAtPortalEdge").Value = false;
+            hook = FireGrappleIntoA(player);
+            EngineLoop.Frames(7);
+            player.Teleport(new Vector3(-4f, 1f, 4.5f), Quaternion.identity, false);
+            EngineLoop.Frames(20);
+            Assert.True(hook != null && hook.Latched);
+
+            // With grapples through portals off the hook stops at the wall behind portal A.
+            player = TransitGame.Start();
+            TransitGame.Setting<bool>("Weapons", "GrapplesThrough").Value = false;
+            hook = FireGrappleIntoA(player);
+            EngineLoop.Frames(15);
+            Assert.True(hook.Latched);
+            Assert.Equal(5.5f, hook.transform.position.z, 1);
+        }
     }
 }

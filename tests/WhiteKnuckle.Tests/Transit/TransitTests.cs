@@ -51,7 +51,7 @@ namespace PortalGun.Tests.Transit
             // Backing straight into the exit portal: held off for the cooldown, then moved back through.
             EngineLoop.Hold("S", true);
             EngineLoop.Frames(20);
-            Assert.Equal(1, TransitGame.Count("Transit A->B") + TransitGame.Count("Transit B->A"));
+            Assert.Equal(1, TransitGame.Transits);
             Assert.True(player.transform.position.x > 5f);
             EngineLoop.Frames(10);
             EngineLoop.Hold("S", false);
