@@ -24,7 +24,7 @@ public static class WhiteKnuckleLevel
         Box("Floor", new Vector3(0f, -0.5f, 0f), new Vector3(20f, 1f, 20f));
         Box("Wall", new Vector3(0f, 4f, 6f), new Vector3(20f, 8f, 1f));
 
-        var body = new GameObject("Player");
+        var body = new GameObject("Player") { layer = LayerMask.NameToLayer("Player") };
         body.transform.position = new Vector3(0f, 1f, 0f);
         var cc = body.AddComponent<CharacterController>();
         cc.height = 2f;

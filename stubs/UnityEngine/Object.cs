@@ -269,7 +269,9 @@ namespace UnityEngine
 
     public class Component : Object
     {
-        internal GameObject m_GameObject;
+        // Private storage: a reflective field copy between components (as games do) must not move a component.
+        GameObject m_Owner;
+        internal GameObject m_GameObject { get => m_Owner; set => m_Owner = value; }
         internal virtual void OnAddedInternal() { }
         public GameObject gameObject => m_GameObject;
         public Transform transform => m_GameObject?.m_Transform;

@@ -19,7 +19,8 @@ public class ENT_Player : GameEntity
     public float interactDistance = 3f;
     public LayerMask interactMask = ~0;
     public float gravity = 20f, friction = 8f, airFriction = 0.5f, speed = 6f, jumpSpeed = 7f;
-    public LayerMask jumpMask = ~(1 << 2), stepMask = ~(1 << 2), parentMask = ~(1 << 2), inventoryItemMask = 1 << 5;
+    // The level's masks name the level's layers: not Ignore Raycast, not the player's own layer (6), no unnamed layer.
+    public LayerMask jumpMask = 0xFF & ~(1 << 2 | 1 << 6), stepMask = 0xFF & ~(1 << 2 | 1 << 6), parentMask = 0xFF & ~(1 << 2 | 1 << 6), inventoryItemMask = 1 << 5;
     public Transform camRoot;
     public Camera overlayCam, inventoryCam;
     public GameObject aimCircle;
@@ -126,7 +127,8 @@ public class ENT_Player : GameEntity
         if (fwd.sqrMagnitude > 1e-8f) hand.handRotation = Quaternion.LookRotation(fwd, up);
     }
 
-    // Hanging: the body is drawn toward the grip; strain grows with the distance.
+    // Hanging: the body is drawn toward the grip (the pull is the velocity the movement moves it by); strain grows
+    // with the distance.
     private void Hang(ref Vector3 v, ref float strain, ref float pullMult)
     {
         foreach (Hand h in hands)
@@ -134,7 +136,7 @@ public class ENT_Player : GameEntity
             if (!h.IsHanging() || h.holdTarget == null) continue;
             Vector3 toGrip = h.holdTarget.TransformPoint(h.holdPosition) - (camTransform != null ? camTransform.position : transform.position);
             strain = toGrip.magnitude;
-            if (strain > interactDistance) v += toGrip * pullMult;
+            v += toGrip * pullMult;
         }
     }
 
@@ -195,7 +197,7 @@ public class ENT_Player : GameEntity
         vel = v / 175f;
         correctedVelocity = vel;
         lastPlayerPosition = transform.position;
-        if (!IsHanging()) cCon.Move(v * dt);
+        cCon.Move(v * dt);
 
         if (IsGrounded(false) || IsHanging())
         {

@@ -62,7 +62,7 @@ public class Item_Object : MonoBehaviour
 // Records the player's path and plays it back.
 public class Item_Object_Rewind : MonoBehaviour
 {
-    public LayerMask rewindWorldMask = ~(1 << 2);
+    public LayerMask rewindWorldMask = ~(1 << 2 | 1 << 6);     // the world: not Ignore Raycast, not the player
     private bool rewinding;
     private float cooldown, overcharge, curRewindTime;
     private List<PlayerTimestream> timestream = new List<PlayerTimestream>();
@@ -349,13 +349,13 @@ public class HandItem_BlinkEye : HandItem
     public ParticleSystem blinkTargetEffect;
     private Vector3 blinkTargetPosition;
 
-    // Where a blink along the aim would end, and what it would land against.
-    private (Vector3, Collider) TeleportCast(float distance, LayerMask mask)
+    // Where a blink along the aim would end, and what it would land against (the eye and the perk aim with it).
+    public static (Vector3, Collider) TeleportCast(float distance, LayerMask mask)
     {
         Transform cam = Camera.main.transform;
-        if (Physics.SphereCast(cam.position, 0.3f, transform.forward, out RaycastHit hit, distance, mask))
+        if (Physics.SphereCast(cam.position, 0.3f, cam.forward, out RaycastHit hit, distance, mask))
             return (hit.point + hit.normal * 0.5f, hit.collider);
-        return (cam.position + transform.forward * distance, null);
+        return (cam.position + cam.forward * distance, null);
     }
 
     // While held in use, the target is where the aim meets the world.

@@ -33,9 +33,7 @@ public class PerkModule_HoldDrop_Teleport : PerkModule
 
     public void HoldDrop(ENT_Player.Hand hand)
     {
-        Transform cam = ENT_Player.playerObject.cam.transform;
-        target = Physics.Raycast(cam.position, cam.forward, out RaycastHit hit, distance, blinkMask)
-            ? hit.point + hit.normal * 0.5f : cam.position + cam.forward * distance;
+        target = HandItem_BlinkEye.TeleportCast(distance, blinkMask).Item1;
         if (blinkTargetEffect != null) blinkTargetEffect.transform.position = target;
     }
 

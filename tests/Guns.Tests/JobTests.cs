@@ -133,6 +133,22 @@ namespace Guns.Tests
             Assert.InRange(p.transform.position.z, -5.5f, -3f);
             Assert.True(PlayerMotion.Vel(p).z * 175f > 4f);
             Assert.Contains(AudioManager.played, s => s.clip.name == "portal_through");
+
+            // A jump goes through as well.
+            Game.Put(new Vector3(0f, 1f, 2.5f));
+            float top = 0f;
+            EngineLoop.Hold("Space", true);
+            Game.WalkInto(new Vector3(0f, 1.7f, 10f), () => (top = Mathf.Max(top, p.transform.position.y)) > 0f && p.transform.position.z < -1f);
+            EngineLoop.Hold("Space", false);
+            Assert.True(top > 1.5f && p.transform.position.z < -3f);
+
+            // A body poking through that steps aside is held out of the wall by the ring.
+            Game.Put(new Vector3(0f, 1f, 5.4f));
+            Game.LookAt(new Vector3(0f, 1.7f, 10f));
+            EngineLoop.Hold("D", true);
+            EngineLoop.Frames(40);
+            EngineLoop.Hold("D", false);
+            Assert.True(p.transform.position.x > 2f && p.transform.position.z < 5.5f - p.cCon.radius + 0.03f);
         }
 
         [Fact]
@@ -234,6 +250,19 @@ namespace Guns.Tests
             Game.ShootAt(blue.transform.position);
             var shot = GameObject.Find("Item_Rifle_Projectile");
             Assert.Equal(-3.5f, shot.transform.position.z, 1);
+
+            // A thrown thing falls through; a shot at a rim ledge passes it to the wall behind.
+            var thrown = new GameObject("Flask").AddComponent<Projectile>();
+            thrown.gravity = 9.8f;
+            thrown.transform.position = new Vector3(0f, 2f, 2f);
+            thrown.Launch(new Vector3(0f, 0f, 10f));
+            EngineLoop.Frames(40);
+            Assert.InRange(thrown.transform.position.z, -5.5f, -2f);
+            Object.Destroy(shot);
+            Vector3 ledge = blue.GetComponentsInChildren<CL_Handhold>()[1].transform.position;
+            Game.Put(new Vector3(ledge.x, 1f, 3f));
+            Game.ShootAt(ledge);
+            Assert.Equal(5.5f, GameObject.Find("Item_Rifle_Projectile").transform.position.z, 2);
         }
 
         [Fact]
@@ -271,6 +300,15 @@ namespace Guns.Tests
             Game.Put(new Vector3(0f, 1f, 5.9f));                      // ...and through: the real hold is in reach again
             Assert.True(p.transform.position.z < -4f);
             Assert.Same(hold.GetComponent<CL_Handhold>(), p.hands[0].handhold);
+
+            // The rim ledges are holds too.
+            p.hands[0].DropHand(false);
+            Game.Put(new Vector3(0.3f, 1f, 4.2f));
+            Game.LookAt(blue.GetComponentsInChildren<CL_Handhold>()[2].transform.position);
+            EngineLoop.Press("E");
+            EngineLoop.Frame();
+            Assert.Equal("PortalLedge", p.hands[0].handhold.name);
+            Assert.True(p.IsHanging());
         }
 
         [Fact]
@@ -446,6 +484,24 @@ namespace Guns.Tests
             EngineLoop.Press("Mouse0");
             EngineLoop.Frame();
             Assert.Same(creature, melee.lastHit);
+
+            // The pogo reaches what lies beyond (and not the wall the door is on); the crafter picks it up.
+            var rapier = new GameObject("Item_Rapier").AddComponent<HandItem_Melee_Rapier>();
+            p.hands[0].handItem = rapier;
+            rapier.pogoDistance = 2f;
+            EngineLoop.Press("Mouse0");
+            EngineLoop.Frames(2);
+            Assert.False(rapier.pogoed);
+            rapier.pogoDistance = 3f;
+            EngineLoop.Press("Mouse0");
+            EngineLoop.Frames(2);
+            Assert.True(rapier.pogoed);
+            body.AddComponent<Item_Object>().itemData = new Item { prefabName = "Item_Flask" };
+            var crafter = new GameObject("Item_Crafter").AddComponent<HandItem_Crafter>();
+            p.hands[0].handItem = crafter;
+            EngineLoop.Press("Mouse0");
+            EngineLoop.Frames(2);
+            Assert.Same(body, crafter.pickedUp.gameObject);
 
             var go = new GameObject("Item_Remote");
             go.transform.SetParent(p.camTransform, false);

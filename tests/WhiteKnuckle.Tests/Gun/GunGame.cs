@@ -9,8 +9,8 @@ namespace PortalGun.Tests.Gun
 {
     // Drives the game stand-in as the game would, with the plug-in started once per test process as the host
     // starts it (Harmony patches persist in a process): each test gets the smallest level back (without what
-    // earlier tests built into it) with no portals, the player at its start looking at the wall, empty hands and
-    // an empty inventory.
+    // earlier tests built into it) with no portals, the settings at their defaults, the player at its start looking
+    // at the wall, empty hands and an empty inventory.
     internal static class GunGame
     {
         static Plugin _plugin;
@@ -45,6 +45,7 @@ namespace PortalGun.Tests.Gun
             PortalManager.Clear();
             EngineLoop.Frames(20);                  // shots in flight land or fade; close effects end
             PortalManager.Clear();
+            foreach (ConfigEntryBase entry in _plugin.Config.Values) entry.BoxedValue = entry.DefaultValue;
             Player.Teleport(new Vector3(0f, 1f, 0f), Quaternion.identity, false);
             Player.SetPlayerRotation(Vector3.zero);
             foreach (var hand in Player.hands) Inventory.instance.TakeIntoHand(null, hand);

@@ -10,9 +10,10 @@ namespace PortalGun.Tests.Gun
     // portal's shape, and what the portal cameras see of lamps, level looks and trails.
     public class PortalViewTests
     {
-        static (PortalView a, PortalView b) PlacePair()
+        static (PortalView a, PortalView b) PlacePair(System.Action setUp = null)
         {
             GunGame.Start();
+            setUp?.Invoke();
             GunGame.HoldGun();
             GunGame.FireAt(GunGame.WallPoint);
             GunGame.PlaceBAt(GunGame.BackPoint);
@@ -60,10 +61,9 @@ namespace PortalGun.Tests.Gun
         [Fact]
         public void WithRenderingOffThePortalsAreFlatColouredOpenAndCloseAnimated()
         {
-            GunGame.Setting<bool>("Render", "Enabled").Value = false;
             try
             {
-                var (a, b) = PlacePair();
+                var (a, b) = PlacePair(() => GunGame.Setting<bool>("Render", "Enabled").Value = false);
                 Assert.Equal("Unlit/Color", Surface(a).sharedMaterial.shader.name);
                 Assert.Null(Surface(a).sharedMaterial.mainTexture);
                 Assert.Equal("Unlit/Color", Surface(b).sharedMaterial.shader.name);

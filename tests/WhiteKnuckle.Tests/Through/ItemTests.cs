@@ -1,3 +1,4 @@
+using BepInEx.Logging;
 using PortalGun.Game.Portals;
 using UnityEngine;
 using Xunit;
@@ -60,7 +61,7 @@ namespace PortalGun.Tests.Through
         }
 
         [Fact]
-        public void BlinkEyeAimedThroughAPortalLandsBeyondIt()
+        public void TheBlinkEyeAndItsPerkAimedThroughAPortalLandBeyondIt()
         {
             Set("Transit", "DebugLog", true);
             OpenFarPair();
@@ -78,6 +79,22 @@ namespace PortalGun.Tests.Through
             EngineLoop.Frame();                                                  // ...and blinked on release
             Assert.True(Logged("Blink: arrived through portal A"));
             Assert.InRange(Player.transform.position.z, -8.5f, -7.5f);              // short of the cliff, beyond B
+
+            // The partial awakening perk: aimed while the drop key is held, blinked on its release (as the game's
+            // hand calls its module).
+            Player.hands[0].handItem = null;
+            Player.Teleport(new Vector3(0f, 1f, 4f), Quaternion.identity, false);
+            EngineLoop.Frame();
+            ManualLogSource.Captured.Clear();
+            var perk = Made(ScriptableObject.CreateInstance<PerkModule_HoldDrop_Teleport>());
+            for (int i = 0; i < 2; i++)
+            {
+                perk.HoldDrop(Player.hands[0]);
+                EngineLoop.Frame();
+            }
+            perk.ReleaseDrop(Player.hands[0]);
+            Assert.True(Logged("Blink: arrived through portal A"));
+            Assert.InRange(Player.transform.position.z, -8.5f, -7.5f);
         }
         [Fact]
         public void CraftCubeGrabsACrateThroughAPortalAndHoldsItThere()

@@ -96,55 +96,48 @@ namespace PortalGun.Tests.Transit
             Assert.False(GrabAt(new Vector3(0f, 1.7f, 5.5f)).IsHanging());
         }
 
-        // In portal A's hole (its lips off), the player takes a hold beside it and climbs on in (the game moves a
-        // climbing body by its controller) until moved out of B; true on a transit.
-        static bool ClimbThroughHanging(ENT_Player player, out ENT_Player.Hand hand)
+        // Near portal A, the player takes a ledge beside it in the left hand and, in the right, a hold seen through it
+        // (beyond B); hanging, the game's movement draws the body toward both grips. True if that takes it through.
+        static bool ClimbThroughHanging(ENT_Player player, out ENT_Player.Hand hand, bool keepGrip = true)
         {
-            TransitGame.Setting<bool>("Funnel", "WallLips").Value = false;
             Assert.True(TransitGame.Place(PortalId.A, TransitGame.WallPoint));
             Assert.True(TransitGame.Place(PortalId.B, TransitGame.SidePoint));
             Hold("Ledge", new Vector3(0.75f, 1.9f, 5.35f));
-            EngineLoop.Hold("W", true);
-            for (int i = 0; i < 60 && player.transform.position.z < 5.2f; i++) EngineLoop.Frame();
-            EngineLoop.Hold("W", false);
+            Hold("NearHold", new Vector3(4.5f, 1.7f, 0f));
+            player.Teleport(new Vector3(0f, 1f, 4.6f), Quaternion.identity, false);
+            EngineLoop.Frame();
             hand = GrabAt(new Vector3(0.75f, 1.9f, 5.25f));
-            Assert.True(hand.IsHanging());
-            for (int i = 0; i < 10 && TransitGame.Transits == 0; i++)
-            {
-                player.cCon.Move(new Vector3(0f, 0f, 0.1f));
-                EngineLoop.Frame();
-            }
+            EngineLoop.Frame();
+            Assert.True(GrabAt(new Vector3(0f, 1.7f, 5.5f)).IsHanging() && hand.IsHanging());
+            TransitGame.Setting<bool>("Transit", "KeepGrip").Value = keepGrip;
+            for (int i = 0; i < 60 && TransitGame.Transits == 0; i++) EngineLoop.Frame();
             return TransitGame.Transits == 1;
         }
 
         [Fact]
-        public void AGripIsKeptThroughATransitAndHeldWhereItIsSeenThroughTheExit()
+        public void TheHangPullStaysThisSideOfAPortalUnlessUnclampedAndGripsAreKeptThroughIt()
         {
+            // The pull toward the hold seen through A is aimed at a point in front of A: the body stays this side.
             ENT_Player player = TransitGame.Start();
-            Assert.True(ClimbThroughHanging(player, out ENT_Player.Hand hand));
+            Assert.False(ClimbThroughHanging(player, out ENT_Player.Hand hand));
+            Assert.True(TransitGame.Logged("PortalGrip: pull target clamped in front of A"));
+            Assert.True(player.transform.position.z < 5.5f);
 
-            // Still hanging from the ledge, which now is seen behind portal B: the hand is there, and the hang pull
-            // is aimed at a point in front of B.
-            Assert.True(hand.IsHanging());
-            Assert.Equal("Ledge", hand.handhold.name);
-            EngineLoop.Frame();
-            Assert.True(Vector3.Distance(hand.handPosition, new Vector3(5.75f, 1.9f, 0.75f)) < 0.1f, hand.handPosition.ToString());
-            Assert.True(TransitGame.Logged("PortalGrip: pull target clamped in front of B"));
-
-            // With the pull clamp off the pull goes straight at the ledge's image.
+            // With the pull clamp off it draws the body through; both grips are kept, the ledge now seen behind B.
             player = TransitGame.Start();
             TransitGame.Setting<bool>("Transit", "GripPullClamp").Value = false;
             Assert.True(ClimbThroughHanging(player, out hand));
-            Assert.True(hand.IsHanging());
             EngineLoop.Frame();
-            Assert.False(TransitGame.Logged("pull target clamped"));
+            Assert.True(hand.IsHanging() && player.hands[1].IsHanging());
+            Assert.Equal("Ledge", hand.handhold.name);
+            Assert.True(Vector3.Distance(hand.handPosition, new Vector3(5.75f, 1.9f, 0.75f)) < 0.1f, hand.handPosition.ToString());
+            Assert.True(Vector3.Distance(player.hands[1].handPosition, new Vector3(4.6f, 1.7f, 0f)) < 0.1f, player.hands[1].handPosition.ToString());
 
-            // Without KeepGrip the hand is left on the ledge itself, across the room behind portal A.
+            // With KeepGrip turned off once hanging the hand is left on the ledge itself, across the room behind A.
             player = TransitGame.Start();
-            TransitGame.Setting<bool>("Transit", "KeepGrip").Value = false;
-            Assert.True(ClimbThroughHanging(player, out hand));
+            TransitGame.Setting<bool>("Transit", "GripPullClamp").Value = false;
+            Assert.True(ClimbThroughHanging(player, out hand, false));
             EngineLoop.Frame();
-            Assert.False(TransitGame.Logged("mapped handhold"));
             Assert.True(Vector3.Distance(hand.handPosition, new Vector3(0.75f, 1.9f, 5.25f)) < 0.1f, hand.handPosition.ToString());
         }
 

@@ -130,14 +130,22 @@ namespace PortalGun.Tests.Transit
         }
 
         [Fact]
-        public void ClosingThePortalThePlayerStandsInPushesThemOutOfTheWall()
+        public void PlacingAPortalAroundThePlayerInTheWallOrClosingItPushesThemOutOfTheWall()
         {
+            // The player stands in portal A's hole; A is placed again around them (their own capsule and the
+            // tunnel's lips are no obstacle): the old one closes and the body is put in front of the wall.
             ENT_Player player = TransitGame.Start();
             PlacePair(PortalId.A, TransitGame.WallPoint);
             StepIntoTheWall(player);
             Assert.True(player.transform.position.z + player.cCon.radius > 5.5f);
+            Assert.True(TransitGame.Place(PortalId.A, TransitGame.WallPoint));
+            Assert.True(player.transform.position.z + player.cCon.radius <= 5.5f);
+            Assert.False(Physics.GetIgnoreCollision(player.cCon, GameObject.Find("Wall").GetComponent<Collider>()));
 
-            // The clear-portals key: the wall is solid again and the body is put in front of it.
+            // The clear-portals key does the same.
+            player = TransitGame.Start();
+            PlacePair(PortalId.A, TransitGame.WallPoint);
+            StepIntoTheWall(player);
             EngineLoop.Press("F10");
             EngineLoop.Frame();
             Assert.True(player.transform.position.z + player.cCon.radius <= 5.5f);
