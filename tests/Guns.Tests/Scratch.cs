@@ -116,7 +116,7 @@ namespace Guns.Tests
             foreach (float z in new[] { 2f, 4.5f, 5f, 5.4f, 3.5f }) Game.Put(new Vector3(0f, 1f, z));
             EngineLoop.Frames(3);
             device.StartRewind();
-            for (int i = 0; i < 60; i++) { EngineLoop.Frame(); if (i % 5 == 0) o.WriteLine($"{p.transform.position}"); }
+            float maxY = 0f, maxZ = 0f; for (int i = 0; i < 60; i++) { EngineLoop.Frame(); maxY = Mathf.Max(maxY, p.transform.position.y); maxZ = Mathf.Max(maxZ, p.transform.position.z); } o.WriteLine($"maxY {maxY} maxZ {maxZ} end {p.transform.position}");
             foreach (var l in BepInEx.Logging.ManualLogSource.Captured) if (l.Contains("rewind")) o.WriteLine(l);
         }
     }
