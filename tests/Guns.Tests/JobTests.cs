@@ -160,7 +160,6 @@ namespace Guns.Tests
             var rb = crate.AddComponent<Rigidbody>();
             rb.useGravity = false;
             rb.linearVelocity = new Vector3(0f, 0f, 8f);
-            Physics.autoSimulation = true;
             EngineLoop.Frames(30);
             Assert.True(rb.position.z < -2f);
             Assert.True(rb.linearVelocity.z > 7f);
@@ -214,6 +213,16 @@ namespace Guns.Tests
             float exit = p.transform.position.y, top = exit, drop = 6f - before;
             for (int i = 0; i < 60; i++) { EngineLoop.Frame(); top = Mathf.Max(top, p.transform.position.y); }
             Assert.InRange(top - exit, 0.9f * (drop + 0.45f) - 0.1f, 0.9f * (drop + 0.45f) + 0.5f);
+
+            // A fast walk into a wall door flings out of the floor door with its speed across kept.
+            Game.ShootAt(new Vector3(0f, 1.6f, 5.5f));
+            Game.Put(new Vector3(-1f, 1f, 0f));
+            Game.WalkInto(new Vector3(0.5f, 1.7f, 5.5f), () => p.transform.position.z < -2f);
+            float Across() => new Vector2(PlayerMotion.Vel(p).x, PlayerMotion.Vel(p).z).magnitude * 175f;
+            EngineLoop.Frame();
+            float first = Across();
+            EngineLoop.Frames(12);
+            Assert.True(first > 1f && Across() > 0.95f * first);
         }
 
         [Fact]
@@ -300,6 +309,10 @@ namespace Guns.Tests
             Game.Put(new Vector3(0f, 1f, 5.9f));                      // ...and through: the real hold is in reach again
             Assert.True(p.transform.position.z < -4f);
             Assert.Same(hold.GetComponent<CL_Handhold>(), p.hands[0].handhold);
+            Game.Put(new Vector3(0f, 1f, -4.8f));                     // and back: the real hold is seen through again
+            Game.Put(new Vector3(0f, 1f, -5.9f));
+            Assert.True(p.transform.position.z > 4f);
+            Assert.Same(hold.GetComponent<CL_Handhold>(), p.hands[0].handhold.GetComponent<PortalHold>().real);
 
             // The rim ledges are holds too.
             p.hands[0].DropHand(false);
@@ -358,14 +371,30 @@ namespace Guns.Tests
             var (blue, yellow) = Game.OpenPair();
             var target = WhiteKnuckleLevel.Box("Target", new Vector3(0f, 1.6f, -3f), Vector3.one);
             var go = new GameObject("Item_GrappleGun");
+            go.transform.SetParent(p.camTransform, false);
             var gun = go.AddComponent<HandItem_Shoot_Grapple>();
             gun.item = new Item { prefabName = "Item_GrappleGun" };
+            gun.tetherPosition = go.transform;
+            gun.projectileSpeed = 10f;
             var prefab = new GameObject("Hook");
             prefab.SetActive(false);
-            prefab.AddComponent<Projectile_Grapple>();
+            var cable = new GameObject("Cable");
+            cable.transform.SetParent(prefab.transform, false);
+            prefab.AddComponent<Projectile_Grapple>().hookMesh = cable;
             gun.projectilePrefab = prefab;
             p.hands[0].handItem = gun;
-            Game.ShootAt(blue.transform.position);
+            Game.LookAt(blue.transform.position);
+            EngineLoop.Press("Mouse0");
+            EngineLoop.Frames(30);
+
+            // In flight beyond yellow: the hook's cable runs back to yellow, a copy from blue to the hand.
+            Transform hookCable = GameObject.Find("Hook(Clone)").GetComponent<Projectile_Grapple>().hookMesh.transform;
+            Transform rope = GameObject.Find("PortalRope").transform;
+            Vector3 End(Transform t) => t.position + t.forward * t.localScale.z;
+            Assert.Equal(-5.5f, End(hookCable).z, 2);
+            Assert.True((rope.position - PortalMath.Through(yellow, blue, End(hookCable))).magnitude < 0.01f);
+            Assert.True((End(rope) - go.transform.position).magnitude < 0.01f);
+            EngineLoop.Frames(15);
             var grip = p.hands[0].handhold.GetComponent<PortalHold>();
             Assert.Equal(-3.5f, grip.real.transform.position.z, 1);      // the hook, on the target beyond yellow
             Assert.True((grip.transform.position - PortalMath.Through(yellow, blue, grip.real.transform.position)).magnitude < 1e-3f);
@@ -419,7 +448,6 @@ namespace Guns.Tests
             Assert.Equal(new[] { "portal_open_blue", "portal_open_yellow" }, AudioManager.played.Select(s => s.clip.name));
             var crate = WhiteKnuckleLevel.Box("Crate", new Vector3(0f, 1.6f, 4f), Vector3.one * 0.4f);
             crate.AddComponent<Rigidbody>().linearVelocity = new Vector3(0f, 0f, 8f);
-            Physics.autoSimulation = true;
             EngineLoop.Frames(20);
             Assert.Equal("portal_through", AudioManager.played.Last().clip.name);
         }
@@ -467,6 +495,14 @@ namespace Guns.Tests
             EngineLoop.Frames(120);
             Assert.True(Game.Logged("rewound back through a portal"));
             Assert.True((p.transform.position - new Vector3(0f, 1f, 0f)).magnitude < 0.2f);
+
+            // Spots in blue's doorway, behind its wall's surface, play back through the hole, at the height they were taken.
+            foreach (float z in new[] { 2f, 4.5f, 5f, 5.4f, 3.5f }) Game.Put(new Vector3(0f, 1f, z));
+            device.StartRewind();
+            float top = 0f;
+            for (int i = 0; i < 60; i++) { EngineLoop.Frame(); top = Mathf.Max(top, p.transform.position.y); }
+            Assert.True((p.transform.position - new Vector3(0f, 1f, 0f)).magnitude < 0.2f);
+            Assert.True(top < 1.02f);
         }
 
         [Fact]

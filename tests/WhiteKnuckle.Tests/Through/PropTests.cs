@@ -7,10 +7,9 @@ namespace PortalGun.Tests.Through
 {
     public class PropTests : ThroughTest
     {
-        // A 0.4 m crate sliding, in a world whose rigid bodies move (the caller turns that off again).
+        // A 0.4 m crate sliding.
         Rigidbody Crate(Vector3 at, Vector3 velocity)
         {
-            Physics.autoSimulation = true;
             GameObject go = Made(GameObject.CreatePrimitive(PrimitiveType.Cube));
             go.name = "Crate";
             go.transform.position = at;
@@ -32,23 +31,19 @@ namespace PortalGun.Tests.Through
             Place(PortalId.A, Player.cam.transform.position, new Vector3(0f, 1f, 5.5f));
             Place(PortalId.B, Player.cam.transform.position, new Vector3(-5.5f, 1f, 0f));
             Rigidbody rb = Crate(new Vector3(0f, 0.5f, 3f), new Vector3(0f, 0f, 5f));
-            try
-            {
-                Assert.True(Until(() => Tunnel("A") != null, 30));
-                GameObject tunnel = Tunnel("A");
-                Assert.NotEmpty(tunnel.GetComponentsInChildren<BoxCollider>());
-                // On a free layer of its own that the player passes through.
-                Assert.Equal("", LayerMask.LayerToName(tunnel.layer));
-                Assert.True(Physics.GetIgnoreLayerCollision(tunnel.layer, Player.gameObject.layer));
+            Assert.True(Until(() => Tunnel("A") != null, 30));
+            GameObject tunnel = Tunnel("A");
+            Assert.NotEmpty(tunnel.GetComponentsInChildren<BoxCollider>());
+            // On a free layer of its own that the player passes through.
+            Assert.Equal("", LayerMask.LayerToName(tunnel.layer));
+            Assert.True(Physics.GetIgnoreLayerCollision(tunnel.layer, Player.gameObject.layer));
 
-                Assert.True(Until(() => rb.position.x < -4f, 30));
-                Assert.True(Logged("Prop transit: Crate A->B"));
-                Assert.True(Vector3.Distance(new Vector3(5f, 0f, 0f), rb.linearVelocity) < 0.01f, "v " + rb.linearVelocity);
-                EngineLoop.Frames(15);
-                Assert.True(rb.position.x > -4f);
-                Assert.Null(Tunnel("A"));
-            }
-            finally { Physics.autoSimulation = false; }
+            Assert.True(Until(() => rb.position.x < -4f, 30));
+            Assert.True(Logged("Prop transit: Crate A->B"));
+            Assert.True(Vector3.Distance(new Vector3(5f, 0f, 0f), rb.linearVelocity) < 0.01f, "v " + rb.linearVelocity);
+            EngineLoop.Frames(15);
+            Assert.True(rb.position.x > -4f);
+            Assert.Null(Tunnel("A"));
         }
 
         // One frame; the clipped halves drawn in it.
@@ -66,15 +61,11 @@ namespace PortalGun.Tests.Through
             Place(PortalId.B, Player.cam.transform.position, new Vector3(0f, 1f, -5.5f));
             Rigidbody crate = Crate(new Vector3(0.3f, 0.5f, 4.5f), new Vector3(0f, 0f, 2f));
             var crateLook = crate.GetComponent<MeshRenderer>();
-            try
-            {
-                Assert.True(Until(() => crateLook.forceRenderingOff, 30));       // the whole crate is hidden...
-                Assert.Contains(2, Enumerable.Range(0, 10).Select(_ => Slices()).ToList());   // ...and drawn as its two halves
-                Set("Props", "StraddleCopy", false);
-                Assert.Equal(0, Slices());
-                Assert.False(crateLook.forceRenderingOff);
-            }
-            finally { Physics.autoSimulation = false; }
+            Assert.True(Until(() => crateLook.forceRenderingOff, 30));       // the whole crate is hidden...
+            Assert.Contains(2, Enumerable.Range(0, 10).Select(_ => Slices()).ToList());   // ...and drawn as its two halves
+            Set("Props", "StraddleCopy", false);
+            Assert.Equal(0, Slices());
+            Assert.False(crateLook.forceRenderingOff);
 
             GameObject roach = Make("Roach", new Vector3(-0.3f, 0.05f, 4.5f));
             GameObject shell = Made(GameObject.CreatePrimitive(PrimitiveType.Cube));
@@ -97,21 +88,17 @@ namespace PortalGun.Tests.Through
             Player.Teleport(new Vector3(0.3f, 1f, 4f), Quaternion.identity, false);
             // The player looks into A (+z) and out of B (-z) at a crate 1 m beyond it, 11.5 m away by straight line.
             Rigidbody crate = Crate(new Vector3(-0.3f, 1.7f, -7.5f), Vector3.zero);
-            try
-            {
-                EngineLoop.Frame();
-                EngineLoop.Press("E");
-                EngineLoop.Frames(20);
-                Assert.Same(crate.GetComponent<CL_Prop>(), Player.hands[0].grabTarget);
-                Assert.True(Logged("PropHold: Crate mapping set (grabbed through a portal)"));
-                // Pulled toward where the view through the portals holds it, at B.
-                Assert.True(crate.position.z > -6.7f && Mathf.Abs(crate.position.x + 0.3f) < 0.01f, "at " + crate.position);
+            EngineLoop.Frame();
+            EngineLoop.Press("E");
+            EngineLoop.Frames(20);
+            Assert.Same(crate.GetComponent<CL_Prop>(), Player.hands[0].grabTarget);
+            Assert.True(Logged("PropHold: Crate mapping set (grabbed through a portal)"));
+            // Pulled toward where the view through the portals holds it, at B.
+            Assert.True(crate.position.z > -6.7f && Mathf.Abs(crate.position.x + 0.3f) < 0.01f, "at " + crate.position);
 
-                Set("Props", "HoldThrough", false);
-                Assert.Null(Player.hands[0].grabTarget);
-                Assert.True(Logged("PropHold: released mapped props (HoldThrough turned off)"));
-            }
-            finally { Physics.autoSimulation = false; }
+            Set("Props", "HoldThrough", false);
+            Assert.Null(Player.hands[0].grabTarget);
+            Assert.True(Logged("PropHold: released mapped props (HoldThrough turned off)"));
         }
     }
 }
