@@ -365,6 +365,12 @@ namespace PortalGun
                                 // left the room update list when it was taken over.
                                 ply.GrabUpdate(eu);
                             }
+                            // The other portals' terrain is put back in the reverse order it was
+                            // swapped in, before this portal's own swap is undone.
+                            foreach (Portal p in bistro.Keys.Reverse())
+                            {
+                                p.ReplaceTerrain(bistro[p]);
+                            }
                         }
                         if (obj.graphicsModule != null)
                         {

@@ -70,6 +70,9 @@ public class PortalTests
         var gun = GunTests.OpenPair();
         var thrown = Thrown(19, 3, Vector2.zero);
         EngineLoop.Frame();
+        // Near both portals, the object updated inside both terrain swaps; each was undone after.
+        Assert.All(gun.portals, p => Assert.Contains(thrown, p.objectsHad));
+        Assert.All(gun.portals.SelectMany(p => p.storedTiles.Take(p.size)), t => Assert.Equal(Room.Tile.TerrainType.Solid, t.Terrain));
         var camera = Game.Current.cameras[0];
         camera.DrawUpdate(1f);
 
