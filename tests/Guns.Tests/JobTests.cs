@@ -149,6 +149,22 @@ namespace Guns.Tests
             EngineLoop.Frames(40);
             EngineLoop.Hold("D", false);
             Assert.True(p.transform.position.x > 2f && p.transform.position.z < 5.5f - p.cCon.radius + 0.03f);
+
+            // A door on a level mesh whose wall and floor are one concave collider lays patches on that floor, and they
+            // hold up a body standing in the doorway while the mesh is off for it.
+            var level = new GameObject("LevelMesh").AddComponent<MeshCollider>();
+            level.sharedMesh = new Mesh
+            {
+                vertices = new[] { new Vector3(10f, 0f, -4f), new Vector3(16f, 0f, -4f), new Vector3(16f, 0f, 4f), new Vector3(10f, 0f, 4f),
+                                   new Vector3(16f, 8f, -4f), new Vector3(16f, 8f, 4f) },
+                triangles = new[] { 0, 3, 2, 0, 2, 1, 1, 5, 4, 1, 2, 5 },
+            };
+            Game.Put(new Vector3(6f, 1f, 0f));
+            Game.ShootAt(new Vector3(16f, 1.6f, 0f));
+            Assert.True(Portal.Open[0].transform.Find("FloorPatches")?.childCount > 0);
+            Game.Put(new Vector3(15.5f, 1f, 0f));
+            EngineLoop.Frames(30);
+            Assert.True(Physics.GetIgnoreCollision(p.cCon, level) && p.transform.position.y > 0.9f);
         }
 
         [Fact]
