@@ -66,12 +66,8 @@ namespace BepInEx
     {
         /// <summary>Folder of the .cfg files. Null (the stand-in's default) keeps every config in memory only.</summary>
         public static string ConfigPath { get; set; }
-        public static string BepInExRootPath { get; set; } = Path.Combine(Path.GetTempPath(), "BepInEx");
-        public static string PluginPath { get; set; } = Path.Combine(Path.GetTempPath(), "BepInEx", "plugins");
-        public static string GameRootPath { get; set; } = Path.GetTempPath();
         public static string ExecutablePath { get; set; } = Path.Combine(Path.GetTempPath(), "Game.exe");
         public static string ProcessName => Path.GetFileNameWithoutExtension(ExecutablePath);
-        public static string ManagedPath { get; set; } = Path.GetTempPath();
     }
 }
 

@@ -53,7 +53,6 @@ namespace UnityEngine
         /// <summary>Stand-in only: the last state given to Play/CrossFade, and the triggers set.</summary>
         public string lastPlayed { get; private set; }
         public readonly List<string> triggers = new List<string>();
-        public static int StringToHash(string name) { unchecked { int h = 17; foreach (var c in name ?? "") h = h * 31 + c; return h; } }
         public void SetBool(string name, bool value) => m_Values[name] = value;
         public void SetBool(int id, bool value) => m_Values["#" + id] = value;
         public bool GetBool(string name) => m_Values.TryGetValue(name, out var v) && v is bool b && b;

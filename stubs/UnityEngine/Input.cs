@@ -94,12 +94,10 @@ namespace UnityEngine
         public static bool GetKeyUp(string name) => WentUp(Norm(name));
         static readonly Dictionary<string, float> s_Axes = new Dictionary<string, float>();
         /// <summary>Stand-in only: sets the value GetAxis/GetAxisRaw return for an axis name.</summary>
-        public static void SetAxis(string axisName, float value) => s_Axes[axisName] = value;
         public static float GetAxis(string axisName) => s_Axes.TryGetValue(axisName, out var v) ? v : 0f;
         public static float GetAxisRaw(string axisName) => GetAxis(axisName);
         public static bool anyKey => s_Now.Count > 0;
         public static Vector3 mousePosition { get; set; }
-        public static Vector2 mouseScrollDelta { get; set; }
     }
 }
 
@@ -124,7 +122,6 @@ namespace UnityEngine.InputSystem
         internal string m_Key;
         public bool isPressed => Input.IsDown(m_Key);
         public bool wasPressedThisFrame => Input.WentDown(m_Key);
-        public float ReadValue() => isPressed ? 1f : 0f;
     }
     public class KeyControl : ButtonControl { public Key keyCode { get; internal set; } }
 

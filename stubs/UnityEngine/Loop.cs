@@ -336,8 +336,6 @@ namespace UnityEngine
         internal static void RaiseLog(string s, LogType t) => logMessageReceived?.Invoke(s, "", t);
         public static string version { get; set; } = "1.0";
         public static string unityVersion => "6000.0.0f1";
-        public static string productName { get; set; } = "Game";
-        public static string companyName { get; set; } = "Company";
         static string s_Persistent;
         public static string persistentDataPath
         {
@@ -348,7 +346,6 @@ namespace UnityEngine
             }
             set => s_Persistent = value;
         }
-        public static string dataPath => System.IO.Path.Combine(persistentDataPath, "Data");
         public static bool isPlaying => true;
         public static bool QuitCalled { get; private set; }
         public static void Quit() { QuitCalled = true; }
@@ -364,7 +361,6 @@ namespace UnityEngine
         public static float value => (float)s_Rng.NextDouble();
         public static int Range(int minInclusive, int maxExclusive) => maxExclusive <= minInclusive ? minInclusive : s_Rng.Next(minInclusive, maxExclusive);
         public static float Range(float minInclusive, float maxInclusive) => minInclusive + (maxInclusive - minInclusive) * value;
-        public static Vector3 insideUnitSphere { get { Vector3 v; do v = new Vector3(Range(-1f, 1f), Range(-1f, 1f), Range(-1f, 1f)); while (v.sqrMagnitude > 1f); return v; } }
         public static Quaternion rotation => Quaternion.Euler(Range(0f, 360f), Range(0f, 360f), Range(0f, 360f));
         public static Color ColorHSV() => Color.HSVToRGB(value, value, value);
         public static Color ColorHSV(float hueMin, float hueMax, float saturationMin, float saturationMax, float valueMin, float valueMax) => Color.HSVToRGB(Range(hueMin, hueMax), Range(saturationMin, saturationMax), Range(valueMin, valueMax));

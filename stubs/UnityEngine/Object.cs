@@ -249,7 +249,6 @@ namespace UnityEngine
             return null;
         }
         static string PathOf(Transform t) => t.m_Parent == null ? t.name : PathOf(t.m_Parent) + "/" + t.name;
-        public static GameObject FindGameObjectWithTag(string tag) { foreach (var g in Live<GameObject>(false)) if (g.tag == tag) return g; return null; }
 
         public static GameObject CreatePrimitive(PrimitiveType type)
         {
@@ -462,7 +461,6 @@ namespace UnityEngine
             var r = rect; corners[0] = TransformPoint(new Vector3(r.xMin, r.yMin)); corners[1] = TransformPoint(new Vector3(r.xMin, r.yMax));
             corners[2] = TransformPoint(new Vector3(r.xMax, r.yMax)); corners[3] = TransformPoint(new Vector3(r.xMax, r.yMin));
         }
-        public enum Axis { Horizontal, Vertical }
     }
 
     // Instantiate: deep clone of a GameObject hierarchy (serialized fields of the components copied, references into the

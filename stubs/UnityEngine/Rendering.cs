@@ -19,7 +19,6 @@ namespace UnityEngine.Rendering
     public enum RenderQueue { Background = 1000, Geometry = 2000, AlphaTest = 2450, GeometryLast = 2500, Transparent = 3000, Overlay = 4000 }
     public enum GraphicsDeviceType { OpenGL2 = 0, Direct3D11 = 2, Null = 4, OpenGLCore = 17, Direct3D12 = 18, Vulkan = 21, Metal = 16 }
     public enum TextureDimension { Unknown = -1, None = 0, Any = 1, Tex2D = 2, Tex3D = 3, Cube = 4, Tex2DArray = 5, CubeArray = 6 }
-    public enum LightShadowResolution { FromQualitySettings = -1, Low, Medium, High, VeryHigh }
     public enum ReflectionProbeUsage { Off, BlendProbes, BlendProbesAndSkybox, Simple }
     public enum LightProbeUsage { Off, BlendProbes, UseProxyVolume = 2, CustomProvided = 4 }
     public struct VertexAttributeDescriptor
@@ -46,7 +45,6 @@ namespace UnityEngine.Experimental.Rendering
 {
     public enum DefaultFormat { LDR, HDR, DepthStencil, Shadow, Video }
     public enum GraphicsFormat { None = 0, R8G8B8A8_SRGB = 8, R8G8B8A8_UNorm = 4, R16G16B16A16_SFloat = 48, D16_UNorm = 90, D24_UNorm_S8_UInt = 92, D32_SFloat = 93, D32_SFloat_S8_UInt = 94 }
-    [Flags] public enum FormatUsage { Sample = 0, Linear = 1, Render = 3 }
 }
 
 namespace UnityEngine
@@ -54,7 +52,6 @@ namespace UnityEngine
     public enum CameraClearFlags { Skybox = 1, Color = 2, SolidColor = 2, Depth = 3, Nothing = 4 }
     [Flags] public enum DepthTextureMode { None = 0, Depth = 1, DepthNormals = 2, MotionVectors = 4 }
     public enum RenderingPath { UsePlayerSettings = -1, VertexLit = 0, Forward = 1, DeferredLighting = 2, DeferredShading = 3 }
-    public enum OpaqueSortMode { Default, FrontToBack, NoDistanceSort }
     public enum TextureFormat { Alpha8 = 1, ARGB4444 = 2, RGB24 = 3, RGBA32 = 4, ARGB32 = 5, RGB565 = 7, R16 = 9, DXT1 = 10, DXT5 = 12, RGBA4444 = 13, BGRA32 = 14, RHalf = 15, RGHalf = 16, RGBAHalf = 17, RFloat = 18, RGFloat = 19, RGBAFloat = 20, R8 = 63 }
     public enum RenderTextureFormat { ARGB32 = 0, Depth = 1, ARGBHalf = 2, Shadowmap = 3, RGB565 = 4, ARGB4444 = 5, ARGB1555 = 6, Default = 7, ARGB2101010 = 8, DefaultHDR = 9, ARGBFloat = 11, RGFloat = 12, RGHalf = 13, RFloat = 14, RHalf = 15, R8 = 16 }
     public enum RenderTextureReadWrite { Default, Linear, sRGB }
@@ -64,10 +61,8 @@ namespace UnityEngine
     public enum LightType { Spot, Directional, Point, Area, Rectangle = 3, Disc }
     public enum LightShadows { None, Hard, Soft }
     public enum LightRenderMode { Auto, ForcePixel, ForceVertex }
-    public enum SpriteDrawMode { Simple, Sliced, Tiled }
     public enum SpriteMeshType { FullRect, Tight }
     public enum SkinQuality { Auto = 0, Bone1 = 1, Bone2 = 2, Bone4 = 4 }
-    [Flags] public enum MaterialGlobalIlluminationFlags { None = 0, RealtimeEmissive = 1, BakedEmissive = 2, EmissiveIsBlack = 4, AnyEmissive = 3 }
 
     public class Camera : Behaviour
     {
@@ -166,15 +161,12 @@ namespace UnityEngine
             var origin = orthographic ? near - fwd * nearClipPlane : transform.position;
             return orthographic ? origin + fwd * v.z + (near - fwd * Vector3.Dot(near - transform.position, fwd) - transform.position) : origin + dir * (v.z / Mathf.Max(cos, 1e-6f));
         }
-        public Vector3 ScreenToViewportPoint(Vector3 p) => new Vector3(p.x / pixelWidth, p.y / pixelHeight, p.z);
-        public Ray ViewportPointToRay(Vector3 v) { var o = transform.position; var far = ViewportToWorldPoint(new Vector3(v.x, v.y, farClipPlane)); return new Ray(o, far - o); }
     }
 
     public static class Screen
     {
         public static int width { get; set; } = 1920;
         public static int height { get; set; } = 1080;
-        public static bool fullScreen { get; set; }
     }
 
 
@@ -182,7 +174,6 @@ namespace UnityEngine
     {
         public static int antiAliasing { get; set; }
     }
-    public enum ColorSpace { Uninitialized = -1, Gamma, Linear }
 
     public static class SystemInfo
     {
@@ -216,7 +207,6 @@ namespace UnityEngine
         public ShaderPropertyType GetPropertyType(int propertyIndex) => m_Props[propertyIndex].Value;
         public int FindPropertyIndex(string propertyName) => m_Props.FindIndex(p => p.Key == propertyName);
         /// <summary>Stand-in only: declares a property on this shader.</summary>
-        public void AddProperty(string name, ShaderPropertyType type) { if (FindPropertyIndex(name) < 0) m_Props.Add(new KeyValuePair<string, ShaderPropertyType>(name, type)); }
         static readonly Dictionary<string, object> s_Globals = new Dictionary<string, object>();
         public static void EnableKeyword(string keyword) { }
         public static void DisableKeyword(string keyword) { }
@@ -283,10 +273,6 @@ namespace UnityEngine
         public void SetTexture(int nameID, Texture value) => SetTexture(Shader.IdName(nameID), value);
         public Texture GetTexture(string name) => m_Store.Get<Texture>(name, null);
         public Texture GetTexture(int nameID) => GetTexture(Shader.IdName(nameID));
-        public void SetTextureOffset(string name, Vector2 value) => m_Store.m_Values[name + "_ST.offset"] = value;
-        public Vector2 GetTextureOffset(string name) => m_Store.Get(name + "_ST.offset", Vector2.zero);
-        public void SetTextureScale(string name, Vector2 value) => m_Store.m_Values[name + "_ST.scale"] = value;
-        public Vector2 GetTextureScale(string name) => m_Store.Get(name + "_ST.scale", Vector2.one);
         public void SetOverrideTag(string tag, string val) => m_Tags[tag] = val;
         public string GetTag(string tag, bool searchFallbacks) => GetTag(tag, searchFallbacks, "");
         public string GetTag(string tag, bool searchFallbacks, string defaultValue) => m_Tags.TryGetValue(tag, out var v) ? v : defaultValue;
@@ -481,7 +467,6 @@ namespace UnityEngine
         public new GraphicsFormat graphicsFormat { get => base.graphicsFormat; set => base.graphicsFormat = value; }
         public GraphicsFormat depthStencilFormat { get; set; } = GraphicsFormat.D32_SFloat_S8_UInt;
         public int antiAliasing { get; set; } = 1;
-        public bool useMipMap { get; set; }
         public bool sRGB => true;
         public bool Create() { m_Created = true; return true; }
         public void Release() { m_Created = false; }
@@ -720,7 +705,6 @@ namespace UnityEngine
         public void GetPropertyBlock(MaterialPropertyBlock dest) { dest.Clear(); if (m_Block != null) dest.CopyFrom(m_Block); }
         public void GetPropertyBlock(MaterialPropertyBlock dest, int materialIndex) => GetPropertyBlock(dest);
     }
-    public enum MotionVectorGenerationMode { Camera, Object, ForceNoMotion }
 
     public class MeshRenderer : Renderer { public Mesh additionalVertexStreams { get; set; } }
 

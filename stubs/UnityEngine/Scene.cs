@@ -101,7 +101,6 @@ namespace UnityEngine.Events
         public string GetPersistentMethodName(int index) => "";
         public abstract void RemoveAllListeners();
     }
-    public enum UnityEventCallState { Off, EditorAndRuntime, RuntimeOnly }
 
     [Serializable]
     public class UnityEvent : UnityEventBase

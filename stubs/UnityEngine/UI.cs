@@ -17,14 +17,11 @@ namespace UnityEngine
         internal static void RaiseWillRender() { preWillRenderCanvases?.Invoke(); willRenderCanvases?.Invoke(); }
         internal static void ResetAll() { willRenderCanvases = null; preWillRenderCanvases = null; }
         public RenderMode renderMode { get; set; }
-        public float scaleFactor { get; set; } = 1f;
-        public bool overrideSorting { get; set; }
         public int sortingOrder { get; set; }
         public int sortingLayerID { get; set; }
         public string sortingLayerName { get; set; } = "Default";
         public Rect pixelRect => new Rect(0, 0, Screen.width, Screen.height);
     }
-    [Flags] public enum AdditionalCanvasShaderChannels { None = 0, TexCoord1 = 1, TexCoord2 = 2, TexCoord3 = 4, Normal = 8, Tangent = 16 }
 
     public sealed class CanvasRenderer : Component
     {
@@ -64,9 +61,7 @@ namespace UnityEngine.UI
     public class Image : MaskableGraphic
     {
         public enum Type { Simple, Sliced, Tiled, Filled }
-        public enum FillMethod { Horizontal, Vertical, Radial90, Radial180, Radial360 }
         public Sprite sprite { get; set; }
-        public Sprite overrideSprite { get => m_Override ?? sprite; set => m_Override = value; }
         Sprite m_Override;
         public Type type { get; set; }
         public bool preserveAspect { get; set; }

@@ -26,11 +26,9 @@ public class CL_Lamp : MonoBehaviour
     public float GetCurrentIntensity() => lampActive ? intensity * intensityMultiplier * fade : 0f;
 }
 
-// The look of a region: fog and ambient colour.
+// The look of a region (the mods only hand it on).
 public class FXSettings
 {
-    public Color fogColor = Color.gray, ambient = Color.gray;
-    public float fogDensity = 0.02f;
 }
 
 public class FXRegion
