@@ -96,12 +96,12 @@ namespace PortalGun
 		/// Keys are the live connection lists in the AI map, matched by reference, so Destroy
 		/// removes exactly the connections TileMapHandler appended to each list.
 		/// </summary>
-		public Dictionary<List<MovementConnection>, MovementConnection[]> connectionsToRemove;
+		public Dictionary<List<MovementConnection>, MovementConnection[]> connectionsToRemove = new Dictionary<List<MovementConnection>, MovementConnection[]>();
         /// <summary>
         /// Pathing cells edited by CurrentPathfinderUpdate; Destroy takes them out of Mod.cells
         /// again.
         /// </summary>
-        public PathFinder.PathingCell[] cellsToRemove;
+        public List<PathFinder.PathingCell> cellsToRemove = new List<PathFinder.PathingCell>();
         /// <summary>
         /// Constructor for Portal
         /// </summary>
@@ -758,8 +758,7 @@ namespace PortalGun
                     // The accessibility mapping is rebuilt first so the cells edited below belong
                     // to this creature's current mapping.
                     abstractCreature.abstractAI.RealAI.pathFinder.InitiAccessibilityMapping(abstractCreature.pos, null);
-                    cellsToRemove = new PathFinder.PathingCell[size];
-                    for (int i = 0; i < cellsToRemove.Length; i++)
+                    for (int i = 0; i < size; i++)
                     {
                         PathFinder.PathingCell pc1 = null;
                         // Pathfinder cells are indexed relative to coveredArea, so tile
@@ -802,7 +801,7 @@ namespace PortalGun
                             // Cells are also kept in Mod.cells and in cellsToRemove so Destroy can
                             // take them out again.
                             Mod.cells.Add(pc2);
-                            cellsToRemove[i] = pc2;
+                            cellsToRemove.Add(pc2);
                         }
                     }
                 }
@@ -830,9 +829,6 @@ namespace PortalGun
                 pm.FindPassages();
                 pm.FindFallRisk();
             }
-            // Recreated per run, so only connections from the latest run are tracked for Destroy.
-            connectionsToRemove = new Dictionary<List<MovementConnection>, MovementConnection[]>();
-            connectionsToRemove.Clear();
             for (int j = 0; j < storedTiles.Length / 2; j++)
             {
                 pm.x = storedTiles[j + halfSize].X;
@@ -860,15 +856,15 @@ namespace PortalGun
                         MovementConnection inDir = new MovementConnection(outDir.type, outDir.destinationCoord, new WorldCoordinate(roomIndex, storedTiles[j + halfSize].X, storedTiles[j + halfSize].Y, -1), outDir.distance);
                         room.aimap.getAItile(storedTiles[j + halfSize].X, storedTiles[j + halfSize].Y).incomingPaths.Add(inDir);
                         //in dir to this portals new dir respectively
-                        MovementConnection outDir3 = new MovementConnection(tempType, new WorldCoordinate(roomIndex, sisterPortal.storedTiles[j + halfSize].X, sisterPortal.storedTiles[j + halfSize].Y, -1), outDir.destinationCoord, 0);
+                        MovementConnection outDir3 = new MovementConnection(tempType, new WorldCoordinate(sisterPortal.room.abstractRoom.index, sisterPortal.storedTiles[j + halfSize].X, sisterPortal.storedTiles[j + halfSize].Y, -1), outDir.destinationCoord, 0);
                         room.aimap.getAItile(storedTiles[j].X, storedTiles[j].Y).incomingPaths.Add(inDir);
                         if (!(connectionsToRemove.Keys.Contains(room.aimap.getAItile(storedTiles[j].X, storedTiles[j].Y).incomingPaths)))
                         {
-                            connectionsToRemove.Add(room.aimap.getAItile(storedTiles[j].X, storedTiles[j].Y).incomingPaths, new MovementConnection[] { outDir3 });
+                            connectionsToRemove.Add(room.aimap.getAItile(storedTiles[j].X, storedTiles[j].Y).incomingPaths, new MovementConnection[] { inDir });
                         }
                         else
                         {
-                            connectionsToRemove[room.aimap.getAItile(storedTiles[j].X, storedTiles[j].Y).incomingPaths] = connectionsToRemove[room.aimap.getAItile(storedTiles[j].X, storedTiles[j].Y).incomingPaths].Append(outDir3).ToArray();
+                            connectionsToRemove[room.aimap.getAItile(storedTiles[j].X, storedTiles[j].Y).incomingPaths] = connectionsToRemove[room.aimap.getAItile(storedTiles[j].X, storedTiles[j].Y).incomingPaths].Append(inDir).ToArray();
                         }
                         //in dir to sisters incoming route that has been temped
                         MovementConnection outDir2 = new MovementConnection(tempType, outDir.destinationCoord, new WorldCoordinate(roomIndex, storedTiles[j + halfSize].X, storedTiles[j + halfSize].Y, -1), outDir.distance);
@@ -876,24 +872,31 @@ namespace PortalGun
                         //manage removal
                         if (!(connectionsToRemove.Keys.Contains(room.aimap.getAItile(storedTiles[j + halfSize].X, storedTiles[j + halfSize].Y).incomingPaths)))
                         {
-                            connectionsToRemove.Add(room.aimap.getAItile(storedTiles[j + halfSize].X, storedTiles[j + halfSize].Y).incomingPaths, new MovementConnection[] { inDir, outDir2 });
+                            connectionsToRemove.Add(room.aimap.getAItile(storedTiles[j + halfSize].X, storedTiles[j + halfSize].Y).incomingPaths, new MovementConnection[] { inDir });
                         }
                         else
                         {
                             connectionsToRemove[room.aimap.getAItile(storedTiles[j + halfSize].X, storedTiles[j + halfSize].Y).incomingPaths] = connectionsToRemove[room.aimap.getAItile(storedTiles[j + halfSize].X, storedTiles[j + halfSize].Y).incomingPaths].Append(inDir).ToArray();
-                            connectionsToRemove[room.aimap.getAItile(storedTiles[j + halfSize].X, storedTiles[j + halfSize].Y).incomingPaths] = connectionsToRemove[room.aimap.getAItile(storedTiles[j + halfSize].X, storedTiles[j + halfSize].Y).incomingPaths].Append(outDir2).ToArray();
                         }
-                        //outdir to sisters outdir
-                        inDir = new MovementConnection(mC.type, new WorldCoordinate(roomIndex, storedTiles[j + halfSize].X, storedTiles[j + halfSize].Y, -1), outDir.destinationCoord, 0);
-                        room.aimap.getAItile(sisterPortal.storedTiles[j + halfSize].X, sisterPortal.storedTiles[j + halfSize].Y).outgoingPaths.Add(inDir);
-                        //manage removal
-                        if (!(connectionsToRemove.Keys.Contains(room.aimap.getAItile(sisterPortal.storedTiles[j + halfSize].X, sisterPortal.storedTiles[j + halfSize].Y).outgoingPaths)))
+                        if (!(connectionsToRemove.Keys.Contains(room.aimap.getAItile(storedTiles[j].X, storedTiles[j].Y).outgoingPaths)))
                         {
-                            connectionsToRemove.Add(room.aimap.getAItile(sisterPortal.storedTiles[j + halfSize].X, sisterPortal.storedTiles[j + halfSize].Y).outgoingPaths, new MovementConnection[] { inDir });
+                            connectionsToRemove.Add(room.aimap.getAItile(storedTiles[j].X, storedTiles[j].Y).outgoingPaths, new MovementConnection[] { inDir });
                         }
                         else
                         {
-                            connectionsToRemove[room.aimap.getAItile(sisterPortal.storedTiles[j + halfSize].X, sisterPortal.storedTiles[j + halfSize].Y).outgoingPaths] = connectionsToRemove[room.aimap.getAItile(sisterPortal.storedTiles[j + halfSize].X, sisterPortal.storedTiles[j + halfSize].Y).outgoingPaths].Append(inDir).ToArray();
+                            connectionsToRemove[room.aimap.getAItile(storedTiles[j].X, storedTiles[j].Y).outgoingPaths] = connectionsToRemove[room.aimap.getAItile(storedTiles[j].X, storedTiles[j].Y).outgoingPaths].Append(inDir).ToArray();
+                        }
+                        //outdir to sisters outdir
+                        inDir = new MovementConnection(mC.type, new WorldCoordinate(roomIndex, storedTiles[j + halfSize].X, storedTiles[j + halfSize].Y, -1), outDir.destinationCoord, 0);
+                        sisterPortal.room.aimap.getAItile(sisterPortal.storedTiles[j + halfSize].X, sisterPortal.storedTiles[j + halfSize].Y).outgoingPaths.Add(inDir);
+                        //manage removal
+                        if (!(connectionsToRemove.Keys.Contains(sisterPortal.room.aimap.getAItile(sisterPortal.storedTiles[j + halfSize].X, sisterPortal.storedTiles[j + halfSize].Y).outgoingPaths)))
+                        {
+                            connectionsToRemove.Add(sisterPortal.room.aimap.getAItile(sisterPortal.storedTiles[j + halfSize].X, sisterPortal.storedTiles[j + halfSize].Y).outgoingPaths, new MovementConnection[] { inDir });
+                        }
+                        else
+                        {
+                            connectionsToRemove[sisterPortal.room.aimap.getAItile(sisterPortal.storedTiles[j + halfSize].X, sisterPortal.storedTiles[j + halfSize].Y).outgoingPaths] = connectionsToRemove[sisterPortal.room.aimap.getAItile(sisterPortal.storedTiles[j + halfSize].X, sisterPortal.storedTiles[j + halfSize].Y).outgoingPaths].Append(inDir).ToArray();
                         }
                         // One rerouted connection per back tile is enough; further matches are not
                         // processed.
@@ -1179,16 +1182,17 @@ namespace PortalGun
                     obj.bodyChunks[i].vel.y *= flipY;
                 }
 
-                // Weapon orientation and throw direction are only rotated.
+                // Weapon orientation and throw direction get the same rotation and flip.
                 if (obj is Weapon wep)
                 {
-                    wep.rotation = rotateVector(wep.rotation, rotate);
-                    wep.lastRotation = rotateVector(wep.lastRotation, rotate);
-                    Vector2 tempIntVector = rotateVector(wep.throwDir.ToVector2(), rotate);
+                    Vector2 flip = new Vector2(flipX, flipY);
+                    wep.rotation = rotateVector(wep.rotation, rotate) * flip;
+                    wep.lastRotation = rotateVector(wep.lastRotation, rotate) * flip;
+                    Vector2 tempIntVector = rotateVector(wep.throwDir.ToVector2(), rotate) * flip;
                     wep.throwDir = new IntVector2((int)tempIntVector.x, (int)tempIntVector.y);
                     if (wep.setRotation != null)
                     {
-                        wep.setRotation = rotateVector((Vector2)wep.setRotation, rotate);
+                        wep.setRotation = rotateVector((Vector2)wep.setRotation, rotate) * flip;
                     }
                 }
                 // Player body parts get the same offset mapping, so the drawn body does not trail
@@ -1414,7 +1418,7 @@ namespace PortalGun
             }
             if(cellsToRemove != null)
             {
-                for (int i = 0; i < cellsToRemove.Length; i++)
+                for (int i = 0; i < cellsToRemove.Count; i++)
                 {
                     Mod.cells.Remove(cellsToRemove[i]);
                 }

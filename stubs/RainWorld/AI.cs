@@ -1,6 +1,7 @@
 // Stand-in for Rain World's AI data: AImap, AItile, AImapper, MovementConnection, PathCost,
 // PathFinder, ArtificialIntelligence, PathfindingVisualizer and RoomRealizer. The data is real, the
-// algorithms are not stood in. The AImapper constructor carries the IL shape the mod's IL hook matches.
+// algorithms are not stood in beyond the mapper's one-tile passages. The AImapper constructor carries
+// the IL shape the mod's IL hook matches.
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using RWCustom;
@@ -47,8 +48,20 @@ public class AImapper
     }
 
     protected void FindAccessibilityOfCurrentTile() => map.map[x, y].acc = room.GetTile(x, y).Terrain == Room.Tile.TerrainType.Solid ? AItile.Accessibility.Solid : AItile.Accessibility.Air;
-    /// <summary>The game's passage and fall-risk searches are not stood in.</summary>
-    protected void FindPassagesOfCurrentTile() { }
+    /// <summary>A standard one-tile connection from the current tile to each accessible neighbour, in its outgoing and the neighbour's incoming paths; the game's other passages are not stood in.</summary>
+    protected void FindPassagesOfCurrentTile()
+    {
+        if (map.map[x, y].acc == AItile.Accessibility.Solid) return;
+        foreach (IntVector2 d in new[] { new IntVector2(1, 0), new IntVector2(-1, 0), new IntVector2(0, 1), new IntVector2(0, -1) })
+        {
+            int nx = x + d.x, ny = y + d.y;
+            if (nx < 0 || ny < 0 || nx >= room.TileWidth || ny >= room.TileHeight || map.map[nx, ny].acc == AItile.Accessibility.Solid) continue;
+            var passage = new MovementConnection(MovementConnection.MovementType.Standard, new WorldCoordinate(room.abstractRoom.index, x, y, -1), new WorldCoordinate(room.abstractRoom.index, nx, ny, -1), 1);
+            map.map[x, y].outgoingPaths.Add(passage);
+            map.map[nx, ny].incomingPaths.Add(passage);
+        }
+    }
+    /// <summary>The game's fall-risk search is not stood in.</summary>
     protected void FindFallRiskOfCurrentTile() { }
 }
 

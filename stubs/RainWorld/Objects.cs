@@ -261,8 +261,6 @@ public class GreenSparks
         {
             lastLastPos = lastPos;
             base.Update(eu);
-            lifeTime--;
-            if (lifeTime <= 0f) Destroy();
         }
     }
 }

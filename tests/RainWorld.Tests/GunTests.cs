@@ -155,12 +155,12 @@ public class GunTests
     public void PortalsRingThemselvesWithSparks()
     {
         var gun = OpenPair();
-        EngineLoop.Frames(12);
+        EngineLoop.Frames(60);
 
         foreach (var portal in gun.portals)
         {
             Assert.Equal(ModOptions.portalSize.Value * 5, portal.sparkHandle.sparks.Count);
-            Assert.All(portal.sparkHandle.sparks, s => Assert.True((s.pos - portal.firstChunk.pos).magnitude < 80f));
+            Assert.All(portal.sparkHandle.sparks, s => Assert.True((s.pos - portal.firstChunk.pos).magnitude < 80f && !s.slatedForDeletetion));
         }
     }
 }

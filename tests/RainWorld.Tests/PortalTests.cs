@@ -37,6 +37,28 @@ public class PortalTests
     }
 
     [Fact]
+    public void WeaponThroughAFlippedPairComesOutTurnedAndFlippedWithItsMotion()
+    {
+        Game.Start();
+        Game.Fire("DownArrow");
+        Game.Hold(10, "LeftArrow");
+        Game.Hold(1, "z");
+        Game.Fire("DownArrow");
+        var gun = Game.Gun;
+        Assert.Equal(new Vector2(0f, -10f), gun.portals[0].facing);
+        Assert.Equal(new Vector2(0f, -10f), gun.portals[1].facing);
+        var entry = gun.portals[1].firstChunk.pos;
+        var thrown = Thrown((int)(entry.x / 20f), 4, new Vector2(0f, -7f));
+        thrown.rotation = thrown.lastRotation = new Vector2(0.6f, -0.8f);
+        thrown.throwDir = new RWCustom.IntVector2(0, -1);
+
+        for (int i = 0; i < 20 && thrown.firstChunk.vel.y < 0f; i++) EngineLoop.Frame();
+        Near(new Vector2(0f, 7f), thrown.firstChunk.vel);
+        Near(new Vector2(0.6f, 0.8f), thrown.rotation);
+        Assert.Equal(new RWCustom.IntVector2(0, 1), thrown.throwDir);
+    }
+
+    [Fact]
     public void PlayerWalkingIntoAPortalWhoseSisterIsInAnotherRoomTakesWhatItCarriesThere()
     {
         Game.Start();
@@ -89,16 +111,31 @@ public class PortalTests
         Assert.All(copies, c => Assert.NotEqual(new Vector2(own.x, own.y), new Vector2(c.sprites[0].x, c.sprites[0].y)));
     }
 
-    [Fact]
-    public void CreaturesPathThroughALinkedPairAtNoCost()
+    // A creature of the room with a real AI and its own pathfinder.
+    static ArtificialIntelligence Creature(int x)
     {
-        Game.Start();
-        var world = Game.Current.world;
-        var creature = new AbstractCreature(world, Game.Tile(5, 3), Game.Current.GetNewID());
+        var creature = new AbstractCreature(Game.Current.world, Game.Tile(x, 3), Game.Current.GetNewID());
         var ai = new ArtificialIntelligence();
-        ai.pathFinder = new PathFinder(ai, world, creature);
+        ai.pathFinder = new PathFinder(ai, Game.Current.world, creature);
         creature.abstractAI = new AbstractCreatureAI { RealAI = ai };
         Game.Room.abstractRoom.AddEntity(creature);
+        return ai;
+    }
+
+    // Every AI tile of the room that holds a connection lies at or beside the tiles of the room's own portals.
+    static void ConnectedOnlyAround(Room room, params Portal[] portals)
+    {
+        for (int x = 0; x < room.TileWidth; x++)
+            for (int y = 0; y < room.TileHeight; y++)
+                if (room.aimap.getAItile(x, y).outgoingPaths.Count + room.aimap.getAItile(x, y).incomingPaths.Count > 0)
+                    Assert.Contains(portals.SelectMany(p => p.storedTiles), t => Mathf.Abs(t.X - x) + Mathf.Abs(t.Y - y) <= 1);
+    }
+
+    [Fact]
+    public void CreaturesPathThroughALinkedPairAtNoCostUntilItsPortalIsReplaced()
+    {
+        Game.Start();
+        var ais = new[] { Creature(5), Creature(7) };
         Game.Fire("RightArrow");
         Game.Hold(1, "z");
         Game.Fire("DownArrow");
@@ -106,11 +143,44 @@ public class PortalTests
         var wallTile = Game.Gun.portals[1].storedTiles[0];
         Assert.Equal(22, wallTile.X);   // in the wall, whose AI tiles are solid as the room loads
         Assert.Equal(AItile.Accessibility.Air, Game.Room.aimap.getAItile(wallTile.X, wallTile.Y).acc);
-        var cells = ai.pathFinder.CurrentRoomCells;
+        var cells = ais[0].pathFinder.CurrentRoomCells;
         var into = cells[wallTile.X, wallTile.Y];
         Assert.True(into.reachable);
         var step = new MovementConnection(MovementConnection.MovementType.Standard, Game.Tile(wallTile.X - 1, wallTile.Y), into.worldCoordinate, 1);
-        Assert.Equal(0f, ai.pathFinder.CheckConnectionCost(cells[wallTile.X - 1, wallTile.Y], into, step, false).resistance);
-        Assert.Equal(1f, ai.pathFinder.CheckConnectionCost(cells[wallTile.X - 2, wallTile.Y], cells[wallTile.X - 1, wallTile.Y], step, false).resistance);
+        Assert.Equal(0f, ais[0].pathFinder.CheckConnectionCost(cells[wallTile.X - 1, wallTile.Y], into, step, false).resistance);
+        Assert.Equal(1f, ais[0].pathFinder.CheckConnectionCost(cells[wallTile.X - 2, wallTile.Y], cells[wallTile.X - 1, wallTile.Y], step, false).resistance);
+        Assert.Contains(Game.Room.aimap.getAItile(wallTile.X - 1, wallTile.Y).outgoingPaths, c => c.destinationCoord.x == wallTile.X);
+
+        // The floor portal is shot again further left: none of its old cells or connections stay.
+        var floor = Game.Gun.portals[0];
+        var oldCells = ais.SelectMany(ai => floor.storedTiles.Take(floor.size).Select(t => ai.pathFinder.CurrentRoomCells[t.X, t.Y])).ToList();
+        Assert.All(oldCells, c => Assert.Contains(c, Mod.cells));
+        Game.Hold(10, "LeftArrow");
+        Game.Fire("DownArrow");
+        Assert.True(floor.slatedForDeletetion);
+        Assert.DoesNotContain(Mod.cells, c => oldCells.Contains(c));
+        // Its old wall tiles keep only what the mapper found there, each connection ending at the tile it came into.
+        foreach (var t in floor.storedTiles.Take(floor.size))
+            Assert.All(Game.Room.aimap.getAItile(t.X, t.Y).incomingPaths, c => Assert.True(c.destinationCoord.x == t.X && c.destinationCoord.y == t.Y));
+    }
+
+    [Fact]
+    public void APairAcrossTwoRoomsEditsOnlyEachRoomsOwnMap()
+    {
+        Game.Start();
+        Game.Fire("RightArrow");
+        var other = Game.AddRoom("OTHER");
+        var far = new AbstractPortal(Game.Current.world, PortalFisob.Portal, null, new WorldCoordinate(other.abstractRoom.index, 10, 2, -1), Game.Current.GetNewID(), Color.green, Vector2.zero, Vector2.zero, false) { perpMode = "left" };
+        other.abstractRoom.AddEntity(far);
+        far.RealizeInRoom();
+        var near = Game.Gun.portals[1];
+        var farPortal = (Portal)far.realizedObject;
+        PortalGun.PortalGun.LinkSister(farPortal, near);
+
+        ConnectedOnlyAround(Game.Room, near);
+        ConnectedOnlyAround(other, farPortal);
+        // The near portal's way in reaches on from the far portal's air tile, in the far room's map.
+        var farAir = farPortal.storedTiles[farPortal.size];
+        Assert.Contains(other.aimap.getAItile(farAir.X, farAir.Y).outgoingPaths, c => c.startCoord.x == near.storedTiles[near.size].X);
     }
 }
