@@ -7,12 +7,16 @@ public class Projectile_Boomerang : Projectile
 
     public void StartReturn() => returning = true;
 
+    protected override void FixedUpdate()
+    {
+        ReturnUpdate();
+        base.FixedUpdate();
+    }
+
+    // On its way back it heads for the player.
     public void ReturnUpdate()
     {
         if (!returning || ENT_Player.playerObject == null) return;
-        Transform t = transform;
-        Vector3 to = ENT_Player.playerObject.transform.position - t.position;
-        t.rotation = Quaternion.LookRotation(to);
-        t.position += t.forward * Mathf.Min(to.magnitude, 20f * Time.deltaTime);
+        Vel = (ENT_Player.playerObject.transform.position - transform.position).normalized * 20f;
     }
 }

@@ -226,9 +226,13 @@ public class ENT_Player : GameEntity
 
     public void Teleport(Vector3 pos) => Teleport(pos, transform.rotation, true);
 
+    // Lets go of the holds and takes the camera along to the new eye point.
     public override void Teleport(Vector3 pos, Quaternion rot, bool keepVelocity)
     {
+        DropHang(0f, 1f, false, "teleport", false);
+        if (camRoot != null && eyeOffset == null) eyeOffset = transform.InverseTransformPoint(camRoot.position);
         transform.SetPositionAndRotation(pos, rot);
+        if (camRoot != null) camRoot.position = previousFixedCameraPosition = currentFixedCameraPosition = transform.TransformPoint(eyeOffset.Value);
         yaw = rot.eulerAngles.y;
         if (!keepVelocity) vel = Vector3.zero;
         falling = false;

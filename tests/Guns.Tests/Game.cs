@@ -33,7 +33,7 @@ namespace Guns.Tests
 
         internal static bool Logged(string part) => BepInEx.Logging.ManualLogSource.Captured.Any(l => l.Contains(part));
 
-        // The player moved there, the camera following on the next frame.
+        // The player moved there, the camera with it, and a frame run.
         internal static void Put(Vector3 at)
         {
             Player.Teleport(at, Player.transform.rotation, false);

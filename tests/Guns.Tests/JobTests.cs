@@ -321,14 +321,16 @@ namespace Guns.Tests
             Assert.Same(hold.GetComponent<CL_Handhold>(), grip.real);
             Assert.True((grip.transform.position - PortalMath.Through(yellow, blue, hold.transform.position)).magnitude < 1e-3f);
 
-            Game.Put(new Vector3(0f, 1f, 4.8f));                      // into the doorway, still holding...
-            Game.Put(new Vector3(0f, 1f, 5.9f));                      // ...and through: the real hold is in reach again
-            Assert.True(p.transform.position.z < -4f);
+            // The hang pulls the player through: beyond yellow they stay, holding the real hold.
+            bool through = false;
+            for (int i = 0; i < 90; i++)
+            {
+                EngineLoop.Frame();
+                Assert.False(through && p.transform.position.z > 0f, "pulled back out of blue");
+                through = p.transform.position.z < -4f;
+            }
+            Assert.True(through);
             Assert.Same(hold.GetComponent<CL_Handhold>(), p.hands[0].handhold);
-            Game.Put(new Vector3(0f, 1f, -4.8f));                     // and back: the real hold is seen through again
-            Game.Put(new Vector3(0f, 1f, -5.9f));
-            Assert.True(p.transform.position.z > 4f);
-            Assert.Same(hold.GetComponent<CL_Handhold>(), p.hands[0].handhold.GetComponent<PortalHold>().real);
 
             // The rim ledges are holds too.
             p.hands[0].DropHand(false);

@@ -28,29 +28,31 @@ namespace PortalGun.Tests.Through
             EngineLoop.Frame();
         }
 
-        [Fact]
-        public void RebarFliesThroughAndWhenRecalledComesBackThroughThePortals()
+        [Theory]
+        [InlineData(typeof(Projectile_ReturnRebar))]
+        [InlineData(typeof(Projectile_Boomerang))]
+        public void RebarAndBoomerangFlyThroughAndWhenRecalledComeBackThroughThePortals(System.Type type)
         {
             Set("Weapons", "DebugLog", true);
             OpenPair();
             GameObject rebar = Make("Rebar", Vector3.zero);
             rebar.SetActive(false);
-            rebar.AddComponent<Projectile_ReturnRebar>().returnRotate = 50f;
+            if (rebar.AddComponent(type) is Projectile_ReturnRebar r) r.returnRotate = 50f;
             var gun = Hold<HandItem_Shoot>("Item_Rebar");
             gun.projectilePrefab = rebar;
             gun.projectileSpeed = 10f;
 
             EngineLoop.Press("Mouse0");                                          // shot straight at A
             EngineLoop.Frame();
-            Projectile_ReturnRebar shot = Object.FindObjectsByType<Projectile_ReturnRebar>(FindObjectsSortMode.None).Single();
+            Projectile shot = Object.FindObjectsByType<Projectile>(FindObjectsSortMode.None).Single(p => p.GetType() == type);
             Made(shot.gameObject);
             Assert.True(Until(() => shot.transform.position.x > 1f, 80));       // out of B, across the room
-            Assert.True(Logged("Projectile transit Projectile_ReturnRebar A->B"));
+            Assert.True(Logged($"Projectile transit {type.Name} A->B"));
             Assert.True(shot.transform.forward.x > 0.99f);
 
-            AccessTools.Method(typeof(Projectile_ReturnRebar), "StartReturn").Invoke(shot, null);
+            AccessTools.Method(type, "StartReturn").Invoke(shot, null);
             // Back into B and out of A to the player, not straight at the player.
-            Assert.True(Until(() => Logged("Projectile transit Projectile_ReturnRebar B->A"), 80));
+            Assert.True(Until(() => Logged($"Projectile transit {type.Name} B->A"), 80));
             Assert.True(shot.transform.forward.z < -0.99f, "heading " + shot.transform.forward);
             Assert.True(Until(() => Vector3.Distance(shot.transform.position, Player.transform.position) < 0.5f, 80));
         }

@@ -133,12 +133,11 @@ namespace PortalGun.Tests.Transit
             Assert.True(Vector3.Distance(hand.handPosition, new Vector3(5.75f, 1.9f, 0.75f)) < 0.1f, hand.handPosition.ToString());
             Assert.True(Vector3.Distance(player.hands[1].handPosition, new Vector3(4.6f, 1.7f, 0f)) < 0.1f, player.hands[1].handPosition.ToString());
 
-            // With KeepGrip turned off once hanging the hand is left on the ledge itself, across the room behind A.
+            // With KeepGrip turned off once hanging the transit lets go of both holds, as the game's teleport does.
             player = TransitGame.Start();
             TransitGame.Setting<bool>("Transit", "GripPullClamp").Value = false;
             Assert.True(ClimbThroughHanging(player, out hand, false));
-            EngineLoop.Frame();
-            Assert.True(Vector3.Distance(hand.handPosition, new Vector3(0.75f, 1.9f, 5.25f)) < 0.1f, hand.handPosition.ToString());
+            Assert.False(player.IsHanging());
         }
 
         // The grapple gun in the left hand, its hook a prefab as the game keeps it, fired at portal A with portal B

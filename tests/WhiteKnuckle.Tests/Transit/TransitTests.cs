@@ -29,6 +29,9 @@ namespace PortalGun.Tests.Transit
             Assert.True(Vector3.Dot(TransitGame.Velocity, Vector3.left) > 5f);
             EngineLoop.Frame();
             Assert.True(player.transform.position.x < at.x - 0.05f);
+            // Backing straight into the exit portal at once takes the player back through it.
+            Assert.True(TransitGame.WalkUntilTransit(40, "S"));
+            Assert.True(TransitGame.Logged("Transit B->A"));
         }
 
         [Fact]
