@@ -125,7 +125,8 @@ namespace PortalGun
             {
                 return true;
             }
-            Vector3 target = Spot(ts[ts.Count - 1]) - Vector3.up;   // one unit below the spot, as in the trip back
+            // One unit below the spot, as in the trip back.
+            Vector3 target = Spot(ts[ts.Count - 1]) - Vector3.up;
             Vector3 from = p.GetControllerPosition();
             Vector3 path = target - p.transform.position;
             // Triggers are left out of the sweep, and the global flag is put back right after.

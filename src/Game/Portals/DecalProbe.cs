@@ -78,8 +78,8 @@ internal static class DecalProbe
                 {
                     continue;
                 }
-                // Don't log our own clones or the player.
-                if (r.GetComponentInParent<PortalView>() != null || r.GetComponentInParent<ENT_Player>() != null || r.gameObject.name.StartsWith("PortalGun"))
+                // Don't log our own clones, our shot or the player.
+                if (r.GetComponentInParent<PortalView>() != null || r.GetComponentInParent<PortalShot>() != null || r.GetComponentInParent<ENT_Player>() != null || r.gameObject.name.StartsWith("PortalGun"))
                 {
                     continue;
                 }

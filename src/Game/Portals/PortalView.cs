@@ -256,7 +256,8 @@ namespace PortalGun.Game.Portals
                 if (!mr.bounds.Intersects(band)) continue;
                 if (mr.GetComponentInParent<PortalView>() != null
                     || mr.GetComponentInParent<ENT_Player>() != null
-                    || mr.GetComponentInParent<CL_Prop>() != null)
+                    || mr.GetComponentInParent<CL_Prop>() != null
+                    || mr.GetComponentInParent<PortalShot>() != null)
                     continue;
                 var rb = mr.GetComponentInParent<Rigidbody>();
                 if (rb != null && !rb.isKinematic) continue;

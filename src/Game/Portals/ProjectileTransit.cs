@@ -188,7 +188,7 @@ internal static class ProjectileTransit
         if (!PortalPairCache.Both)
             return false;
         // The opening's plane is widened by the radius plus 0.05; a radius of 0.1 accepts hits up
-        // to 0.15 from the plane. alongTol 0 keeps the in-plane extent exact.
+        // to 0.15 from the plane. inset 0 keeps the in-plane extent exact.
         float planeTol = radius + PlaneSlack;
         return InHost(c, hit.point, PortalPairCache.ViewA, PortalPairCache.FrameA, PortalPairCache.SizeA, planeTol)
             || InHost(c, hit.point, PortalPairCache.ViewB, PortalPairCache.FrameB, PortalPairCache.SizeB, planeTol);

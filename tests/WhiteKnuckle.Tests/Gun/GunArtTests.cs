@@ -1,3 +1,5 @@
+using System.Globalization;
+using System.IO;
 using System.Linq;
 using PortalGun.Game.Portals;
 using UnityEngine;
@@ -39,9 +41,19 @@ namespace PortalGun.Tests.Gun
             EngineLoop.Frames(60);
             Assert.Equal(rest.ToString("F3"), sprite.transform.localPosition.ToString("F3"));
 
-            EngineLoop.Press("F11");
-            EngineLoop.Frame();
-            Assert.True(GunGame.Logged("config reloaded"));
+            // A value changed in the config file applies on the reload key.
+            GunGame.Plugin.Config.Save();
+            string path = GunGame.Plugin.Config.ConfigFilePath;
+            File.WriteAllText(path, File.ReadAllText(path).Replace("HandSpriteScale = 1.4", "HandSpriteScale = 2.8"));
+            Vector3 scale = sprite.transform.localScale;
+            try
+            {
+                EngineLoop.Press("F11");
+                EngineLoop.Frame();
+                Assert.True(GunGame.Logged("config reloaded"));
+                Assert.Equal((scale * 2f).ToString("F3"), sprite.transform.localScale.ToString("F3"));
+            }
+            finally { Directory.Delete(Path.GetDirectoryName(path), true); }
         }
 
         [Fact]
@@ -51,7 +63,17 @@ namespace PortalGun.Tests.Gun
             GameObject gun = CL_AssetManager.GetItemObjectPrefab("Item_PortalGun").gameObject;
 
             Mesh mesh = gun.GetComponentsInChildren<MeshFilter>(true).Select(f => f.sharedMesh).Single(m => m != null && m.name == "PortalGun_WorldModel");
-            Assert.True(mesh.vertexCount > 0);
+            // The embedded OBJ's corners, turned and scaled as one so the longest side is the length the code
+            // sets (0.35 m: the stand-in has no hammer to measure).
+            string[] obj = new StreamReader(typeof(Plugin).Assembly.GetManifestResourceStream("PortalGun.Art.gun_model.obj")).ReadToEnd().Split('\n');
+            Vector3[] v = obj.Where(l => l.StartsWith("v ")).Select(l => l.Split(' ').Skip(1).Select(x => float.Parse(x, CultureInfo.InvariantCulture)).ToArray()).Select(p => new Vector3(p[0], p[1], p[2])).ToArray();
+            Vector3[] corners = obj.Where(l => l.StartsWith("f ")).SelectMany(l => l.Split(' ').Skip(1)).Select(i => v[int.Parse(i) - 1]).ToArray();
+            Vector3[] mv = mesh.vertices;
+            Assert.Equal(corners.Length, mv.Length);
+            float k = (mv[1] - mv[0]).magnitude / (corners[1] - corners[0]).magnitude;
+            for (int i = 0; i < mv.Length; i++)
+                for (int j = 0; j < i; j++) Assert.Equal(k * (corners[i] - corners[j]).magnitude, (mv[i] - mv[j]).magnitude, 4);
+            Assert.Equal(0.35f, Mathf.Max(mesh.bounds.size.x, Mathf.Max(mesh.bounds.size.y, mesh.bounds.size.z)), 3);
             // The donor's box collider gives way to convex pieces along the gun.
             Assert.Empty(gun.GetComponentsInChildren<BoxCollider>(true));
             Assert.NotEmpty(gun.GetComponentsInChildren<MeshCollider>(true));

@@ -28,6 +28,8 @@ namespace PortalGun.Tests.Gun
             {
                 EngineLoop.Reset();
                 ManualLogSource.Captured.Clear();
+                // The config stays in memory until a test writes this file.
+                BepInEx.Paths.ConfigPath = System.IO.Path.Combine(System.IO.Path.GetTempPath(), System.IO.Path.GetRandomFileName());
                 _plugin = new GameObject("BepInEx_Manager").AddComponent<Plugin>();
                 StartLog.AddRange(ManualLogSource.Captured);
                 EngineLoop.Frames(5);               // the game's items load after the plug-ins: registration waits

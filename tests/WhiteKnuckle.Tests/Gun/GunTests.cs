@@ -47,6 +47,8 @@ namespace PortalGun.Tests.Gun
             GunGame.Setting<bool>("Debug", "EnableGiveKey").Value = false;
             try
             {
+                // A frame without F9 releases it, so the next press is a new one.
+                EngineLoop.Frame();
                 EngineLoop.Press("F9");
                 EngineLoop.Frame();
                 Assert.Single(Inventory.instance.items);

@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
+using System.Text.RegularExpressions;
 using BepInEx.Logging;
 using HarmonyLib;
 using UnityEngine;
@@ -27,6 +28,15 @@ namespace PortalGun.Tests.Mod
             var plugin = GunGame.Plugin;
 
             Assert.DoesNotContain(GunGame.StartLog, l => l.Contains("install failed"));
+            // Each transpiler found what it looks for: no warning (one that finds nothing warns), and every logged
+            // match count equals its "(expected N)".
+            Assert.DoesNotContain(GunGame.StartLog, l => l.StartsWith("[Warning"));
+            foreach (string line in GunGame.StartLog.Where(l => l.Contains("(expected ")))
+            {
+                string[] parts = Regex.Split(line, @"\(expected ([^)]*)\)");
+                for (int i = 1; i < parts.Length; i += 2)
+                    Assert.True(Numbers(parts[i]).SequenceEqual(Numbers(parts[i - 1])), line);
+            }
             var owners = new HashSet<string>();
             foreach (var m in Harmony.GetAllPatchedMethods())
             {
@@ -38,5 +48,7 @@ namespace PortalGun.Tests.Mod
             // MovingSurfaces patches nothing; its Install binds its settings.
             Assert.True(plugin.Config.ContainsKey(new BepInEx.Configuration.ConfigDefinition("Placement", "RejectMovingSurfaces")));
         }
+
+        private static IEnumerable<string> Numbers(string text) => Regex.Matches(text, @"\b\d+\b").Select(m => m.Value);
     }
 }

@@ -1,4 +1,6 @@
+using System.Collections.Generic;
 using System.Linq;
+using HarmonyLib;
 using PortalGun.Game.Portals;
 using UnityEngine;
 using Xunit;
@@ -50,8 +52,28 @@ namespace PortalGun.Tests.Through
         static int Slices()
         {
             Graphics.Calls.Clear();
+            Drawn.Clear();
             EngineLoop.Frame();
             return Graphics.Calls.Count(c => c == "RenderMesh PropCloneSlice");
+        }
+
+        // The vertices of each half drawn, where it is drawn.
+        static readonly List<Vector3[]> Drawn = new List<Vector3[]>();
+        static void Draw(Mesh mesh, Matrix4x4 objectToWorld)
+        {
+            if (mesh.name == "PropCloneSlice") Drawn.Add(mesh.vertices.Select(objectToWorld.MultiplyPoint3x4).ToArray());
+        }
+        static PropTests() => new Harmony("PropTests").Patch(AccessTools.Method(typeof(Graphics), "RenderMesh"), new HarmonyMethod(typeof(PropTests), nameof(Draw)));
+
+        // A frame with two halves, one just in front of each portal (the part through A comes out of B).
+        static void Halves()
+        {
+            Assert.True(Until(() => Slices() == 2, 10));
+            foreach (PortalId id in new[] { PortalId.A, PortalId.B })
+            {
+                PortalManager.TryGet(id, out var frame, out _, out _);
+                Assert.Single(Drawn, h => h.All(v => Vector3.Dot(v - NumericsConvert.ToU(frame.Position), NumericsConvert.ToU(frame.Forward)) is > -0.02f and < 0.5f));
+            }
         }
 
         [Fact]
@@ -62,7 +84,7 @@ namespace PortalGun.Tests.Through
             Rigidbody crate = Crate(new Vector3(0.3f, 0.5f, 4.5f), new Vector3(0f, 0f, 2f));
             var crateLook = crate.GetComponent<MeshRenderer>();
             Assert.True(Until(() => crateLook.forceRenderingOff, 30));       // the whole crate is hidden...
-            Assert.Contains(2, Enumerable.Range(0, 10).Select(_ => Slices()).ToList());   // ...and drawn as its two halves
+            Halves();   // ...and drawn as its two halves
             Set("Props", "StraddleCopy", false);
             Assert.Equal(0, Slices());
             Assert.False(crateLook.forceRenderingOff);
@@ -75,7 +97,7 @@ namespace PortalGun.Tests.Through
             roach.AddComponent<DEN_Roach>().target = Make("Bait", new Vector3(-0.3f, 0.3f, 9f)).transform;
             var roachLook = shell.GetComponent<MeshRenderer>();
             Assert.True(Until(() => roachLook.forceRenderingOff, 40));
-            Assert.Contains(2, Enumerable.Range(0, 5).Select(_ => Slices()).ToList());
+            Halves();
             Set("Entities", "StraddleCopy", false);
             Assert.Equal(0, Slices());
             Assert.False(roachLook.forceRenderingOff);
