@@ -1,4 +1,4 @@
-// Stand-in for BepInEx 5 (BepInEx.dll): the plugin attributes, BaseUnityPlugin with Logger and Config,
+// Stand-in for BepInEx 5 (BepInEx.dll): the plugin attribute (BepInPlugin), BaseUnityPlugin with Logger and Config,
 // Paths, and Bootstrap.Chainloader.ManagerObject. The loader itself is the host's part.
 using System;
 using System.IO;
@@ -22,27 +22,9 @@ namespace BepInEx
         internal static BepInPlugin FromType(Type t) => (BepInPlugin)GetCustomAttribute(t, typeof(BepInPlugin));
     }
 
-    [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
-    public class BepInDependency : Attribute
-    {
-        [Flags] public enum DependencyFlags { HardDependency = 1, SoftDependency = 2 }
-        public string DependencyGUID { get; protected set; }
-        public DependencyFlags Flags { get; protected set; }
-        public BepInDependency(string DependencyGUID, DependencyFlags Flags = DependencyFlags.HardDependency) { this.DependencyGUID = DependencyGUID; this.Flags = Flags; }
-        public BepInDependency(string guid, string version) { DependencyGUID = guid; Flags = DependencyFlags.HardDependency; }
-    }
-
-    [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
-    public class BepInProcess : Attribute { public string ProcessName { get; protected set; } public BepInProcess(string ProcessName) { this.ProcessName = ProcessName; } }
-
-    [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
-    public class BepInIncompatibility : Attribute { public string IncompatibilityGUID { get; protected set; } public BepInIncompatibility(string IncompatibilityGUID) { this.IncompatibilityGUID = IncompatibilityGUID; } }
-
     public class PluginInfo
     {
         public BepInPlugin Metadata { get; internal set; }
-        public BaseUnityPlugin Instance { get; internal set; }
-        public string Location { get; internal set; }
         public override string ToString() => Metadata?.Name + " " + Metadata?.Version;
     }
 
@@ -52,7 +34,7 @@ namespace BepInEx
         {
             var meta = BepInPlugin.FromType(GetType());
             if (meta == null) throw new InvalidOperationException("Plugin " + GetType().FullName + " has no [BepInPlugin] attribute.");
-            Info = new PluginInfo { Metadata = meta, Instance = this, Location = GetType().Assembly.Location };
+            Info = new PluginInfo { Metadata = meta };
             Logger = Logging.Logger.CreateLogSource(meta.Name);
             Config = new ConfigFile(Paths.ConfigPath == null ? null : Path.Combine(Paths.ConfigPath, meta.GUID + ".cfg"), false, meta);
             Bootstrap.Chainloader.PluginInfos[meta.GUID] = Info;
@@ -66,8 +48,6 @@ namespace BepInEx
     {
         /// <summary>Folder of the .cfg files. Null (the stand-in's default) keeps every config in memory only.</summary>
         public static string ConfigPath { get; set; }
-        public static string ExecutablePath { get; set; } = Path.Combine(Path.GetTempPath(), "Game.exe");
-        public static string ProcessName => Path.GetFileNameWithoutExtension(ExecutablePath);
     }
 }
 

@@ -26,17 +26,14 @@ namespace BepInEx.Configuration
     {
         public string Description { get; }
         public AcceptableValueBase AcceptableValues { get; }
-        public object[] Tags { get; }
-        public ConfigDescription(string description, AcceptableValueBase acceptableValues = null, params object[] tags) { Description = description ?? ""; AcceptableValues = acceptableValues; Tags = tags ?? new object[0]; }
+        public ConfigDescription(string description, AcceptableValueBase acceptableValues = null, params object[] tags) { Description = description ?? ""; AcceptableValues = acceptableValues; }
         public static ConfigDescription Empty { get; } = new ConfigDescription("");
     }
 
     public abstract class AcceptableValueBase
     {
-        protected AcceptableValueBase(Type valueType) { ValueType = valueType; }
-        public Type ValueType { get; }
+        protected AcceptableValueBase(Type valueType) { }
         public abstract object Clamp(object value);
-        public abstract bool IsValid(object value);
         public abstract string ToDescriptionString();
     }
 
@@ -50,27 +47,12 @@ namespace BepInEx.Configuration
             MinValue = minValue; MaxValue = maxValue;
         }
         public override object Clamp(object value) => MinValue.CompareTo(value) > 0 ? MinValue : MaxValue.CompareTo(value) < 0 ? MaxValue : value;
-        public override bool IsValid(object value) => MinValue.CompareTo(value) <= 0 && MaxValue.CompareTo(value) >= 0;
         public override string ToDescriptionString() => "# Acceptable value range: From " + MinValue + " to " + MaxValue;
-    }
-
-    public class AcceptableValueList<T> : AcceptableValueBase where T : IEquatable<T>
-    {
-        public virtual T[] AcceptableValues { get; }
-        public AcceptableValueList(params T[] acceptableValues) : base(typeof(T))
-        {
-            if (acceptableValues == null || acceptableValues.Length == 0) throw new ArgumentException("At least one acceptable value is needed", nameof(acceptableValues));
-            AcceptableValues = acceptableValues;
-        }
-        public override object Clamp(object value) => IsValid(value) ? value : AcceptableValues[0];
-        public override bool IsValid(object value) => value is T v && AcceptableValues.Any(x => x.Equals(v));
-        public override string ToDescriptionString() => "# Acceptable values: " + string.Join(", ", AcceptableValues.Select(x => x.ToString()).ToArray());
     }
 
     public sealed class SettingChangedEventArgs : EventArgs
     {
-        public SettingChangedEventArgs(ConfigEntryBase changedSetting) { ChangedSetting = changedSetting; }
-        public ConfigEntryBase ChangedSetting { get; }
+        public SettingChangedEventArgs(ConfigEntryBase changedSetting) { }
     }
 
     public abstract class ConfigEntryBase
@@ -126,7 +108,6 @@ namespace BepInEx.Configuration
         public string ConfigFilePath { get; }
         public bool SaveOnConfigSet { get; set; } = true;
         public BepInPlugin OwnerMetadata { get; }
-        public event EventHandler ConfigReloaded;
         public event EventHandler<SettingChangedEventArgs> SettingChanged;
 
         /// <summary>A null or missing path keeps the config in memory; an existing file is read, and Save writes it.</summary>
@@ -149,14 +130,6 @@ namespace BepInEx.Configuration
             if (SaveOnConfigSet && ConfigFilePath != null && File.Exists(ConfigFilePath)) Save();
             return entry;
         }
-        public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue) => Bind(section, key, defaultValue, (ConfigDescription)null);
-
-        public bool TryGetEntry<T>(ConfigDefinition configDefinition, out ConfigEntry<T> entry)
-        {
-            if (m_Entries.TryGetValue(configDefinition, out var e) && e is ConfigEntry<T> t) { entry = t; return true; }
-            entry = null; return false;
-        }
-        public bool TryGetEntry<T>(string section, string key, out ConfigEntry<T> entry) => TryGetEntry(new ConfigDefinition(section, key), out entry);
 
         internal void OnSettingChanged(object sender, ConfigEntryBase changedEntry)
         {
@@ -167,7 +140,7 @@ namespace BepInEx.Configuration
 
         public void Reload()
         {
-            if (ConfigFilePath == null || !File.Exists(ConfigFilePath)) { ConfigReloaded?.Invoke(this, EventArgs.Empty); return; }
+            if (ConfigFilePath == null || !File.Exists(ConfigFilePath)) { return; }
             string section = "";
             foreach (var rawLine in File.ReadAllLines(ConfigFilePath))
             {
@@ -178,7 +151,6 @@ namespace BepInEx.Configuration
                 var def = new ConfigDefinition(section, line.Substring(0, eq).Trim()); var val = line.Substring(eq + 1).Trim();
                 if (m_Entries.TryGetValue(def, out var e)) e.SetSerializedValue(val); else m_Orphans[def] = val;
             }
-            ConfigReloaded?.Invoke(this, EventArgs.Empty);
         }
 
         public void Save()

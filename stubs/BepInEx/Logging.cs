@@ -8,19 +8,8 @@ namespace BepInEx.Logging
     [Flags]
     public enum LogLevel { None = 0, Fatal = 1, Error = 2, Warning = 4, Message = 8, Info = 16, Debug = 32, All = 63 }
 
-    public class LogEventArgs : EventArgs
-    {
-        public object Data { get; }
-        public LogLevel Level { get; }
-        public ILogSource Source { get; }
-        public LogEventArgs(object data, LogLevel level, ILogSource source) { Data = data; Level = level; Source = source; }
-        public override string ToString() => $"[{Level,-7}:{Source.SourceName,10}] {Data}";
-    }
-
     public interface ILogSource : IDisposable
     {
-        string SourceName { get; }
-        event EventHandler<LogEventArgs> LogEvent;
     }
 
     public class ManualLogSource : ILogSource
@@ -29,14 +18,12 @@ namespace BepInEx.Logging
         public static readonly List<string> Captured = new List<string>();
         static readonly object s_Lock = new object();
         public string SourceName { get; }
-        public event EventHandler<LogEventArgs> LogEvent;
         public ManualLogSource(string sourceName) { SourceName = sourceName; }
         public void Log(LogLevel level, object data)
         {
             string name = level == LogLevel.None ? "None" : level.ToString();
             string line = "[" + name + ":" + SourceName + "] " + data;
             lock (s_Lock) { Captured.Add(line); Console.WriteLine(line); }
-            LogEvent?.Invoke(this, new LogEventArgs(data, level, this));
         }
         public void LogError(object data) => Log(LogLevel.Error, data);
         public void LogWarning(object data) => Log(LogLevel.Warning, data);

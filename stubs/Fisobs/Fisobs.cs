@@ -25,8 +25,7 @@ namespace Fisobs.Core
         public readonly string Type;
         public readonly EntityID ID;
         public readonly WorldCoordinate Pos;
-        public readonly string CustomData;
-        public EntitySaveData(string type, EntityID id, WorldCoordinate pos, string customData) { Type = type; ID = id; Pos = pos; CustomData = customData; }
+        public EntitySaveData(string type, EntityID id, WorldCoordinate pos, string customData) { Type = type; ID = id; Pos = pos; }
 
         public static EntitySaveData? FromString(string objString)
         {
@@ -78,15 +77,13 @@ namespace Fisobs.Sandbox
     public sealed class SandboxUnlock
     {
         public MultiplayerUnlocks.SandboxUnlockID Type;
-        public MultiplayerUnlocks.SandboxUnlockID Parent;
         public int Data;
-        public SandboxUnlock(MultiplayerUnlocks.SandboxUnlockID type, MultiplayerUnlocks.SandboxUnlockID parent, int data) { Type = type; Parent = parent; Data = data; }
+        public SandboxUnlock(MultiplayerUnlocks.SandboxUnlockID type, MultiplayerUnlocks.SandboxUnlockID parent, int data) { Type = type; Data = data; }
     }
 
     public readonly struct SandboxPerformanceCost
     {
-        public readonly float Linear, Exponential;
-        public SandboxPerformanceCost(float linear, float exponential) { Linear = linear; Exponential = exponential; }
+        public SandboxPerformanceCost(float linear, float exponential) { }
     }
 }
 

@@ -29,8 +29,6 @@ public class AImap
                 map[x, y] = new AItile(room.GetTile(x, y).Terrain == Room.Tile.TerrainType.Solid ? AItile.Accessibility.Solid : AItile.Accessibility.Air);
     }
     public AItile getAItile(int x, int y) => map[x, y];
-    public AItile getAItile(IntVector2 pos) => getAItile(pos.x, pos.y);
-    public AItile getAItile(WorldCoordinate pos) => getAItile(pos.x, pos.y);
 }
 
 public class AImapper
@@ -81,8 +79,7 @@ public struct PathCost
 {
     public enum Legality { Allowed, Unwanted, IllegalConnection, IllegalTile, SolidTile, Unallowed }
     public float resistance;
-    public Legality legality;
-    public PathCost(float resistance, Legality legality) { this.resistance = resistance; this.legality = legality; }
+    public PathCost(float resistance, Legality legality) { this.resistance = resistance; }
 }
 
 public class ArtificialIntelligence

@@ -18,8 +18,8 @@ namespace RWCustom
 
     public struct IntRect
     {
-        public int left, bottom, right, top;
-        public IntRect(int left, int bottom, int right, int top) { this.left = left; this.bottom = bottom; this.right = right; this.top = top; }
+        public int left, bottom, right;
+        public IntRect(int left, int bottom, int right, int top) { this.left = left; this.bottom = bottom; this.right = right; }
     }
 
     public static class Custom

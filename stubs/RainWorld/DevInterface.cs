@@ -51,18 +51,15 @@ namespace DevInterface
     public class Panel : PositionedDevUINode
     {
         public Vector2 size;
-        public string title;
-        public Panel(DevUI owner, string IDstring, DevUINode parentNode, Vector2 pos, Vector2 size, string title) : base(owner, IDstring, parentNode, pos) { this.size = size; this.title = title; }
+        public Panel(DevUI owner, string IDstring, DevUINode parentNode, Vector2 pos, Vector2 size, string title) : base(owner, IDstring, parentNode, pos) { this.size = size; }
     }
 
     public class Slider : PositionedDevUINode
     {
-        public string title, NumberText;
-        public bool inheritButton;
-        public float titleWidth, nubPos;
+        public string NumberText;
+        public float nubPos;
         public Slider(DevUI owner, string IDstring, DevUINode parentNode, Vector2 pos, string title, bool inheritButton, float titleWidth) : base(owner, IDstring, parentNode, pos)
         {
-            this.title = title; this.inheritButton = inheritButton; this.titleWidth = titleWidth;
         }
         public void RefreshNubPos(float nubPos) => this.nubPos = nubPos;
         public virtual void NubDragged(float nubPos) { }

@@ -64,16 +64,13 @@ public class FNode
 
 public class FContainer : FNode
 {
-    public List<FNode> children = new List<FNode>();
     public void AddChild(FNode node)
     {
         node.RemoveFromContainer();
-        children.Add(node);
         node.container = this;
     }
     public void RemoveChild(FNode node)
     {
-        children.Remove(node);
         node.container = null;
     }
 }
@@ -104,8 +101,7 @@ public class RoomPalette
 
 public class VirtualMicrophone
 {
-    public bool quiet;
-    public void AllQuiet() => quiet = true;
+    public void AllQuiet() { }
 }
 
 public class RoomCamera
@@ -129,7 +125,6 @@ public class RoomCamera
     }
 
     public RainWorldGame game;
-    public int cameraNumber, currentCameraPosition;
     public Room room;
     public Vector2 pos;
     public AbstractCreature followAbstractCreature;
@@ -138,7 +133,7 @@ public class RoomCamera
     public List<SpriteLeaser> spriteLeasers = new List<SpriteLeaser>();
     readonly Dictionary<string, FContainer> containers = new Dictionary<string, FContainer>();
 
-    public RoomCamera(RainWorldGame game, int cameraNumber) { this.game = game; this.cameraNumber = cameraNumber; }
+    public RoomCamera(RainWorldGame game, int cameraNumber) { this.game = game; }
 
     public FContainer ReturnFContainer(string layerName)
     {
@@ -151,7 +146,6 @@ public class RoomCamera
     public void MoveCamera(Room newRoom, int camPos)
     {
         room = newRoom;
-        currentCameraPosition = camPos;
         pos = newRoom.cameraPositions[camPos];
         spriteLeasers.Clear();
         foreach (IDrawable drawable in newRoom.drawableObjects) NewObjectInRoom(drawable);
@@ -167,13 +161,11 @@ public class RoomCamera
 
 public class ChunkSoundEmitter
 {
-    public BodyChunk chunk;
     public SoundID soundId;
     /// <summary>The sound file of this ID among the active mods, as the game's sound loader finds it.</summary>
     public string file;
     public ChunkSoundEmitter(BodyChunk chunk, SoundID soundId)
     {
-        this.chunk = chunk;
         this.soundId = soundId;
         file = soundId == null ? null : AssetManager.ResolveFilePath("soundeffects/" + soundId.value + ".wav");
     }
@@ -188,6 +180,5 @@ public class DynamicSoundLoop
 
 public class ChunkDynamicSoundLoop : DynamicSoundLoop
 {
-    public BodyChunk chunk;
-    public ChunkDynamicSoundLoop(BodyChunk chunk) { this.chunk = chunk; }
+    public ChunkDynamicSoundLoop(BodyChunk chunk) { }
 }

@@ -37,13 +37,12 @@ public static class SharedPhysics
 public class BodyChunk
 {
     public PhysicalObject owner;
-    public int index;
     public Vector2 pos, lastPos, lastLastPos, vel;
-    public float rad, mass;
-    public bool collideWithObjects = true, collideWithTerrain = true;
+    public float rad;
+    public bool collideWithObjects = true;
     public BodyChunk(PhysicalObject owner, int index, Vector2 pos, float rad, float mass)
     {
-        this.owner = owner; this.index = index; this.pos = pos; lastPos = pos; lastLastPos = pos; this.rad = rad; this.mass = mass;
+        this.owner = owner; this.pos = pos; lastPos = pos; lastLastPos = pos; this.rad = rad;
     }
     /// <summary>Moves by the velocity; the game's terrain and gravity physics are not stood in.</summary>
     public void Update()
@@ -101,8 +100,7 @@ public abstract class Creature : PhysicalObject
     {
         public Creature grabber;
         public PhysicalObject grabbed;
-        public int graspUsed;
-        public Grasp(Creature grabber, PhysicalObject grabbed, int graspUsed) { this.grabber = grabber; this.grabbed = grabbed; this.graspUsed = graspUsed; }
+        public Grasp(Creature grabber, PhysicalObject grabbed, int graspUsed) { this.grabber = grabber; this.grabbed = grabbed; }
     }
 
     public Grasp[] grasps { get; protected set; }
@@ -123,7 +121,7 @@ public class Player : Creature
     public struct InputPackage
     {
         public int x, y;
-        public bool jmp, thrw, pckp;
+        public bool thrw, pckp;
     }
 
     public InputPackage[] input = new InputPackage[10];
@@ -301,9 +299,8 @@ public class GraphicsModule : IDrawable
     public class BodyPart { public Vector2 pos, lastPos, vel; }
 
     public PhysicalObject owner;
-    public bool internalContainers;
     public BodyPart[] bodyParts;
-    public GraphicsModule(PhysicalObject ow, bool internalContainers) { owner = ow; this.internalContainers = internalContainers; }
+    public GraphicsModule(PhysicalObject ow, bool internalContainers) { owner = ow; }
     public virtual void Update() { }
     public virtual void InitiateSprites(RoomCamera.SpriteLeaser sLeaser, RoomCamera rCam) { }
     public virtual void DrawSprites(RoomCamera.SpriteLeaser sLeaser, RoomCamera rCam, float timeStacker, Vector2 camPos) { }

@@ -13,36 +13,28 @@ public abstract class ConfigAcceptableBase { }
 
 public class ConfigAcceptableRange<T> : ConfigAcceptableBase
 {
-    public T min, max;
-    public ConfigAcceptableRange(T minValue, T maxValue) { min = minValue; max = maxValue; }
+    public ConfigAcceptableRange(T minValue, T maxValue) { }
 }
 
 public class ConfigAcceptableList<T> : ConfigAcceptableBase
 {
-    public T[] AcceptableValues;
-    public ConfigAcceptableList(params T[] acceptableValues) { AcceptableValues = acceptableValues; }
+    public ConfigAcceptableList(params T[] acceptableValues) { }
 }
 
 public class ConfigurableInfo
 {
-    public string description;
-    public ConfigAcceptableBase acceptable;
-    public object[] Tags;
-    public ConfigurableInfo(string description, ConfigAcceptableBase acceptable = null, string autoTab = "", params object[] tags) { this.description = description; this.acceptable = acceptable; Tags = tags; }
+    public ConfigurableInfo(string description, ConfigAcceptableBase acceptable = null, string autoTab = "", params object[] tags) { }
 }
 
 public abstract class ConfigurableBase
 {
-    public string key;
     public abstract void FromString(string value);
 }
 
 public class Configurable<T> : ConfigurableBase
 {
-    public T defaultValue;
     public T Value;
-    public ConfigurableInfo info;
-    public Configurable(string key, T defaultValue, ConfigurableInfo info) { this.key = key; this.defaultValue = Value = defaultValue; this.info = info; }
+    public Configurable(string key, T defaultValue, ConfigurableInfo info) { Value = defaultValue; }
     public override void FromString(string value)
     {
         if (typeof(T) == typeof(Color)) return;
@@ -101,7 +93,6 @@ public static class MachineConnector
     public static OptionInterface GetRegisteredOI(string modID) => registered.TryGetValue(modID, out OptionInterface oi) ? oi : null;
 }
 
-namespace Menu { internal static class MenuNamespace { } }
 namespace HUD { internal static class HUDNamespace { } }
 namespace Smoke { internal static class SmokeNamespace { } }
 namespace MoreSlugcats { internal static class MoreSlugcatsNamespace { } }
@@ -130,15 +121,12 @@ namespace Menu.Remix.MixedUI
 
     public class OpLabel : UIelement
     {
-        public string text;
-        public bool bigText;
-        public OpLabel(float posX, float posY, string text = "TEXT", bool bigText = false) { pos = new Vector2(posX, posY); this.text = text; this.bigText = bigText; }
+        public OpLabel(float posX, float posY, string text = "TEXT", bool bigText = false) { pos = new Vector2(posX, posY); }
     }
 
     public class OpUpdown : UIconfig
     {
-        public float sizeX;
-        public OpUpdown(Configurable<int> config, Vector2 pos, float sizeX) { cfgEntry = config; this.pos = pos; this.sizeX = sizeX; }
+        public OpUpdown(Configurable<int> config, Vector2 pos, float sizeX) { cfgEntry = config; this.pos = pos; }
     }
 
     public class OpCheckBox : UIconfig
@@ -161,7 +149,6 @@ namespace Menu.Remix.MixedUI
     public class OpComboBox : UIconfig
     {
         public List<ListItem> list;
-        public float width;
-        public OpComboBox(Configurable<string> config, Vector2 pos, float width, List<ListItem> list) { cfgEntry = config; this.pos = pos; this.width = width; this.list = list; }
+        public OpComboBox(Configurable<string> config, Vector2 pos, float width, List<ListItem> list) { cfgEntry = config; this.pos = pos; this.list = list; }
     }
 }

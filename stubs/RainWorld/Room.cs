@@ -13,11 +13,9 @@ public class Room
         public enum TerrainType { Air, Solid, Slope, Floor, ShortcutEntrance }
         public int X, Y;
         public TerrainType Terrain;
-        public bool verticalBeam, horizontalBeam, wallbehind;
-        public int smoke, waterInt;
         public Tile(int x, int y, TerrainType tType, bool vBeam, bool hBeam, bool wbehind, int smoke, int waterInt)
         {
-            X = x; Y = y; Terrain = tType; verticalBeam = vBeam; horizontalBeam = hBeam; wallbehind = wbehind; this.smoke = smoke; this.waterInt = waterInt;
+            X = x; Y = y; Terrain = tType;
         }
     }
 
@@ -46,7 +44,6 @@ public class Room
     public int TileHeight => Tiles.GetLength(1);
     public Tile GetTile(int x, int y) => Tiles[Custom.IntClamp(x, 0, TileWidth - 1), Custom.IntClamp(y, 0, TileHeight - 1)];
     public Tile GetTile(IntVector2 pos) => GetTile(pos.x, pos.y);
-    public Tile GetTile(Vector2 pos) => GetTile(GetTilePosition(pos));
     public IntVector2 GetTilePosition(Vector2 pos) => new IntVector2(Mathf.FloorToInt(pos.x / 20f), Mathf.FloorToInt(pos.y / 20f));
     public Vector2 MiddleOfTile(int x, int y) => new Vector2(x * 20f + 10f, y * 20f + 10f);
     public Vector2 MiddleOfTile(IntVector2 pos) => MiddleOfTile(pos.x, pos.y);

@@ -19,14 +19,12 @@ public class RainWorld : MonoBehaviour
 
 public class RainWorldGame
 {
-    public RainWorld rainWorld;
     public World world;
     public RoomCamera[] cameras;
-    public ArenaGameSession session;
     public bool evenUpdate;
     int nextIssuedId = 1000;
 
-    public RainWorldGame(RainWorld rainWorld) { this.rainWorld = rainWorld; cameras = new[] { new RoomCamera(this, 0) }; }
+    public RainWorldGame(RainWorld rainWorld) { cameras = new[] { new RoomCamera(this, 0) }; }
     public EntityID GetNewID() => new EntityID(-1, nextIssuedId++);
 
     /// <summary>One game tick: every realized room updates.</summary>
@@ -157,10 +155,9 @@ public abstract class AbstractWorldEntity
     public World world;
     public WorldCoordinate pos;
     public EntityID ID;
-    public bool slatedForDeletion;
     protected AbstractWorldEntity(World world, WorldCoordinate pos, EntityID ID) { this.world = world; this.pos = pos; this.ID = ID; }
     public AbstractRoom Room => world.GetAbstractRoom(pos);
-    public virtual void Destroy() { slatedForDeletion = true; Room?.RemoveEntity(this); }
+    public virtual void Destroy() { Room?.RemoveEntity(this); }
 }
 
 public class AbstractPhysicalObject : AbstractWorldEntity

@@ -1,5 +1,5 @@
 // Stand-in for Unity's UnityEngine.AnimationModule (Animator, RuntimeAnimatorController, AnimationClip,
-// AnimationEvent): parameters are stored and read back; nothing is animated.
+// AnimationEvent): they hold their settings; an Animator keeps no parameter values. Nothing is animated.
 using System;
 using System.Collections.Generic;
 
@@ -31,8 +31,6 @@ namespace UnityEngine
         public float length { get; set; }
         public float frameRate { get; set; } = 60f;
         public bool isLooping { get; set; }
-        public bool legacy { get; set; }
-        public Bounds localBounds { get; set; }
         public AnimationEvent[] events { get; set; } = new AnimationEvent[0];
         public void SampleAnimation(GameObject go, float time) { }
     }
@@ -42,40 +40,16 @@ namespace UnityEngine
 
     public class Animator : Behaviour
     {
-        readonly Dictionary<string, object> m_Values = new Dictionary<string, object>();
         public RuntimeAnimatorController runtimeAnimatorController { get; set; }
         public AnimatorControllerParameter[] parameters { get; set; } = new AnimatorControllerParameter[0];
         public int layerCount { get; set; } = 1;
         public bool applyRootMotion { get; set; }
         public bool fireEvents { get; set; } = true;
         public AnimatorCullingMode cullingMode { get; set; }
-        public float speed { get; set; } = 1f;
-        /// <summary>Stand-in only: the last state given to Play/CrossFade, and the triggers set.</summary>
-        public string lastPlayed { get; private set; }
-        public readonly List<string> triggers = new List<string>();
-        public void SetBool(string name, bool value) => m_Values[name] = value;
-        public void SetBool(int id, bool value) => m_Values["#" + id] = value;
-        public bool GetBool(string name) => m_Values.TryGetValue(name, out var v) && v is bool b && b;
-        public bool GetBool(int id) => GetBool("#" + id);
-        public void SetInteger(string name, int value) => m_Values[name] = value;
-        public void SetInteger(int id, int value) => m_Values["#" + id] = value;
-        public int GetInteger(string name) => m_Values.TryGetValue(name, out var v) && v is int i ? i : 0;
-        public int GetInteger(int id) => GetInteger("#" + id);
-        public void SetFloat(string name, float value) => m_Values[name] = value;
-        public void SetFloat(int id, float value) => m_Values["#" + id] = value;
-        public void SetFloat(string name, float value, float dampTime, float deltaTime) => m_Values[name] = value;
-        public float GetFloat(string name) => m_Values.TryGetValue(name, out var v) && v is float f ? f : 0f;
-        public float GetFloat(int id) => GetFloat("#" + id);
-        public void SetTrigger(string name) { m_Values[name] = true; triggers.Add(name); }
-        public void SetTrigger(int id) => SetTrigger("#" + id);
-        public void ResetTrigger(string name) => m_Values.Remove(name);
-        public void ResetTrigger(int id) => ResetTrigger("#" + id);
-        public void Play(string stateName) => lastPlayed = stateName;
-        public void Play(string stateName, int layer) => lastPlayed = stateName;
-        public void Play(string stateName, int layer, float normalizedTime) => lastPlayed = stateName;
-        public void Play(int stateNameHash, int layer = -1, float normalizedTime = float.NegativeInfinity) => lastPlayed = "#" + stateNameHash;
-        public void CrossFade(string stateName, float normalizedTransitionDuration) => lastPlayed = stateName;
-        public void CrossFade(string stateName, float normalizedTransitionDuration, int layer) => lastPlayed = stateName;
+        public void SetBool(string name, bool value) { }
+        public void SetInteger(string name, int value) { }
+        public void SetFloat(string name, float value) { }
+        public void SetTrigger(string name) { }
         public void Rebind() { }
         public void Update(float deltaTime) { }
     }

@@ -8,12 +8,9 @@ namespace UnityEngine
 {
     public enum AudioRolloffMode { Logarithmic, Linear, Custom }
     public enum AudioSourceCurveType { CustomRolloff, SpatialBlend, ReverbZoneMix, Spread }
-    public enum AudioVelocityUpdateMode { Auto, Fixed, Dynamic }
 
     public sealed class AudioClip : Object
     {
-        public delegate void PCMReaderCallback(float[] data);
-        public delegate void PCMSetPositionCallback(int position);
         float[] m_Data = new float[0];
         public int samples { get; private set; }
         public int channels { get; private set; } = 1;
@@ -21,18 +18,10 @@ namespace UnityEngine
         public float length => frequency > 0 ? (float)samples / frequency : 0f;
         public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream)
             => new AudioClip { name = name, samples = lengthSamples, channels = channels, frequency = frequency, m_Data = new float[Math.Max(0, lengthSamples * channels)] };
-        public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream, PCMReaderCallback pcmreadercallback) => Create(name, lengthSamples, channels, frequency, stream);
-        public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream, PCMReaderCallback pcmreadercallback, PCMSetPositionCallback pcmsetpositioncallback) => Create(name, lengthSamples, channels, frequency, stream);
         public bool SetData(float[] data, int offsetSamples)
         {
             int start = offsetSamples * channels; if (data == null || start < 0) return false;
             for (int i = 0; i < data.Length && start + i < m_Data.Length; i++) m_Data[start + i] = data[i];
-            return true;
-        }
-        public bool GetData(float[] data, int offsetSamples)
-        {
-            int start = offsetSamples * channels; if (data == null || start < 0) return false;
-            for (int i = 0; i < data.Length; i++) data[i] = start + i < m_Data.Length ? m_Data[start + i] : 0f;
             return true;
         }
         internal override Object CloneAsset() { var c = (AudioClip)base.CloneAsset(); c.m_Data = (float[])m_Data.Clone(); return c; }
@@ -43,8 +32,6 @@ namespace UnityEngine
     public sealed class AudioListener : AudioBehaviour
     {
         public static float volume { get; set; } = 1f;
-        public static bool pause { get; set; }
-        public AudioVelocityUpdateMode velocityUpdateMode { get; set; }
     }
 
     public sealed class AudioSource : AudioBehaviour
@@ -52,7 +39,6 @@ namespace UnityEngine
         float m_StartTime = -1f; bool m_Paused;
         readonly Dictionary<AudioSourceCurveType, AnimationCurve> m_Curves = new Dictionary<AudioSourceCurveType, AnimationCurve>();
         public AudioClip clip { get; set; }
-        public AudioClip resource { get => clip; set => clip = value; }
         public Audio.AudioMixerGroup outputAudioMixerGroup { get; set; }
         public bool loop { get; set; }
         public bool mute { get; set; }
@@ -72,7 +58,6 @@ namespace UnityEngine
         public AudioRolloffMode rolloffMode { get; set; }
         public bool playOnAwake { get; set; } = true;
         public bool ignoreListenerPause { get; set; }
-        public AudioVelocityUpdateMode velocityUpdateMode { get; set; }
         /// <summary>Stand-in only: counts of Play and PlayOneShot calls, and the clips given to PlayOneShot.</summary>
         public int playCount { get; private set; }
         public int playOneShotCount { get; private set; }
@@ -89,10 +74,7 @@ namespace UnityEngine
             }
         }
         public void Play() { playCount++; m_StartTime = Now; m_Paused = false; }
-        public void Play(ulong delay) => Play();
         public void Stop() { m_StartTime = -1f; m_Paused = false; }
-        public void Pause() { m_Paused = true; }
-        public void PlayOneShot(AudioClip clip) => PlayOneShot(clip, 1f);
         public void PlayOneShot(AudioClip clip, float volumeScale) { playOneShotCount++; oneShots.Add(clip); }
         public AnimationCurve GetCustomCurve(AudioSourceCurveType type) => m_Curves.TryGetValue(type, out var c) ? c : new AnimationCurve(new Keyframe(0f, type == AudioSourceCurveType.CustomRolloff ? 1f : type == AudioSourceCurveType.ReverbZoneMix ? 1f : 0f));
         public void SetCustomCurve(AudioSourceCurveType type, AnimationCurve curve) => m_Curves[type] = curve;

@@ -17,12 +17,8 @@ namespace Unity.Collections
         T[] m_Items;
         public NativeArray(T[] array, Allocator allocator) { m_Items = (T[])array.Clone(); }
         public NativeArray(int length, Allocator allocator, NativeArrayOptions options = NativeArrayOptions.ClearMemory) { m_Items = new T[length]; }
-        public int Length => m_Items?.Length ?? 0;
-        public bool IsCreated => m_Items != null;
         public T this[int index] { get => m_Items[index]; set => m_Items[index] = value; }
         public T[] ToArray() => m_Items == null ? new T[0] : (T[])m_Items.Clone();
-        public void CopyTo(T[] array) => Array.Copy(m_Items, array, Length);
-        public void CopyFrom(T[] array) => Array.Copy(array, m_Items, Length);
         public void Dispose() { m_Items = null; }
         public IEnumerator<T> GetEnumerator() => ((IEnumerable<T>)(m_Items ?? new T[0])).GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
@@ -36,13 +32,8 @@ namespace UnityEngine
         [Flags] public enum Target { Vertex = 1, Index = 2, CopySource = 4, CopyDestination = 8, Structured = 16, Raw = 32, Append = 64, Counter = 128, IndirectArguments = 256, Constant = 512 }
         internal byte[] m_Data;
         public Target target { get; }
-        public int count { get; }
-        public int stride { get; }
-        public GraphicsBuffer(Target target, int count, int stride) { this.target = target; this.count = count; this.stride = stride; m_Data = new byte[count * stride]; }
-        internal GraphicsBuffer(Target target, byte[] data, int stride) { this.target = target; m_Data = data; this.stride = stride; count = stride > 0 ? data.Length / stride : 0; }
-        public bool IsValid() => m_Data != null;
-        public void SetData(Array data) => Buffer.BlockCopy(data, 0, m_Data, 0, Math.Min(m_Data.Length, Buffer.ByteLength(data)));
-        public void GetData(Array data) => Buffer.BlockCopy(m_Data, 0, data, 0, Math.Min(m_Data.Length, Buffer.ByteLength(data)));
+        public GraphicsBuffer(Target target, int count, int stride) { this.target = target; m_Data = new byte[count * stride]; }
+        internal GraphicsBuffer(Target target, byte[] data, int stride) { this.target = target; m_Data = data; }
         public void Release() { m_Data = null; }
         public void Dispose() => Release();
     }
@@ -55,10 +46,6 @@ namespace UnityEngine.Rendering
         internal byte[] m_Data;
         public bool done => true;
         public bool hasError => m_Data == null;
-        public int layerCount => 1;
-        public int width => m_Data?.Length ?? 0;
-        public int height => 1;
-        public int depth => 1;
         public void Update() { }
         public Unity.Collections.NativeArray<T> GetData<T>(int layer = 0) where T : struct
         {
@@ -71,11 +58,5 @@ namespace UnityEngine.Rendering
     public static class AsyncGPUReadback
     {
         public static AsyncGPUReadbackRequest Request(GraphicsBuffer buffer) => new AsyncGPUReadbackRequest { m_Data = buffer?.m_Data == null ? null : (byte[])buffer.m_Data.Clone() };
-        public static AsyncGPUReadbackRequest Request(GraphicsBuffer buffer, Action<AsyncGPUReadbackRequest> callback) { var r = Request(buffer); callback?.Invoke(r); return r; }
-        public static AsyncGPUReadbackRequest Request(Texture src, int mipIndex = 0)
-        {
-            if (src is Texture2D t) return new AsyncGPUReadbackRequest { m_Data = t.GetRawTextureData() };
-            return new AsyncGPUReadbackRequest { m_Data = new byte[Math.Max(0, src.width * src.height * 4)] };
-        }
     }
 }

@@ -1,5 +1,5 @@
 // Stand-in for Unity's UnityEngine.InputLegacyModule (Input, KeyCode) and the Unity.InputSystem package
-// (UnityEngine.InputSystem: Keyboard, Mouse, Key, KeyControl). Keys are pressed by the host and tests through
+// (UnityEngine.InputSystem: Keyboard, Key, KeyControl). Keys are pressed by the host and tests through
 // EngineLoop.Press/Hold; both APIs read the same key state, matched by name (case-insensitive, spaces ignored).
 using System;
 using System.Collections.Generic;
@@ -81,22 +81,16 @@ namespace UnityEngine
             foreach (var k in s_Prev) if (!s_Now.Contains(k)) s_Up.Add(k);
         }
         internal static void EndFrame() { s_Prev.Clear(); s_Prev.UnionWith(s_Now); }
-        internal static void ResetAll() { s_Held.Clear(); s_PressNext.Clear(); s_Prev.Clear(); s_Now.Clear(); s_Down.Clear(); s_Up.Clear(); mousePosition = Vector3.zero; s_Axes.Clear(); }
+        internal static void ResetAll() { s_Held.Clear(); s_PressNext.Clear(); s_Prev.Clear(); s_Now.Clear(); s_Down.Clear(); s_Up.Clear(); mousePosition = Vector3.zero; }
         internal static bool IsDown(string n) => s_Now.Contains(n);
         internal static bool WentDown(string n) => s_Down.Contains(n);
         internal static bool WentUp(string n) => s_Up.Contains(n);
 
         public static bool GetKey(KeyCode key) => IsDown(Norm(key.ToString()));
         public static bool GetKeyDown(KeyCode key) => WentDown(Norm(key.ToString()));
-        public static bool GetKeyUp(KeyCode key) => WentUp(Norm(key.ToString()));
         public static bool GetKey(string name) => IsDown(Norm(name));
         public static bool GetKeyDown(string name) => WentDown(Norm(name));
         public static bool GetKeyUp(string name) => WentUp(Norm(name));
-        static readonly Dictionary<string, float> s_Axes = new Dictionary<string, float>();
-        /// <summary>Stand-in only: sets the value GetAxis/GetAxisRaw return for an axis name.</summary>
-        public static float GetAxis(string axisName) => s_Axes.TryGetValue(axisName, out var v) ? v : 0f;
-        public static float GetAxisRaw(string axisName) => GetAxis(axisName);
-        public static bool anyKey => s_Now.Count > 0;
         public static Vector3 mousePosition { get; set; }
     }
 }
@@ -116,16 +110,15 @@ namespace UnityEngine.InputSystem
         F1, F2, F3, F4, F5, F6, F7, F8, F9, F10, F11, F12, OEM1, OEM2, OEM3, OEM4, OEM5, IMESelected,
     }
 
-    public class InputControl { public string name { get; internal set; } public string displayName => name; }
+    public class InputControl { public string name { get; internal set; } }
     public class ButtonControl : InputControl
     {
         internal string m_Key;
-        public bool isPressed => Input.IsDown(m_Key);
         public bool wasPressedThisFrame => Input.WentDown(m_Key);
     }
     public class KeyControl : ButtonControl { public Key keyCode { get; internal set; } }
 
-    public class InputDevice : InputControl { public bool enabled => true; public int deviceId { get; internal set; } }
+    public class InputDevice : InputControl { }
 
     public class Keyboard : InputDevice
     {
@@ -140,8 +133,6 @@ namespace UnityEngine.InputSystem
                 return c;
             }
         }
-        public ButtonControl anyKey => new AnyKey();
-        sealed class AnyKey : ButtonControl { public new bool isPressed => Input.anyKey; }
     }
 
 }

@@ -311,29 +311,14 @@ namespace UnityEngine
             if (type == LogType.Log) Console.WriteLine(s); else Console.WriteLine(type + ": " + s);
             Application.RaiseLog(s, type);
         }
-        public static void Log(object message) => Write(LogType.Log, message);
-        public static void Log(object message, Object context) => Write(LogType.Log, message);
-        public static void LogWarning(object message) => Write(LogType.Warning, message);
-        public static void LogWarning(object message, Object context) => Write(LogType.Warning, message);
         public static void LogError(object message) => Write(LogType.Error, message);
-        public static void LogError(object message, Object context) => Write(LogType.Error, message);
         public static void LogException(Exception exception) => Write(LogType.Exception, exception);
-        public static void LogException(Exception exception, Object context) => Write(LogType.Exception, exception);
-        public static void Assert(bool condition) { if (!condition) Write(LogType.Assert, "Assertion failed"); }
-        public static void Assert(bool condition, object message) { if (!condition) Write(LogType.Assert, message); }
-        public static void DrawLine(Vector3 start, Vector3 end) { }
-        public static void DrawLine(Vector3 start, Vector3 end, Color color, float duration = 0f, bool depthTest = true) { }
-        public static void DrawRay(Vector3 start, Vector3 dir) { }
-        public static void DrawRay(Vector3 start, Vector3 dir, Color color, float duration = 0f, bool depthTest = true) { }
-        public static void Break() { }
     }
 
 
     public static class Application
     {
-        public delegate void LogCallback(string condition, string stackTrace, LogType type);
-        public static event LogCallback logMessageReceived;
-        internal static void RaiseLog(string s, LogType t) => logMessageReceived?.Invoke(s, "", t);
+        internal static void RaiseLog(string s, LogType t) { }
         public static string version { get; set; } = "1.0";
         public static string unityVersion => "6000.0.0f1";
         static string s_Persistent;
@@ -346,43 +331,22 @@ namespace UnityEngine
             }
             set => s_Persistent = value;
         }
-        public static bool isPlaying => true;
-        public static bool QuitCalled { get; private set; }
-        public static void Quit() { QuitCalled = true; }
-        public static void Quit(int exitCode) { QuitCalled = true; }
-        internal static void ResetAll() { logMessageReceived = null; QuitCalled = false; }
+        internal static void ResetAll() { }
     }
 
     public static class Random
     {
         static System.Random s_Rng = new System.Random(12345);
         public static void InitState(int seed) { s_Rng = new System.Random(seed); }
-        public static int seed { set => InitState(value); }
         public static float value => (float)s_Rng.NextDouble();
         public static int Range(int minInclusive, int maxExclusive) => maxExclusive <= minInclusive ? minInclusive : s_Rng.Next(minInclusive, maxExclusive);
         public static float Range(float minInclusive, float maxInclusive) => minInclusive + (maxInclusive - minInclusive) * value;
         public static Quaternion rotation => Quaternion.Euler(Range(0f, 360f), Range(0f, 360f), Range(0f, 360f));
-        public static Color ColorHSV() => Color.HSVToRGB(value, value, value);
-        public static Color ColorHSV(float hueMin, float hueMax, float saturationMin, float saturationMax, float valueMin, float valueMax) => Color.HSVToRGB(Range(hueMin, hueMax), Range(saturationMin, saturationMax), Range(valueMin, valueMax));
     }
 
     public static class Resources
     {
         public static T[] FindObjectsOfTypeAll<T>() where T : Object => new List<T>(Object.Live<T>(true)).ToArray();
-        public static Object[] FindObjectsOfTypeAll(Type type) { var l = new List<Object>(); foreach (var o in Object.Live<Object>(true)) if (type.IsInstanceOfType(o)) l.Add(o); return l.ToArray(); }
-        public static T Load<T>(string path) where T : Object => null;
-        public static Object Load(string path) => null;
-        public static T[] LoadAll<T>(string path) where T : Object => new T[0];
-        public static T GetBuiltinResource<T>(string path) where T : Object => null;
-    }
-
-    public class AsyncOperation : YieldInstruction
-    {
-        public bool isDone { get; internal set; } = true;
-        public float progress => isDone ? 1f : 0f;
-        public int priority { get; set; }
-        public event Action<AsyncOperation> completed;
-        internal void Complete() { isDone = true; completed?.Invoke(this); }
     }
 
     public static class JsonUtility

@@ -14,16 +14,9 @@ namespace UnityEngine
     public enum PrimitiveType { Sphere, Capsule, Cylinder, Cube, Plane, Quad }
     public enum FindObjectsSortMode { None, InstanceID }
     public enum FindObjectsInactive { Exclude, Include }
-    public enum SendMessageOptions { RequireReceiver, DontRequireReceiver }
 
     [AttributeUsage(AttributeTargets.Field)] public sealed class SerializeField : Attribute { }
     [AttributeUsage(AttributeTargets.Field)] public sealed class SerializeReference : Attribute { }
-    [AttributeUsage(AttributeTargets.Field)] public sealed class HideInInspector : Attribute { }
-    [AttributeUsage(AttributeTargets.Field, AllowMultiple = true)] public class HeaderAttribute : Attribute { public readonly string header; public HeaderAttribute(string header) { this.header = header; } }
-    [AttributeUsage(AttributeTargets.Field)] public class TooltipAttribute : Attribute { public readonly string tooltip; public TooltipAttribute(string tooltip) { this.tooltip = tooltip; } }
-    [AttributeUsage(AttributeTargets.Field)] public class SpaceAttribute : Attribute { public SpaceAttribute() { } public SpaceAttribute(float height) { } }
-    [AttributeUsage(AttributeTargets.Field)] public class RangeAttribute : Attribute { public readonly float min, max; public RangeAttribute(float min, float max) { this.min = min; this.max = max; } }
-    [AttributeUsage(AttributeTargets.Field)] public class TextAreaAttribute : Attribute { public TextAreaAttribute() { } public TextAreaAttribute(int minLines, int maxLines) { } }
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
     public sealed class RequireComponent : Attribute
     {
@@ -32,12 +25,6 @@ namespace UnityEngine
         public RequireComponent(Type t, Type t1) { m_Type0 = t; m_Type1 = t1; }
         public RequireComponent(Type t, Type t1, Type t2) { m_Type0 = t; m_Type1 = t1; m_Type2 = t2; }
     }
-    [AttributeUsage(AttributeTargets.Class)] public sealed class DisallowMultipleComponent : Attribute { }
-    [AttributeUsage(AttributeTargets.Class)] public sealed class ExecuteAlways : Attribute { }
-    [AttributeUsage(AttributeTargets.Class)] public sealed class ExecuteInEditMode : Attribute { }
-    [AttributeUsage(AttributeTargets.Class)] public sealed class DefaultExecutionOrder : Attribute { public int order { get; } public DefaultExecutionOrder(int order) { this.order = order; } }
-    [AttributeUsage(AttributeTargets.Class)] public sealed class AddComponentMenu : Attribute { public AddComponentMenu(string menuName) { } public AddComponentMenu(string menuName, int order) { } }
-    [AttributeUsage(AttributeTargets.Class)] public sealed class CreateAssetMenuAttribute : Attribute { public string menuName { get; set; } public string fileName { get; set; } public int order { get; set; } }
 
     public class Object
     {
@@ -57,7 +44,6 @@ namespace UnityEngine
         public override bool Equals(object other) { if (other != null && !(other is Object)) return false; return Compare(this, (Object)other); }
         public override string ToString() => name + " (" + GetType().FullName + ")";
 
-        internal bool IsAlive => !m_Destroyed;
         static bool Compare(Object x, Object y)
         {
             bool xn = (object)x == null || x.m_Destroyed, yn = (object)y == null || y.m_Destroyed;
@@ -75,7 +61,6 @@ namespace UnityEngine
             EngineLoop.s_PendingDestroy.Add(new KeyValuePair<Object, float>(obj, Time.time + Mathf.Max(0f, t)));
         }
         public static void DestroyImmediate(Object obj) => EngineLoop.DestroyNow(obj);
-        public static void DestroyImmediate(Object obj, bool allowDestroyingAssets) => EngineLoop.DestroyNow(obj);
         public static void DontDestroyOnLoad(Object target)
         {
             var go = target as GameObject ?? (target as Component)?.gameObject;
@@ -83,16 +68,9 @@ namespace UnityEngine
             var root = go.transform.root.gameObject; root.m_DontDestroy = true;
         }
 
-        public static T Instantiate<T>(T original) where T : Object => (T)Clone.Instantiate(original, null, false, null, null);
         public static T Instantiate<T>(T original, Transform parent) where T : Object => (T)Clone.Instantiate(original, parent, false, null, null);
         public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays) where T : Object => (T)Clone.Instantiate(original, parent, worldPositionStays, null, null);
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object => (T)Clone.Instantiate(original, null, true, position, rotation);
-        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object => (T)Clone.Instantiate(original, parent, true, position, rotation);
-        public static Object Instantiate(Object original) => Clone.Instantiate(original, null, false, null, null);
-        public static Object Instantiate(Object original, Transform parent) => Clone.Instantiate(original, parent, false, null, null);
-        public static Object Instantiate(Object original, Transform parent, bool instantiateInWorldSpace) => Clone.Instantiate(original, parent, instantiateInWorldSpace, null, null);
-        public static Object Instantiate(Object original, Vector3 position, Quaternion rotation) => Clone.Instantiate(original, null, true, position, rotation);
-        public static Object Instantiate(Object original, Vector3 position, Quaternion rotation, Transform parent) => Clone.Instantiate(original, parent, true, position, rotation);
 
         internal static IEnumerable<T> Live<T>(bool includeInactive)
         {
@@ -118,16 +96,7 @@ namespace UnityEngine
         }
         public static T[] FindObjectsByType<T>(FindObjectsSortMode sortMode) where T : Object => Found<T>(false, sortMode);
         public static T[] FindObjectsByType<T>(FindObjectsInactive findObjectsInactive, FindObjectsSortMode sortMode) where T : Object => Found<T>(findObjectsInactive == FindObjectsInactive.Include, sortMode);
-        public static Object[] FindObjectsByType(Type type, FindObjectsSortMode sortMode) => FindObjectsOfType(type);
         public static T FindFirstObjectByType<T>() where T : Object { foreach (var o in Live<T>(false)) return o; return null; }
-        public static T FindFirstObjectByType<T>(FindObjectsInactive findObjectsInactive) where T : Object { foreach (var o in Live<T>(findObjectsInactive == FindObjectsInactive.Include)) return o; return null; }
-        public static T FindAnyObjectByType<T>() where T : Object => FindFirstObjectByType<T>();
-        public static T FindObjectOfType<T>() where T : Object => FindFirstObjectByType<T>();
-        public static T FindObjectOfType<T>(bool includeInactive) where T : Object { foreach (var o in Live<T>(includeInactive)) return o; return null; }
-        public static T[] FindObjectsOfType<T>() where T : Object => Found<T>(false, FindObjectsSortMode.None);
-        public static T[] FindObjectsOfType<T>(bool includeInactive) where T : Object => Found<T>(includeInactive, FindObjectsSortMode.None);
-        public static Object FindObjectOfType(Type type) { var a = FindObjectsOfType(type); return a.Length > 0 ? a[0] : null; }
-        public static Object[] FindObjectsOfType(Type type) { var l = new List<Object>(); foreach (var o in Live<Object>(false)) if (type.IsInstanceOfType(o)) l.Add(o); return l.ToArray(); }
 
         // Holds the engine-side copy of an asset (Material, Mesh, Texture, ...): a field-by-field copy with a new identity.
         internal virtual Object CloneAsset()
@@ -163,7 +132,6 @@ namespace UnityEngine
         public bool activeInHierarchy => m_ActiveSelf && !m_Destroyed && (m_Transform?.m_Parent == null || m_Transform.m_Parent.gameObject.activeInHierarchy);
         [Obsolete] public bool active { get => activeInHierarchy; set => SetActive(value); }
         public SceneManagement.Scene scene => new SceneManagement.Scene(m_DontDestroy || (m_Transform != null && m_Transform.root.gameObject.m_DontDestroy) ? SceneManagement.Scene.DontDestroyHandle : m_Transform != null && m_Transform.root != m_Transform ? m_Transform.root.gameObject.m_Scene : m_Scene);
-        public bool CompareTag(string tag) => this.tag == tag;
         public void SetActive(bool value)
         {
             if (m_ActiveSelf == value) return;
@@ -187,35 +155,19 @@ namespace UnityEngine
 
         public T GetComponent<T>() { foreach (var c in m_Components) if (c is T t && !c.m_Destroyed) return t; return default; }
         public Component GetComponent(Type type) { foreach (var c in m_Components) if (type.IsInstanceOfType(c) && !c.m_Destroyed) return c; return null; }
-        public Component GetComponent(string type) { foreach (var c in m_Components) if (c.GetType().Name == type && !c.m_Destroyed) return c; return null; }
         public bool TryGetComponent<T>(out T component) { component = GetComponent<T>(); return component != null; }
-        public bool TryGetComponent(Type type, out Component component) { component = GetComponent(type); return component != null; }
         public T[] GetComponents<T>() { var l = new List<T>(); GetComponents(l); return l.ToArray(); }
         public void GetComponents<T>(List<T> results) { results.Clear(); foreach (var c in m_Components) if (c is T t && !c.m_Destroyed) results.Add(t); }
-        public Component[] GetComponents(Type type) { var l = new List<Component>(); foreach (var c in m_Components) if (type.IsInstanceOfType(c) && !c.m_Destroyed) l.Add(c); return l.ToArray(); }
-        public T GetComponentInChildren<T>() => GetComponentInChildren<T>(false);
         public T GetComponentInChildren<T>(bool includeInactive) { var l = new List<T>(); Collect(this, includeInactive, l, true); return l.Count > 0 ? l[0] : default; }
-        public Component GetComponentInChildren(Type type) => GetComponentInChildren(type, false);
-        public Component GetComponentInChildren(Type type, bool includeInactive) { var l = new List<Component>(); Collect(this, includeInactive, l, true); foreach (var c in l) if (type.IsInstanceOfType(c)) return c; return null; }
         public T[] GetComponentsInChildren<T>() => GetComponentsInChildren<T>(false);
         public T[] GetComponentsInChildren<T>(bool includeInactive) { var l = new List<T>(); Collect(this, includeInactive, l, false); return l.ToArray(); }
-        public void GetComponentsInChildren<T>(List<T> results) => GetComponentsInChildren(false, results);
         public void GetComponentsInChildren<T>(bool includeInactive, List<T> results) { results.Clear(); Collect(this, includeInactive, results, false); }
-        public Component[] GetComponentsInChildren(Type type) => GetComponentsInChildren(type, false);
-        public Component[] GetComponentsInChildren(Type type, bool includeInactive) { var l = new List<Component>(); Collect(this, includeInactive, l, false); return l.FindAll(type.IsInstanceOfType).ToArray(); }
         public T GetComponentInParent<T>() => GetComponentInParent<T>(false);
         public T GetComponentInParent<T>(bool includeInactive)
         {
             for (var t = m_Transform; t != null; t = t.m_Parent) if (includeInactive || t.gameObject.activeInHierarchy) { var c = t.gameObject.GetComponent<T>(); if (c != null) return c; }
             return default;
         }
-        public Component GetComponentInParent(Type type) => GetComponentInParent(type, false);
-        public Component GetComponentInParent(Type type, bool includeInactive)
-        {
-            for (var t = m_Transform; t != null; t = t.m_Parent) if (includeInactive || t.gameObject.activeInHierarchy) { var c = t.gameObject.GetComponent(type); if (c != null) return c; }
-            return null;
-        }
-        public T[] GetComponentsInParent<T>() => GetComponentsInParent<T>(false);
         public T[] GetComponentsInParent<T>(bool includeInactive) { var l = new List<T>(); GetComponentsInParent(includeInactive, l); return l.ToArray(); }
         public void GetComponentsInParent<T>(bool includeInactive, List<T> results)
         {
@@ -227,19 +179,6 @@ namespace UnityEngine
             if (!inactive && !go.activeInHierarchy) return;
             foreach (var c in go.m_Components) if (c is T t && !c.m_Destroyed) { into.Add(t); if (firstOnly) return; }
             foreach (var ch in go.m_Transform.m_Children.ToArray()) { Collect(ch.gameObject, inactive, into, firstOnly); if (firstOnly && into.Count > 0) return; }
-        }
-
-        public void SendMessage(string methodName) => SendMessage(methodName, null, SendMessageOptions.RequireReceiver);
-        public void SendMessage(string methodName, object value) => SendMessage(methodName, value, SendMessageOptions.RequireReceiver);
-        public void SendMessage(string methodName, SendMessageOptions options) => SendMessage(methodName, null, options);
-        public void SendMessage(string methodName, object value, SendMessageOptions options)
-        {
-            foreach (var c in m_Components.ToArray()) if (c is MonoBehaviour mb && !mb.m_Destroyed) EngineLoop.Send(mb, methodName, value);
-        }
-        public void BroadcastMessage(string methodName, object parameter = null, SendMessageOptions options = SendMessageOptions.RequireReceiver)
-        {
-            SendMessage(methodName, parameter, options);
-            foreach (var ch in m_Transform.m_Children.ToArray()) ch.gameObject.BroadcastMessage(methodName, parameter, options);
         }
 
         public static GameObject Find(string name)
@@ -279,34 +218,15 @@ namespace UnityEngine
         public string tag { get => m_GameObject.tag; set => m_GameObject.tag = value; }
         public bool CompareTag(string tag) => m_GameObject.tag == tag;
         public T GetComponent<T>() => m_GameObject.GetComponent<T>();
-        public Component GetComponent(Type type) => m_GameObject.GetComponent(type);
-        public Component GetComponent(string type) => m_GameObject.GetComponent(type);
         public bool TryGetComponent<T>(out T component) => m_GameObject.TryGetComponent(out component);
-        public bool TryGetComponent(Type type, out Component component) => m_GameObject.TryGetComponent(type, out component);
         public T[] GetComponents<T>() => m_GameObject.GetComponents<T>();
-        public void GetComponents<T>(List<T> results) => m_GameObject.GetComponents(results);
-        public Component[] GetComponents(Type type) => m_GameObject.GetComponents(type);
         public T GetComponentInChildren<T>() => m_GameObject.GetComponentInChildren<T>(false);
         public T GetComponentInChildren<T>(bool includeInactive) => m_GameObject.GetComponentInChildren<T>(includeInactive);
-        public Component GetComponentInChildren(Type t) => m_GameObject.GetComponentInChildren(t);
-        public Component GetComponentInChildren(Type t, bool includeInactive) => m_GameObject.GetComponentInChildren(t, includeInactive);
         public T[] GetComponentsInChildren<T>() => m_GameObject.GetComponentsInChildren<T>(false);
         public T[] GetComponentsInChildren<T>(bool includeInactive) => m_GameObject.GetComponentsInChildren<T>(includeInactive);
-        public void GetComponentsInChildren<T>(List<T> results) => m_GameObject.GetComponentsInChildren(false, results);
         public void GetComponentsInChildren<T>(bool includeInactive, List<T> results) => m_GameObject.GetComponentsInChildren(includeInactive, results);
-        public Component[] GetComponentsInChildren(Type t) => m_GameObject.GetComponentsInChildren(t);
-        public Component[] GetComponentsInChildren(Type t, bool includeInactive) => m_GameObject.GetComponentsInChildren(t, includeInactive);
         public T GetComponentInParent<T>() => m_GameObject.GetComponentInParent<T>(false);
-        public T GetComponentInParent<T>(bool includeInactive) => m_GameObject.GetComponentInParent<T>(includeInactive);
-        public Component GetComponentInParent(Type t) => m_GameObject.GetComponentInParent(t);
-        public Component GetComponentInParent(Type t, bool includeInactive) => m_GameObject.GetComponentInParent(t, includeInactive);
         public T[] GetComponentsInParent<T>() => m_GameObject.GetComponentsInParent<T>(false);
-        public T[] GetComponentsInParent<T>(bool includeInactive) => m_GameObject.GetComponentsInParent<T>(includeInactive);
-        public void GetComponentsInParent<T>(bool includeInactive, List<T> results) => m_GameObject.GetComponentsInParent(includeInactive, results);
-        public void SendMessage(string methodName) => m_GameObject.SendMessage(methodName);
-        public void SendMessage(string methodName, object value) => m_GameObject.SendMessage(methodName, value);
-        public void SendMessage(string methodName, object value, SendMessageOptions options) => m_GameObject.SendMessage(methodName, value, options);
-        public void BroadcastMessage(string methodName, object parameter = null, SendMessageOptions options = SendMessageOptions.RequireReceiver) => m_GameObject.BroadcastMessage(methodName, parameter, options);
     }
 
     public class Behaviour : Component
@@ -320,17 +240,8 @@ namespace UnityEngine
     {
         internal bool m_Awoken, m_OnEnableCalled, m_Started, m_Destroying;
         public Coroutine StartCoroutine(IEnumerator routine) => EngineLoop.StartCoroutine(this, routine);
-        public Coroutine StartCoroutine(string methodName) => StartCoroutine(methodName, null);
-        public Coroutine StartCoroutine(string methodName, object value)
-        {
-            var m = EngineLoop.FindMessage(GetType(), methodName, value == null ? 0 : 1);
-            return m == null ? null : StartCoroutine((IEnumerator)m.Invoke(this, value == null ? null : new[] { value }));
-        }
         public void StopCoroutine(Coroutine routine) => EngineLoop.StopCoroutines(this, c => c == routine || c.m_Root == routine);
-        public void StopCoroutine(IEnumerator routine) => EngineLoop.StopCoroutines(this, c => c.m_Routine == routine || c.m_Root?.m_Routine == routine);
-        public void StopCoroutine(string methodName) => EngineLoop.StopCoroutines(this, c => c.m_Method == methodName);
         public void Invoke(string methodName, float time) => StartCoroutine(EngineLoop.InvokeLater(this, methodName, time, -1f));
-        public static void print(object message) => Debug.Log(message);
     }
 
     public class ScriptableObject : Object
@@ -355,11 +266,10 @@ namespace UnityEngine
         internal readonly List<Transform> m_Children = new List<Transform>();
         protected Transform() { }
 
-        public Vector3 localPosition { get => m_LocalPosition; set { m_LocalPosition = value; hasChanged = true; } }
-        public Quaternion localRotation { get => m_LocalRotation; set { m_LocalRotation = Quaternion.Normalize(value); hasChanged = true; } }
-        public Vector3 localScale { get => m_LocalScale; set { m_LocalScale = value; hasChanged = true; } }
+        public Vector3 localPosition { get => m_LocalPosition; set { m_LocalPosition = value; } }
+        public Quaternion localRotation { get => m_LocalRotation; set { m_LocalRotation = Quaternion.Normalize(value); } }
+        public Vector3 localScale { get => m_LocalScale; set { m_LocalScale = value; } }
         public Vector3 localEulerAngles { get => m_LocalRotation.eulerAngles; set => localRotation = Quaternion.Euler(value); }
-        public bool hasChanged { get; set; }
 
         public Vector3 position
         {
@@ -371,7 +281,6 @@ namespace UnityEngine
             get => m_Parent == null ? m_LocalRotation : m_Parent.rotation * m_LocalRotation;
             set => localRotation = m_Parent == null ? value : Quaternion.Inverse(m_Parent.rotation) * value;
         }
-        public Vector3 eulerAngles { get => rotation.eulerAngles; set => rotation = Quaternion.Euler(value); }
         public Vector3 lossyScale => m_Parent == null ? m_LocalScale : Vector3.Scale(m_Parent.lossyScale, m_LocalScale);
         public Vector3 forward { get => rotation * Vector3.forward; set => rotation = Quaternion.LookRotation(value); }
         public Vector3 right { get => rotation * Vector3.right; set => rotation = Quaternion.FromToRotation(Vector3.right, value); }
@@ -379,7 +288,6 @@ namespace UnityEngine
         public void SetPositionAndRotation(Vector3 position, Quaternion rotation) { this.rotation = rotation; this.position = position; }
 
         public Matrix4x4 localToWorldMatrix => m_Parent == null ? Matrix4x4.TRS(m_LocalPosition, m_LocalRotation, m_LocalScale) : m_Parent.localToWorldMatrix * Matrix4x4.TRS(m_LocalPosition, m_LocalRotation, m_LocalScale);
-        public Matrix4x4 worldToLocalMatrix => localToWorldMatrix.inverse;
 
         public Vector3 TransformPoint(Vector3 p) { var q = m_LocalPosition + m_LocalRotation * Vector3.Scale(m_LocalScale, p); return m_Parent == null ? q : m_Parent.TransformPoint(q); }
         public Vector3 TransformPoint(float x, float y, float z) => TransformPoint(new Vector3(x, y, z));
@@ -388,29 +296,8 @@ namespace UnityEngine
             if (m_Parent != null) p = m_Parent.InverseTransformPoint(p);
             return Div(Quaternion.Inverse(m_LocalRotation) * (p - m_LocalPosition), m_LocalScale);
         }
-        public Vector3 InverseTransformPoint(float x, float y, float z) => InverseTransformPoint(new Vector3(x, y, z));
         public Vector3 TransformVector(Vector3 v) { var q = m_LocalRotation * Vector3.Scale(m_LocalScale, v); return m_Parent == null ? q : m_Parent.TransformVector(q); }
-        public Vector3 TransformVector(float x, float y, float z) => TransformVector(new Vector3(x, y, z));
-        public Vector3 InverseTransformVector(Vector3 v) { if (m_Parent != null) v = m_Parent.InverseTransformVector(v); return Div(Quaternion.Inverse(m_LocalRotation) * v, m_LocalScale); }
-        public Vector3 TransformDirection(Vector3 d) => rotation * d;
-        public Vector3 TransformDirection(float x, float y, float z) => rotation * new Vector3(x, y, z);
-        public Vector3 InverseTransformDirection(Vector3 d) => Quaternion.Inverse(rotation) * d;
-        public Vector3 InverseTransformDirection(float x, float y, float z) => InverseTransformDirection(new Vector3(x, y, z));
         static Vector3 Div(Vector3 a, Vector3 s) => new Vector3(s.x == 0f ? 0f : a.x / s.x, s.y == 0f ? 0f : a.y / s.y, s.z == 0f ? 0f : a.z / s.z);
-
-        public void Translate(Vector3 translation) => Translate(translation, Space.Self);
-        public void Translate(Vector3 translation, Space relativeTo) { position += relativeTo == Space.World ? translation : TransformDirection(translation); }
-        public void Translate(float x, float y, float z) => Translate(new Vector3(x, y, z));
-        public void Translate(Vector3 translation, Transform relativeTo) { position += relativeTo != null ? relativeTo.TransformDirection(translation) : translation; }
-        public void Rotate(Vector3 eulers) => Rotate(eulers, Space.Self);
-        public void Rotate(Vector3 eulers, Space relativeTo) { var q = Quaternion.Euler(eulers); if (relativeTo == Space.Self) localRotation = m_LocalRotation * q; else rotation = q * rotation; }
-        public void Rotate(float x, float y, float z) => Rotate(new Vector3(x, y, z));
-        public void Rotate(Vector3 axis, float angle) => Rotate(axis, angle, Space.Self);
-        public void Rotate(Vector3 axis, float angle, Space relativeTo) { if (relativeTo == Space.Self) localRotation = m_LocalRotation * Quaternion.AngleAxis(angle, axis); else rotation = Quaternion.AngleAxis(angle, axis) * rotation; }
-        public void LookAt(Transform target) => LookAt(target.position, Vector3.up);
-        public void LookAt(Transform target, Vector3 worldUp) => LookAt(target.position, worldUp);
-        public void LookAt(Vector3 worldPosition) => LookAt(worldPosition, Vector3.up);
-        public void LookAt(Vector3 worldPosition, Vector3 worldUp) { var d = worldPosition - position; if (d.sqrMagnitude > 1e-12f) rotation = Quaternion.LookRotation(d, worldUp); }
 
         public Transform parent { get => m_Parent; set => SetParent(value, true); }
         public Transform root { get { var t = this; while (t.m_Parent != null) t = t.m_Parent; return t; } }
@@ -431,7 +318,6 @@ namespace UnityEngine
                 var ps = parent == null ? Vector3.one : parent.lossyScale;
                 m_LocalScale = Div(scale, ps);
             }
-            hasChanged = true;
             if (m_GameObject != null) EngineLoop.RefreshSubtree(m_GameObject);
         }
         public bool IsChildOf(Transform parent) { for (var t = this; t != null; t = t.m_Parent) if (t == parent) return true; return false; }
@@ -454,13 +340,6 @@ namespace UnityEngine
     public class RectTransform : Transform
     {
         public Vector2 sizeDelta { get; set; } = new Vector2(100, 100);
-        public Vector2 pivot { get; set; } = new Vector2(0.5f, 0.5f);
-        public Rect rect => new Rect(-sizeDelta.x * pivot.x, -sizeDelta.y * pivot.y, sizeDelta.x, sizeDelta.y);
-        public void GetWorldCorners(Vector3[] corners)
-        {
-            var r = rect; corners[0] = TransformPoint(new Vector3(r.xMin, r.yMin)); corners[1] = TransformPoint(new Vector3(r.xMin, r.yMax));
-            corners[2] = TransformPoint(new Vector3(r.xMax, r.yMax)); corners[3] = TransformPoint(new Vector3(r.xMax, r.yMin));
-        }
     }
 
     // Instantiate: deep clone of a GameObject hierarchy (serialized fields of the components copied, references into the

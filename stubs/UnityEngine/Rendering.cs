@@ -18,9 +18,6 @@ namespace UnityEngine.Rendering
     public enum CullMode { Off, Front, Back }
     public enum RenderQueue { Background = 1000, Geometry = 2000, AlphaTest = 2450, GeometryLast = 2500, Transparent = 3000, Overlay = 4000 }
     public enum GraphicsDeviceType { OpenGL2 = 0, Direct3D11 = 2, Null = 4, OpenGLCore = 17, Direct3D12 = 18, Vulkan = 21, Metal = 16 }
-    public enum TextureDimension { Unknown = -1, None = 0, Any = 1, Tex2D = 2, Tex3D = 3, Cube = 4, Tex2DArray = 5, CubeArray = 6 }
-    public enum ReflectionProbeUsage { Off, BlendProbes, BlendProbesAndSkybox, Simple }
-    public enum LightProbeUsage { Off, BlendProbes, UseProxyVolume = 2, CustomProvided = 4 }
     public struct VertexAttributeDescriptor
     {
         public VertexAttribute attribute { get; set; }
@@ -35,8 +32,6 @@ namespace UnityEngine.Rendering
         public int indexCount { get; set; }
         public MeshTopology topology { get; set; }
         public int baseVertex { get; set; }
-        public int vertexCount { get; set; }
-        public Bounds bounds { get; set; }
         public SubMeshDescriptor(int indexStart, int indexCount, MeshTopology topology = MeshTopology.Triangles) { this.indexStart = indexStart; this.indexCount = indexCount; this.topology = topology; }
     }
 }
@@ -59,10 +54,7 @@ namespace UnityEngine
     public enum TextureWrapMode { Repeat, Clamp, Mirror, MirrorOnce }
     public enum MeshTopology { Triangles = 0, Quads = 2, Lines = 3, LineStrip = 4, Points = 5 }
     public enum LightType { Spot, Directional, Point, Area, Rectangle = 3, Disc }
-    public enum LightShadows { None, Hard, Soft }
-    public enum LightRenderMode { Auto, ForcePixel, ForceVertex }
     public enum SpriteMeshType { FullRect, Tight }
-    public enum SkinQuality { Auto = 0, Bone1 = 1, Bone2 = 2, Bone4 = 4 }
 
     public class Camera : Behaviour
     {
@@ -104,15 +96,13 @@ namespace UnityEngine
         public RenderingPath renderingPath { get; set; } = RenderingPath.UsePlayerSettings;
         public RenderingPath actualRenderingPath => renderingPath == RenderingPath.UsePlayerSettings ? RenderingPath.Forward : renderingPath;
         public RenderTexture targetTexture { get; set; }
-        public Rect rect { get; set; } = new Rect(0, 0, 1, 1);
-        public Rect pixelRect => new Rect(0, 0, pixelWidth, pixelHeight);
         public int pixelWidth => targetTexture != null ? targetTexture.width : Screen.width;
         public int pixelHeight => targetTexture != null ? targetTexture.height : Screen.height;
         /// <summary>Stand-in only: how many times this camera has rendered, and the target of the last render.</summary>
         public int renderCount { get; private set; }
         public RenderTexture lastRenderTarget { get; private set; }
 
-        Matrix4x4? m_Projection, m_WorldToCamera, m_Culling;
+        Matrix4x4? m_Projection, m_WorldToCamera;
         public Matrix4x4 projectionMatrix
         {
             get => m_Projection ?? (orthographic ? Matrix4x4.Ortho(-orthographicSize * aspect, orthographicSize * aspect, -orthographicSize, orthographicSize, nearClipPlane, farClipPlane) : Matrix4x4.Perspective(fieldOfView, aspect, nearClipPlane, farClipPlane));
@@ -133,33 +123,11 @@ namespace UnityEngine
             m[2] = c.x - m[3]; m[6] = c.y - m[7]; m[10] = c.z - m[11]; m[14] = c.w - m[15];
             return m;
         }
-        public void CopyFrom(Camera other)
-        {
-            fieldOfView = other.fieldOfView; nearClipPlane = other.nearClipPlane; farClipPlane = other.farClipPlane; m_Aspect = other.m_Aspect; orthographic = other.orthographic;
-            orthographicSize = other.orthographicSize; depth = other.depth; cullingMask = other.cullingMask; clearFlags = other.clearFlags; backgroundColor = other.backgroundColor;
-            allowHDR = other.allowHDR; allowMSAA = other.allowMSAA; depthTextureMode = other.depthTextureMode; renderingPath = other.renderingPath; rect = other.rect;
-            useOcclusionCulling = other.useOcclusionCulling; targetTexture = other.targetTexture; m_Projection = other.m_Projection;
-            transform.SetPositionAndRotation(other.transform.position, other.transform.rotation);
-        }
         public void Render()
         {
             var prev = current; current = this;
             try { onPreCull?.Invoke(this); EngineLoop.SendAll(gameObject, "OnPreCull"); onPreRender?.Invoke(this); EngineLoop.SendAll(gameObject, "OnPreRender"); renderCount++; lastRenderTarget = targetTexture; onPostRender?.Invoke(this); EngineLoop.SendAll(gameObject, "OnPostRender"); }
             finally { current = prev; }
-        }
-        public Vector3 WorldToViewportPoint(Vector3 p)
-        {
-            var v = projectionMatrix * (Vector4)(worldToCameraMatrix.MultiplyPoint(p)); var w = new Vector4(v.x, v.y, v.z, 1f);
-            var cs = worldToCameraMatrix.MultiplyPoint(p); var clip = projectionMatrix * new Vector4(cs.x, cs.y, cs.z, 1f);
-            return new Vector3((clip.x / clip.w + 1f) * 0.5f, (clip.y / clip.w + 1f) * 0.5f, -cs.z);
-        }
-        public Vector3 ViewportToWorldPoint(Vector3 v)
-        {
-            var inv = (projectionMatrix * worldToCameraMatrix).inverse; float ndcX = v.x * 2f - 1f, ndcY = v.y * 2f - 1f;
-            var near = inv.MultiplyPoint(new Vector3(ndcX, ndcY, -1f)); var far = inv.MultiplyPoint(new Vector3(ndcX, ndcY, 1f));
-            var dir = (far - near).normalized; var fwd = transform.forward; float cos = Vector3.Dot(dir, fwd);
-            var origin = orthographic ? near - fwd * nearClipPlane : transform.position;
-            return orthographic ? origin + fwd * v.z + (near - fwd * Vector3.Dot(near - transform.position, fwd) - transform.position) : origin + dir * (v.z / Mathf.Max(cos, 1e-6f));
         }
     }
 
@@ -201,15 +169,10 @@ namespace UnityEngine
         { new KeyValuePair<string, ShaderPropertyType>("_Color", ShaderPropertyType.Color), new KeyValuePair<string, ShaderPropertyType>("_MainTex", ShaderPropertyType.Texture) };
         public bool isSupported => true;
         public int renderQueue { get; set; } = 2000;
-        public int passCount => 1;
         public int GetPropertyCount() => m_Props.Count;
         public string GetPropertyName(int propertyIndex) => m_Props[propertyIndex].Key;
         public ShaderPropertyType GetPropertyType(int propertyIndex) => m_Props[propertyIndex].Value;
         public int FindPropertyIndex(string propertyName) => m_Props.FindIndex(p => p.Key == propertyName);
-        /// <summary>Stand-in only: declares a property on this shader.</summary>
-        static readonly Dictionary<string, object> s_Globals = new Dictionary<string, object>();
-        public static void EnableKeyword(string keyword) { }
-        public static void DisableKeyword(string keyword) { }
     }
 
     // Property store shared by Material and MaterialPropertyBlock.
@@ -244,41 +207,21 @@ namespace UnityEngine
         public void DisableKeyword(string keyword) => m_Keywords.Remove(keyword);
         public bool IsKeywordEnabled(string keyword) => m_Keywords.Contains(keyword);
         public bool HasProperty(string name) => m_Store.m_Values.ContainsKey(name) || shader != null && shader.FindPropertyIndex(name) >= 0;
-        public bool HasProperty(int nameID) => HasProperty(Shader.IdName(nameID));
-        public bool HasFloat(string name) => HasProperty(name);
-        public bool HasColor(string name) => HasProperty(name);
-        public bool HasTexture(string name) => HasProperty(name);
         public void SetFloat(string name, float value) => m_Store.m_Values[name] = value;
-        public void SetFloat(int nameID, float value) => SetFloat(Shader.IdName(nameID), value);
         public float GetFloat(string name) => m_Store.m_Values.TryGetValue(name, out var v) ? (v is float f ? f : v is int i ? i : 0f) : 0f;
-        public float GetFloat(int nameID) => GetFloat(Shader.IdName(nameID));
         public void SetInt(string name, int value) => m_Store.m_Values[name] = (float)value;
-        public void SetInt(int nameID, int value) => SetInt(Shader.IdName(nameID), value);
         public int GetInt(string name) => (int)GetFloat(name);
-        public int GetInt(int nameID) => GetInt(Shader.IdName(nameID));
-        public void SetInteger(string name, int value) => m_Store.m_Values[name] = value;
-        public void SetInteger(int nameID, int value) => SetInteger(Shader.IdName(nameID), value);
         public int GetInteger(string name) => m_Store.m_Values.TryGetValue(name, out var v) ? (v is int i ? i : v is float f ? (int)f : 0) : 0;
-        public int GetInteger(int nameID) => GetInteger(Shader.IdName(nameID));
         public void SetColor(string name, Color value) => m_Store.m_Values[name] = value;
-        public void SetColor(int nameID, Color value) => SetColor(Shader.IdName(nameID), value);
         public Color GetColor(string name) => m_Store.m_Values.TryGetValue(name, out var v) ? (v is Color c ? c : v is Vector4 w ? (Color)w : Color.white) : Color.white;
-        public Color GetColor(int nameID) => GetColor(Shader.IdName(nameID));
-        public void SetVector(string name, Vector4 value) => m_Store.m_Values[name] = value;
-        public void SetVector(int nameID, Vector4 value) => SetVector(Shader.IdName(nameID), value);
         public Vector4 GetVector(string name) => m_Store.m_Values.TryGetValue(name, out var v) ? (v is Vector4 w ? w : v is Color c ? (Vector4)c : Vector4.zero) : Vector4.zero;
-        public Vector4 GetVector(int nameID) => GetVector(Shader.IdName(nameID));
-        public void SetMatrix(string name, Matrix4x4 value) => m_Store.m_Values[name] = value;
         public void SetTexture(string name, Texture value) => m_Store.m_Values[name] = value;
-        public void SetTexture(int nameID, Texture value) => SetTexture(Shader.IdName(nameID), value);
         public Texture GetTexture(string name) => m_Store.Get<Texture>(name, null);
-        public Texture GetTexture(int nameID) => GetTexture(Shader.IdName(nameID));
         public void SetOverrideTag(string tag, string val) => m_Tags[tag] = val;
         public string GetTag(string tag, bool searchFallbacks) => GetTag(tag, searchFallbacks, "");
         public string GetTag(string tag, bool searchFallbacks, string defaultValue) => m_Tags.TryGetValue(tag, out var v) ? v : defaultValue;
         public string GetPassName(int pass) => pass == 0 ? "FORWARD" : "";
         public bool GetShaderPassEnabled(string passName) => !m_Passes.TryGetValue(passName, out var e) || e;
-        public void Lerp(Material start, Material end, float t) { }
     }
 
     public sealed class MaterialPropertyBlock
@@ -286,30 +229,8 @@ namespace UnityEngine
         internal readonly PropertyStore m_Store = new PropertyStore();
         public bool isEmpty => m_Store.m_Values.Count == 0;
         public void Clear() => m_Store.m_Values.Clear();
-        public void SetFloat(string name, float value) => m_Store.m_Values[name] = value;
-        public void SetFloat(int nameID, float value) => SetFloat(Shader.IdName(nameID), value);
-        public float GetFloat(string name) => m_Store.Get(name, 0f);
-        public float GetFloat(int nameID) => GetFloat(Shader.IdName(nameID));
-        public void SetInt(string name, int value) => m_Store.m_Values[name] = (float)value;
-        public void SetInt(int nameID, int value) => SetInt(Shader.IdName(nameID), value);
         public void SetColor(string name, Color value) => m_Store.m_Values[name] = value;
         public void SetColor(int nameID, Color value) => SetColor(Shader.IdName(nameID), value);
-        public Color GetColor(string name) => m_Store.Get(name, Color.clear);
-        public Color GetColor(int nameID) => GetColor(Shader.IdName(nameID));
-        public void SetVector(string name, Vector4 value) => m_Store.m_Values[name] = value;
-        public void SetVector(int nameID, Vector4 value) => SetVector(Shader.IdName(nameID), value);
-        public Vector4 GetVector(string name) => m_Store.Get(name, Vector4.zero);
-        public Vector4 GetVector(int nameID) => GetVector(Shader.IdName(nameID));
-        public void SetTexture(string name, Texture value) => m_Store.m_Values[name] = value;
-        public void SetTexture(int nameID, Texture value) => SetTexture(Shader.IdName(nameID), value);
-        public Texture GetTexture(string name) => m_Store.Get<Texture>(name, null);
-        public Texture GetTexture(int nameID) => GetTexture(Shader.IdName(nameID));
-        public void SetMatrix(string name, Matrix4x4 value) => m_Store.m_Values[name] = value;
-        public bool HasProperty(string name) => m_Store.m_Values.ContainsKey(name);
-        public bool HasProperty(int nameID) => HasProperty(Shader.IdName(nameID));
-        public bool HasFloat(string name) => HasProperty(name);
-        public bool HasColor(string name) => HasProperty(name);
-        public bool HasTexture(string name) => HasProperty(name);
         internal void CopyFrom(MaterialPropertyBlock o) { m_Store.m_Values.Clear(); foreach (var kv in o.m_Store.m_Values) m_Store.m_Values[kv.Key] = kv.Value; }
     }
 
@@ -319,10 +240,7 @@ namespace UnityEngine
         public virtual int height { get; set; }
         public FilterMode filterMode { get; set; } = FilterMode.Bilinear;
         public TextureWrapMode wrapMode { get; set; } = TextureWrapMode.Repeat;
-        public int mipmapCount { get; internal set; } = 1;
-        public virtual bool isReadable => true;
         public virtual GraphicsFormat graphicsFormat { get; internal set; } = GraphicsFormat.R8G8B8A8_SRGB;
-        public virtual TextureDimension dimension { get; set; } = TextureDimension.Tex2D;
         public uint updateCount { get; internal set; }
         public void IncrementUpdateCount() => updateCount++;
     }
@@ -331,23 +249,21 @@ namespace UnityEngine
     {
         internal Color[] m_Pixels;
         bool m_Readable = true;
-        public TextureFormat format { get; private set; }
         public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, true, false) { }
         public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain) : this(width, height, textureFormat, mipChain, false) { }
         public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain, bool linear) : this(width, height, textureFormat, mipChain ? -1 : 1, linear) { }
         public Texture2D(int width, int height, TextureFormat textureFormat, int mipCount, bool linear)
         {
-            this.width = width; this.height = height; format = textureFormat; mipmapCount = mipCount < 0 ? 1 + (int)Math.Floor(Math.Log(Math.Max(1, Math.Max(width, height)), 2)) : mipCount;
+            this.width = width; this.height = height;
             m_Pixels = new Color[Math.Max(0, width * height)];
             var init = new Color(0.804f, 0.804f, 0.804f, 1f); for (int i = 0; i < m_Pixels.Length; i++) m_Pixels[i] = init;
         }
         public Texture2D(int width, int height, GraphicsFormat format, Experimental.Rendering.TextureCreationFlags flags) : this(width, height, TextureFormat.RGBA32, (flags & Experimental.Rendering.TextureCreationFlags.MipChain) != 0, false) { graphicsFormat = format; }
         internal override Object CloneAsset() { var t = (Texture2D)base.CloneAsset(); t.m_Pixels = (Color[])m_Pixels.Clone(); return t; }
-        static Texture2D s_Black, s_White, s_Gray;
+        static Texture2D s_Black;
         static Texture2D Solid(ref Texture2D t, Color c, string n) { if (t == null) { t = new Texture2D(4, 4) { name = n }; t.Fill(c); } return t; }
         public static Texture2D blackTexture => Solid(ref s_Black, new Color(0, 0, 0, 0), "BlackTexture");
         internal void Fill(Color c) { for (int i = 0; i < m_Pixels.Length; i++) m_Pixels[i] = c; }
-        public override bool isReadable => m_Readable;
         void CheckReadable() { if (!m_Readable) throw new UnityException("Texture '" + name + "' is not readable, the texture memory can not be accessed from scripts."); }
 
         int Index(int x, int y)
@@ -356,10 +272,7 @@ namespace UnityEngine
             else { x = Mathf.Clamp(x, 0, width - 1); y = Mathf.Clamp(y, 0, height - 1); }
             return y * width + x;
         }
-        public Color GetPixel(int x, int y) { CheckReadable(); return m_Pixels.Length == 0 ? Color.clear : m_Pixels[Index(x, y)]; }
-        public Color GetPixel(int x, int y, int mipLevel) => GetPixel(x, y);
         public void SetPixel(int x, int y, Color color) { CheckReadable(); if (x >= 0 && y >= 0 && x < width && y < height) m_Pixels[y * width + x] = color; }
-        public void SetPixel(int x, int y, Color color, int mipLevel) => SetPixel(x, y, color);
         public Color GetPixelBilinear(float u, float v)
         {
             CheckReadable(); if (m_Pixels.Length == 0) return Color.clear;
@@ -368,42 +281,18 @@ namespace UnityEngine
             var b = Color.LerpUnclamped(m_Pixels[Index(x0, y0 + 1)], m_Pixels[Index(x0 + 1, y0 + 1)], fx);
             return Color.LerpUnclamped(a, b, fy);
         }
-        public Color GetPixelBilinear(float u, float v, int mipLevel) => GetPixelBilinear(u, v);
-        public Color[] GetPixels() { CheckReadable(); return (Color[])m_Pixels.Clone(); }
-        public Color[] GetPixels(int miplevel) => GetPixels();
-        public Color[] GetPixels(int x, int y, int blockWidth, int blockHeight)
-        {
-            CheckReadable(); var r = new Color[blockWidth * blockHeight];
-            for (int j = 0; j < blockHeight; j++) for (int i = 0; i < blockWidth; i++) r[j * blockWidth + i] = m_Pixels[(y + j) * width + x + i];
-            return r;
-        }
-        public Color[] GetPixels(int x, int y, int blockWidth, int blockHeight, int miplevel) => GetPixels(x, y, blockWidth, blockHeight);
-        public void SetPixels(Color[] colors) { CheckReadable(); Array.Copy(colors, m_Pixels, Math.Min(colors.Length, m_Pixels.Length)); }
-        public void SetPixels(Color[] colors, int miplevel) => SetPixels(colors);
-        public void SetPixels(int x, int y, int blockWidth, int blockHeight, Color[] colors)
-        {
-            CheckReadable();
-            for (int j = 0; j < blockHeight; j++) for (int i = 0; i < blockWidth; i++) m_Pixels[(y + j) * width + x + i] = colors[j * blockWidth + i];
-        }
-        public void SetPixels(int x, int y, int blockWidth, int blockHeight, Color[] colors, int miplevel) => SetPixels(x, y, blockWidth, blockHeight, colors);
         public Color32[] GetPixels32() { CheckReadable(); var r = new Color32[m_Pixels.Length]; for (int i = 0; i < r.Length; i++) r[i] = m_Pixels[i]; return r; }
-        public Color32[] GetPixels32(int miplevel) => GetPixels32();
         public void SetPixels32(Color32[] colors) { CheckReadable(); for (int i = 0; i < Math.Min(colors.Length, m_Pixels.Length); i++) m_Pixels[i] = colors[i]; }
-        public void SetPixels32(Color32[] colors, int miplevel) => SetPixels32(colors);
         public void SetPixels32(int x, int y, int blockWidth, int blockHeight, Color32[] colors)
         {
             CheckReadable();
             for (int j = 0; j < blockHeight; j++) for (int i = 0; i < blockWidth; i++) m_Pixels[(y + j) * width + x + i] = colors[j * blockWidth + i];
         }
-        public void SetPixels32(int x, int y, int blockWidth, int blockHeight, Color32[] colors, int miplevel) => SetPixels32(x, y, blockWidth, blockHeight, colors);
         /// <summary>Stand-in only: how many times Apply ran.</summary>
         public int applyCount { get; private set; }
-        public void Apply() => Apply(true, false);
         public void Apply(bool updateMipmaps) => Apply(updateMipmaps, false);
         public void Apply(bool updateMipmaps, bool makeNoLongerReadable) { applyCount++; IncrementUpdateCount(); if (makeNoLongerReadable) m_Readable = false; }
         public bool Reinitialize(int width, int height) { this.width = width; this.height = height; m_Pixels = new Color[width * height]; return true; }
-        public bool Reinitialize(int width, int height, TextureFormat format, bool hasMipMap) { this.format = format; return Reinitialize(width, height); }
-        public bool Resize(int width, int height) => Reinitialize(width, height);
         public void ReadPixels(Rect source, int destX, int destY) => ReadPixels(source, destX, destY, true);
         public void ReadPixels(Rect source, int destX, int destY, bool recalculateMipMaps)
         {
@@ -411,15 +300,7 @@ namespace UnityEngine
             for (int j = 0; j < (int)source.height; j++) for (int i = 0; i < (int)source.width; i++)
                     SetPixel(destX + i, destY + j, rt != null ? rt.m_Clear : Color.black);
         }
-        public byte[] GetRawTextureData()
-        {
-            var r = new byte[m_Pixels.Length * 4];
-            for (int i = 0; i < m_Pixels.Length; i++) { Color32 c = m_Pixels[i]; r[i * 4] = c.r; r[i * 4 + 1] = c.g; r[i * 4 + 2] = c.b; r[i * 4 + 3] = c.a; }
-            return r;
-        }
         public bool LoadImage(byte[] data) => ImageConversion.LoadImage(this, data, false);
-        public bool LoadImage(byte[] data, bool markNonReadable) => ImageConversion.LoadImage(this, data, markNonReadable);
-        public byte[] EncodeToPNG() => ImageConversion.EncodeToPNG(this);
     }
 
     public class UnityException : Exception { public UnityException() { } public UnityException(string message) : base(message) { } }
@@ -445,11 +326,6 @@ namespace UnityEngine
             tex.Apply(false, markNonReadable);
             return true;
         }
-        public static bool LoadImage(this Texture2D tex, byte[] data) => LoadImage(tex, data, false);
-        /// <summary>Inert: returns an empty array (the stand-in has no encoder).</summary>
-        public static byte[] EncodeToPNG(this Texture2D tex) => new byte[0];
-        public static byte[] EncodeToJPG(this Texture2D tex) => new byte[0];
-        public static byte[] EncodeToJPG(this Texture2D tex, int quality) => new byte[0];
     }
 
 
@@ -457,25 +333,17 @@ namespace UnityEngine
     {
         public static RenderTexture active { get; set; }
         internal Color m_Clear = Color.black;
-        bool m_Created;
         public RenderTexture(int width, int height, int depth) : this(width, height, depth, RenderTextureFormat.Default) { }
         public RenderTexture(int width, int height, int depth, RenderTextureFormat format) : this(width, height, depth, format, RenderTextureReadWrite.Default) { }
-        public RenderTexture(int width, int height, int depth, RenderTextureFormat format, RenderTextureReadWrite readWrite) { this.width = width; this.height = height; this.depth = depth; this.format = format; }
+        public RenderTexture(int width, int height, int depth, RenderTextureFormat format, RenderTextureReadWrite readWrite) { this.width = width; this.height = height; this.depth = depth; }
         public RenderTexture(int width, int height, int depth, GraphicsFormat format) { this.width = width; this.height = height; this.depth = depth; graphicsFormat = format; }
         public int depth { get; set; }
-        public RenderTextureFormat format { get; set; }
         public new GraphicsFormat graphicsFormat { get => base.graphicsFormat; set => base.graphicsFormat = value; }
         public GraphicsFormat depthStencilFormat { get; set; } = GraphicsFormat.D32_SFloat_S8_UInt;
         public int antiAliasing { get; set; } = 1;
-        public bool sRGB => true;
-        public bool Create() { m_Created = true; return true; }
-        public void Release() { m_Created = false; }
-        public bool IsCreated() => m_Created;
-        public static RenderTexture GetTemporary(int width, int height) => GetTemporary(width, height, 0, RenderTextureFormat.Default, RenderTextureReadWrite.Default);
-        public static RenderTexture GetTemporary(int width, int height, int depthBuffer) => GetTemporary(width, height, depthBuffer, RenderTextureFormat.Default, RenderTextureReadWrite.Default);
-        public static RenderTexture GetTemporary(int width, int height, int depthBuffer, RenderTextureFormat format) => GetTemporary(width, height, depthBuffer, format, RenderTextureReadWrite.Default);
+        public bool Create() { return true; }
+        public void Release() { }
         public static RenderTexture GetTemporary(int width, int height, int depthBuffer, RenderTextureFormat format, RenderTextureReadWrite readWrite) => new RenderTexture(width, height, depthBuffer, format, readWrite) { name = "TempBuffer" };
-        public static RenderTexture GetTemporary(int width, int height, int depthBuffer, RenderTextureFormat format, RenderTextureReadWrite readWrite, int antiAliasing) => new RenderTexture(width, height, depthBuffer, format, readWrite) { antiAliasing = antiAliasing, name = "TempBuffer" };
         public static void ReleaseTemporary(RenderTexture temp) { if (temp != null) temp.Release(); }
     }
 
@@ -485,18 +353,12 @@ namespace UnityEngine
         public Rect rect { get; private set; }
         public Vector2 pivot { get; private set; }
         public float pixelsPerUnit { get; private set; }
-        public Vector4 border { get; private set; }
         public Bounds bounds => new Bounds(new Vector3((rect.width * 0.5f - pivot.x) / pixelsPerUnit, (rect.height * 0.5f - pivot.y) / pixelsPerUnit, 0f), new Vector3(rect.width / pixelsPerUnit, rect.height / pixelsPerUnit, 0.2f));
-        public bool packed => false;
-        public Vector2[] uv => new[] { new Vector2(rect.xMin / texture.width, rect.yMax / texture.height), new Vector2(rect.xMax / texture.width, rect.yMax / texture.height), new Vector2(rect.xMin / texture.width, rect.yMin / texture.height), new Vector2(rect.xMax / texture.width, rect.yMin / texture.height) };
-        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot) => Create(texture, rect, pivot, 100f);
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit) => Create(texture, rect, pivot, pixelsPerUnit, 0, SpriteMeshType.Tight, Vector4.zero);
-        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit, uint extrude) => Create(texture, rect, pivot, pixelsPerUnit, extrude, SpriteMeshType.Tight, Vector4.zero);
-        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit, uint extrude, SpriteMeshType meshType) => Create(texture, rect, pivot, pixelsPerUnit, extrude, meshType, Vector4.zero);
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit, uint extrude, SpriteMeshType meshType, Vector4 border)
         {
             if (texture == null) return null;
-            return new Sprite { texture = texture, rect = rect, pivot = new Vector2(pivot.x * rect.width, pivot.y * rect.height), pixelsPerUnit = pixelsPerUnit, border = border, name = texture.name };
+            return new Sprite { texture = texture, rect = rect, pivot = new Vector2(pivot.x * rect.width, pivot.y * rect.height), pixelsPerUnit = pixelsPerUnit, name = texture.name };
         }
     }
 
@@ -553,40 +415,24 @@ namespace UnityEngine
             for (int i = 0; i < n.Length; i++) n[i] = n[i].normalized; m_Normals = n;
         }
         public void SetVertices(List<Vector3> inVertices) { m_Vertices = inVertices.ToArray(); RecalculateBounds(); }
-        public void SetVertices(Vector3[] inVertices) { vertices = inVertices; }
         public void GetVertices(List<Vector3> vertices) { vertices.Clear(); vertices.AddRange(m_Vertices); }
         public void SetNormals(List<Vector3> inNormals) => m_Normals = inNormals.ToArray();
-        public void SetNormals(Vector3[] inNormals) => normals = inNormals;
         public void GetNormals(List<Vector3> normals) { normals.Clear(); normals.AddRange(m_Normals); }
         public void SetTangents(List<Vector4> inTangents) => m_Tangents = inTangents.ToArray();
-        public void SetTangents(Vector4[] inTangents) => tangents = inTangents;
         public void GetTangents(List<Vector4> tangents) { tangents.Clear(); tangents.AddRange(m_Tangents); }
         public void SetColors(List<Color> inColors) => m_Colors = inColors.ToArray();
-        public void SetColors(Color[] inColors) => colors = inColors;
-        public void SetColors(List<Color32> inColors) => m_Colors = inColors.ConvertAll(c => (Color)c).ToArray();
         public void SetUVs(int channel, List<Vector2> uvs) => m_UVs[channel] = uvs.ConvertAll(x => (Vector4)x);
         public void SetUVs(int channel, Vector2[] uvs) => UV(channel, uvs);
-        public void SetUVs(int channel, List<Vector3> uvs) => m_UVs[channel] = uvs.ConvertAll(x => (Vector4)x);
-        public void SetUVs(int channel, List<Vector4> uvs) => m_UVs[channel] = new List<Vector4>(uvs);
-        public void SetUVs(int channel, Vector4[] uvs) => m_UVs[channel] = new List<Vector4>(uvs);
-        public void GetUVs(int channel, List<Vector2> uvs) { uvs.Clear(); if (m_UVs[channel] != null) uvs.AddRange(m_UVs[channel].ConvertAll(v => (Vector2)v)); }
-        public void GetUVs(int channel, List<Vector3> uvs) { uvs.Clear(); if (m_UVs[channel] != null) uvs.AddRange(m_UVs[channel].ConvertAll(v => (Vector3)v)); }
         public void GetUVs(int channel, List<Vector4> uvs) { uvs.Clear(); if (m_UVs[channel] != null) uvs.AddRange(m_UVs[channel]); }
         public int[] GetTriangles(int submesh) => (int[])m_SubMeshes[submesh].Clone();
         public void GetTriangles(List<int> triangles, int submesh) { triangles.Clear(); triangles.AddRange(m_SubMeshes[submesh]); }
-        public int[] GetIndices(int submesh) => GetTriangles(submesh);
-        public void GetIndices(List<int> indices, int submesh) => GetTriangles(indices, submesh);
         public uint GetIndexCount(int submesh) => (uint)m_SubMeshes[submesh].Length;
         public uint GetIndexStart(int submesh) { uint s = 0; for (int i = 0; i < submesh; i++) s += (uint)m_SubMeshes[i].Length; return s; }
         public MeshTopology GetTopology(int submesh) => m_Topology[submesh];
         public SubMeshDescriptor GetSubMesh(int index) => new SubMeshDescriptor((int)GetIndexStart(index), m_SubMeshes[index].Length, m_Topology[index]);
         public void SetTriangles(int[] triangles, int submesh) => SetTriangles(triangles, submesh, true);
         public void SetTriangles(int[] triangles, int submesh, bool calculateBounds) { if (submesh >= subMeshCount) subMeshCount = submesh + 1; m_SubMeshes[submesh] = (int[])triangles.Clone(); m_Topology[submesh] = MeshTopology.Triangles; if (calculateBounds) RecalculateBounds(); }
-        public void SetTriangles(List<int> triangles, int submesh) => SetTriangles(triangles.ToArray(), submesh, true);
         public void SetTriangles(List<int> triangles, int submesh, bool calculateBounds) => SetTriangles(triangles.ToArray(), submesh, calculateBounds);
-        public void SetIndices(int[] indices, MeshTopology topology, int submesh) { SetTriangles(indices, submesh); m_Topology[submesh] = topology; }
-        public void SetIndices(int[] indices, MeshTopology topology, int submesh, bool calculateBounds) { SetTriangles(indices, submesh, calculateBounds); m_Topology[submesh] = topology; }
-        public void SetIndices(List<int> indices, MeshTopology topology, int submesh, bool calculateBounds = true) => SetIndices(indices.ToArray(), topology, submesh, calculateBounds);
         public bool HasVertexAttribute(VertexAttribute attr)
         {
             switch (attr)
@@ -665,20 +511,13 @@ namespace UnityEngine
         MaterialPropertyBlock m_Block;
         public bool enabled { get; set; } = true;
         public bool forceRenderingOff { get; set; }
-        public bool isVisible => enabled && gameObject.activeInHierarchy;
         public ShadowCastingMode shadowCastingMode { get; set; } = ShadowCastingMode.On;
         public bool receiveShadows { get; set; } = true;
         public int sortingLayerID { get; set; }
         public string sortingLayerName { get; set; } = "Default";
         public int sortingOrder { get; set; }
-        public uint renderingLayerMask { get; set; } = 1;
-        public int rendererPriority { get; set; }
-        public LightProbeUsage lightProbeUsage { get; set; } = LightProbeUsage.BlendProbes;
-        public ReflectionProbeUsage reflectionProbeUsage { get; set; } = ReflectionProbeUsage.BlendProbes;
         public Matrix4x4 localToWorldMatrix => transform.localToWorldMatrix;
-        public Matrix4x4 worldToLocalMatrix => transform.worldToLocalMatrix;
         internal virtual Bounds LocalBoundsInternal() { var mf = GetComponent<MeshFilter>(); return mf != null && mf.sharedMesh != null ? mf.sharedMesh.bounds : new Bounds(Vector3.zero, Vector3.zero); }
-        public Bounds localBounds { get => LocalBoundsInternal(); set { } }
         public Bounds bounds
         {
             get
@@ -692,7 +531,6 @@ namespace UnityEngine
         public Material sharedMaterial { get => m_Materials.Length > 0 ? m_Materials[0] : null; set { if (m_Materials.Length == 0) m_Materials = new Material[1]; else m_Materials = (Material[])m_Materials.Clone(); m_Materials[0] = value; m_Instanced = false; } }
         public Material[] sharedMaterials { get => (Material[])m_Materials.Clone(); set { m_Materials = (Material[])(value ?? new Material[0]).Clone(); m_Instanced = false; } }
         public Material material { get { Instance(); return sharedMaterial; } set => sharedMaterial = value; }
-        public Material[] materials { get { Instance(); return sharedMaterials; } set => sharedMaterials = value; }
         void Instance()
         {
             if (m_Instanced) return; m_Instanced = true;
@@ -701,20 +539,16 @@ namespace UnityEngine
         public void GetSharedMaterials(List<Material> m) { m.Clear(); m.AddRange(m_Materials); }
         public bool HasPropertyBlock() => m_Block != null && !m_Block.isEmpty;
         public void SetPropertyBlock(MaterialPropertyBlock properties) { if (properties == null) m_Block = null; else { m_Block = new MaterialPropertyBlock(); m_Block.CopyFrom(properties); } }
-        public void SetPropertyBlock(MaterialPropertyBlock properties, int materialIndex) => SetPropertyBlock(properties);
         public void GetPropertyBlock(MaterialPropertyBlock dest) { dest.Clear(); if (m_Block != null) dest.CopyFrom(m_Block); }
-        public void GetPropertyBlock(MaterialPropertyBlock dest, int materialIndex) => GetPropertyBlock(dest);
     }
 
-    public class MeshRenderer : Renderer { public Mesh additionalVertexStreams { get; set; } }
+    public class MeshRenderer : Renderer { }
 
     public class SkinnedMeshRenderer : Renderer
     {
         public Mesh sharedMesh { get; set; }
         public bool updateWhenOffscreen { get; set; }
-        public SkinQuality quality { get; set; }
         internal override Bounds LocalBoundsInternal() => sharedMesh != null ? sharedMesh.bounds : default;
-        public void BakeMesh(Mesh mesh) => BakeMesh(mesh, false);
         public void BakeMesh(Mesh mesh, bool useScale)
         {
             if (mesh == null || sharedMesh == null) return;
@@ -742,26 +576,17 @@ namespace UnityEngine
         public float range { get; set; } = 10f;
         public float spotAngle { get; set; } = 30f;
         public Texture cookie { get; set; }
-        public LightShadows shadows { get; set; }
-        public LightRenderMode renderMode { get; set; }
-        public int cullingMask { get; set; } = -1;
-        public uint renderingLayerMask { get; set; } = 1;
     }
 
     public struct RenderParams
     {
-        public RenderParams(Material mat) : this() { material = mat; layer = 0; renderingLayerMask = 1; shadowCastingMode = ShadowCastingMode.On; receiveShadows = true; worldBounds = new Bounds(Vector3.zero, Vector3.zero); }
-        public Material material { get; set; }
+        public RenderParams(Material mat) : this() { layer = 0; shadowCastingMode = ShadowCastingMode.On; receiveShadows = true; worldBounds = new Bounds(Vector3.zero, Vector3.zero); }
         public int layer { get; set; }
-        public uint renderingLayerMask { get; set; }
-        public int rendererPriority { get; set; }
         public Bounds worldBounds { get; set; }
         public Camera camera { get; set; }
-        public ReflectionProbeUsage reflectionProbeUsage { get; set; }
         public MaterialPropertyBlock matProps { get; set; }
         public ShadowCastingMode shadowCastingMode { get; set; }
         public bool receiveShadows { get; set; }
-        public LightProbeUsage lightProbeUsage { get; set; }
     }
 
     public static class Graphics
@@ -770,27 +595,14 @@ namespace UnityEngine
         public static readonly List<string> Calls = new List<string>();
         static void Rec(string s) { if (Calls.Count > 10000) Calls.RemoveRange(0, 5000); Calls.Add(s); }
         public static void RenderMesh(in RenderParams rparams, Mesh mesh, int submeshIndex, Matrix4x4 objectToWorld, Matrix4x4? prevObjectToWorld = null) => Rec("RenderMesh " + mesh?.name);
-        public static void DrawMesh(Mesh mesh, Matrix4x4 matrix, Material material, int layer) => Rec("DrawMesh " + mesh?.name);
-        public static void DrawMesh(Mesh mesh, Matrix4x4 matrix, Material material, int layer, Camera camera) => Rec("DrawMesh " + mesh?.name);
-        public static void DrawMesh(Mesh mesh, Vector3 position, Quaternion rotation, Material material, int layer) => Rec("DrawMesh " + mesh?.name);
         public static void Blit(Texture source, RenderTexture dest) => Rec("Blit " + source?.name + "->" + dest?.name);
-        public static void Blit(Texture source, RenderTexture dest, Material mat) => Rec("Blit " + source?.name + "->" + dest?.name);
-        public static void Blit(Texture source, RenderTexture dest, Material mat, int pass) => Rec("Blit " + source?.name + "->" + dest?.name);
-        public static void Blit(Texture source, Material mat) => Rec("Blit " + source?.name);
-        public static void CopyTexture(Texture src, Texture dst) => Rec("CopyTexture " + src?.name + "->" + dst?.name);
     }
 
     public class AssetBundle : Object
     {
         /// <summary>Inert: the stand-in loads no bundles (returns null).</summary>
         public static AssetBundle LoadFromMemory(byte[] binary) => null;
-        public static AssetBundle LoadFromMemory(byte[] binary, uint crc) => null;
-        public Object[] LoadAllAssets() => new Object[0];
         public T[] LoadAllAssets<T>() where T : Object => new T[0];
-        public T LoadAsset<T>(string name) where T : Object => null;
-        public Object LoadAsset(string name) => null;
-        public Object LoadAsset(string name, Type type) => null;
-        public bool Contains(string name) => false;
     }
 }
 

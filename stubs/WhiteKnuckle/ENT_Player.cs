@@ -45,7 +45,6 @@ public class ENT_Player : GameEntity
     private float fallStartHeight, curFallDistance, ignoreFallDamageTime;
     private float tempFrictionMult = 1f;
     private float pitch, yaw, roll;
-    private bool grappled;
 
     private void Awake()
     {
@@ -250,7 +249,7 @@ public class ENT_Player : GameEntity
 
     public Vector3 GetCurrentPlayerRotation() => new Vector3(pitch, yaw, roll);
 
-    public void ClearGrapple() => grappled = false;
+    public void ClearGrapple() { }
 
     public void MoveTo(Vector3 target, float dt, float speed)
     {
@@ -258,7 +257,7 @@ public class ENT_Player : GameEntity
         vel = Vector3.zero;
     }
 
-    public void SetGrappled(bool on, GameEntity by) => grappled = on;
+    public void SetGrappled(bool on, GameEntity by) { }
 
     public void TonguePull(Vector3 pull)
     {

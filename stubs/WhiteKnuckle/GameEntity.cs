@@ -206,11 +206,10 @@ public class DEN_GantryTurret : AIGameEntity
 public class DEN_DeathFloor : MonoBehaviour
 {
     public static DEN_DeathFloor instance;
-    public float height;
 
     private void Awake() => instance = this;
 
-    public void SetHeight(float h) => height = h;
+    public void SetHeight(float h) { }
 }
 
 public class Hitbox : MonoBehaviour
@@ -225,11 +224,10 @@ public class Damageable : MonoBehaviour
     {
         public float intensity;
         public float amount;
-        public string source;
         public Vector3 position;
         public GameEntity sourceEntity;
 
         public static DamageInfo CreateDamageInfo(float dmg, string source)
-            => new DamageInfo { amount = dmg, intensity = dmg, source = source };
+            => new DamageInfo { amount = dmg, intensity = dmg };
     }
 }

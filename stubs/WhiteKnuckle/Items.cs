@@ -276,8 +276,6 @@ public class HandItem_Piton : HandItem
     private RaycastHit hit;
     private Vector3 hitLocal;
 
-    public GameObject aimCircle;
-
     public bool ShowAimCircle() => PitonRaycast();
     public RaycastHit GetAimCircleHit() => hit;
 

@@ -16,9 +16,8 @@ public class CL_GameManager : MonoBehaviour
     public static bool IsHardmode() => hardmode;
     public static int GetRoaches(bool includeBanked) => roaches;
     public static void SetRoaches(int n, bool bank) => roaches = n;
-    public Vector3 distanceCheckPosition;
     public float GetPlayerCorrectedHeight() => ENT_Player.playerObject != null ? ENT_Player.playerObject.transform.position.y : 0f;
-    public void SetPlayerDistanceCheckPosition(Vector3 position, float a, float b) => distanceCheckPosition = position;
+    public void SetPlayerDistanceCheckPosition(Vector3 position, float a, float b) { }
 
     public void SetGamemode(M_Gamemode mode) => gamemode = mode;
 }

@@ -119,19 +119,6 @@ namespace MonoMod.Cil
         public ILCursor Emit(OpCode opcode, ILLabel label) => Raw(opcode, label);
         public ILCursor Emit(OpCode opcode, FieldInfo field) => Raw(opcode, CecilReflection.Import(context.Method.Module, field));
         public ILCursor Emit(OpCode opcode, MethodBase method) => Raw(opcode, CecilReflection.Import(context.Method.Module, method));
-        public ILCursor Emit(OpCode opcode, Type type) => Raw(opcode, CecilReflection.Import(context.Method.Module, type));
-
-        public ILCursor Emit(OpCode opcode, object operand)
-        {
-            switch (operand)
-            {
-                case int i: return Emit(opcode, i);
-                case FieldInfo f: return Emit(opcode, f);
-                case MethodBase m: return Emit(opcode, m);
-                case Type t: return Emit(opcode, t);
-                default: return Raw(opcode, operand);
-            }
-        }
 
         /// <summary>Emits with the field or method of T named memberName as the operand.</summary>
         public ILCursor Emit<T>(OpCode opcode, string memberName)
