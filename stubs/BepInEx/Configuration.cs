@@ -110,8 +110,6 @@ namespace BepInEx.Configuration
         public BepInPlugin OwnerMetadata { get; }
         public event EventHandler<SettingChangedEventArgs> SettingChanged;
 
-        /// <summary>A null or missing path keeps the config in memory; an existing file is read, and Save writes it.</summary>
-        public ConfigFile(string configPath, bool saveOnInit) : this(configPath, saveOnInit, null) { }
         public ConfigFile(string configPath, bool saveOnInit, BepInPlugin ownerMetadata)
         {
             ConfigFilePath = configPath; OwnerMetadata = ownerMetadata;

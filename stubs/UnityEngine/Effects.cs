@@ -185,7 +185,6 @@ namespace UnityEngine
             public MinMaxCurve(float constant) : this() { this.constant = constant; }
             public MinMaxCurve(float min, float max) : this() { constantMax = max; }
             public MinMaxCurve(float multiplier, AnimationCurve curve) : this() { constantMax = multiplier; }
-            public MinMaxCurve(float multiplier, AnimationCurve min, AnimationCurve max) : this() { constantMax = multiplier; }
             public static implicit operator MinMaxCurve(float constant) => new MinMaxCurve(constant);
         }
         [Serializable]
@@ -195,18 +194,13 @@ namespace UnityEngine
             public Color colorMin { get; set; }
             public Color colorMax { get; set; }
             public MinMaxGradient(Color color) : this() { this.color = color; }
-            public MinMaxGradient(Color min, Color max) : this() { colorMin = min; colorMax = max; }
             public MinMaxGradient(Gradient gradient) : this() { colorMin = colorMax = Color.white; }
-            public MinMaxGradient(Gradient min, Gradient max) : this() { }
             public static implicit operator MinMaxGradient(Color color) => new MinMaxGradient(color);
             public static implicit operator MinMaxGradient(Gradient gradient) => new MinMaxGradient(gradient);
         }
         public struct Burst
         {
             public Burst(float time, short count) : this() { }
-            public Burst(float time, short minCount, short maxCount) : this() { }
-            public Burst(float time, MinMaxCurve count) : this() { }
-            public Burst(float time, float count) : this(time, new MinMaxCurve(count)) { }
         }
         public struct EmitParams
         {

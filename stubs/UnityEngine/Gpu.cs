@@ -10,13 +10,11 @@ using UnityEngine.Rendering;
 namespace Unity.Collections
 {
     public enum Allocator { Invalid, None, Temp, TempJob, Persistent }
-    public enum NativeArrayOptions { UninitializedMemory, ClearMemory }
 
     public struct NativeArray<T> : IDisposable, IEnumerable<T> where T : struct
     {
         T[] m_Items;
         public NativeArray(T[] array, Allocator allocator) { m_Items = (T[])array.Clone(); }
-        public NativeArray(int length, Allocator allocator, NativeArrayOptions options = NativeArrayOptions.ClearMemory) { m_Items = new T[length]; }
         public T this[int index] { get => m_Items[index]; set => m_Items[index] = value; }
         public T[] ToArray() => m_Items == null ? new T[0] : (T[])m_Items.Clone();
         public void Dispose() { m_Items = null; }
@@ -32,7 +30,6 @@ namespace UnityEngine
         [Flags] public enum Target { Vertex = 1, Index = 2, CopySource = 4, CopyDestination = 8, Structured = 16, Raw = 32, Append = 64, Counter = 128, IndirectArguments = 256, Constant = 512 }
         internal byte[] m_Data;
         public Target target { get; }
-        public GraphicsBuffer(Target target, int count, int stride) { this.target = target; m_Data = new byte[count * stride]; }
         internal GraphicsBuffer(Target target, byte[] data, int stride) { this.target = target; m_Data = data; }
         public void Release() { m_Data = null; }
         public void Dispose() => Release();

@@ -258,7 +258,6 @@ namespace UnityEngine
             m_Pixels = new Color[Math.Max(0, width * height)];
             var init = new Color(0.804f, 0.804f, 0.804f, 1f); for (int i = 0; i < m_Pixels.Length; i++) m_Pixels[i] = init;
         }
-        public Texture2D(int width, int height, GraphicsFormat format, Experimental.Rendering.TextureCreationFlags flags) : this(width, height, TextureFormat.RGBA32, (flags & Experimental.Rendering.TextureCreationFlags.MipChain) != 0, false) { graphicsFormat = format; }
         internal override Object CloneAsset() { var t = (Texture2D)base.CloneAsset(); t.m_Pixels = (Color[])m_Pixels.Clone(); return t; }
         static Texture2D s_Black;
         static Texture2D Solid(ref Texture2D t, Color c, string n) { if (t == null) { t = new Texture2D(4, 4) { name = n }; t.Fill(c); } return t; }
@@ -336,7 +335,6 @@ namespace UnityEngine
         public RenderTexture(int width, int height, int depth) : this(width, height, depth, RenderTextureFormat.Default) { }
         public RenderTexture(int width, int height, int depth, RenderTextureFormat format) : this(width, height, depth, format, RenderTextureReadWrite.Default) { }
         public RenderTexture(int width, int height, int depth, RenderTextureFormat format, RenderTextureReadWrite readWrite) { this.width = width; this.height = height; this.depth = depth; }
-        public RenderTexture(int width, int height, int depth, GraphicsFormat format) { this.width = width; this.height = height; this.depth = depth; graphicsFormat = format; }
         public int depth { get; set; }
         public new GraphicsFormat graphicsFormat { get => base.graphicsFormat; set => base.graphicsFormat = value; }
         public GraphicsFormat depthStencilFormat { get; set; } = GraphicsFormat.D32_SFloat_S8_UInt;
@@ -604,9 +602,4 @@ namespace UnityEngine
         public static AssetBundle LoadFromMemory(byte[] binary) => null;
         public T[] LoadAllAssets<T>() where T : Object => new T[0];
     }
-}
-
-namespace UnityEngine.Experimental.Rendering
-{
-    [Flags] public enum TextureCreationFlags { None = 0, MipChain = 1, Crunch = 64 }
 }
