@@ -58,8 +58,8 @@ public class PortalTests
         Assert.Equal(new RWCustom.IntVector2(0, 1), thrown.throwDir);
     }
 
-    [Fact]
-    public void PlayerWalkingIntoAPortalWhoseSisterIsInAnotherRoomTakesWhatItCarriesThere()
+    // The gun's wall portal linked to a portal in another room of the world: the far one.
+    static Portal LinkedAcrossRooms()
     {
         Game.Start();
         Game.Fire("RightArrow");
@@ -68,6 +68,13 @@ public class PortalTests
         other.abstractRoom.AddEntity(far);
         far.RealizeInRoom();
         PortalGun.PortalGun.LinkSister((Portal)far.realizedObject, Game.Gun.portals[1]);
+        return (Portal)far.realizedObject;
+    }
+
+    [Fact]
+    public void PlayerWalkingIntoAPortalWhoseSisterIsInAnotherRoomTakesWhatItCarriesThere()
+    {
+        var other = LinkedAcrossRooms().room;
         var gun = Game.Gun;
         var player = Game.Player;
 
@@ -167,15 +174,9 @@ public class PortalTests
     [Fact]
     public void APairAcrossTwoRoomsEditsOnlyEachRoomsOwnMap()
     {
-        Game.Start();
-        Game.Fire("RightArrow");
-        var other = Game.AddRoom("OTHER");
-        var far = new AbstractPortal(Game.Current.world, PortalFisob.Portal, null, new WorldCoordinate(other.abstractRoom.index, 10, 2, -1), Game.Current.GetNewID(), Color.green, Vector2.zero, Vector2.zero, false) { perpMode = "left" };
-        other.abstractRoom.AddEntity(far);
-        far.RealizeInRoom();
+        var farPortal = LinkedAcrossRooms();
+        var other = farPortal.room;
         var near = Game.Gun.portals[1];
-        var farPortal = (Portal)far.realizedObject;
-        PortalGun.PortalGun.LinkSister(farPortal, near);
 
         ConnectedOnlyAround(Game.Room, near);
         ConnectedOnlyAround(other, farPortal);
