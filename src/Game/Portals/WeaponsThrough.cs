@@ -202,15 +202,15 @@ namespace PortalGun.Game.Portals
                     float u = Mathf.Clamp(Vector3.Dot(rel, right), -sz.Width * 0.5f, sz.Width * 0.5f);
                     float v = Mathf.Clamp(Vector3.Dot(rel, up), -sz.Height * 0.5f, sz.Height * 0.5f);
                     float dist = (rel - right * u - up * v).magnitude;
-                    // The far sphere keeps only the reach left after the mouth. With radius 4 and
-                    // dist 2.24 it is about 1.76.
+                    // The reach left after the mouth. With radius 4 and dist 2.24 it is about
+                    // 1.76.
                     float reduced = radius - dist;
                     if (reduced <= 0f) continue; // the mouth lies outside the attack sphere
 
                     var tr = new PortalGun.Core.PortalTransform(f, other);
                     // Centred on the attack centre mapped from f to other, with the same mask and
                     // trigger setting as the vanilla call.
-                    Collider[] otherSide = Physics.OverlapSphere(NumericsConvert.ToU(tr.TransformPoint(NumericsConvert.ToN(position))), reduced, layerMask, qti);
+                    Collider[] otherSide = Physics.OverlapSphere(NumericsConvert.ToU(tr.TransformPoint(NumericsConvert.ToN(position))), radius, layerMask, qti);
                     Vector3 fp = NumericsConvert.ToU(other.Position), fn = NumericsConvert.ToU(other.Forward);
                     for (int j = 0; j < otherSide.Length; j++)
                     {

@@ -132,6 +132,7 @@ namespace PortalGun.Tests.Through
         {
             OpenFarPair(4.8f);                                                       // A is 0.7 m ahead
             GameEntity target = Target(-7.2f);                                       // 0.45 m beyond B
+            GameEntity farther = Target(-7.8f);                                      // its face 1.05 m beyond B, in the 1.3 m left of the flash's 2 m
             var rapier = Hold<HandItem_Melee_Rapier>("Item_Rapier");
             rapier.range = 0.5f;                                                     // its stab ends short of A
             EngineLoop.Press("Mouse0");
@@ -147,6 +148,7 @@ namespace PortalGun.Tests.Through
             EngineLoop.Press("Mouse0");
             EngineLoop.Frame();
             Assert.Equal(90f, target.health);
+            Assert.Equal(90f, farther.health);
         }
     }
 }
