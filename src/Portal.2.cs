@@ -803,7 +803,7 @@ internal class PortalGun : Weapon
         for (int i = 0; i < size*2; i++)
         {
             // will null ref if someone is in a shelter already...
-            if (og.room.aimap != null)
+            if (og.room.aimap != null && sister.room.aimap != null)
             {
                 if (og.room.aimap.map[og.storedTiles[i].X, og.storedTiles[i].Y] == null
                     || sister.room.aimap.map[sister.storedTiles[i].X, sister.storedTiles[i].Y] == null)

@@ -59,11 +59,12 @@ public class PortalTests
     }
 
     // The gun's wall portal linked to a portal in another room of the world: the far one.
-    static Portal LinkedAcrossRooms()
+    static Portal LinkedAcrossRooms(bool farMapped = true)
     {
         Game.Start();
         Game.Fire("RightArrow");
         var other = Game.AddRoom("OTHER");
+        if (!farMapped) other.aimap = null;
         var far = new AbstractPortal(Game.Current.world, PortalFisob.Portal, null, new WorldCoordinate(other.abstractRoom.index, 10, 2, -1), Game.Current.GetNewID(), Color.green, Vector2.zero, Vector2.zero, false) { perpMode = "left" };
         other.abstractRoom.AddEntity(far);
         far.RealizeInRoom();
@@ -183,5 +184,10 @@ public class PortalTests
         // The near portal's way in reaches on from the far portal's air tile, in the far room's map.
         var farAir = farPortal.storedTiles[farPortal.size];
         Assert.Contains(other.aimap.getAItile(farAir.X, farAir.Y).outgoingPaths, c => c.startCoord.x == near.storedTiles[near.size].X);
+
+        // A far room with no AI map: the pair links, and neither map is edited.
+        farPortal = LinkedAcrossRooms(farMapped: false);
+        Assert.Same(farPortal, Game.Gun.portals[1].sisterPortal);
+        Assert.True(Game.Logged("one of the AITiles doesn't exist"));
     }
 }
