@@ -128,7 +128,7 @@ namespace PortalGun
             // One unit below the spot, as in the trip back.
             Vector3 target = Spot(ts[ts.Count - 1]) - Vector3.up;
             Vector3 from = p.GetControllerPosition();
-            Vector3 path = target - p.transform.position;
+            Vector3 path = target - from;
             // Triggers are left out of the sweep, and the global flag is put back right after.
             bool q = Physics.queriesHitTriggers;
             Physics.queriesHitTriggers = false;
