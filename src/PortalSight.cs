@@ -193,6 +193,7 @@ namespace PortalGun
         private readonly List<AIGameEntity> creatures = new List<AIGameEntity>();
         private readonly Dictionary<AIGameEntity, Vector3> lastPos = new Dictionary<AIGameEntity, Vector3>();
         private readonly Dictionary<AIGameEntity, float> passCooldown = new Dictionary<AIGameEntity, float>();
+        private readonly Dictionary<AIGameEntity, float> lastPosTime = new Dictionary<AIGameEntity, float>();
         private readonly Collider[] overlap = new Collider[64];
         private float nextFind;
         private float nextRetarget;
@@ -352,13 +353,14 @@ namespace PortalGun
                     continue;
                 }
                 Vector3 pos = ai.transform.position;
-                if (!lastPos.TryGetValue(ai, out Vector3 prevPos))
+                if (!lastPos.TryGetValue(ai, out Vector3 prevPos) || !lastPosTime.TryGetValue(ai, out float seenAt) || Time.time - seenAt > Time.fixedDeltaTime * 1.5f)
                 {
                     // On the first tick seen, the speed is 0, so moving a creature takes at least
                     // two ticks in the box.
                     prevPos = pos;
                 }
                 lastPos[ai] = pos;
+                lastPosTime[ai] = Time.time;
                 float vel = Vector3.Dot(pos - prevPos, n) / Time.fixedDeltaTime;
                 // Only creatures heading into the face faster than 0.3 per second go across.
                 if (vel > -0.3f)

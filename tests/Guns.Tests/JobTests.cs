@@ -263,6 +263,17 @@ namespace Guns.Tests
             Assert.True(Game.Logged("Creature went yellow>blue"));
             Assert.True(body.transform.position.z > 2f);
             Assert.Equal(p.transform, ai.target);
+
+            // A still creature seen in front of blue earlier, and put back nearer, is not sent through.
+            Portal blue = Portal.Open[0];
+            var still = WhiteKnuckleLevel.Box("Still", blue.transform.position + blue.Normal * 1.45f, Vector3.one);
+            still.AddComponent<AIGameEntity>();
+            EngineLoop.Frames(2);
+            still.transform.position += Vector3.right * 6f;
+            EngineLoop.Frames(10);
+            still.transform.position = blue.transform.position + blue.Normal;
+            EngineLoop.Frames(5);
+            Assert.False(Game.Logged("Still went"));
         }
 
         [Fact]
