@@ -473,11 +473,11 @@ namespace PortalGun.Game.Portals
             Vector3 up = NumericsConvert.ToU(t.TransformDirection(
                 NumericsConvert.ToN(view * Vector3.up)));
 
-            (float Yaw, float Pitch) angles = LookAngles.FromBasis(
+            (float Pitch, float Yaw) angles = LookAngles.FromBasis(
                 NumericsConvert.ToN(forward),
                 NumericsConvert.ToN(up));
-            float X = angles.Yaw;
-            float y = angles.Pitch;
+            float X = angles.Pitch;
+            float y = angles.Yaw;
 
             X = Mathf.Clamp(X, p.camMinY, p.camMaxY);
 
