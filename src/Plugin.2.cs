@@ -120,7 +120,7 @@ namespace PortalGun
         private ConfigEntry<float> _obliqueFarScale;
         private ConfigEntry<int> _recursionDepth;
         private ConfigEntry<RecursionFallback> _recursionFallback;
-        private ConfigEntry<bool> _phase6Probe;
+        private ConfigEntry<bool> _measurementProbe;
         private ConfigEntry<float> _floorSnap;
         private ConfigEntry<bool> _grabbableEdges;
 
@@ -597,11 +597,11 @@ namespace PortalGun
                 "sits on the floor. 0 = off.");
             _grabbableEdges = Config.Bind("Portals", "GrabbableEdges", true,
                 "Wall portals: the bottom edge can be grabbed. Floor and ceiling portals: all four edges.");
-            _phase6Probe = Config.Bind("Debug", "Phase6Probe", false,
+            _measurementProbe = Config.Bind("Debug", "Phase6Probe", false,
                 "Log Phase 6 probe data (prefix 'P6 probe:'): collider meshes, shader properties, camera " +
                 "target, frame times, contact offsets.");
-            Phase6Probe.Enabled = _phase6Probe.Value;
-            _phase6Probe.SettingChanged += (_, __) => Phase6Probe.Enabled = _phase6Probe.Value;
+            MeasurementProbe.Enabled = _measurementProbe.Value;
+            _measurementProbe.SettingChanged += (_, __) => MeasurementProbe.Enabled = _measurementProbe.Value;
             // Installed after all Render entries are bound, since it may read the render
             // accessors.
             PortalRenderer.Instance.Install(Log);
@@ -693,7 +693,7 @@ namespace PortalGun
 
         private void UpdateInner()
         {
-            Phase6Probe.Update(Log);
+            MeasurementProbe.Update(Log);
 
             // Uses unscaled time, so the once-per-second guard keeps running while the game is
             // paused or time-scaled.

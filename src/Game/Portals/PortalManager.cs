@@ -271,7 +271,7 @@ namespace PortalGun.Game.Portals
             // Set after the view and its hosts are ready, so readers never see an active slot
             // half-built.
             s.Active = true;
-            Phase6Probe.OnPlaced(id, hit.collider, levelName, log);
+            MeasurementProbe.OnPlaced(id, hit.collider, levelName, log);
 
             if (s.View != null)
                 PortalSfx.PlayOpen(s.View.transform.position);

@@ -118,7 +118,7 @@ namespace PortalGun.Game.Portals
                 Run(main);
                 // Only runs that complete are timed; after an exception these ticks are dropped,
                 // while EntityPerf.End below still runs.
-                Phase6Probe.RunTicks += Stopwatch.GetTimestamp() - t0;
+                MeasurementProbe.RunTicks += Stopwatch.GetTimestamp() - t0;
             }
             catch (Exception e)
             {
@@ -141,7 +141,7 @@ namespace PortalGun.Game.Portals
             if (!Plugin.PortalFxEnabled) return;
             long t0 = Stopwatch.GetTimestamp();
             PortalFx.Apply(cam, _log, _renderExitLevel);
-            Phase6Probe.FxTicks += Stopwatch.GetTimestamp() - t0;
+            MeasurementProbe.FxTicks += Stopwatch.GetTimestamp() - t0;
         }
 
         /// <summary>
@@ -307,7 +307,7 @@ namespace PortalGun.Game.Portals
                 return;
             }
 
-            Phase6Probe.OnFirstRender(main, _log);
+            MeasurementProbe.OnFirstRender(main, _log);
             var fallback = Plugin.RecursionFallbackMode;
 
             var pc = target.Cam;
@@ -358,8 +358,8 @@ namespace PortalGun.Game.Portals
                     finally
                     {
                         PortalLights.EndPass();
-                        Phase6Probe.RenderTicks += Stopwatch.GetTimestamp() - rt0;
-                        Phase6Probe.PortalRenders++;
+                        MeasurementProbe.RenderTicks += Stopwatch.GetTimestamp() - rt0;
+                        MeasurementProbe.PortalRenders++;
                         _rendering = false;
                     }
                 }

@@ -113,7 +113,7 @@ namespace PortalGun.Game.Portals
         public static void ControllerHitPostfix(ControllerColliderHit hit)
         {
             if (hit == null) return;
-            Phase6Probe.OnControllerHit(hit);
+            MeasurementProbe.OnControllerHit(hit);
             float now = Time.fixedTime;
             // The buffer is cleared lazily: the first hit on a new fixed step restarts the count.
             // Contacts beyond MaxHits in one step are dropped.

@@ -9,10 +9,10 @@ using UnityEngine;
 using BepInEx.Logging;
 using NVector3 = global::System.Numerics.Vector3;
 
-// Phase 6 measurement: cost of the two-camera path, the meshes portals are placed on, shaders reachable
+// Measurement: cost of the two-camera path, the meshes portals are placed on, shaders reachable
 // at runtime, stencil support at first render, and controller contact against the portal plane.
 // Enabled switches every probe off when false.
-public static class Phase6Probe
+public static class MeasurementProbe
 {
     /// <summary>
     /// Every entry point returns at once when this is false. Window counters are then left as they
