@@ -285,7 +285,7 @@ public static class PortalGrabThrough
     }
 
     /// <summary>Remote-frame map for a body reached through a portal, while its record is fresh.</summary>
-    internal static bool TryConsume(ENT_Player.Hand hand, Transform target,
+    internal static bool TryGetRecord(ENT_Player.Hand hand, Transform target,
         out PortalTransform exitToEntry)
     {
         exitToEntry = default;
@@ -300,7 +300,7 @@ public static class PortalGrabThrough
     }
 
     /// <summary>Remote-frame map for any recorded part under the given body root.</summary>
-    internal static bool TryConsumeUnder(ENT_Player.Hand hand, Transform root,
+    internal static bool TryGetRecordUnder(ENT_Player.Hand hand, Transform root,
         out PortalTransform exitToEntry)
     {
         exitToEntry = default;
@@ -322,7 +322,7 @@ public static class PortalGrabThrough
     /// given root in either direction: the recorded transform lies under the root,
     /// or the root lies under the recorded transform.
     /// </summary>
-    internal static bool TryConsumeRelated(ENT_Player.Hand hand, Transform root,
+    internal static bool TryGetRecordRelated(ENT_Player.Hand hand, Transform root,
         out PortalTransform exitToEntry, out PortalId entry)
     {
         exitToEntry = default;

@@ -245,9 +245,9 @@ namespace PortalGun.Game.Portals
             if (target == null)
                 return;
 
-            // through is true only if a through-portal grab was pending for this hand and target;
-            // the call consumes it.
-            bool through = PortalGrabThrough.TryConsume(__instance, target, out Core.PortalTransform t);
+            // through is true only if a fresh through-portal grab is recorded for this hand and
+            // target.
+            bool through = PortalGrabThrough.TryGetRecord(__instance, target, out Core.PortalTransform t);
             // Plain grab of an object with no mapping: nothing to track.
             if (!through && !_maps.ContainsKey(target))
                 return;

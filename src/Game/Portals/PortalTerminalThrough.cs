@@ -189,7 +189,7 @@ namespace PortalGun.Game.Portals
             // At most two hands are checked. A grab through a portal wins over the camera ray.
             for (int h = 0; h < p.hands.Length && h < 2; h++)
             {
-                if (PortalGrabThrough.TryConsumeRelated(p.hands[h], iface.transform, out var hmap, out entry))
+                if (PortalGrabThrough.TryGetRecordRelated(p.hands[h], iface.transform, out var hmap, out entry))
                 {
                     return true;
                 }

@@ -211,7 +211,7 @@ internal static class PropHold
         if (info.hand == null || __instance == null) return;
         try
         {
-            bool through = PortalGrabThrough.TryConsumeUnder(info.hand, __instance.transform, out var t);
+            bool through = PortalGrabThrough.TryGetRecordUnder(info.hand, __instance.transform, out var t);
             // A direct grab of a prop with no mapping changes nothing.
             if (!through && !_maps.ContainsKey(__instance)) return;
             var m = through ? GripMapping.Identity.Then(t) : GripMapping.Identity;
