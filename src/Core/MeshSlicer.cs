@@ -87,18 +87,18 @@ public sealed class MeshSlicer
                 if (pos == 0) { Copy(src, back, _mapBack, back.Submeshes[s], i0, i1, i2); continue; }
 
                 // The lone vertex on the minority side is rotated to the lead slot, keeping winding.
-                bool lastPos = pos == 1;
+                bool lonePositive = pos == 1;
                 // When exactly one vertex is non-negative, the lone vertex is that one. Otherwise
                 // the lone vertex is the single negative one.
-                bool lMatch = lastPos ? d0 >= 0 : d0 < 0;
-                bool mMatch = lastPos ? d1 >= 0 : d1 < 0;
+                bool lMatch = lonePositive ? d0 >= 0 : d0 < 0;
+                bool mMatch = lonePositive ? d1 >= 0 : d1 < 0;
                 int li, mi, xi; float lv, mv, xv;
                 if (lMatch) { li = i0; mi = i1; xi = i2; lv = d0; mv = d1; xv = d2; }
                 else if (mMatch) { li = i1; mi = i2; xi = i0; lv = d1; mv = d2; xv = d0; }
                 else { li = i2; mi = i0; xi = i1; lv = d2; mv = d0; xv = d1; }
 
-                var L = lastPos ? front : back; int[] lMap = lastPos ? _mapFront : _mapBack;
-                var O = lastPos ? back : front; int[] oMap = lastPos ? _mapBack : _mapFront;
+                var L = lonePositive ? front : back; int[] lMap = lonePositive ? _mapFront : _mapBack;
+                var O = lonePositive ? back : front; int[] oMap = lonePositive ? _mapBack : _mapFront;
                 // The lone vertex and each other vertex always fall on opposite sides (zero
                 // counting as positive), so no denominator is zero and t stays in 0..1. Example:
                 // lv 1 and mv −3 give tL 0.25.

@@ -47,12 +47,12 @@ public static class PlacementSolver
 
         // Tests one candidate frame, checking every sample, then isClear, then accept. probes
         // keeps counting across all candidates.
-        Fail Check(PortalFrame ai)                      // forward is the surface's outward normal
+        Fail Check(PortalFrame candidate)               // forward is the surface's outward normal
         {
             for (int i = 0; i < samples.Count; i++)     // stops at the first failing sample
             {
-                Vector3 o = ai.ToWorld(samples[i]) + ai.Forward * s.ProbeHeight;
-                var r = probe(o, -ai.Forward);
+                Vector3 o = candidate.ToWorld(samples[i]) + candidate.Forward * s.ProbeHeight;
+                var r = probe(o, -candidate.Forward);
                 probes++;
                 // A miss on the centre sample means there is no surface at all. A miss on any
                 // later sample means the surface ends inside the portal.
@@ -63,11 +63,11 @@ public static class PlacementSolver
                 // The hit is farther than expected (a step or recess), or the hit normal tilts
                 // past MaxAngleDeg.
                 if (r.Distance > s.ProbeHeight + s.DepthTolerance ||
-                    Vector3.Dot(r.Normal, ai.Forward) < cosMax)
+                    Vector3.Dot(r.Normal, candidate.Forward) < cosMax)
                     return Fail.NotFlat;
             }
-            if (isClear != null && !isClear(ai, new Vector2(hw, hh), s.ProbeHeight)) return Fail.Obstructed;
-            if (accept != null && !accept(ai)) return Fail.Overlap;   // physics overlap: past the casts, rare, so last
+            if (isClear != null && !isClear(candidate, new Vector2(hw, hh), s.ProbeHeight)) return Fail.Obstructed;
+            if (accept != null && !accept(candidate)) return Fail.Overlap;   // physics overlap: past the casts, rare, so last
             return Fail.None;
         }
 
@@ -92,8 +92,8 @@ public static class PlacementSolver
         for (int k = 0; k < offsets.Count; k++)
         {
             float dx = offsets[k].x * s.NudgeStep, dy = offsets[k].y * s.NudgeStep;
-            var ai = k == 0 ? frame : frame.WithPosition(frame.Position + frame.Right * dx + frame.Up * dy);
-            var fail = Check(ai);
+            var candidate = k == 0 ? frame : frame.WithPosition(frame.Position + frame.Right * dx + frame.Up * dy);
+            var fail = Check(candidate);
             if (k == 0)
             {
                 unshiftedFailure = fail;
@@ -101,7 +101,7 @@ public static class PlacementSolver
             }
             // The last value is the nudge distance in world units, for example (3,4) steps of 0.1
             // gives 0.5.
-            if (fail == Fail.None) return new PlacementResult(PlacementStatus.Ok, ai, probes, MathF.Sqrt(dx * dx + dy * dy));
+            if (fail == Fail.None) return new PlacementResult(PlacementStatus.Ok, candidate, probes, MathF.Sqrt(dx * dx + dy * dy));
         }
         // Fail.None cannot reach here. TooSmall is also the fallback for any value not listed.
         var status = unshiftedFailure switch

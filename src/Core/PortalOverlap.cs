@@ -24,8 +24,8 @@ public static class PortalOverlap
         float hw = sa.Width * 0.5f, hh = sa.Height * 0.5f;         // exit half-extents
         float hw2 = sb.Width * 0.5f, hh2 = sb.Height * 0.5f;       // dest half-extents
         // Separating-axis test in a's plane, over the axes of both rectangles.
-        var nXYList = new[] { new Vector2(1, 0), new Vector2(0, 1), right2, top2 };
-        foreach (var n in nXYList)
+        var axes = new[] { new Vector2(1, 0), new Vector2(0, 1), right2, top2 };
+        foreach (var n in axes)
         {
             float r1 = hw * MathF.Abs(n.X) + hh * MathF.Abs(n.Y);
             // right2 and top2 need not be unit. Both sides of the test scale by |n|, so the

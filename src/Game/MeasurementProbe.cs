@@ -20,7 +20,7 @@ public static class MeasurementProbe
     /// </summary>
     public static bool Enabled = true;
 
-    private const string P = "P6 probe: ";
+    private const string Prefix = "P6 probe: ";
 
     /// <summary>
     /// Totals for the current window that other code adds to. Update divides them by the frame
@@ -65,7 +65,7 @@ public static class MeasurementProbe
             // stop.
             if (!(host is MeshCollider mc))
             {
-                log?.LogInfo(P + "placement " + id + ": host collider " + host.name + " is " + host.GetType().Name +
+                log?.LogInfo(Prefix + "placement " + id + ": host collider " + host.name + " is " + host.GetType().Name +
                              " (not a MeshCollider), layer " + LayerMask.LayerToName(host.gameObject.layer) +
                              ", level=" + levelName);
                 return;
@@ -74,7 +74,7 @@ public static class MeasurementProbe
             Mesh mesh = mc.sharedMesh;
             if (mesh == null)
             {
-                log?.LogInfo(P + "placement " + id + ": MeshCollider " + host.name + " has no sharedMesh, level=" + levelName);
+                log?.LogInfo(Prefix + "placement " + id + ": MeshCollider " + host.name + " has no sharedMesh, level=" + levelName);
                 return;
             }
 
@@ -118,7 +118,7 @@ public static class MeasurementProbe
                 ? "SHARED across " + levels.Count + " levels [" + string.Join(", ", levels) + "]"
                 : "seen in one level so far";
 
-            log?.LogInfo(P + "placement " + id + ": mesh '" + mesh.name + "' id=" + key +
+            log?.LogInfo(Prefix + "placement " + id + ": mesh '" + mesh.name + "' id=" + key +
                          " isReadable=" + mesh.isReadable + " verts=" + mesh.vertexCount + " " +
                          "tris=" + totalTris + (allTriangles ? "" : " (+non-triangle submeshes)") +
                          " indices=" + totalIndices + " submeshes=" + sub + " " +
@@ -127,7 +127,7 @@ public static class MeasurementProbe
         }
         catch (System.Exception e)
         {
-            log?.LogWarning(P + "OnPlaced failed: " + e.GetType().Name + ": " + e.Message);
+            log?.LogWarning(Prefix + "OnPlaced failed: " + e.GetType().Name + ": " + e.Message);
         }
     }
 
@@ -151,7 +151,7 @@ public static class MeasurementProbe
         }
         catch (System.Exception e)
         {
-            log?.LogWarning(P + "shader dump failed: " + e.Message);
+            log?.LogWarning(Prefix + "shader dump failed: " + e.Message);
         }
 
         try
@@ -160,7 +160,7 @@ public static class MeasurementProbe
         }
         catch (System.Exception e)
         {
-            log?.LogWarning(P + "stencil probe failed: " + e.Message);
+            log?.LogWarning(Prefix + "stencil probe failed: " + e.Message);
         }
     }
     private static void LogShaders(ManualLogSource log)
@@ -181,7 +181,7 @@ public static class MeasurementProbe
             Shader shader = Shader.Find(name);
             if (shader == null)
             {
-                log?.LogInfo(P + "shader '" + name + "': not found");
+                log?.LogInfo(Prefix + "shader '" + name + "': not found");
                 continue;
             }
 
@@ -196,7 +196,7 @@ public static class MeasurementProbe
                 props.Append(shader.GetPropertyName(i)).Append(':').Append(shader.GetPropertyType(i));
             }
 
-            log?.LogInfo(P + "shader '" + name + "': supported=" + shader.isSupported +
+            log?.LogInfo(Prefix + "shader '" + name + "': supported=" + shader.isSupported +
                          " queue=" + shader.renderQueue + " props(" + count + ")=[" + props + "]");
         }
     }
@@ -285,7 +285,7 @@ public static class MeasurementProbe
         line.Append(" PostProcessLayer=" + (hasPostProcess ? "present" : "absent") +
                     " components=[" + string.Join(", ", names) + "]");
 
-        log?.LogInfo(P + line);
+        log?.LogInfo(Prefix + line);
     }
 
     // --- Per-window averages ----------------------------------------------------
@@ -341,7 +341,7 @@ public static class MeasurementProbe
         double renderMs = Ms(RenderTicks) / frames;
         int portalsActive = (PortalManager.IsActive(PortalId.A) ? 1 : 0) + (PortalManager.IsActive(PortalId.B) ? 1 : 0);
 
-        log?.LogInfo(P + "frame window " + (now - _windowStart).ToString("F1") + "s frames=" + _frames +
+        log?.LogInfo(Prefix + "frame window " + (now - _windowStart).ToString("F1") + "s frames=" + _frames +
                      " avg=" + (_sumDt / frames * 1000f).ToString("F2") + "ms max=" + (_maxDt * 1000f).ToString("F2") + "ms " +
                      "portalsActive=" + portalsActive +
                      " portalCamsPerFrame=" + ((double)PortalRenders / frames).ToString("F2") + " " +
@@ -421,7 +421,7 @@ public static class MeasurementProbe
                 // Counted only when a line is written, so hits far from both portals do not use up
                 // the ten.
                 _contactLines++;
-                _log?.LogInfo(P + "contact " + _contactLines + "/" + MaxContactLines + " portal " + id + ": collider=" + colName +
+                _log?.LogInfo(Prefix + "contact " + _contactLines + "/" + MaxContactLines + " portal " + id + ": collider=" + colName +
                               " planeDist=" + nd.ToString("F3") + " (hit.point to portal plane, + = in front) " +
                               "lateral=(" + ld.ToString("F2") + "," + vd.ToString("F2") + ") " +
                               "normal=" + hit.normal + dims);
@@ -430,7 +430,7 @@ public static class MeasurementProbe
         }
         catch (System.Exception e)
         {
-            _log?.LogWarning(P + "contact probe failed: " + e.GetType().Name + ": " + e.Message);
+            _log?.LogWarning(Prefix + "contact probe failed: " + e.GetType().Name + ": " + e.Message);
             // Forcing the cap keeps the probe silent from then on, since nothing here lowers the
             // count.
             _contactLines = MaxContactLines;

@@ -32,7 +32,7 @@ namespace PortalGun.Game
             log.LogInfo("=== end probe ===");
         }
 
-        static string J(List<string> l) => l == null ? "null" : string.Join(",", l);
+        static string JoinList(List<string> l) => l == null ? "null" : string.Join(",", l);
 
         /// <summary>
         /// Logs only the exception message, and always with the "perks:" prefix, so a failure in
@@ -51,7 +51,7 @@ namespace PortalGun.Game
                 Item d = io.itemData;
                 log.LogInfo(d == null
                     ? $"item[{label}]: itemData null"
-                    : $"item[{label}]: itemName={d.itemName} prefabName={d.prefabName} itemTags={J(d.itemTags)}");
+                    : $"item[{label}]: itemName={d.itemName} prefabName={d.prefabName} itemTags={JoinList(d.itemTags)}");
             });
             Try(log, label + " taggers", () =>
             {
@@ -79,19 +79,18 @@ namespace PortalGun.Game
                 foreach (Perk pk in p.perks)
                 {
                     if (pk == null) { log.LogInfo("perk: <null>"); continue; }
-                    Perk cur = pk;
-                    Try(log, "perk " + cur.title, () =>
+                    Try(log, "perk " + pk.title, () =>
                     {
-                        log.LogInfo($"perk: title={cur.title} id={cur.id} modules={cur.modules?.Count ?? -1}");
-                        if (cur.modules == null) return;
-                        foreach (PerkModule m in cur.modules)
+                        log.LogInfo($"perk: title={pk.title} id={pk.id} modules={pk.modules?.Count ?? -1}");
+                        if (pk.modules == null) return;
+                        foreach (PerkModule m in pk.modules)
                         {
-                            if (m == null) { log.LogInfo($"perk[{cur.id}]: module <null>"); continue; }
-                            log.LogInfo($"perk[{cur.id}]: module {m.GetType().Name}");
+                            if (m == null) { log.LogInfo($"perk[{pk.id}]: module <null>"); continue; }
+                            log.LogInfo($"perk[{pk.id}]: module {m.GetType().Name}");
                             PerkModule_InteractionWhitelist wm = m as PerkModule_InteractionWhitelist;
                             if (wm == null) continue;
-                            log.LogInfo($"perk[{cur.id}]: whitelistmodule hands={wm.hands} whitelist={J(wm.whitelist)} " +
-                                        $"blacklist={J(wm.blacklist)} itemWhitelist={J(wm.itemWhitelist)} itemBlacklist={J(wm.itemBlacklist)}");
+                            log.LogInfo($"perk[{pk.id}]: whitelistmodule hands={wm.hands} whitelist={JoinList(wm.whitelist)} " +
+                                        $"blacklist={JoinList(wm.blacklist)} itemWhitelist={JoinList(wm.itemWhitelist)} itemBlacklist={JoinList(wm.itemBlacklist)}");
                             if (wm.itemWhitelist != null) wl.AddRange(wm.itemWhitelist);
                         }
                     });
@@ -121,7 +120,7 @@ namespace PortalGun.Game
                         Item held = h.inventoryHand?.currentItem;
                         log.LogInfo(held == null
                             ? $"hand {idx}: empty"
-                            : $"hand {idx}: held itemName={held.itemName} prefabName={held.prefabName} itemTags={J(held.itemTags)}");
+                            : $"hand {idx}: held itemName={held.itemName} prefabName={held.prefabName} itemTags={JoinList(held.itemTags)}");
                         if (canHold != null)
                         {
                             if (held != null)
@@ -148,7 +147,7 @@ namespace PortalGun.Game
                     n++;
                     // ReferenceEquals shows whether the live item shares the prefab's Item
                     // instance or is a separate object.
-                    log.LogInfo($"item: live portalgun sameAsPrefabData={gun != null && ReferenceEquals(it, gun.itemData)} itemTags={J(it.itemTags)}");
+                    log.LogInfo($"item: live portalgun sameAsPrefabData={gun != null && ReferenceEquals(it, gun.itemData)} itemTags={JoinList(it.itemTags)}");
                 }
                 log.LogInfo($"item: live portalgun instances={n}");
             });
@@ -174,7 +173,7 @@ namespace PortalGun.Game
                         // At most 30 prefabs are logged. On a 31st match, shown is 30, so the
                         // method returns before the summary line and no "shown=" count appears.
                         if (shown++ >= 30) return;
-                        log.LogInfo($"item: whitelisted-ref prefabName={d.prefabName} tags={J(d.itemTags)}");
+                        log.LogInfo($"item: whitelisted-ref prefabName={d.prefabName} tags={JoinList(d.itemTags)}");
                     }
                 }
                 log.LogInfo($"item: whitelisted-ref shown={shown}");
@@ -214,14 +213,14 @@ namespace PortalGun.Game
             ENT_Player p = ENT_Player.playerObject;
             foreach (Camera c in all)
             {
-                List<string> is_ = new List<string>();
+                List<string> roles = new List<string>();
                 // A camera can match several roles, so every match is listed.
-                if (c == Camera.main) is_.Add("Camera.main");
+                if (c == Camera.main) roles.Add("Camera.main");
                 if (p != null)
                 {
-                    if (c == p.cam) is_.Add("player.cam");
-                    if (c == p.overlayCam) is_.Add("player.overlayCam");
-                    if (c == p.inventoryCam) is_.Add("player.inventoryCam");
+                    if (c == p.cam) roles.Add("player.cam");
+                    if (c == p.overlayCam) roles.Add("player.overlayCam");
+                    if (c == p.inventoryCam) roles.Add("player.inventoryCam");
                 }
                 string target = c.targetTexture != null
                     ? $"{c.targetTexture.name} {c.targetTexture.width}x{c.targetTexture.height}"
@@ -230,7 +229,7 @@ namespace PortalGun.Game
                     $"camera {GameDebug.Path(c.transform)} " +
                     $"enabled={c.enabled} activeInHierarchy={c.gameObject.activeInHierarchy} depth={c.depth} tag={c.tag} " +
                     $"cull={c.cullingMask} [{GameDebug.MaskNames(c.cullingMask)}] clear={c.clearFlags} target={target} " +
-                    $"fov={c.fieldOfView} near={c.nearClipPlane} far={c.farClipPlane} is=[{string.Join(",", is_)}]");
+                    $"fov={c.fieldOfView} near={c.nearClipPlane} far={c.farClipPlane} is=[{string.Join(",", roles)}]");
             }
         }
 

@@ -109,7 +109,7 @@ internal static class PortalGunItemRegistry
 
             // If the donor hand has no HandItem, this is null and CopyFields throws when reading
             // from it. That aborts the build and counts as a failure.
-            var pistol = handClone.GetComponent<HandItem>();
+            var donorHandItem = handClone.GetComponent<HandItem>();
             LogComponents(log, handClone);
             LogArt(log, handClone, true);
 
@@ -118,11 +118,11 @@ internal static class PortalGunItemRegistry
             var ours = handClone.AddComponent<HandItem_PortalGun>();
             // Copies only fields declared on HandItem and its bases below MonoBehaviour. Fields
             // declared only on HandItem_PortalGun keep their defaults.
-            CopyFields(pistol, ours);
-            RepointReferences(handClone, pistol, ours, log);
+            CopyFields(donorHandItem, ours);
+            RepointReferences(handClone, donorHandItem, ours, log);
             // Immediate, so the pistol component is already gone when the prefab is registered
             // later in this same call.
-            UnityEngine.Object.DestroyImmediate(pistol);
+            UnityEngine.Object.DestroyImmediate(donorHandItem);
 
             // --- third-person item prefab -------------------------------------------------
             var itemClone = UnityEngine.Object.Instantiate(donor.gameObject, holder.transform);

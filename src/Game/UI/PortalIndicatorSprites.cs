@@ -22,7 +22,7 @@ namespace PortalGun.Game.UI
             if (Cache.TryGetValue(key, out Sprite s) && s != null) return s;
 
             IndicatorRaster.SideAngles(left, out float lo, out float hi);
-            const int size = 128;
+            const int size = IndicatorRaster.DefaultSize;
             float[] alpha = IndicatorRaster.Compose(filled, size, lo, hi);
 
             Color32[] pixels = new Color32[size * size];
