@@ -226,8 +226,8 @@ namespace PortalGun.Game.Art
             {
                 // The readback runs again here. Any failure is swallowed so the caller always gets
                 // a cutoff, falling back to 255.
-                var hist = TextureAlphaStats(donorBase != null && donorBase.HasProperty("_MainTex") ? donorBase.GetTexture("_MainTex") : null, out var _);
-                if (hist != null) return hist[1];
+                var stats = TextureAlphaStats(donorBase != null && donorBase.HasProperty("_MainTex") ? donorBase.GetTexture("_MainTex") : null, out var _);
+                if (stats != null) return stats[1];
             }
             catch (Exception) { }
             return 255;
@@ -246,15 +246,15 @@ namespace PortalGun.Game.Art
                 // The database list is a non-public static field read through reflection. If the
                 // field is missing or has another type, AccessTools/the `as` cast yield null and
                 // only a log line is written.
-                var prefabs = AccessTools.Field(typeof(CL_AssetManager), "databases")?.GetValue(null) as List<CL_AssetManager.WKDatabaseHolder>;
-                if (prefabs == null) { log.LogInfo("art: handgun databases not accessible"); return; }
+                var databases = AccessTools.Field(typeof(CL_AssetManager), "databases")?.GetValue(null) as List<CL_AssetManager.WKDatabaseHolder>;
+                if (databases == null) { log.LogInfo("art: handgun databases not accessible"); return; }
 
                 Item_Object best = null;
                 int bestPri = int.MaxValue;
                 // Index in this array is the priority, and lower is better. "gun" also matches
                 // "handgun", but "handgun" is tested first, so those items get 0.
                 var names = new[] { "handgun", "pistol", "revolver", "gun" }; // priority order
-                foreach (var holder in prefabs)
+                foreach (var holder in databases)
                 {
                     if (holder?.database?.itemPrefabs == null) continue;
                     foreach (var prefab in holder.database.itemPrefabs)
@@ -304,16 +304,16 @@ namespace PortalGun.Game.Art
                 }
 
                 // Only the first Animator found, inactive ones included, is inspected.
-                var animators = hand.GetComponentInChildren<Animator>(true);
-                if (animators == null || animators.runtimeAnimatorController == null)
+                var animator = hand.GetComponentInChildren<Animator>(true);
+                if (animator == null || animator.runtimeAnimatorController == null)
                 {
                     log.LogInfo("art: handgun no Animator/controller");
                     // Returning here still runs the finally, so the probe is destroyed.
                     return;
                 }
 
-                var clips = animators.runtimeAnimatorController.animationClips;
-                log.LogInfo($"art: handgun animator on '{Rel(root, animators.transform)}' controller='{animators.runtimeAnimatorController.name}' clips={clips.Length}");
+                var clips = animator.runtimeAnimatorController.animationClips;
+                log.LogInfo($"art: handgun animator on '{Rel(root, animator.transform)}' controller='{animator.runtimeAnimatorController.name}' clips={clips.Length}");
 
                 foreach (var clip in clips)
                 {
@@ -341,7 +341,7 @@ namespace PortalGun.Game.Art
 
                 // Sample each firing clip at 60 Hz; report the max deviation of every transform
                 // under the animator from its pose at t=0, and any sprite changes.
-                var animRoot = animators.gameObject;
+                var animRoot = animator.gameObject;
                 // The transform and sprite lists are gathered once and shared by every clip.
                 // SampleClip's per-index base and max arrays rely on this fixed order.
                 var trs = new List<Transform>(animRoot.GetComponentsInChildren<Transform>(true));

@@ -123,7 +123,7 @@ internal static class GunWorldModel
         {
             // A material missing from the .mtl gets a white block.
             var kd = mtl.TryGetValue(mats[m], out var mat) ? mat.Kd : Net.Vector3.One;
-            var px = new Color32(B(kd.X), B(kd.Y), B(kd.Z), 255);
+            var px = new Color32(ToByte(kd.X), ToByte(kd.Y), ToByte(kd.Z), 255);
             var (ox, oy) = layout.PaletteOrigin(m);
             for (var y = 0; y < layout.Block; y++)
                 for (var x = 0; x < layout.Block; x++)
@@ -189,16 +189,16 @@ internal static class GunWorldModel
         // defined.
         all /= obj.CornerCount;
         Vector3 gripAxis;
-        string upAxis;
+        string clawAxisSource;
         if (grabCount > 0 && shellCount > 0)
         {
             gripAxis = grabSum / grabCount - shellSum / shellCount;
-            upAxis = "claw-shell centroids";
+            clawAxisSource = "claw-shell centroids";
         }
         else
         {
             gripAxis = LongestAxisVector(pre.size);
-            upAxis = "longest axis (grabber/shell objects not found)";
+            clawAxisSource = "longest axis (grabber/shell objects not found)";
         }
         // The grabber and shell centroids can coincide. Normalizing a zero vector would leave the
         // steer rotation undefined.
@@ -209,7 +209,7 @@ internal static class GunWorldModel
         // Removes the claw-axis component so glowUp is perpendicular to gripAxis. LookRotation
         // needs an up vector that is not parallel to its forward.
         glowUp -= gripAxis * Vector3.Dot(glowUp, gripAxis);
-        var glowAxis = "glow centroid";
+        var glowSideSource = "glow centroid";
         // The threshold is 5% of the largest pre-rotation extent. For a 0.2 m model, a glow offset
         // under 0.01 m from the claw axis counts as unusable.
         if (glowUp.magnitude < 0.05f * Mathf.Max(pre.size.x, Mathf.Max(pre.size.y, pre.size.z)))
@@ -226,7 +226,7 @@ internal static class GunWorldModel
                 glowUp = Vector3.Cross(gripAxis, Vector3.up).sqrMagnitude > 1e-8f
                     ? Vector3.Cross(gripAxis, Vector3.up)
                     : Vector3.Cross(gripAxis, Vector3.right);
-            glowAxis = "thinnest axis (glow centroid on the long axis)";
+            glowSideSource = "thinnest axis (glow centroid on the long axis)";
         }
         glowUp.Normalize();
         var bagDir = new Vector3(Mathf.Cos(BagAngleDeg * Mathf.Deg2Rad), Mathf.Sin(BagAngleDeg * Mathf.Deg2Rad), 0f);
@@ -257,7 +257,7 @@ internal static class GunWorldModel
             positions[c] = Vector3.Scale(parentSpaceRotation * ((positions[c] - center) * scale), invScale);
 
         log.LogInfo(
-            $"PortalGun art: orientation: axis from {upAxis}, glow side from {glowAxis}; " +
+            $"PortalGun art: orientation: axis from {clawAxisSource}, glow side from {glowSideSource}; " +
             $"model claw dir {gripAxis:0.##} glow dir {glowUp:0.##}; item upDirection {upDirection:0.##}; " +
             $"baked rotation euler {rot.eulerAngles:0.#}; renderer-vs-root euler {Quaternion.Inverse(parentSpaceRotation).eulerAngles:0.#}; " +
             $"length {length:0.###} m; bag angle {BagAngleDeg}");
@@ -283,16 +283,16 @@ internal static class GunWorldModel
             tris[t + 1] = t + 2;
             tris[t + 2] = t + 1;
         }
-        var m2 = new Mesh { name = "PortalGun_WorldModel" };
+        var newMesh = new Mesh { name = "PortalGun_WorldModel" };
         // Every corner is its own vertex, so the vertex count equals CornerCount. Above 65000 the
         // 16-bit index limit of 65535 is near, so 32-bit indices are used.
-        if (obj.CornerCount > 65000) m2.indexFormat = Rendering.IndexFormat.UInt32;
-        m2.vertices = positions;
-        m2.uv = uvs;
-        m2.SetTriangles(tris, 0);
+        if (obj.CornerCount > 65000) newMesh.indexFormat = Rendering.IndexFormat.UInt32;
+        newMesh.vertices = positions;
+        newMesh.uv = uvs;
+        newMesh.SetTriangles(tris, 0);
         // Corners are not shared, so every face gets its own flat normal.
-        m2.RecalculateNormals();
-        m2.RecalculateBounds();
+        newMesh.RecalculateNormals();
+        newMesh.RecalculateBounds();
 
         // --- Atlas alpha, resolved against the donor's MAT_GrapplePiton material and the config ---
         Material grappleMat = null;
@@ -328,24 +328,24 @@ internal static class GunWorldModel
         var oldMesh = filter.sharedMesh;
         // The donor arrays are captured before the swap for the diagnostics below.
         var oldMaterials = renderer.sharedMaterials;
-        filter.sharedMesh = m2;
+        filter.sharedMesh = newMesh;
         // New material instance copied from the donor's grapple material, with the atlas as its
         // texture, so the shared donor material is left untouched.
         var current = renderer.sharedMaterials;
         if (current != null && current.Length > 0)
         {
             // When no grapple material is present, slot 0 is replaced.
-            var grip = 0;
+            var grappleSlot = 0;
             for (var i = 0; i < current.Length; i++)
-                if (current[i] != null && current[i].name.StartsWith("MAT_GrapplePiton")) { grip = i; break; }
+                if (current[i] != null && current[i].name.StartsWith("MAT_GrapplePiton")) { grappleSlot = i; break; }
             // A null slot leaves the renderer's materials unchanged.
-            if (current[grip] != null)
+            if (current[grappleSlot] != null)
             {
                 // A new instance, so the donor's shared material keeps its texture.
-                var mat = new Material(current[grip]) { name = "MAT_PortalGun" };
+                var mat = new Material(current[grappleSlot]) { name = "MAT_PortalGun" };
                 mat.SetTexture("_MainTex", atlas);
                 mat.mainTexture = atlas;
-                current[grip] = mat;
+                current[grappleSlot] = mat;
                 renderer.sharedMaterials = current;
             }
         }
@@ -355,7 +355,7 @@ internal static class GunWorldModel
         {
             ArtDiagnostics.LogMesh(log, $"donor world mesh ({(oldMesh != null ? oldMesh.name : "null")})", oldMesh);
             ArtDiagnostics.LogHammerMesh(log);
-            ArtDiagnostics.LogMesh(log, "ours", m2);
+            ArtDiagnostics.LogMesh(log, "ours", newMesh);
             var newMaterials = renderer.sharedMaterials;
             for (var i = 0; i < oldMaterials.Length; i++)
             {
@@ -396,7 +396,7 @@ internal static class GunWorldModel
             try
             {
                 compound = BuildCompoundCollider(
-                    box, m2, rt, PortalGunArt.ColliderPieces, log);
+                    box, newMesh, rt, PortalGunArt.ColliderPieces, log);
             }
             catch (System.Exception ex)
             {
@@ -405,7 +405,7 @@ internal static class GunWorldModel
         }
         if (box != null && !compound)
         {
-            var b = m2.bounds;
+            var b = newMesh.bounds;
             var lo = new Vector3(float.MaxValue, float.MaxValue, float.MaxValue);
             // hi starts at -MaxValue, so the first corner replaces both lo and hi.
             var hi = -lo;
@@ -425,8 +425,8 @@ internal static class GunWorldModel
             box.size = hi - lo;
         }
 
-        var sz2 = m2.bounds.size;
-        return $"{obj.CornerCount / 3} tris, size {sz2.x * unityScale.x:0.###}x{sz2.y * unityScale.y:0.###}x{sz2.z * unityScale.z:0.###} m, "
+        var modelSize = newMesh.bounds.size;
+        return $"{obj.CornerCount / 3} tris, size {modelSize.x * unityScale.x:0.###}x{modelSize.y * unityScale.y:0.###}x{modelSize.z * unityScale.z:0.###} m, "
             + $"glow={(_glowIndex >= 0 ? "yes" : "no")}, gradient={(srcTex != null ? "yes" : "no")}";
     }
 
@@ -555,7 +555,7 @@ internal static class GunWorldModel
     /// <summary>
     /// Maps 0..1 to 0..255 with clamping, so 1.2 becomes 255 and -0.1 becomes 0.
     /// </summary>
-    private static byte B(float f) => (byte)Mathf.Clamp(Mathf.RoundToInt(f * 255f), 0, 255);
+    private static byte ToByte(float f) => (byte)Mathf.Clamp(Mathf.RoundToInt(f * 255f), 0, 255);
     // Absolute scale, with near-zero axes treated as 1.
     private static float SafeScale(float s) => Mathf.Abs(s) < 1e-4f ? 1f : Mathf.Abs(s);
 

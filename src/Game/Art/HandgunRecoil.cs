@@ -45,23 +45,23 @@ namespace PortalGun.Game.Art {
             Tracks = Array.Empty<Track>();
             GameObject skelHandGun = null;		// to be deleted when finished
             try {
-                Item_Object ho = FindHandgun(log);
-                HandItem_Shoot hh = ho != null ? ho.itemData?.handItemAsset as HandItem_Shoot : null;
-                if (hh == null) { log.LogWarning("art: handgun recoil: Item_Handgun hand prefab (HandItem_Shoot) not found; using screen-space kick"); return; }
+                Item_Object handgunItem = FindHandgun(log);
+                HandItem_Shoot handgunShoot = handgunItem != null ? handgunItem.itemData?.handItemAsset as HandItem_Shoot : null;
+                if (handgunShoot == null) { log.LogWarning("art: handgun recoil: Item_Handgun hand prefab (HandItem_Shoot) not found; using screen-space kick"); return; }
 
-                _startShake = hh.shootStartShake;
-                _shootShake = hh.shootShake;
-                _recoil = hh.recoil;
-                _maxRecoilMagnitude = hh.maxRecoilMagnitude;
-                _cameraRecoil = hh.cameraRecoil;
-                _recoilBuff = hh.recoilBuff ?? "";
-                _canUseWhileHanging = hh.canUseWhileHanging;
-                _projectileAttack = hh.attackType == HandItem_Shoot.AttackType.PROJECTILE;
+                _startShake = handgunShoot.shootStartShake;
+                _shootShake = handgunShoot.shootShake;
+                _recoil = handgunShoot.recoil;
+                _maxRecoilMagnitude = handgunShoot.maxRecoilMagnitude;
+                _cameraRecoil = handgunShoot.cameraRecoil;
+                _recoilBuff = handgunShoot.recoilBuff ?? "";
+                _canUseWhileHanging = handgunShoot.canUseWhileHanging;
+                _projectileAttack = handgunShoot.attackType == HandItem_Shoot.AttackType.PROJECTILE;
 
-                Animator ha = hh.GetComponentInChildren<Animator>(true);
-                if (ha == null || ha.runtimeAnimatorController == null) { log.LogWarning("art: handgun recoil: no Animator/controller on the handgun hand prefab"); return; }
-                Transform handGunRoot = ha.transform;
-                if (handGunRoot != hh.transform) log.LogInfo("art: handgun recoil: Animator is on '" + handGunRoot.name + "', not the hand root '" + hh.transform.name + "'");
+                Animator handgunAnimator = handgunShoot.GetComponentInChildren<Animator>(true);
+                if (handgunAnimator == null || handgunAnimator.runtimeAnimatorController == null) { log.LogWarning("art: handgun recoil: no Animator/controller on the handgun hand prefab"); return; }
+                Transform handGunRoot = handgunAnimator.transform;
+                if (handGunRoot != handgunShoot.transform) log.LogInfo("art: handgun recoil: Animator is on '" + handGunRoot.name + "', not the hand root '" + handgunShoot.transform.name + "'");
 
                 // An empty copy of the handgun's transform hierarchy for the Animator to drive.
                 skelHandGun = new GameObject("PortalGun_HandgunSkeleton");
@@ -74,7 +74,7 @@ namespace PortalGun.Game.Art {
                 for (int i = 0; i < clonedRelPath.Length; i++) clonedRelPath[i] = Rel(skelHandGun.transform, dstList[i]);
 
                 var skelAnimator = skelHandGun.AddComponent<Animator>();
-                skelAnimator.runtimeAnimatorController = ha.runtimeAnimatorController;
+                skelAnimator.runtimeAnimatorController = handgunAnimator.runtimeAnimatorController;
                 skelAnimator.applyRootMotion = false;
                 // Animation events on this copy would call game code on a throwaway object.
                 skelAnimator.fireEvents = false;
@@ -86,14 +86,14 @@ namespace PortalGun.Game.Art {
                 // which is why the clone keeps every child name.
                 skelAnimator.Rebind(); // rebinds the transform targets to our GameObject cloned hierarchy
 
-                string useTrigger = string.IsNullOrEmpty(hh.useAnimationTriggerName) ? "Use" : hh.useAnimationTriggerName;
+                string useTrigger = string.IsNullOrEmpty(handgunShoot.useAnimationTriggerName) ? "Use" : handgunShoot.useAnimationTriggerName;
                 bool hasTrigger = false;
                 // Parameters are set so that the loaded, one-handed shot variant plays. The
                 // trigger is only checked after the loop, so all of them are set first.
                 foreach (var p in skelAnimator.parameters) {
                     if (p.name == useTrigger && p.type == AnimatorControllerParameterType.Trigger) hasTrigger = true;
                     if (p.name == "Loaded" && p.type == AnimatorControllerParameterType.Bool) skelAnimator.SetBool(p.name, true);
-                    else if (!string.IsNullOrEmpty(hh.ammoAnimationIntegerName) && p.name == hh.ammoAnimationIntegerName && p.type == AnimatorControllerParameterType.Int) skelAnimator.SetInteger(p.name, hh.maxAmmo);
+                    else if (!string.IsNullOrEmpty(handgunShoot.ammoAnimationIntegerName) && p.name == handgunShoot.ammoAnimationIntegerName && p.type == AnimatorControllerParameterType.Int) skelAnimator.SetInteger(p.name, handgunShoot.maxAmmo);
                     else if (p.name == "TwoHanded" && p.type == AnimatorControllerParameterType.Float) skelAnimator.SetFloat(p.name, 0f);
                 }
                 if (!hasTrigger) { log.LogWarning("art: handgun recoil: controller has no trigger '" + useTrigger + "'"); return; }
@@ -108,8 +108,8 @@ namespace PortalGun.Game.Art {
                 skelAnimator.SetTrigger(useTrigger); // start the shot animation
                 // Slot 0 holds the rest pose and slots 1 to 180 hold the steps, so at most 3
                 // seconds of animation are sampled at 60 Hz.
-                var frames = new Vector3[181][]; var frotts = new Quaternion[181][]; // rest plus up to 180 steps
-                frames[0] = (Vector3[])restPos.Clone(); frotts[0] = (Quaternion[])restRot.Clone();
+                var frames = new Vector3[181][]; var frameRots = new Quaternion[181][]; // rest plus up to 180 steps
+                frames[0] = (Vector3[])restPos.Clone(); frameRots[0] = (Quaternion[])restRot.Clone();
                 int lastMoving = 0;
                 for (int f = 1; f <= 180; f++) {
                     skelAnimator.Update(1f / Hz);
@@ -121,7 +121,7 @@ namespace PortalGun.Game.Art {
                         // degrees from rest; the same limits decide which tracks are kept.
                         if ((pos[i] - restPos[i]).magnitude > 1e-4f || Quaternion.Angle(rot[i], restRot[i]) > 0.05f) moving = true;
                     }
-                    frames[f] = pos; frotts[f] = rot;
+                    frames[f] = pos; frameRots[f] = rot;
                     if (moving) lastMoving = f;
                 }
                 // Even with no motion, one step is kept, so Duration is never zero. For example, a
@@ -131,14 +131,14 @@ namespace PortalGun.Game.Art {
 
                 // The first value is the handgun Animator root's scale and the second is our
                 // hand's; each starts its own chain.
-                var oursMainScale = handGunRoot.localScale;  var ourMainScale = ourHand.transform.localScale;
+                var handgunMainScale = handGunRoot.localScale;  var ourMainScale = ourHand.transform.localScale;
                 var tracks = new System.Collections.Generic.List<Track>();
                 var sb = new StringBuilder();
                 for (int c = 0; c < n; c++) {
                     float maxPos = 0f, maxAng = 0f; // measure how much each node moves & rotates over the animation
                     for (int f = 0; f <= lastMoving; f++) {
                         maxPos = Mathf.Max(maxPos, (frames[f][c] - restPos[c]).magnitude);
-                        maxAng = Mathf.Max(maxAng, Quaternion.Angle(frotts[f][c], restRot[c]));
+                        maxAng = Mathf.Max(maxAng, Quaternion.Angle(frameRots[f][c], restRot[c]));
                     }
                     if (maxPos <= 1e-4f && maxAng <= 0.05f) continue; // constants
 
@@ -151,7 +151,7 @@ namespace PortalGun.Game.Art {
                     Transform ours = ourHand.transform.Find(dst); // the matching transform on our hand rig
                     if (ours == null) { log.LogWarning("art: handgun recoil: our hand has no '" + dst + "'; track skipped"); continue; }
 
-                    var sChain = ChainScale(handGunRoot, srcList[c], oursMainScale); // product of all parent scales for both hierarchies
+                    var sChain = ChainScale(handGunRoot, srcList[c], handgunMainScale); // product of all parent scales for both hierarchies
                     var ourChain = ChainScale(ourHand.transform, ours, ourMainScale);
                     // A negative product of the three axes means an odd number of flipped axes,
                     // which makes the chain a reflection.
@@ -169,7 +169,7 @@ namespace PortalGun.Game.Art {
                     for (int f = 0; f <= lastMoving; f++) {
                         var localOffset = frames[f][c] - restPos[c];
                         var scaledOffset = Vector3.Scale(localOffset, ratio);
-                        Quaternion deltaBase = invRest * frotts[f][c];
+                        Quaternion deltaBase = invRest * frameRots[f][c];
                         // Mirroring across the X plane flips the position's x and the rotation's y
                         // and z, so the kick turns the same way on a reflected rig.
                         if (mirror){scaledOffset.x = -scaledOffset.x; deltaBase = new Quaternion(deltaBase.x, -deltaBase.y, -deltaBase.z, deltaBase.w);}
@@ -179,7 +179,7 @@ namespace PortalGun.Game.Art {
                     tracks.Add(t);
                 }
 
-                log.LogInfo("art: handgun recoil bake: prefab '" + ho.itemData.prefabName + "' controller '" + ha.runtimeAnimatorController.name + "' trigger '" + useTrigger + "' duration " + duration.ToString("0.####") + "s (" + lastMoving + " steps at " + Hz + " Hz); moving:" + (sb.Length == 0 ? " none" : sb.ToString()) + "; shootStartShake=" + _startShake + " shootShake=" + _shootShake + " cameraRecoil=" + _cameraRecoil + " recoil=" + _recoil + " maxRecoilMagnitude=" + _maxRecoilMagnitude + " attackType=" + hh.attackType + " canUseWhileHanging=" + _canUseWhileHanging);
+                log.LogInfo("art: handgun recoil bake: prefab '" + handgunItem.itemData.prefabName + "' controller '" + handgunAnimator.runtimeAnimatorController.name + "' trigger '" + useTrigger + "' duration " + duration.ToString("0.####") + "s (" + lastMoving + " steps at " + Hz + " Hz); moving:" + (sb.Length == 0 ? " none" : sb.ToString()) + "; shootStartShake=" + _startShake + " shootShake=" + _shootShake + " cameraRecoil=" + _cameraRecoil + " recoil=" + _recoil + " maxRecoilMagnitude=" + _maxRecoilMagnitude + " attackType=" + handgunShoot.attackType + " canUseWhileHanging=" + _canUseWhileHanging);
                 if (tracks.Count == 0) { log.LogWarning("art: handgun recoil: no mapped transform moves; using screen-space kick"); return; }
 
                 // Results are published only at the end, with Baked set last, so callers never see

@@ -360,18 +360,18 @@ namespace PortalGun.Game.Art
             Color32[] pixels = t.GetPixels32();
             // Pixels are packed as r,g,b,a bytes in GetPixels32 order, which starts at the bottom
             // row.
-            byte[] a = new byte[pixels.Length * 4];
+            byte[] raw = new byte[pixels.Length * 4];
             for (int i = 0; i < pixels.Length; i++)
             {
-                a[i * 4 + 0] = pixels[i].r;
-                a[i * 4 + 1] = pixels[i].g;
-                a[i * 4 + 2] = pixels[i].b;
-                a[i * 4 + 3] = pixels[i].a;
+                raw[i * 4 + 0] = pixels[i].r;
+                raw[i * 4 + 1] = pixels[i].g;
+                raw[i * 4 + 2] = pixels[i].b;
+                raw[i * 4 + 3] = pixels[i].a;
             }
-            BackgroundKey.FlipX(a, t.width, t.height);
+            BackgroundKey.FlipX(raw, t.width, t.height);
             for (int i = 0; i < pixels.Length; i++)
             {
-                pixels[i] = new Color32(a[i * 4 + 0], a[i * 4 + 1], a[i * 4 + 2], a[i * 4 + 3]);
+                pixels[i] = new Color32(raw[i * 4 + 0], raw[i * 4 + 1], raw[i * 4 + 2], raw[i * 4 + 3]);
             }
             t.SetPixels32(pixels);
             t.Apply(false);

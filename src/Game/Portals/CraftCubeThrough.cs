@@ -220,7 +220,7 @@ namespace PortalGun.Game.Portals
             // distance is shifted onto the original ray, and the entity's grip carries the
             // mapping for every crossing on its path.
             Extras.Clear();
-            Vector3 ao = origin, ad = direction / d;
+            Vector3 rayOrigin = origin, rayDir = direction / d;
             float cur = maxDistance, off = 0f;
             GripMapping path = GripMapping.Identity;
             // No more than three crossings are followed along one cast.
@@ -234,7 +234,7 @@ namespace PortalGun.Game.Portals
                     PortalSize size = f == 0 ? PortalPairCache.SizeA : PortalPairCache.SizeB;
                     // Only front faces count, so a ray just leaving the exit portal cannot
                     // re-enter it from behind.
-                    if (PortalRay.TryHitFront(ao.ToN(), ad.ToN(), cur, frame, size, out float t, 0f)
+                    if (PortalRay.TryHitFront(rayOrigin.ToN(), rayDir.ToN(), cur, frame, size, out float t, 0f)
                         && (best < 0 || t < bestT))
                     { best = f; bestT = t; }
                 }
@@ -242,16 +242,16 @@ namespace PortalGun.Game.Portals
                 PortalFrame entry = best == 0 ? PortalPairCache.FrameA : PortalPairCache.FrameB;
                 PortalFrame exit = best == 0 ? PortalPairCache.FrameB : PortalPairCache.FrameA;
                 PortalTransform xf = new PortalTransform(entry, exit);
-                Vector3 hit = ao + ad * bestT;
-                ad = xf.TransformDirection(ad.ToN()).ToU().normalized;
+                Vector3 hit = rayOrigin + rayDir * bestT;
+                rayDir = xf.TransformDirection(rayDir.ToN()).ToU().normalized;
                 // The 0.001 nudge keeps the re-cast from starting on the exit portal's surface.
                 // off and cur include it so distances stay continuous along the ray.
-                ao = xf.TransformPoint(hit.ToN()).ToU() + ad * 0.001f;
+                rayOrigin = xf.TransformPoint(hit.ToN()).ToU() + rayDir * 0.001f;
                 off += bestT + 0.001f;
                 cur -= bestT + 0.001f;
                 path = path.Then(xf);
                 if (cur <= 0f) break;
-                RaycastHit[] extra = Physics.SphereCastAll(ao, radius, ad, cur, layerMask);
+                RaycastHit[] extra = Physics.SphereCastAll(rayOrigin, radius, rayDir, cur, layerMask);
                 for (int i = 0; i < extra.Length; i++)
                 {
                     RaycastHit h = extra[i];

@@ -280,13 +280,13 @@ internal static class DecalProbe
                     {
                         continue;
                     }
-                    var rend = false;
+                    var hasRenderer = false;
                     // GetComponentsInChildren also searches the collider's own object.
                     foreach (var r in c.GetComponentsInChildren<Renderer>())
                     {
                         if (r != null && r.enabled)
                         {
-                            rend = true;
+                            hasRenderer = true;
                             break;
                         }
                     }
@@ -296,7 +296,7 @@ internal static class DecalProbe
                     // negative is behind it.
                     var front = Vector3.Dot(h.point - origin, fwd);
                     log.LogInfo($"decalprobe: ray {o.Name} {c.name} {GameDebug.Path(c.transform)} type={c.GetType().Name} trig={c.isTrigger} " +
-                        $"layer={LayerMask.LayerToName(c.gameObject.layer)} front={front:F4} n.fwd={Vector3.Dot(h.normal, fwd):F2} renderer={rend} host={hostFlag} extra={extraFlag}");
+                        $"layer={LayerMask.LayerToName(c.gameObject.layer)} front={front:F4} n.fwd={Vector3.Dot(h.normal, fwd):F2} renderer={hasRenderer} host={hostFlag} extra={extraFlag}");
                 }
             }
         }

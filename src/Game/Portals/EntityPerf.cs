@@ -215,14 +215,14 @@ internal static class EntityPerf
     private static void LogFramePerf(ManualLogSource log, double toMs)
     {
         var n = _frameN;
-        var heart = 0f;
+        var p99 = 0f;
         if (n > 0)
         {
             Array.Copy(FrameDt, FrameSorted, n);
             Array.Sort(FrameSorted, 0, n);
             // With n=60, (int)(59.4)=59, so under 100 frames p99 is the worst frame. Min keeps the
             // index in range.
-            heart = FrameSorted[Math.Min(n - 1, (int)(n * 0.99))];
+            p99 = FrameSorted[Math.Min(n - 1, (int)(n * 0.99))];
         }
         var avg = _frameTotal > 0 ? (float)(_frameSum / _frameTotal) : 0f;
         var spikes = 0;
@@ -235,16 +235,16 @@ internal static class EntityPerf
             }
         }
 
-        long heartTicks = 0;
-        var heartSys = -1;
+        long worstTicks = 0;
+        var worstSys = -1;
         // Strict > keeps the earlier system on ties. All zeros yields -1, which is logged as
         // "none".
         for (var i = 0; i < MaxTicks.Length; i++)
         {
-            if (MaxTicks[i] > heartTicks)
+            if (MaxTicks[i] > worstTicks)
             {
-                heartTicks = MaxTicks[i];
-                heartSys = i;
+                worstTicks = MaxTicks[i];
+                worstSys = i;
             }
             MaxTicks[i] = 0;
         }
@@ -254,7 +254,7 @@ internal static class EntityPerf
         var g2 = GC.CollectionCount(2);
         // false means no collection is forced just to measure.
         var heapMb = GC.GetTotalMemory(false) / (1024.0 * 1024.0);
-        log.LogInfo($"FramePerf/s: frames={_frameTotal} avg={avg * 1000f:F2}ms p99={heart * 1000f:F2}ms max={_frameMax * 1000f:F2}ms spikes(>2x avg)={spikes} gc0=+{g0 - _g0} gc1=+{g1 - _g1} gc2=+{g2 - _g2} heap={heapMb:F1}MB modMax={heartTicks * toMs:F2}ms@{(heartSys >= 0 ? ((Sys)heartSys).ToString() : "none")}");
+        log.LogInfo($"FramePerf/s: frames={_frameTotal} avg={avg * 1000f:F2}ms p99={p99 * 1000f:F2}ms max={_frameMax * 1000f:F2}ms spikes(>2x avg)={spikes} gc0=+{g0 - _g0} gc1=+{g1 - _g1} gc2=+{g2 - _g2} heap={heapMb:F1}MB modMax={worstTicks * toMs:F2}ms@{(worstSys >= 0 ? ((Sys)worstSys).ToString() : "none")}");
 
         // These become the baselines for the next second's GC deltas.
         _g0 = g0;

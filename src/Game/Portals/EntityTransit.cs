@@ -245,8 +245,8 @@ internal static class EntityTransit
         var posB = frames[1].Position.ToU();
         // Squared distance with 2 m extra over reach, so no square root is taken. Example: reach
         // 4.5 gives (4.5+2)^2 = 42.25.
-        var nearA = (reach[0] + 2f) * (reach[0] + 2f);
-        var nearB = (reach[1] + 2f) * (reach[1] + 2f);
+        var nearA = (reach[0] + PrefilterSlack) * (reach[0] + PrefilterSlack);
+        var nearB = (reach[1] + PrefilterSlack) * (reach[1] + PrefilterSlack);
 
         for (int i = 0; i < 2; i++) NeedTunnel[i] = false;
         Seen.Clear();
@@ -555,7 +555,7 @@ internal static class EntityTransit
         else if (e is DEN_Drone d) FixDrone(d, p => xf.TransformPoint(p.ToN()).ToU(), d2 => xf.TransformDirection(d2.ToN()).ToU());
         // This is not part of the else chain. Every Denizen also gets the generic module fix after
         // its own.
-        if (e is Denizen dd) FixMovementModule(dd, p => xf.TransformPoint(p.ToN()).ToU(), dir => xf.TransformDirection(dir.ToN()).ToU());
+        if (e is Denizen denizen) FixMovementModule(denizen, p => xf.TransformPoint(p.ToN()).ToU(), dir => xf.TransformDirection(dir.ToN()).ToU());
 
         // Crossing sound between the two mouths
         PortalSfx.PlayTransitObject(entry.Position.ToU(), exit.Position.ToU(), entryId, e.GetInstanceID(), v > 0f ? v : float.MaxValue);

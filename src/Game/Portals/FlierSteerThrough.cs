@@ -74,8 +74,7 @@ namespace PortalGun.Game.Portals
                 ENT_Player pl = ENT_Player.playerObject;
                 if (hh == null || pl == null || pl.cam == null) return;
 
-                var got = PortalGrip.TryGetMap(hh.transform, out var map);
-                if (!got) return;
+                if (!PortalGrip.TryGetMap(hh.transform, out var map)) return;
 
                 // Inverted once per call so every rewritten read in this frame reuses it.
                 _inv = map.Inverse();
