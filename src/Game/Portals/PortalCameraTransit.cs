@@ -215,13 +215,13 @@ namespace PortalGun.Game.Portals
             }
 
             // This is a displacement since the last fixed step, not a rate.
-            Vector3 vel = ((Component)p).transform.position - _lastFixedPos(p);
+            Vector3 moved = p.transform.position - _lastFixedPos(p);
             // Fraction of the fixed step that has elapsed, clamped to 0..1. With fixedDeltaTime
             // 0.02 and Time.time 0.005 past fixedTime, rem is 0.25, and 0.75 of the body
             // displacement is added.
             float rem = Mathf.Clamp01(
                 (Time.time - Time.fixedTime) / Time.fixedDeltaTime);
-            return Vector3.Lerp(_prevCam(p), cam, rem) + (1f - rem) * vel;
+            return Vector3.Lerp(_prevCam(p), cam, rem) + (1f - rem) * moved;
         }
 
         /// <summary>
@@ -393,11 +393,11 @@ namespace PortalGun.Game.Portals
         /// </summary>
         internal static void MoveBody(ENT_Player p, Vector3 d)
         {
-            Vector3 before = ((Component)p).transform.position;
+            Vector3 before = p.transform.position;
             p.cCon.Move(d);
             // The delta is measured instead of using d, because CharacterController.Move stops at
             // collisions. The camera positions must follow only the distance actually moved.
-            Vector3 delta = ((Component)p).transform.position - before;
+            Vector3 delta = p.transform.position - before;
 
             // Without the field refs only the body moves.
             if (_curCam == null) return;
@@ -408,7 +408,7 @@ namespace PortalGun.Game.Portals
 
             if (p.camRoot != null)
             {
-                ((Component)p.camRoot).transform.position += delta;
+                p.camRoot.transform.position += delta;
             }
         }
 
@@ -417,14 +417,14 @@ namespace PortalGun.Game.Portals
             // Captured before WalkTransit moves the body, so they hold the entry-side values.
             Vector3 prevEye = _prevCam(p);
             Vector3 eye = _curCam(p);
-            Vector3 camRootPos = ((Component)p.camRoot).transform.position;
+            Vector3 camRootPos = p.camRoot.transform.position;
             Quaternion view = p.camTransform.rotation;
 
             // Local roll without the ease applied last frame.
             float localZ = (_applied ? _baseLocal : p.camTransform.localRotation).eulerAngles.z;
 
             // Offset from the body centre to the eye, used for the exit placement.
-            Vector3 feet = eye - ((Component)p).transform.TransformPoint(p.cCon.center);
+            Vector3 centreToEye = eye - p.transform.TransformPoint(p.cCon.center);
 
             PortalTransform? step = PortalTransit.WalkTransit(p, i == 0);
             // When no step is taken, the camera state has not been touched yet.
@@ -437,7 +437,7 @@ namespace PortalGun.Game.Portals
             // Same world transform the body went through.
             _prevCam(p) = NumericsConvert.ToU(t.TransformPoint(NumericsConvert.ToN(prevEye)));
             _curCam(p) = NumericsConvert.ToU(t.TransformPoint(NumericsConvert.ToN(eye)));
-            ((Component)p.camRoot).transform.position = NumericsConvert.ToU(
+            p.camRoot.transform.position = NumericsConvert.ToU(
                 t.TransformPoint(NumericsConvert.ToN(camRootPos)));
             // The fixed eye restarts on the exit side, so the next fixed segment does not span the
             // two portals.
@@ -448,9 +448,9 @@ namespace PortalGun.Game.Portals
             if (PortalManager.TryGet(i == 0 ? PortalId.B : PortalId.A, out PortalFrame f,
                 out PortalSize s, out PortalView w))
             {
-                Vector3 c = ((Component)p).transform.TransformPoint(p.cCon.center);
+                Vector3 c = p.transform.TransformPoint(p.cCon.center);
                 Vector3 d = NumericsConvert.ToU(PortalGuard.ExitCorrection(f, s,
-                    NumericsConvert.ToN(c), NumericsConvert.ToN(c + feet), ExitMargin,
+                    NumericsConvert.ToN(c), NumericsConvert.ToN(c + centreToEye), ExitMargin,
                     ExitMaxBehind));
                 if (d.sqrMagnitude > 0f)
                 {
@@ -476,12 +476,12 @@ namespace PortalGun.Game.Portals
             (float Pitch, float Yaw) angles = LookAngles.FromBasis(
                 NumericsConvert.ToN(forward),
                 NumericsConvert.ToN(up));
-            float X = angles.Pitch;
-            float y = angles.Yaw;
+            float pitch = angles.Pitch;
+            float yaw = angles.Yaw;
 
-            X = Mathf.Clamp(X, p.camMinY, p.camMaxY);
+            pitch = Mathf.Clamp(pitch, p.camMinY, p.camMaxY);
 
-            p.SetPlayerRotation(new Vector3(X, y, localZ));
+            p.SetPlayerRotation(new Vector3(pitch, yaw, localZ));
             // SetPlayerRotation replaced the rotation, so the stored base and applied values no
             // longer match the camera.
             _applied = false;

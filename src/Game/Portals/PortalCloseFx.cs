@@ -9,15 +9,15 @@ namespace PortalGun.Game.Portals
     {
         private float _duration;
         private float _t;
-        private Mesh _a;
-        private Mesh _b;
+        private Mesh _fill;
+        private Mesh _ring;
         private Material _mat;
 
-        public void Init(float duration, Mesh a, Mesh b, Material mat)
+        public void Init(float duration, Mesh fillMesh, Mesh ringMesh, Material mat)
         {
             // The floor keeps the division in Update away from zero.
             _duration = Mathf.Max(0.01f, duration);
-            _a = a; _b = b; _mat = mat;
+            _fill = fillMesh; _ring = ringMesh; _mat = mat;
         }
 
         private void Update()
@@ -42,8 +42,8 @@ namespace PortalGun.Game.Portals
         /// </summary>
         private void OnDestroy()
         {
-            if (_a != null) Destroy(_a);
-            if (_b != null) Destroy(_b);
+            if (_fill != null) Destroy(_fill);
+            if (_ring != null) Destroy(_ring);
             if (_mat != null) Destroy(_mat);
         }
     }

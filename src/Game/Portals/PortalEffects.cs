@@ -285,16 +285,16 @@ namespace PortalGun.Game.Portals
                 shape.shapeType = ParticleSystemShapeType.Circle;
                 // Example: a 1 × 2 portal gives an emission radius of 0.35.
                 shape.radius = Mathf.Min(size.Width, size.Height) * 0.35f;
-                shape.radiusThickness = OkFlashTime; // emit off the rim, not the centre
+                shape.radiusThickness = 0.25f; // emit off the rim, not the centre
                 // Push the burst forward, off the surface.
                 var vol = ps.velocityOverLifetime;
                 vol.enabled = true;
                 vol.space = ParticleSystemSimulationSpace.Local;
-                vol.z = new ParticleSystem.MinMaxCurve(Life, 1f);
+                vol.z = new ParticleSystem.MinMaxCurve(0.4f, 1f);
                 ps.Play();
 
-                var host_c = go.AddComponent<PlaceSplash>();
-                host_c.Build(mat, size);
+                var splash = go.AddComponent<PlaceSplash>();
+                splash.Build(mat, size);
                 // The ring is disabled at 0.4 s, and particles live at most 0.35 s of emission
                 // plus 0.35 s of lifetime, which is 0.70 s. The 1 s lifetime covers both.
                 Destroy(go, 1f);

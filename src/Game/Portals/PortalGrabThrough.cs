@@ -169,14 +169,14 @@ public static class PortalGrabThrough
 
             // Dynamic props between the eye's image on the exit side and the exit
             // plane take precedence over the scene hits.
-            var entryWorld = map.TransformPoint(eye);
+            var eyeImage = map.TransformPoint(eye);
             // Cast from the eye's image on the exit side, for the eye-to-plane length, so it ends
             // at the exit plane. Its hits are measured from that image and get no offset.
             int propHits = Physics.RaycastNonAlloc(
-                NumericsConvert.ToU(entryWorld), d, _buf, tIn, mask);
+                NumericsConvert.ToU(eyeImage), d, _buf, tIn, mask);
             if (PropNearest(propHits, out var bestProp)) { hits.directHit = bestProp; hitDirect = true; }
             int propSphere = Physics.SphereCastNonAlloc(
-                NumericsConvert.ToU(entryWorld), radius, d, _buf, tIn, mask);
+                NumericsConvert.ToU(eyeImage), radius, d, _buf, tIn, mask);
             // A prop here replaces only the sphere hit. It does not set hitDirect, so it does not
             // trigger the overlap below.
             if (PropNearest(propSphere, out var bestBody)) hits.sphereCastHit = bestBody;

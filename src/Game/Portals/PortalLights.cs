@@ -459,18 +459,18 @@ namespace PortalGun.Game.Portals
         // Map 0: lamp in front of portal A, mirrored out of portal B; map 1 the reverse.
         private static void Consider(CL_Lamp l, System.Numerics.Vector3 p, float radius, int map)
         {
-            var x = map == 0 ? _fa : _fb;
-            var y = map == 0 ? _fb : _fa;
-            var sx = map == 0 ? _sa : _sb;
-            var sy = map == 0 ? _sb : _sa;
+            var entry = map == 0 ? _fa : _fb;
+            var exit = map == 0 ? _fb : _fa;
+            var entrySize = map == 0 ? _sa : _sb;
+            var exitSize = map == 0 ? _sb : _sa;
             // The 0.05 passed with the position is handed to PortalAudio.InFront along with portal
-            // x.
-            if (!PortalAudio.InFront(x, p, 0.05f))
+            // entry.
+            if (!PortalAudio.InFront(entry, p, PortalAudio.FrontSlack))
             {
                 DbgRej[1]++;
                 return;
             }
-            float d = PortalAudio.DistanceToRect(x, sx, p);
+            float d = PortalAudio.DistanceToRect(entry, entrySize, p);
             // The lamp must be within both Reach and its own radius of the entry rectangle. With
             // Reach 20 and radius 8, the limit is 8 m.
             if (d > Math.Min(Reach, radius))
@@ -479,13 +479,13 @@ namespace PortalGun.Game.Portals
                 return;
             }
             // A point lamp closer to the exit portal is not mirrored.
-            if (l.angle <= 0f && PortalAudio.DistanceToRect(y, sy, p) < d)
+            if (l.angle <= 0f && PortalAudio.DistanceToRect(exit, exitSize, p) < d)
             {
                 DbgRej[3]++;
                 return;
             }
             // A spot's cone must reach the portal rectangle.
-            if (l.angle > 0f && !ConeReaches(l, x, sx, p))
+            if (l.angle > 0f && !ConeReaches(l, entry, entrySize, p))
             {
                 DbgRej[4]++;
                 return;
@@ -494,11 +494,11 @@ namespace PortalGun.Game.Portals
             Cands.Add(new Cand { Lamp = l, Map = map, Dist = d });
         }
 
-        private static bool ConeReaches(CL_Lamp l, PortalFrame x, PortalSize sx, System.Numerics.Vector3 p)
+        private static bool ConeReaches(CL_Lamp l, PortalFrame entry, PortalSize entrySize, System.Numerics.Vector3 p)
         {
             // Compare the angle to the portal centre with the cone plus the rectangle's angular half-extent
             // and a small margin.
-            var to = x.Position - p;
+            var to = entry.Position - p;
             float d = to.Length();
             // A lamp at the portal centre has no direction to test and always counts as reaching.
             if (d < 0.001f)
@@ -506,7 +506,7 @@ namespace PortalGun.Game.Portals
                 return true;
             }
             // Half the rectangle's diagonal. A 2 x 3 portal gives sqrt(13) / 2, about 1.80.
-            float half = Mathf.Sqrt(sx.Width * sx.Width + sx.Height * sx.Height) * 0.5f;
+            float half = Mathf.Sqrt(entrySize.Width * entrySize.Width + entrySize.Height * entrySize.Height) * 0.5f;
             // At d = 10 that is asin(0.18), about 10.4°. When the lamp is within the
             // half-diagonal, the whole hemisphere (90°) counts.
             float halfAngle = d > half ? Mathf.Asin(half / d) * Mathf.Rad2Deg : 90f;
@@ -586,7 +586,7 @@ namespace PortalGun.Game.Portals
                 // fadeStart and InstantFade both take the source lamp's current fade, so the copy
                 // starts at the same brightness.
                 pr.fadeStart = l.GetFade();
-                ((Component)pr).gameObject.SetActive(true);
+                pr.gameObject.SetActive(true);
                 // Counted right after activation, so cleanup also deactivates this proxy if a
                 // later line throws.
                 _active++;
@@ -644,7 +644,7 @@ namespace PortalGun.Game.Portals
             {
                 if (Pool[k] != null)
                 {
-                    ((Component)Pool[k]).gameObject.SetActive(false);
+                    Pool[k].gameObject.SetActive(false);
                 }
             }
         }

@@ -207,7 +207,7 @@ namespace PortalGun.Game.Portals
             float floorLift = 0f;
 
             // No-gap insurance: a wall portal hanging over a drop slides down (capped) to meet the floor.
-            if (placed.Status == PlacementStatus.Ok && Plugin.FloorSnap > 0f && Mathf.Abs(placed.Frame.Forward.Y) < 0.866f)
+            if (placed.Status == PlacementStatus.Ok && Plugin.FloorSnap > 0f && Mathf.Abs(placed.Frame.Forward.Y) < PortalFrame.FloorThreshold)
             {
                 float? drop = FloorDrop(placed.Frame, size, player.jumpMask, Plugin.FloorSnap);
                 if (drop.HasValue)
@@ -232,10 +232,10 @@ namespace PortalGun.Game.Portals
             }
 
             System.Numerics.Vector3 p = placed.Frame.Position;
-            System.Numerics.Vector3 n2 = placed.Frame.Forward;
+            System.Numerics.Vector3 normal = placed.Frame.Forward;
             log?.LogInfo(
                 $"Portal {id}: {placed.Status} pos=({p.X:F2},{p.Y:F2},{p.Z:F2}) " +
-                $"normal=({n2.X:F2},{n2.Y:F2},{n2.Z:F2}) " +
+                $"normal=({normal.X:F2},{normal.Y:F2},{normal.Z:F2}) " +
                 $"up=({placed.Frame.Up.X:F2},{placed.Frame.Up.Y:F2},{placed.Frame.Up.Z:F2}) " +
                 $"view=({cam.transform.forward.x:F2},{cam.transform.forward.y:F2},{cam.transform.forward.z:F2}) " +
                 $"size={size} nudge={placed.NudgeDistance:F2} floorSnap={floorLift:F2} probes={placed.ProbeCount} level={levelName}");
@@ -300,7 +300,7 @@ namespace PortalGun.Game.Portals
                     new Ray(new Vector3(origin.X, origin.Y + 0.02f, origin.Z), Vector3.down),
                     maxDrop + 0.02f, mask, out RaycastHit floor);
                 // Only a walkable floor counts.
-                floorYs[i] = (hit && floor.normal.y > 0.866f) ? floor.point.y : float.NaN;
+                floorYs[i] = (hit && floor.normal.y > PortalFrame.FloorThreshold) ? floor.point.y : float.NaN;
             }
 
             // A NaN entry marks a sample with no walkable floor within range.
@@ -363,14 +363,14 @@ namespace PortalGun.Game.Portals
 
             // These are quarter extents, not half. For example, a 1.2 × 2.0 portal samples ±0.3
             // and ±0.5 from the centre.
-            float halfW = size.Width * 0.25f, halfH = size.Height * 0.25f;
+            float quarterW = size.Width * 0.25f, quarterH = size.Height * 0.25f;
             var points = new[]
             {
                 Vector3.zero,
-                right * halfW + up * halfH,
-                right * halfW - up * halfH,
-                -right * halfW + up * halfH,
-                -right * halfW - up * halfH,
+                right * quarterW + up * quarterH,
+                right * quarterW - up * quarterH,
+                -right * quarterW + up * quarterH,
+                -right * quarterW - up * quarterH,
             };
 
             foreach (var p in points)

@@ -265,7 +265,6 @@ namespace PortalGun.Game.Portals
                 }
             }
 
-            NV mainPosN = mainPos;
             NQ mainRotN = main.transform.rotation.ToN();
             Matrix4x4 projection = main.projectionMatrix;
 
@@ -281,7 +280,7 @@ namespace PortalGun.Game.Portals
             {
                 for (int k = 1; k <= configured; k++)
                 {
-                    var (pos, rot) = PortalCamera.VirtualPoseN(entry, exit, mainPosN, mainRotN, k);
+                    var (pos, rot) = PortalCamera.VirtualPoseN(entry, exit, mainPos, mainRotN, k);
                     // A failed check still sets depth = k, so the unseen level is rendered once,
                     // with this portal's own renderers hidden.
                     if (!PortalSeenFrom(projection, pos.ToU(), rot.ToU(), entry, bounds))
@@ -321,7 +320,7 @@ namespace PortalGun.Game.Portals
                 // samples it renders.
                 for (int k = depth; k >= 1; k--)        // deepest first
                 {
-                    var (pos, rot) = PortalCamera.VirtualPoseN(entry, exit, mainPosN, mainRotN, k);
+                    var (pos, rot) = PortalCamera.VirtualPoseN(entry, exit, mainPos, mainRotN, k);
 
                     SetupCamera(pc, main, pos, rot, exit, id);
                     // For k < depth, this slot differs from the one bound on the view just below.
