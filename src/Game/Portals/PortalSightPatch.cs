@@ -792,7 +792,7 @@ namespace PortalGun.Game.Portals
             // The handover aims at the collider centre when there is one, otherwise at the player
             // root.
             System.Numerics.Vector3 tpos = NumericsConvert.ToN(player.cCon != null ? player.cCon.bounds.center : player.transform.position);
-            var migrate = new List<(AISightComponent s, GameEntity owner, string via)>();
+            var migrate = new List<(AISightComponent s, GameEntity owner, string reason)>();
             foreach (var kv in Owners)
             {
                 var s = kv.Key;
@@ -821,11 +821,11 @@ namespace PortalGun.Game.Portals
             ViaPortal.Clear();
             Spots.Clear();
             LastDirect.Clear();
-            foreach (var est in migrate)
+            foreach (var handover in migrate)
             {
-                AISightComponent s = est.s;
-                GameEntity owner = est.owner;
-                string via = est.via;
+                AISightComponent s = handover.s;
+                GameEntity owner = handover.owner;
+                string reason = handover.reason;
                 Vector3 from = s.eyeObject != null ? s.eyeObject.position : owner.transform.position;
                 bool ok = PortalSight.TryPath(x, y, size, NumericsConvert.ToN(from), tpos, Inset, out SightPath p);
                 float window = ok ? Window(s) : Mathf.Min(0.5f, Window(s));
@@ -839,7 +839,7 @@ namespace PortalGun.Game.Portals
                 // First is backdated by spotTime and Last is now. A sighting within SpotGap
                 // therefore continues this run instead of starting a new delay.
                 Spots[s] = new Spot { First = now - s.spotTime, Last = now }; // no fresh spot delay: that applies once, at acquisition
-                Dbg($"handover: {Name(owner)} now via {entered} after player transit {entered}->{(entered == PortalId.A ? PortalId.B : PortalId.A)} ({via}, path {(ok ? p.Length.ToString("F1") : "none, short lifetime")})");
+                Dbg($"handover: {Name(owner)} now via {entered} after player transit {entered}->{(entered == PortalId.A ? PortalId.B : PortalId.A)} ({reason}, path {(ok ? p.Length.ToString("F1") : "none, short lifetime")})");
             }
             if (EntityTransit.DebugLog && dropped > 0) _log?.LogInfo($"PortalSight: player transit dropped {dropped} old record(s), handed over {migrate.Count}");
         }

@@ -269,9 +269,8 @@ namespace PortalGun.Game.Portals
                 for (int i = 0; i < 2; i++)
                 {
                     GetEntry(i, out PortalFrame entry, out PortalSize size);
-                    // Noises behind the portal's plane, or within 0.05 of it, do not carry
-                    // through.
-                    if (!PortalAudio.InFront(entry, target, 0.05f))
+                    // Noises more than 0.05 behind the portal's plane do not carry through.
+                    if (!PortalAudio.InFront(entry, target, PortalAudio.FrontSlack))
                     {
                         continue;
                     }
@@ -516,7 +515,7 @@ namespace PortalGun.Game.Portals
 
             System.Numerics.Vector3 src = NumericsConvert.ToN(s.transform.position);
             // The source's maxDistance is the range within which its image must be heard.
-            float separation = s.maxDistance;
+            float maxDistance = s.maxDistance;
             bool filtered = false;
             bool eligible = false;
 
@@ -529,13 +528,13 @@ namespace PortalGun.Game.Portals
                     continue;
                 }
                 GetEntry(i, out PortalFrame entry, out PortalSize size);
-                if (!PortalAudio.TryMapSource(i == 0 ? _ab : _ba, entry, size, src, Reach, separation,
+                if (!PortalAudio.TryMapSource(i == 0 ? _ab : _ba, entry, size, src, Reach, maxDistance,
                         out System.Numerics.Vector3 image, out float dist))
                 {
                     continue;
                 }
                 GetEntry(1 - i, out PortalFrame other, out PortalSize otherSize);
-                if (!PortalAudio.ListenerHearsImage(other, NumericsConvert.ToN(_listenerPos), src, image, separation))
+                if (!PortalAudio.ListenerHearsImage(other, NumericsConvert.ToN(_listenerPos), src, image, maxDistance))
                 {
                     continue;
                 }

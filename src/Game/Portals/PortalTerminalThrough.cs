@@ -221,9 +221,9 @@ namespace PortalGun.Game.Portals
                 return false;
             }
             // The eye mapped through the hit portal must land within reach of the terminal.
-            var grabMap = pick == 0 ? new PortalTransform(pa, pb) : new PortalTransform(pb, pa);
+            var eyeMap = pick == 0 ? new PortalTransform(pa, pb) : new PortalTransform(pb, pa);
             // One unit of slack beyond reach is allowed between the mapped eye and the terminal.
-            if (Vector3.Distance(NumericsConvert.ToU(grabMap.TransformPoint(from)), iface.transform.position) > reach + 1.0f)
+            if (Vector3.Distance(NumericsConvert.ToU(eyeMap.TransformPoint(from)), iface.transform.position) > reach + 1.0f)
             {
                 return false;
             }

@@ -159,15 +159,15 @@ namespace PortalGun.Game.Portals
             Vector3 o = origin;
             Vector3 d = direction / dirMagnitude;
             float remaining = maxDistance;
-            float hops = 0f;
+            float travelled = 0f;
             GripMapping total = GripMapping.Identity;
 
             for (int hopIdx = 0; ; hopIdx++)
             {
                 // Which pair opening the ray meets first.
-                int leg = -1;
-                float fracVal = 0f;
-                // From the MaxHops-th leg on, openings are no longer tested, so leg stays -1 and
+                int entry = -1;
+                float portalDist = 0f;
+                // From the MaxHops-th leg on, openings are no longer tested, so entry stays -1 and
                 // the loop ends after this cast either way: at most MaxHops + 1 segment casts.
                 if (hopIdx < MaxHops)
                 {
@@ -177,7 +177,7 @@ namespace PortalGun.Game.Portals
                         PortalSize sz = (i == 0) ? PortalPairCache.SizeA : PortalPairCache.SizeB;
                         if (PortalRay.TryHitFront(NumericsConvert.ToN(o), NumericsConvert.ToN(d), remaining, fr, sz, out float f))
                         {
-                            if (leg < 0 || f < fracVal) { leg = i; fracVal = f; }
+                            if (entry < 0 || f < portalDist) { entry = i; portalDist = f; }
                         }
                     }
                 }
@@ -185,12 +185,12 @@ namespace PortalGun.Game.Portals
                 // The leg's cast is capped at the portal's distance, so a wall behind the portal
                 // is never hit from the near side; with no portal ahead it runs the whole
                 // remaining range.
-                float capVal = (leg >= 0) ? fracVal : remaining;
+                float capVal = (entry >= 0) ? portalDist : remaining;
                 RaycastHit seg;
                 // Geometry in front of the nearest opening wins over travelling through it.
                 if (HoleCast(o, radius, d, out seg, capVal, layerMask, qti))
                 {
-                    seg.distance += hops;
+                    seg.distance += travelled;
                     // On the first leg total is still identity, so mapping back only matters after
                     // a hop.
                     if (image && hopIdx > 0)
@@ -205,16 +205,16 @@ namespace PortalGun.Game.Portals
                     return true;
                 }
 
-                if (leg < 0)
+                if (entry < 0)
                 {
                     hit = default(RaycastHit);
                     return false;
                 }
 
-                PortalFrame from = (leg == 0) ? PortalPairCache.FrameA : PortalPairCache.FrameB;
-                PortalFrame to = (leg == 0) ? PortalPairCache.FrameB : PortalPairCache.FrameA;
+                PortalFrame from = (entry == 0) ? PortalPairCache.FrameA : PortalPairCache.FrameB;
+                PortalFrame to = (entry == 0) ? PortalPairCache.FrameB : PortalPairCache.FrameA;
                 PortalTransform hop = new PortalTransform(from, to);
-                Vector3 impact = o + d * fracVal;
+                Vector3 impact = o + d * portalDist;
                 // The direction is normalized again after mapping, so the distance bookkeeping
                 // stays in metres even if the mapping scales.
                 Vector3 nd = NumericsConvert.ToU(hop.TransformDirection(NumericsConvert.ToN(d))).normalized;
@@ -222,11 +222,11 @@ namespace PortalGun.Game.Portals
                 // not start on the exit opening and meet it again at distance zero.
                 o = NumericsConvert.ToU(hop.TransformPoint(NumericsConvert.ToN(impact))) + nd * Offset;
                 d = nd;
-                // hops sums the path already travelled, so a later hit's distance is measured from
-                // the first origin. Example: range 10, portal at 4: hops becomes 4.001 and
+                // travelled sums the path already travelled, so a later hit's distance is measured from
+                // the first origin. Example: range 10, portal at 4: travelled becomes 4.001 and
                 // remaining 5.999, and a hit 2 past the exit reports 6.001.
-                hops += fracVal + Offset;
-                remaining -= fracVal + Offset;
+                travelled += portalDist + Offset;
+                remaining -= portalDist + Offset;
                 total = total.Then(hop);
                 // LastHops counts the hops taken so far, so a miss after a hop still reports them.
                 LastMapping = total; LastHops = hopIdx + 1;
@@ -863,7 +863,7 @@ namespace PortalGun.Game.Portals
                 }
                 // Only the call fed by a get_point read within the previous six
                 // instructions is the shot's tracer.
-                bool sawRayWorld = false;
+                bool sawPointRead = false;
                 // Only a PlayTracer call with a get_point read within the six instructions before
                 // it is swapped; other PlayTracer calls stay vanilla.
                 for (int j = Math.Max(0, i - 6); j < i; j++)
@@ -871,10 +871,10 @@ namespace PortalGun.Game.Portals
                     System.Reflection.MethodInfo prev = list[j].operand as System.Reflection.MethodInfo;
                     if (prev != null && prev.Name == "get_point")
                     {
-                        sawRayWorld = true;
+                        sawPointRead = true;
                     }
                 }
-                if (!sawRayWorld)
+                if (!sawPointRead)
                 {
                     continue;
                 }

@@ -40,7 +40,7 @@ internal sealed class PortalTunnel
     /// <summary>
     /// Shared scratch list. CollectColliders clears it after each use, so calls must not nest.
     /// </summary>
-    static readonly List<Collider> into2 = new List<Collider>();
+    static readonly List<Collider> Scratch = new List<Collider>();
 
     public static bool WallLips = true;
     public static float WallLipDepth = 0.4f;
@@ -103,9 +103,9 @@ internal sealed class PortalTunnel
     public void CollectColliders(List<Collider> into)
     {
         if (!_active || _root == null) return;
-        _root.GetComponentsInChildren(true, into2);
-        into.AddRange(into2);
-        into2.Clear();
+        _root.GetComponentsInChildren(true, Scratch);
+        into.AddRange(Scratch);
+        Scratch.Clear();
     }
 
     public static void ReleaseAll() { foreach (var t in Tunnels) t.Deactivate(); }
@@ -150,10 +150,10 @@ internal sealed class PortalTunnel
         // player's centre along the portal's up and down, its right and -right, and fwd.
         // The ray start sits at least SlabRayFront in front of the plane so a hit right at
         // the portal registers.
-        float nearSlab = Vector3.Dot(centre - pos, fwd);
+        float centreDepth = Vector3.Dot(centre - pos, fwd);
         // Example: a centre 0.04 in front of the plane moves 0.06 along fwd, to 0.1. A centre 0.5
         // behind the plane moves 0.6.
-        var rayStart = nearSlab < SlabRayFront ? centre + fwd * (SlabRayFront - nearSlab) : centre;
+        var rayStart = centreDepth < SlabRayFront ? centre + fwd * (SlabRayFront - centreDepth) : centre;
         int mask = player.jumpMask; // wall-jump surfaces
         int slabs = 0;
         foreach (var dir in new[] { up, -up, right, -right, fwd })
@@ -227,9 +227,9 @@ internal sealed class PortalTunnel
             float cr = _cc.radius * Mathf.Max(Mathf.Abs(ls.x), Mathf.Abs(ls.z)) + _cc.skinWidth;
             float ch = _cc.height * Mathf.Abs(ls.y) * 0.5f + _cc.skinWidth;
             var rel = centre - pos;
-            float lx = Vector3.Dot(rel, right), ly = Vector3.Dot(rel, up), y = Vector3.Dot(rel, fwd);
-            bool inFront = y < L + cr;
-            bool inSt = inFront && ly + ch > hh && ly - ch < hh + L && Mathf.Abs(lx) < hw + L + cr;
+            float lx = Vector3.Dot(rel, right), ly = Vector3.Dot(rel, up), depth = Vector3.Dot(rel, fwd);
+            bool inFront = depth < L + cr;
+            bool inTop = inFront && ly + ch > hh && ly - ch < hh + L && Mathf.Abs(lx) < hw + L + cr;
             // The other portal on the same plane: no lip on the edge facing it when the gap
             // between them is small.
             bool coplanar = hasOther &&
@@ -245,10 +245,10 @@ internal sealed class PortalTunnel
             bool NeighbourSide(int s) => coplanar &&
                 s * ox > 0f && s * ox - hw - ohw < nearGap && Mathf.Abs(oy) < hh + ohh;
             // Same test as NeighbourSide, applied to a portal directly above the top edge.
-            bool z = coplanar && oy > 0 && oy - hh - ohh < nearGap && Mathf.Abs(ox) < hw + ohw;
+            bool neighbourAbove = coplanar && oy > 0 && oy - hh - ohh < nearGap && Mathf.Abs(ox) < hw + ohw;
             if (!InSide(1) && !NeighbourSide(1)) Lip(PortalLips.Side(1, hw, hh, L, LipThickness));
             if (!InSide(-1) && !NeighbourSide(-1)) Lip(PortalLips.Side(-1, hw, hh, L, LipThickness));
-            if (!inSt && !z) Lip(PortalLips.Top(hw, hh, L, LipThickness));
+            if (!inTop && !neighbourAbove) Lip(PortalLips.Top(hw, hh, L, LipThickness));
             // Floor lip only if the floor ends there — a short ray straight down from just
             // above the bottom edge: a surface continuing under it means skip.
             if (!Physics.Raycast(pos - up * (hh - 0.02f) + fwd * LipThickness, -up, 0.07f, player.jumpMask, QueryTriggerInteraction.Ignore))
