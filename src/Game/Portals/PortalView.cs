@@ -244,7 +244,7 @@ namespace PortalGun.Game.Portals
             // This scans every MeshRenderer in the loaded scenes, so its cost grows with the
             // scene. It runs once per measure.
             var renderers = UnityEngine.Object.FindObjectsByType<MeshRenderer>(FindObjectsSortMode.None);
-            var n = NumericsConvert.ToN(origin);
+            var o = NumericsConvert.ToN(origin);
             var r = NumericsConvert.ToN(right);
             var u = NumericsConvert.ToN(up);
             var f = NumericsConvert.ToN(fwd);
@@ -284,7 +284,7 @@ namespace PortalGun.Game.Portals
                 for (int s = 0; s < mesh.subMeshCount; s++)
                 {
                     mesh.GetTriangles(_meshTris, s);
-                    float lifted = global::PortalGun.Core.DecalLift.MaxFront(wv, _meshTris.ToArray(), n, r, u, f,
+                    float lifted = global::PortalGun.Core.DecalLift.MaxFront(wv, _meshTris.ToArray(), o, r, u, f,
                         hw, hh, BackingDepth, DecalMaxLift, 0.9f, out int frontTris);
                     // For each renderer only the deepest submesh counts, and only when MaxFront
                     // reports front triangles.
@@ -382,13 +382,13 @@ namespace PortalGun.Game.Portals
             float T = HoldThickness, s = T * 0.5f - SurfaceOffset;
             // True when the normal's vertical part is under 0.866 (cos 30°), that is, when the
             // normal is more than 30° off vertical. That case gets only a single bottom bar.
-            bool floor = Mathf.Abs(frame.Forward.Y) < 0.866f;
+            bool onWall = Mathf.Abs(frame.Forward.Y) < PortalFrame.FloorThreshold;
             // On oval portals the bottom bar spans 60% of the width, so a 1 m portal gets a 0.6 m
             // bar.
-            float topBarLength = _oval ? 0.6f * size.Width : size.Width;
-            if (floor)
+            float bottomBarLength = _oval ? 0.6f * size.Width : size.Width;
+            if (onWall)
             {
-                AddHandhold("Bottom", new Vector3(0f, -hh - T * 0.5f, s), new Vector3(topBarLength, T, T), layer);
+                AddHandhold("Bottom", new Vector3(0f, -hh - T * 0.5f, s), new Vector3(bottomBarLength, T, T), layer);
             }
             else if (_oval)
             {
@@ -442,8 +442,8 @@ namespace PortalGun.Game.Portals
         {
             // At least one cell, so the grid is never empty.
             _cells = Mathf.Max(1, cells);
-            // Id 0 is blue; any other id is orange.
-            var color = (int)Id == 0 ? new Color(0.10f, 0.50f, 1.00f) : new Color(1.00f, 0.50f, 0.10f);
+            // Portal A is blue; any other id is orange.
+            var color = Id == PortalId.A ? new Color(0.10f, 0.50f, 1.00f) : new Color(1.00f, 0.50f, 0.10f);
             _baseColor = color;
             // Oval is copied per view, so changing the static affects only views built afterwards.
             _oval = Oval;

@@ -532,7 +532,7 @@ internal static class ProjectileTransit
     /// <summary>Set by ReturnPrefix, cleared by ReturnPostfix; scoped to one call.</summary>
     private static bool _mapActive;
     private static GripMapping _map;
-    private static Transform _camT, _camT2;
+    private static Transform _camT, _camComponentT;
     private static Transform _playerT;
 
     /// <summary>
@@ -578,7 +578,7 @@ internal static class ProjectileTransit
             _camT = player.camTransform;
             // The camera component's transform is matched as well, since it can differ from
             // camTransform.
-            _camT2 = player.cam != null ? player.cam.transform : null;
+            _camComponentT = player.cam != null ? player.cam.transform : null;
             _mapActive = true;
         }
         catch (Exception e) { _log?.LogWarning($"ProjectileTransit: return prefix failed ({e.Message})"); }
@@ -638,15 +638,15 @@ internal static class ProjectileTransit
         // Maps is not changed here; only StartReturnPrefix writes the chosen copy back.
         GripMapping stored = _map;
 
-        GripMapping clean = default, flip = default;
-        bool cleanVisible = false, flipVisible = false;
+        GripMapping viaA = default, viaB = default;
+        bool viaAVisible = false, viaBVisible = false;
         if (PortalPairCache.Both)
         {
             // Both directions, every frame, regardless of the stored copy.
-            clean = new GripMapping(new PortalTransform(PortalPairCache.FrameA, PortalPairCache.FrameB).Relative);
-            flip = new GripMapping(new PortalTransform(PortalPairCache.FrameB, PortalPairCache.FrameA).Relative);
-            cleanVisible = ReturnView.ThroughVisible(PortalPairCache.FrameA, PortalPairCache.FrameB, PortalPairCache.SizeA, camPos, projPos, 0f);
-            flipVisible = ReturnView.ThroughVisible(PortalPairCache.FrameB, PortalPairCache.FrameA, PortalPairCache.SizeB, camPos, projPos, 0f);
+            viaA = new GripMapping(new PortalTransform(PortalPairCache.FrameA, PortalPairCache.FrameB).Relative);
+            viaB = new GripMapping(new PortalTransform(PortalPairCache.FrameB, PortalPairCache.FrameA).Relative);
+            viaAVisible = ReturnView.ThroughVisible(PortalPairCache.FrameA, PortalPairCache.FrameB, PortalPairCache.SizeA, camPos, projPos, 0f);
+            viaBVisible = ReturnView.ThroughVisible(PortalPairCache.FrameB, PortalPairCache.FrameA, PortalPairCache.SizeB, camPos, projPos, 0f);
         }
 
         GripMapping bestM = stored;
@@ -654,10 +654,10 @@ internal static class ProjectileTransit
         // LookDot.
         float best = ReturnView.LookDot(stored, camPos, camFwd, projPos);
         Consider(ref bestM, ref best, GripMapping.Identity, camPos, camFwd, projPos);
-        if (cleanVisible)
-            Consider(ref bestM, ref best, clean, camPos, camFwd, projPos);
-        if (flipVisible)
-            Consider(ref bestM, ref best, flip, camPos, camFwd, projPos);
+        if (viaAVisible)
+            Consider(ref bestM, ref best, viaA, camPos, camFwd, projPos);
+        if (viaBVisible)
+            Consider(ref bestM, ref best, viaB, camPos, camFwd, projPos);
 
         GripMapping chosen;
         if (p is Projectile_Boomerang)
@@ -665,7 +665,7 @@ internal static class ProjectileTransit
             // A held copy that is neither stored, direct nor visible through a portal is
             // stale: re-evaluate.
             if (hold.HasCur && !hold.Cur.Matches(stored) && !hold.Cur.IsIdentity()
-                && !(cleanVisible && hold.Cur.Matches(clean)) && !(flipVisible && hold.Cur.Matches(flip)))
+                && !(viaAVisible && hold.Cur.Matches(viaA)) && !(viaBVisible && hold.Cur.Matches(viaB)))
                 hold.Reset();
             float curDot = hold.HasCur ? ReturnView.LookDot(hold.Cur, camPos, camFwd, projPos) : best;
             chosen = hold.Step(stored, bestM, best, curDot, UnityEngine.Time.deltaTime);
@@ -673,9 +673,9 @@ internal static class ProjectileTransit
         else
         {
             // A rebar reconsiders every frame: a well-aligned copy takes over, else the stored one.
-            chosen = best > 0.95f ? bestM : stored;
+            chosen = best > ViewHold.Aligned ? bestM : stored;
             if (DebugLog && (!hold.HasCur || !hold.Cur.Matches(chosen)))
-                _log?.LogInfo($"ProjectileTransit: rebar recall copy = {Label(chosen, stored, clean, flip)} (look {best:F2})");
+                _log?.LogInfo($"ProjectileTransit: rebar recall copy = {Label(chosen, stored, viaA, viaB)} (look {best:F2})");
             hold.Set(chosen);
         }
         _map = chosen;
@@ -705,7 +705,7 @@ internal static class ProjectileTransit
     /// ReturnUpdate passes through unchanged.
     /// </summary>
     private static bool IsPlayerSide(Transform t)
-        => _mapActive && t != null && (ReferenceEquals(t, _playerT) || ReferenceEquals(t, _camT) || ReferenceEquals(t, _camT2));
+        => _mapActive && t != null && (ReferenceEquals(t, _playerT) || ReferenceEquals(t, _camT) || ReferenceEquals(t, _camComponentT));
 
     /// <summary>Player/camera reads go through the return mapping while it is active.</summary>
     public static Vector3 ReadForward(Transform t)
@@ -732,8 +732,8 @@ internal static class ProjectileTransit
         {
             string target = null;
             // Both call and callvirt forms are matched, since a getter can be emitted either way.
-            bool isCallvirt = ci.opcode == OpCodes.Callvirt || ci.opcode == OpCodes.Call;
-            if (isCallvirt && ci.operand is MethodInfo m && m.DeclaringType == typeof(Transform))
+            bool isCall = ci.opcode == OpCodes.Callvirt || ci.opcode == OpCodes.Call;
+            if (isCall && ci.operand is MethodInfo m && m.DeclaringType == typeof(Transform))
             {
                 if (m.Name == "get_forward") { target = nameof(ReadForward); fwd++; }
                 else if (m.Name == "get_position") { target = nameof(ReadPosition); pos++; }

@@ -51,7 +51,7 @@ internal static class PropClone
 	private static readonly HashSet<string> SkippedLogged = new();
 
 	private static readonly List<Material> Mats = new();
-	private static readonly MaterialPropertyBlock Props = new();
+	private static readonly MaterialPropertyBlock PropertyBlock = new();
 	/// <summary>
 	/// Index 0 is portal A and index 1 is portal B. Straddle relies on this when it uses 1 - mirror
 	/// as the linked portal.
@@ -95,18 +95,18 @@ internal static class PropClone
 
 	private sealed class Rend
 	{
-		public Mesh A, B; // clone meshes (front / back), reused across frames
+		public Mesh FrontMesh, BackMesh; // clone meshes (front / back), reused across frames
 		public bool Hidden;
 		public int Stamp;
 		public readonly MeshCache BCache = new() { Src = new SliceSource() };
 		// baked-mesh path for skinned renderers: one reused mesh per renderer
 		public Mesh Baked;
-		public System.Numerics.Vector3[] BP, BN;
-		public System.Numerics.Vector4[] BT;
+		public System.Numerics.Vector3[] BakedPositions, BakedNormals;
+		public System.Numerics.Vector4[] BakedTangents;
 		public bool OrigUpdateOffscreen;
 		// scale calibrated once from the baked bounds against the unscaled bake
 		public bool CalDone;
-		public Vector3 Res = Vector3.one;
+		public Vector3 CalScale = Vector3.one;
 	}
 
 	// shared scratch for the SMR bounds calibration
@@ -355,10 +355,10 @@ internal static class PropClone
 			{
 				continue;
 			}
-			bool props = r.HasPropertyBlock(); // check before GetPropertyBlock (that allocates)
-			if (props)
+			bool hasPropertyBlock = r.HasPropertyBlock(); // check before GetPropertyBlock (that allocates)
+			if (hasPropertyBlock)
 			{
-				r.GetPropertyBlock(Props);
+				r.GetPropertyBlock(PropertyBlock);
 			}
 			int layer = r.gameObject.layer;
 			if (!e.Rends.TryGetValue(r, out Rend rs))
@@ -404,7 +404,7 @@ internal static class PropClone
 			if (mc == null)
 			{
 				// no clippable source: only the whole mesh through the portal
-				DrawMesh(baked != null ? baked : src, props, r, layer, mirrored, TransformBounds(r.bounds, P),
+				DrawMesh(baked != null ? baked : src, hasPropertyBlock, r, layer, mirrored, TransformBounds(r.bounds, P),
 					ShadowCastingMode.Off);
 				continue;
 			}
@@ -448,23 +448,23 @@ internal static class PropClone
 			ForceAnimate(e);
 			if (Front.TriangleCount > 0)
 			{
-				if (rs.A == null)
+				if (rs.FrontMesh == null)
 				{
-					rs.A = NewMesh();
+					rs.FrontMesh = NewMesh();
 				}
-				Fill(rs.A, Front, mc);
+				Fill(rs.FrontMesh, Front, mc);
 				// The front half stays at the renderer's own matrix and bounds and keeps its
 				// shadow mode. The back half goes through P and casts no shadow.
-				DrawMesh(rs.A, props, r, layer, m, r.bounds, r.shadowCastingMode);
+				DrawMesh(rs.FrontMesh, hasPropertyBlock, r, layer, m, r.bounds, r.shadowCastingMode);
 			}
 			if (Back.TriangleCount > 0)
 			{
-				if (rs.B == null)
+				if (rs.BackMesh == null)
 				{
-					rs.B = NewMesh();
+					rs.BackMesh = NewMesh();
 				}
-				Fill(rs.B, Back, mc);
-				DrawMesh(rs.B, props, r, layer, mirrored, TransformBounds(r.bounds, P), ShadowCastingMode.Off);
+				Fill(rs.BackMesh, Back, mc);
+				DrawMesh(rs.BackMesh, hasPropertyBlock, r, layer, mirrored, TransformBounds(r.bounds, P), ShadowCastingMode.Off);
 			}
 		}
 	}
@@ -487,28 +487,28 @@ internal static class PropClone
 			// scaled bake of size 2 and an unscaled one of size 1 give f = 2 and res = 1, so the
 			// scale is not applied twice. If both sizes match, f = 1 and res = lossyScale. Sizes
 			// under 1e-6 count as factor 1.
-			Vector3 tb = baked.bounds.size, tt = _calScratch.bounds.size;
+			Vector3 scaledSize = baked.bounds.size, unscaledSize = _calScratch.bounds.size;
 			Vector3 sc = t.lossyScale;
 			Vector3 f = new(
-				tt.x < 1e-6f || tb.x < 1e-6f ? 1f : tb.x / tt.x,
-				tt.y < 1e-6f || tb.y < 1e-6f ? 1f : tb.y / tt.y,
-				tt.z < 1e-6f || tb.z < 1e-6f ? 1f : tb.z / tt.z);
+				unscaledSize.x < 1e-6f || scaledSize.x < 1e-6f ? 1f : scaledSize.x / unscaledSize.x,
+				unscaledSize.y < 1e-6f || scaledSize.y < 1e-6f ? 1f : scaledSize.y / unscaledSize.y,
+				unscaledSize.z < 1e-6f || scaledSize.z < 1e-6f ? 1f : scaledSize.z / unscaledSize.z);
 			Vector3 res = new(
 				Mathf.Abs(f.x) < 1e-6f ? sc.x : sc.x / f.x,
 				Mathf.Abs(f.y) < 1e-6f ? sc.y : sc.y / f.y,
 				Mathf.Abs(f.z) < 1e-6f ? sc.z : sc.z / f.z);
-			rs.Res = res;
+			rs.CalScale = res;
 			// This runs once per Rend, so a later scale change is not re-measured.
 			rs.CalDone = true;
 			if (isEntity ? EntityTransit.DebugLog : PropTransit.DebugLog)
 			{
-				Plugin.Log?.LogInfo($"SMR calibrate {r.name}: lossyScale={sc} sizeTrue={tb} sizeFalse={tt} f={f} res={res}");
+				Plugin.Log?.LogInfo($"SMR calibrate {r.name}: lossyScale={sc} sizeTrue={scaledSize} sizeFalse={unscaledSize} f={f} res={res}");
 			}
 		}
-		return Matrix4x4.TRS(t.position, t.rotation, rs.Res);
+		return Matrix4x4.TRS(t.position, t.rotation, rs.CalScale);
 	}
 
-	private static void DrawMesh(Mesh mesh, bool props, Renderer r, int layer, Matrix4x4 m, Bounds worldBounds,
+	private static void DrawMesh(Mesh mesh, bool hasPropertyBlock, Renderer r, int layer, Matrix4x4 m, Bounds worldBounds,
 		ShadowCastingMode shadows)
 	{
 		for (int i = 0; i < mesh.subMeshCount; i++)
@@ -528,7 +528,7 @@ internal static class PropClone
 				layer = layer,
 				shadowCastingMode = shadows,
 				receiveShadows = r.receiveShadows,
-				matProps = props ? Props : null, // same property block the renderer used
+				matProps = hasPropertyBlock ? PropertyBlock : null, // same property block the renderer used
 				worldBounds = worldBounds
 			};
 			Graphics.RenderMesh(ref p, mesh, i, m);
@@ -788,19 +788,19 @@ internal static class PropClone
 
 	private static void FreeRend(Rend rs)
 	{
-		if (rs.A != null)
+		if (rs.FrontMesh != null)
 		{
-			UnityEngine.Object.Destroy(rs.A);
+			UnityEngine.Object.Destroy(rs.FrontMesh);
 		}
-		if (rs.B != null)
+		if (rs.BackMesh != null)
 		{
-			UnityEngine.Object.Destroy(rs.B);
+			UnityEngine.Object.Destroy(rs.BackMesh);
 		}
 		if (rs.Baked != null)
 		{
 			UnityEngine.Object.Destroy(rs.Baked);
 		}
-		rs.A = rs.B = rs.Baked = null;
+		rs.FrontMesh = rs.BackMesh = rs.Baked = null;
 	}
 
 	/// <summary>Un-hide, optionally free the clone meshes, and restore the animators.</summary>
@@ -879,16 +879,16 @@ internal static class PropClone
 		}
 		SliceSource c = rs.BCache.Src;
 		// Per-renderer arrays are reallocated only when the vertex count changes.
-		if (rs.BP == null || rs.BP.Length != n)
+		if (rs.BakedPositions == null || rs.BakedPositions.Length != n)
 		{
-			rs.BP = new System.Numerics.Vector3[n];
+			rs.BakedPositions = new System.Numerics.Vector3[n];
 		}
 		for (int i = 0; i < n; i++)
 		{
 			Vector3 v = BakeV[i];
-			rs.BP[i] = new System.Numerics.Vector3(v.x, v.y, v.z);
+			rs.BakedPositions[i] = new System.Numerics.Vector3(v.x, v.y, v.z);
 		}
-		c.Positions = rs.BP;
+		c.Positions = rs.BakedPositions;
 		// Normals and tangents fall back to the static source's when the bake returns a different
 		// count.
 		c.Normals = st.Normals;
@@ -897,16 +897,16 @@ internal static class PropClone
 			baked.GetNormals(BakeV);
 			if (BakeV.Count == n)
 			{
-				if (rs.BN == null || rs.BN.Length != n)
+				if (rs.BakedNormals == null || rs.BakedNormals.Length != n)
 				{
-					rs.BN = new System.Numerics.Vector3[n];
+					rs.BakedNormals = new System.Numerics.Vector3[n];
 				}
 				for (int i = 0; i < n; i++)
 				{
 					Vector3 v = BakeV[i];
-					rs.BN[i] = new System.Numerics.Vector3(v.x, v.y, v.z);
+					rs.BakedNormals[i] = new System.Numerics.Vector3(v.x, v.y, v.z);
 				}
-				c.Normals = rs.BN;
+				c.Normals = rs.BakedNormals;
 			}
 		}
 		c.Tangents = st.Tangents;
@@ -915,16 +915,16 @@ internal static class PropClone
 			baked.GetTangents(BakeT);
 			if (BakeT.Count == n)
 			{
-				if (rs.BT == null || rs.BT.Length != n)
+				if (rs.BakedTangents == null || rs.BakedTangents.Length != n)
 				{
-					rs.BT = new System.Numerics.Vector4[n];
+					rs.BakedTangents = new System.Numerics.Vector4[n];
 				}
 				for (int i = 0; i < n; i++)
 				{
 					Vector4 v = BakeT[i];
-					rs.BT[i] = new System.Numerics.Vector4(v.x, v.y, v.z, v.w);
+					rs.BakedTangents[i] = new System.Numerics.Vector4(v.x, v.y, v.z, v.w);
 				}
-				c.Tangents = rs.BT;
+				c.Tangents = rs.BakedTangents;
 			}
 		}
 		// UVs/colors carry over from the source cache by vertex index
@@ -1016,9 +1016,9 @@ internal static class PropClone
 			if (firstScan)
 			{
 				Dictionary<string, int> d = draws ? kept : skipped;
-				string n2 = r.GetType().Name;
-				d.TryGetValue(n2, out int c0);
-				d[n2] = c0 + 1;
+				string typeName = r.GetType().Name;
+				d.TryGetValue(typeName, out int count);
+				d[typeName] = count + 1;
 			}
 		}
 		if (!firstScan)

@@ -52,15 +52,15 @@ internal static class PropHold
     {
         _log = log;
         _camField = AccessTools.Field(typeof(ENT_Player), "camTransform");
-        var prefix = AccessTools.DeclaredMethod(typeof(ENT_Player), "GrabPropUpdate", [typeof(int)]);
-        if (prefix == null || _camField == null)
+        var grabUpdate = AccessTools.DeclaredMethod(typeof(ENT_Player), "GrabPropUpdate", [typeof(int)]);
+        if (grabUpdate == null || _camField == null)
         {
             log.LogWarning("PropHold: ENT_Player.GrabPropUpdate(int) or camTransform not found; holding props through portals disabled");
             return;
         }
         try
         {
-            harmony.Patch(prefix,
+            harmony.Patch(grabUpdate,
                 prefix: new HarmonyMethod(typeof(PropHold).GetMethod(nameof(UpdatePrefix))),
                 postfix: new HarmonyMethod(typeof(PropHold).GetMethod(nameof(UpdatePostfix))),
                 transpiler: new HarmonyMethod(typeof(PropHold).GetMethod(nameof(UpdateTranspiler))));

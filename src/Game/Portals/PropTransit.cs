@@ -158,9 +158,9 @@ internal static class PropTransit
             // The box reaches 1 m behind the plane and 2 m in front of it.
             var half = new Vector3(size.Width * 0.5f + ScanReach, size.Height * 0.5f + ScanReach, 1.5f);
             // Hits beyond the buffer's 128 entries are dropped, not reported.
-            int n2 = Physics.OverlapBoxNonAlloc(center, half, Buffer, Quaternion.LookRotation(n, f.Up.ToU()),
+            int hitCount = Physics.OverlapBoxNonAlloc(center, half, Buffer, Quaternion.LookRotation(n, f.Up.ToU()),
                                                 layerMask, QueryTriggerInteraction.Ignore);
-            for (int j = 0; j < n2; j++)
+            for (int j = 0; j < hitCount; j++)
             {
                 var col = Buffer[j];
                 if (col == null) continue;

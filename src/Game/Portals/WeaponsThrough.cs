@@ -53,12 +53,12 @@ namespace PortalGun.Game.Portals
                 }
                 if (cfg != null)
                 {
-                    ConfigEntry<bool> ce = cfg.Bind("Weapons", "RapierThrough", true, "Rapier lunge: dashing into a portal carries you through instead of bouncing off the wall around it.");
+                    ConfigEntry<bool> rapierEntry = cfg.Bind("Weapons", "RapierThrough", true, "Rapier lunge: dashing into a portal carries you through instead of bouncing off the wall around it.");
                     // The handlers copy later changes into the static fields, so toggling in
                     // settings takes effect without reinstalling.
-                    RapierEnabled = ce.Value; ce.SettingChanged += new EventHandler((_, e) => RapierEnabled = ce.Value);
-                    ConfigEntry<bool> ca = cfg.Bind("Weapons", "AreaThrough", true, "Area attacks (e.g. flash gun) also hit things on the other side of a nearby portal.");
-                    AreaEnabled = ca.Value; ca.SettingChanged += new EventHandler((_, e) => AreaEnabled = ca.Value);
+                    RapierEnabled = rapierEntry.Value; rapierEntry.SettingChanged += new EventHandler((_, e) => RapierEnabled = rapierEntry.Value);
+                    ConfigEntry<bool> areaEntry = cfg.Bind("Weapons", "AreaThrough", true, "Area attacks (e.g. flash gun) also hit things on the other side of a nearby portal.");
+                    AreaEnabled = areaEntry.Value; areaEntry.SettingChanged += new EventHandler((_, e) => AreaEnabled = areaEntry.Value);
                 }
                 else log.LogWarning("WeaponsThrough: no config file available; Weapons/RapierThrough and Weapons/AreaThrough use their defaults (true)");
             }
@@ -118,30 +118,30 @@ namespace PortalGun.Game.Portals
         public static IEnumerable<CodeInstruction> PogoTranspiler(IEnumerable<CodeInstruction> instructions)
         {
             List<CodeInstruction> c = new List<CodeInstruction>(instructions);
-            int n1 = 0, n2 = 0;
+            int sphereCasts = 0, raycasts = 0;
             foreach (CodeInstruction ci in c)
             {
                 MethodInfo m = ci.operand as MethodInfo;
                 if (m == null || m.DeclaringType != typeof(Physics)) continue;
                 Type[] sig = Array.ConvertAll(m.GetParameters(), p => p.ParameterType);
-                string n;
+                string wrapperName;
                 if (m.Name == "SphereCast")
-                    n = nameof(PogoSphereCast);
+                    wrapperName = nameof(PogoSphereCast);
                 else if (m.Name == "Raycast")
-                    n = nameof(PogoRaycast);
+                    wrapperName = nameof(PogoRaycast);
                 else
                     continue;
                 // The wrapper is looked up by the call's exact parameter types, so it takes the
                 // same arguments in the same order. Overloads without a matching wrapper are
                 // logged and left as they were.
-                MethodInfo rep = typeof(WeaponsThrough).GetMethod(n, BindingFlags.Public | BindingFlags.Static, null, sig, null);
+                MethodInfo rep = typeof(WeaponsThrough).GetMethod(wrapperName, BindingFlags.Public | BindingFlags.Static, null, sig, null);
                 if (rep == null) { _log?.LogWarning("WeaponsThrough: no wrapper for " + m); continue; }
                 ci.opcode = OpCodes.Call;
                 ci.operand = rep;
-                if (m.Name == "SphereCast") n1++; else n2++;
+                if (m.Name == "SphereCast") sphereCasts++; else raycasts++;
             }
-            if (n1 + n2 == 0) _log?.LogWarning("WeaponsThrough: HandItem_Melee_Rapier.PogoCheck: swapped 0 casts; the lunge will bounce off portals");
-            else _log?.LogInfo("WeaponsThrough: HandItem_Melee_Rapier.PogoCheck: swapped " + n1 + " SphereCast and " + n2 + " Raycast call(s) (expected 1 and 1)");
+            if (sphereCasts + raycasts == 0) _log?.LogWarning("WeaponsThrough: HandItem_Melee_Rapier.PogoCheck: swapped 0 casts; the lunge will bounce off portals");
+            else _log?.LogInfo("WeaponsThrough: HandItem_Melee_Rapier.PogoCheck: swapped " + sphereCasts + " SphereCast and " + raycasts + " Raycast call(s) (expected 1 and 1)");
             return c;
         }
 
@@ -188,8 +188,8 @@ namespace PortalGun.Game.Portals
                     var f = side == 0 ? PortalPairCache.FrameA : PortalPairCache.FrameB;
                     var other = side == 0 ? PortalPairCache.FrameB : PortalPairCache.FrameA;
                     var sz = side == 0 ? PortalPairCache.SizeA : PortalPairCache.SizeB;
-                    var hostView = side == 0 ? PortalPairCache.ViewB : PortalPairCache.ViewA;
-                    var farView = side == 0 ? PortalPairCache.ViewA : PortalPairCache.ViewB;
+                    var exitView = side == 0 ? PortalPairCache.ViewB : PortalPairCache.ViewA;
+                    var entryView = side == 0 ? PortalPairCache.ViewA : PortalPairCache.ViewB;
 
                     Vector3 rel = position - NumericsConvert.ToU(f.Position);
                     Vector3 nrm = NumericsConvert.ToU(f.Forward), right = NumericsConvert.ToU(f.Right), up = NumericsConvert.ToU(f.Up);
@@ -217,7 +217,7 @@ namespace PortalGun.Game.Portals
                         Collider c = otherSide[j];
                         // Drops colliders wholly behind the far portal, along with the portal
                         // hosts and PortalGun_ objects.
-                        if (c == null || !InFront(c, fp, fn) || IsHostOrTunnel(c, hostView) || IsHostOrTunnel(c, farView)) continue;
+                        if (c == null || !InFront(c, fp, fn) || IsHostOrTunnel(c, exitView) || IsHostOrTunnel(c, entryView)) continue;
                         // Colliders already in the vanilla result, or already added from the other
                         // side, are not added twice.
                         if (Array.IndexOf(orig, c) >= 0) continue;
