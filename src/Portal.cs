@@ -157,12 +157,12 @@ namespace PortalGun
         {
             // Any facing with |y| > 0.3 stays put. That includes slopes that TryPlace oriented as
             // walls, since it used 0.7.
-            var flat = rot * Vector3.forward;
+            var outward = rot * Vector3.forward;
             // floor and ceiling doors stay where they are
-            if (Mathf.Abs(flat.y) > 0.3f) return pos;
+            if (Mathf.Abs(outward.y) > 0.3f) return pos;
             // The ray starts 0.3 in front of the wall so the wall itself can't stop it, and it
             // reaches 1 below the opening's bottom.
-            if (!NearestNotPlayer(pos + flat * 0.3f, Vector3.down, HalfHeight * size + 1f, mask, colour,
+            if (!NearestNotPlayer(pos + outward * 0.3f, Vector3.down, HalfHeight * size + 1f, mask, colour,
                                  out var floor)) return pos;
             if (floor.normal.y < 0.7f) return pos;
             // This is the gap between the opening's bottom and the floor, less 0.02 of clearance.
@@ -217,8 +217,8 @@ namespace PortalGun
             if (struck < tried - 1) return false;
 
             // and there must be empty air where the opening goes
-            var depth = new Vector3(HalfWidth * size * 0.8f, HalfHeight * size * 0.8f, 0.2f);
-            foreach (var c in Physics.OverlapBox(pos + outward * 0.3f, depth, rot,
+            var halfExtents = new Vector3(HalfWidth * size * 0.8f, HalfHeight * size * 0.8f, 0.2f);
+            foreach (var c in Physics.OverlapBox(pos + outward * 0.3f, halfExtents, rot,
                                                  mask, QueryTriggerInteraction.Ignore))
                 if (!Skip(c, colour)) return false;
 
@@ -417,7 +417,7 @@ namespace PortalGun
             // True when the door faces within 60° of straight up. Ledges then point along the
             // normal. Otherwise they point towards the centre, which passes the angle test only
             // along the lower rim.
-            bool wall = Vector3.Angle(n, Vector3.up) <= MaxLedgeAngle;
+            bool floor = Vector3.Angle(n, Vector3.up) <= MaxLedgeAngle;
 
             var group = new GameObject("Ledges");
             group.transform.SetParent(transform, false);
@@ -432,9 +432,9 @@ namespace PortalGun
                 var local = (d0 + d1) * 0.5f;       // just past the door: where there
                                                     // is a surface to stand on
                 // towards the centre of the opening, across the rim
-                var outward = transform.rotation * (-new Vector3(
+                var inward = transform.rotation * (-new Vector3(
                                   Mathf.Cos(mid) / W, Mathf.Sin(mid) / H, 0)).normalized;
-                var up = wall ? n : outward;
+                var up = floor ? n : inward;
                 if (Vector3.Angle(up, Vector3.up) > MaxLedgeAngle) continue;
 
                 var foot = transform.TransformPoint(local);
@@ -445,7 +445,7 @@ namespace PortalGun
                 var go = new GameObject("PortalLedge");
                 go.transform.SetParent(group.transform, true);
                 var along = transform.TransformVector(d1 - d0);
-                go.transform.SetPositionAndRotation(foot + up * 0.05f + (wall ? -outward * 0.05f : n * 0.05f),
+                go.transform.SetPositionAndRotation(foot + up * 0.05f + (floor ? -inward * 0.05f : n * 0.05f),
                                                     Quaternion.LookRotation(along.normalized, up));
 
                 var col = go.AddComponent<BoxCollider>();
@@ -472,7 +472,7 @@ namespace PortalGun
             }
             if (count == 0) Destroy(group);
             PortalGunPlugin.Log.LogDebug($"Portal: {count} rim ledge pieces " +
-                                         $"({(wall ? "floor" : "wall sill")})");
+                                         $"({(floor ? "floor" : "wall sill")})");
         }
 
         /// <summary>Is <paramref name="at"/> back on a surface we called ours (the wall it

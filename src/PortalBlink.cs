@@ -34,9 +34,9 @@ namespace PortalGun {
 
       Portal from = aim.from, to = aim.to;
       float r = p.cCon.radius;
-      Vector3 nrm = aim.dir;
+      Vector3 exitDir = aim.dir;
       // The landing spot is pushed clear of the exit wall by the body radius plus 0.02.
-      Vector3 pick = PortalHold.ClearOfWall(aim.point, nrm, to.Normal, r + 0.02f);
+      Vector3 pick = PortalHold.ClearOfWall(aim.point, exitDir, to.Normal, r + 0.02f);
       float left = aim.left;
       Vector3 next = pick;
       // Distance left after the exit is swept with a body-sized sphere, stopping at the first hit.
@@ -45,8 +45,8 @@ namespace PortalGun {
         bool back = Physics.queriesHitBackfaces;
         Physics.queriesHitBackfaces = true;
         RaycastHit hit;
-        next = Physics.SphereCast(pick, r, nrm, out hit, left, (int)__instance.blinkMask)
-            ? pick + nrm * hit.distance : pick + nrm * left;
+        next = Physics.SphereCast(pick, r, exitDir, out hit, left, (int)__instance.blinkMask)
+            ? pick + exitDir * hit.distance : pick + exitDir * left;
         // The global flag is put back so other queries are unaffected.
         Physics.queriesHitBackfaces = back;
       }

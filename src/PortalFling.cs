@@ -53,13 +53,13 @@ namespace PortalGun {
       // Grounding is ignored for 0.1 s so the exit tick itself does not end the flight.
       bool landed = Time.time - started > 0.1f && (__instance.IsGrounded(false) || __instance.IsHanging());
       if (rising) { Rise(__instance, landed); return; }
-      if (landed || PlayerMotion.Vel(__instance).y * 175f < -2f) until = 0f;
+      if (landed || PlayerMotion.Vel(__instance).y * PlayerMotion.VelScale < -2f) until = 0f;
       else TempFriction(__instance) *= DragMult;
     }
 
     private static void Rise(ENT_Player p, bool landed) {
       // Speeds here are Vel.y × 175; writes divide back by 175.
-      float vel = PlayerMotion.Vel(p).y * 175f;
+      float vel = PlayerMotion.Vel(p).y * PlayerMotion.VelScale;
       float dt = Time.fixedDeltaTime;
 
       // A sudden loss far beyond gravity ends the rise; gravity itself is
@@ -82,7 +82,7 @@ namespace PortalGun {
         // at the top.
         float v = Mathf.Sqrt(2f * gravity * left);
         Vector3 vv = PlayerMotion.Vel(p);
-        vv.y = v / 175f;
+        vv.y = v / PlayerMotion.VelScale;
         PlayerMotion.Vel(p) = vv;
         vel = v;
       }

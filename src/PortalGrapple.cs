@@ -178,8 +178,8 @@ namespace PortalGun
 
         private static void Rope(HandItem_Shoot_Grapple gun, Projectile_Grapple g, Link l)
         {
-            Transform near = g.hookMesh != null ? g.hookMesh.transform : null;
-            if (near == null || !near.gameObject.activeSelf || gun.tetherPosition == null)
+            Transform cable = g.hookMesh != null ? g.hookMesh.transform : null;
+            if (cable == null || !cable.gameObject.activeSelf || gun.tetherPosition == null)
             {
                 // The copy is hidden, not destroyed, so it can be reused on a later frame.
                 if (l.stub != null) l.stub.gameObject.SetActive(false);
@@ -195,8 +195,8 @@ namespace PortalGun
             // The hook's cable, down to where it meets the far portal
             if (Cut(l.far, g.transform.position, handFar, out Vector3 end))
             {
-                near.rotation = Quaternion.LookRotation(end - near.position);
-                near.localScale = new Vector3(1f, 1f, Vector3.Distance(near.position, end) / len);
+                cable.rotation = Quaternion.LookRotation(end - cable.position);
+                cable.localScale = new Vector3(1f, 1f, Vector3.Distance(cable.position, end) / len);
             }
 
             // And the hand's side, from the near portal to the tether
@@ -211,7 +211,7 @@ namespace PortalGun
             {
                 // The cable is cloned once per link under the same parent. Drop destroys the
                 // clone.
-                l.stub = Object.Instantiate(near.gameObject, near.parent).transform;
+                l.stub = Object.Instantiate(cable.gameObject, cable.parent).transform;
                 l.stub.name = "PortalRope";
             }
             l.stub.gameObject.SetActive(true);

@@ -113,20 +113,20 @@ namespace PortalGun
             if (__result == null || PortalGunPlugin.IsGun(__instance) || Portal.Open[0] == null || Portal.Open[1] == null || Camera.main == null) return;
 
             Transform cam = Camera.main.transform;
-            PortalPass.Aim from;
+            PortalPass.Aim aim;
             // A portal left with 0.1 m of reach or less gives nothing beyond it to aim at.
-            if (!AimChain(cam.position, cam.forward, 500f, __instance.aimMask, "shot", out from) || from.left <= 0.1f) return;
+            if (!AimChain(cam.position, cam.forward, 500f, __instance.aimMask, "shot", out aim) || aim.left <= 0.1f) return;
 
             // Lifted 0.02 off the exit face so the raycast does not hit the exit's own wall.
-            Vector3 origin = from.point + from.to.Normal * 0.02f;
+            Vector3 origin = aim.point + aim.to.Normal * 0.02f;
             Vector3 focus;
             RaycastHit wall;
-            focus = Physics.Raycast(origin, from.dir, out wall, from.left, __instance.aimMask, QueryTriggerInteraction.Ignore)
-                ? wall.point : origin + from.dir * from.left;
+            focus = Physics.Raycast(origin, aim.dir, out wall, aim.left, __instance.aimMask, QueryTriggerInteraction.Ignore)
+                ? wall.point : origin + aim.dir * aim.left;
 
             // Taken back through the portals, the focus becomes a point on the player's side that
             // lies straight along the path through.
-            focus = PortalMath.Through(from.to, from.from, focus, from.hops);
+            focus = PortalMath.Through(aim.to, aim.from, focus, aim.hops);
 
             Vector3 pos = __result.transform.position;
             Vector3 old = ProjVel(__result);

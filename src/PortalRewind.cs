@@ -146,8 +146,8 @@ namespace PortalGun
                     if (Time.time - lastBlockLog > 1f)
                     {
                         lastBlockLog = Time.time;
-                        marks.TryGetValue(t, out List<Mark> log);
-                        PortalGunPlugin.Log.LogDebug($"Portal: rewind step blocked by {hit.collider.name} at {hit.point} (from {from} to {target}); trip marks {(log == null ? -1 : log.Count)}");
+                        marks.TryGetValue(t, out List<Mark> tripMarks);
+                        PortalGunPlugin.Log.LogDebug($"Portal: rewind step blocked by {hit.collider.name} at {hit.point} (from {from} to {target}); trip marks {(tripMarks == null ? -1 : tripMarks.Count)}");
                     }
                     return true;
                 }
@@ -174,7 +174,7 @@ namespace PortalGun
                 return true;
             }
             // A hole face on a wall the sweep starts inside gives a zero-distance hit at a point off the face's plane, and the point alone rejects the step; the device holds still there.
-            Vector3 castA = h.distance <= 0f ? castFrom : h.point;
+            Vector3 point = h.distance <= 0f ? castFrom : h.point;
             for (int i = 0; i < 2; i++)
             {
                 Portal w = Portal.Open[i];
@@ -182,7 +182,7 @@ namespace PortalGun
                 {
                     continue;
                 }
-                Vector3 l = Quaternion.Inverse(w.transform.rotation) * (castA - w.transform.position);
+                Vector3 l = Quaternion.Inverse(w.transform.rotation) * (point - w.transform.position);
                 if (l.z > 0.6f || l.z < -2.5f)
                 {
                     continue;

@@ -126,7 +126,7 @@ namespace PortalGun
             {
                 return false;
             }
-            return Physics.Raycast(eye, d, out RaycastHit hh, range, mask, QueryTriggerInteraction.Ignore) && (hh.collider.transform == p.transform || hh.collider.GetComponentInParent<ENT_Player>() == p);
+            return Physics.Raycast(eye, d, out RaycastHit hit, range, mask, QueryTriggerInteraction.Ignore) && (hit.collider.transform == p.transform || hit.collider.GetComponentInParent<ENT_Player>() == p);
         }
 
         // Replaces the check only where the target is a portal's copy, in which case the test is whether the eye can see the player through that portal, recorded and timed the same way the game's own sight works.
@@ -382,10 +382,10 @@ namespace PortalGun
                 }
                 Quaternion rot = PortalMath.Turn(from, to);
                 Vector3 m = to.Normal;
-                Vector3 my = new Vector3(Mathf.Abs(m.x), Mathf.Abs(m.y), Mathf.Abs(m.z));
+                Vector3 absNormal = new Vector3(Mathf.Abs(m.x), Mathf.Abs(m.y), Mathf.Abs(m.z));
                 Vector3 np = PortalMath.Through(from, to, bnds.center);
                 float up = Vector3.Dot(np - to.transform.position, m);
-                float half = Vector3.Dot(my, bnds.extents) + 0.05f;
+                float half = Vector3.Dot(absNormal, bnds.extents) + 0.05f;
                 // Pushes the creature out until its bounds clear the far face by 0.05.
                 if (up < half)
                 {

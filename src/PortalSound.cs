@@ -85,8 +85,8 @@ namespace PortalGun {
                 // One-pole low-pass near 500 Hz, with a ≈ 0.069. Three stages in a row give the
                 // noise a steeper roll-off.
                 float a = 1 - Mathf.Exp(-2f * Mathf.PI * 500f / Rate);
-                float w3 = (float)(rnd.NextDouble() * 2 - 1);
-                l1 += a * (w3 - l1);
+                float noise = (float)(rnd.NextDouble() * 2 - 1);
+                l1 += a * (noise - l1);
                 l2 += a * (l1 - l2);
                 l3 += a * (l2 - l3);
                 d[i] = (tone * 0.55f + l3 * 0.6f) * w;

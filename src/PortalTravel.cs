@@ -72,7 +72,7 @@ namespace PortalGun
                     Eye(p, p.transform.position + eyeOffset);
                 // The velocity is scaled by 175 on every read and divided by 175 on every write,
                 // so the two must stay matched.
-                prevVel = PlayerMotion.Vel(p) * 175f;
+                prevVel = PlayerMotion.Vel(p) * PlayerMotion.VelScale;
                 Remember(p);
             }
             CheckBodies();
@@ -93,7 +93,7 @@ namespace PortalGun
 
         private void Remember(ENT_Player p)
         {
-            recent.Enqueue((Time.time, PlayerMotion.Vel(p) * 175f, Falling(p) ? CurFall(p) : 0f));
+            recent.Enqueue((Time.time, PlayerMotion.Vel(p) * PlayerMotion.VelScale, Falling(p) ? CurFall(p) : 0f));
             // While in a doorway, up to a second of samples is kept. This way a hard hit that
             // slowed against the surface before the eye crossed is still found.
             float window = inDoor[0] || inDoor[1] ? MemoryMax : MemoryTime;
@@ -272,13 +272,13 @@ namespace PortalGun
                 return;
             }
             PortalGunPlugin.Log.LogInfo($"Portal: noclip in the cheat rooms: back to your run ({returnTo.name})");
-            M_Gamemode god = returnTo;
+            M_Gamemode run = returnTo;
             // returnTo is cleared now. heldRun stays until LoadSessionPrefix uses it.
             returnTo = null;
-            CL_GameManager.gMan.SetGamemode(god);
+            CL_GameManager.gMan.SetGamemode(run);
             CL_SaveManager.loadSessionSaveOnLoad = true;
             restoring = true;
-            SceneManager.LoadScene(string.IsNullOrEmpty(god.gamemodeScene) ? "Game-Main" : god.gamemodeScene);
+            SceneManager.LoadScene(string.IsNullOrEmpty(run.gamemodeScene) ? "Game-Main" : run.gamemodeScene);
             StartCoroutine(MassBack(ENT_Player.playerObject));
             StartCoroutine(Rearm());
         }
@@ -373,7 +373,7 @@ namespace PortalGun
             // does not drop out at once.
             if (already) return gap < 0.65f && Inside(portal, b.center, InRing);
             if (InFront(p, portal) <= 0f) return false;
-            float approach = Vector3.Dot(PlayerMotion.Vel(p) * 175f, normal);
+            float approach = Vector3.Dot(PlayerMotion.Vel(p) * PlayerMotion.VelScale, normal);
             // Reach grows with the speed toward the plane, so a fast body is not missed between
             // two steps. At -10 m/s with dt 0.02, reach is 0.35 + 0.4 = 0.75.
             float reach = DoorReach + Mathf.Max(0f, -approach) * dt * 2f;
@@ -471,13 +471,13 @@ namespace PortalGun
 
         private void Exact(ENT_Player p, Portal from, Portal to)
         {
-            Quaternion half = PortalMath.Turn(from, to);
-            Vector3 velocity = half * (PlayerMotion.Vel(p) * 175f);
-            float yaw = (half * p.transform.rotation).eulerAngles.y;
+            Quaternion turn = PortalMath.Turn(from, to);
+            Vector3 velocity = turn * (PlayerMotion.Vel(p) * PlayerMotion.VelScale);
+            float yaw = (turn * p.transform.rotation).eulerAngles.y;
             float pitch = p.GetCurrentPlayerRotation().x;
             // eulerAngles gives 0 to 360, so 350 becomes -10.
             if (pitch > 180f) pitch -= 360f;
-            Vector3 point = to.transform.position + half * (p.transform.position - from.transform.position);
+            Vector3 point = to.transform.position + turn * (p.transform.position - from.transform.position);
             // Portals of different sizes: keep the body inside the exit opening.
             if (!Mathf.Approximately(from.size, to.size))
             {
@@ -491,7 +491,7 @@ namespace PortalGun
                 point += to.transform.position + to.transform.rotation * local - (here.center + into);
             }
             Teleport(p, from, to, point, yaw, pitch);
-            PlayerMotion.Vel(p) = velocity / 175f;
+            PlayerMotion.Vel(p) = velocity / PlayerMotion.VelScale;
             PortalFling.Start(velocity.magnitude);
             prevVel = velocity;
         }
@@ -565,7 +565,7 @@ namespace PortalGun
             CharacterController cc = p.cCon;
             Quaternion turn = PortalMath.Turn(from, to);
             Vector3 outNormal = to.Normal;
-            Vector3 inVel = PlayerMotion.Vel(p) * 175f;
+            Vector3 inVel = PlayerMotion.Vel(p) * PlayerMotion.VelScale;
             // The previous step's velocity is used if it went harder into the portal.
             if (Vector3.Dot(prevVel, from.Normal) < Vector3.Dot(inVel, from.Normal)) inVel = prevVel;
             float drop = Falling(p) ? CurFall(p) : 0f;
@@ -588,7 +588,7 @@ namespace PortalGun
             Vector3 centre = to.transform.position + to.transform.rotation * new Vector3(x, y, 0f) + outNormal * (depth + cc.skinWidth + 0.05f);
             TurnedView(p, turn, out float yaw, out float pitch);
             Teleport(p, from, to, centre - (b.center - p.transform.position), yaw, pitch);
-            PlayerMotion.Vel(p) = outVel / 175f;
+            PlayerMotion.Vel(p) = outVel / PlayerMotion.VelScale;
             PortalFling.Start(outVel.magnitude);
             // An up-facing exit with upward speed counts as a launch, and falling is cleared.
             if (outNormal.y > 0.5f && outVel.y > 0f)
