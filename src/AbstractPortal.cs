@@ -36,7 +36,7 @@ namespace PortalGun
         /// Searches outward from the portal's tile for a wall in the four axis directions, each
         /// step one tile of 20 units.
         /// </summary>
-        public void InitiateSandbox(int multcap)
+        public void InitiateSandbox(int maxPasses)
         {
             int index = Room.world.abstractRooms.IndexOf(Room);
             
@@ -54,16 +54,16 @@ namespace PortalGun
                 new Vector2(20, 0),
                 new Vector2(0, -20),
             };
-            InitiateSandbox(multcap, directions, perpMode, index);
+            InitiateSandbox(maxPasses, directions, perpMode, index);
         }
         /// <summary>
         /// Each pass moves every remaining direction one more tile out; a direction is dropped when
         /// it hits another portal's tiles or a wall too narrow. Stops with flaggedToDelete set
-        /// after multcap passes or when no direction is left.
+        /// after maxPasses passes or when no direction is left.
         /// </summary>
-        public void InitiateSandbox(int multcap, List<Vector2> directions, string perpOverride, int roomIndex)
+        public void InitiateSandbox(int maxPasses, List<Vector2> directions, string perpOverride, int roomIndex)
         {
-            Room room2 = world.GetAbstractRoom(roomIndex + world.firstRoomIndex).realizedRoom;
+            Room targetRoom = world.GetAbstractRoom(roomIndex + world.firstRoomIndex).realizedRoom;
 
             int iteration = 0;
 
@@ -80,9 +80,9 @@ namespace PortalGun
 
                     if (abs is null || (ownerGun == abs.ownerGun && ownerGun != null && isFirst == abs.isFirst)) continue;
 
-                    for (int i = 0; i < (abs.realizedObject as Portal).bodyChunks.Length; i++)
+                    for (int i = 0; i < abs.realizedObject.bodyChunks.Length; i++)
                     {
-                        Room.Tile tile = (abs.realizedObject as Portal).room.GetTile((abs.realizedObject as Portal).room.GetTilePosition((abs.realizedObject as Portal).bodyChunks[i].pos + (abs.realizedObject as Portal).facing));
+                        Room.Tile tile = abs.realizedObject.room.GetTile(abs.realizedObject.room.GetTilePosition(abs.realizedObject.bodyChunks[i].pos + (abs.realizedObject as Portal).facing));
                         ignoreTiles.Add(tile);
                     }
                 }
@@ -91,7 +91,7 @@ namespace PortalGun
             while (cont)
             {
 
-                if (iteration >= multcap || directions.Count == 0)
+                if (iteration >= maxPasses || directions.Count == 0)
                 {
                     Mod.Logger.LogWarning("AbstractPortal in arena could not find a surface, deleting...");
                     flaggedToDelete = true;
@@ -102,14 +102,14 @@ namespace PortalGun
                 {
                     // Drops the direction if the next tile out is behind another portal, though
                     // this pass still tests it.
-                    if (ignoreTiles.Contains(room2.GetTile(room2.GetTilePosition(new Vector2(pos.x, pos.y) * 20 + dir * (iteration + 1)))))
+                    if (ignoreTiles.Contains(targetRoom.GetTile(targetRoom.GetTilePosition(new Vector2(pos.x, pos.y) * 20 + dir * (iteration + 1)))))
                     {
                         remove.Add(dir);
                     }
                     Vector2 perp = ModeAppliedPerp(dir, data, perpOverride);
                     // A solid tile at this distance is the wall; the tile one step back must be
                     // the open air the portal sits in.
-                    if (room2.GetTile(room2.GetTilePosition(new Vector2(pos.x, pos.y) * 20 + dir * iteration)).Terrain == global::Room.Tile.TerrainType.Solid)
+                    if (targetRoom.GetTile(targetRoom.GetTilePosition(new Vector2(pos.x, pos.y) * 20 + dir * iteration)).Terrain == global::Room.Tile.TerrainType.Solid)
                     {
                         remove.Add(dir);
                         int offSideA = 0;
@@ -118,8 +118,8 @@ namespace PortalGun
                         // pattern, up to size - 1.
                         for (int i = 1; i <= size - 1; i++)
                         {
-                            Room.Tile tileA = room2.GetTile(room2.GetTilePosition(new Vector2(pos.x, pos.y) * 20 + dir * (iteration - 1) - perp * i));
-                            Room.Tile tileB = room2.GetTile(room2.GetTilePosition(new Vector2(pos.x, pos.y) * 20 + dir * (iteration) - perp * i));
+                            Room.Tile tileA = targetRoom.GetTile(targetRoom.GetTilePosition(new Vector2(pos.x, pos.y) * 20 + dir * (iteration - 1) - perp * i));
+                            Room.Tile tileB = targetRoom.GetTile(targetRoom.GetTilePosition(new Vector2(pos.x, pos.y) * 20 + dir * (iteration) - perp * i));
                             if (!(tileA.Terrain == global::Room.Tile.TerrainType.Air && tileB.Terrain == global::Room.Tile.TerrainType.Solid) || ignoreTiles.Contains(tileB))
                             {
                                 offSideA = i - 1;
@@ -143,8 +143,8 @@ namespace PortalGun
 
                         for (int i = 1; i <= offSideB; i++)
                         {
-                            Room.Tile tileA = room2.GetTile(room2.GetTilePosition(new Vector2(pos.x, pos.y) * 20 + dir * (iteration - 1) + perp * i));
-                            Room.Tile tileB = room2.GetTile(room2.GetTilePosition(new Vector2(pos.x, pos.y) * 20 + dir * (iteration) + perp * i));
+                            Room.Tile tileA = targetRoom.GetTile(targetRoom.GetTilePosition(new Vector2(pos.x, pos.y) * 20 + dir * (iteration - 1) + perp * i));
+                            Room.Tile tileB = targetRoom.GetTile(targetRoom.GetTilePosition(new Vector2(pos.x, pos.y) * 20 + dir * (iteration) + perp * i));
                             if (!(tileA.Terrain == global::Room.Tile.TerrainType.Air && tileB.Terrain == global::Room.Tile.TerrainType.Solid) || ignoreTiles.Contains(tileB))
                             {
                                 offSideA2 = i - 1;
@@ -162,9 +162,9 @@ namespace PortalGun
                             cont = false;
                             planeVec = ModeAppliedPerp(dir, data, perpOverride) / 20;
                             facing = dir / 2;
-                            Vector2 non = new Vector2(pos.x, pos.y) * 20;
-                            pos.x = room2.GetTilePosition(non + dir * (iteration - 1) - perp * (size / 2)).x;
-                            pos.y = room2.GetTilePosition(non + dir * (iteration - 1) - perp * (size / 2)).y;
+                            Vector2 origin = new Vector2(pos.x, pos.y) * 20;
+                            pos.x = targetRoom.GetTilePosition(origin + dir * (iteration - 1) - perp * (size / 2)).x;
+                            pos.y = targetRoom.GetTilePosition(origin + dir * (iteration - 1) - perp * (size / 2)).y;
                             break;
                         }
                         else if (offSideA + offSideA2 + 1 < size)
@@ -176,9 +176,9 @@ namespace PortalGun
                             cont = false;
                             planeVec = ModeAppliedPerp(dir, data, perpOverride) / 20;
                             facing = dir / 2;
-                            Vector2 non = new Vector2(pos.x, pos.y) * 20;
-                            pos.x = room2.GetTilePosition(non + dir * (iteration - 1) - perp * offSideA).x;
-                            pos.y = room2.GetTilePosition(non + dir * (iteration - 1) - perp * offSideA).y;
+                            Vector2 origin = new Vector2(pos.x, pos.y) * 20;
+                            pos.x = targetRoom.GetTilePosition(origin + dir * (iteration - 1) - perp * offSideA).x;
+                            pos.y = targetRoom.GetTilePosition(origin + dir * (iteration - 1) - perp * offSideA).y;
                             break;
                         }
                         else if (offSideA2 < size / 2)
@@ -186,9 +186,9 @@ namespace PortalGun
                             cont = false;
                             planeVec = ModeAppliedPerp(dir, data, perpOverride) / 20;
                             facing = dir / 2;
-                            Vector2 non = new Vector2(pos.x, pos.y) * 20;
-                            pos.x = room2.GetTilePosition(non + dir * (iteration - 1) - perp * (size - offSideA2 - 1)).x;
-                            pos.y = room2.GetTilePosition(non + dir * (iteration - 1) - perp * (size - offSideA2 - 1)).y;
+                            Vector2 origin = new Vector2(pos.x, pos.y) * 20;
+                            pos.x = targetRoom.GetTilePosition(origin + dir * (iteration - 1) - perp * (size - offSideA2 - 1)).x;
+                            pos.y = targetRoom.GetTilePosition(origin + dir * (iteration - 1) - perp * (size - offSideA2 - 1)).y;
                             break;
                         }
                         else

@@ -7,14 +7,14 @@ namespace PortalGun
     /// </summary>
     internal class DebugSpark : GreenSparks.GreenSpark
     {
-        public DebugSpark(Vector2 pos, Color col, float fl) : base(pos)
+        public DebugSpark(Vector2 pos, Color col, float lifeTime) : base(pos)
         {
             vel = Vector2.zero;
             dir = Vector2.zero;
             lastPos = pos;
             lastLastPos = pos;
             this.col = col;
-            lifeTime = fl;
+            this.lifeTime = lifeTime;
             depth = -3f;
         }
         public override void Update(bool eu)

@@ -33,21 +33,21 @@ namespace PortalGun
         {
             // alternator selects the portal slot: true uses slot 1, false slot 0. Nothing in this
             // file ever changes it.
-            int pci;
+            int portalIndex;
             if (alternator)
             {
-                pci = 1;
+                portalIndex = 1;
             }
             else
             {
-                pci = 0;
+                portalIndex = 0;
             }
             // Includes the player holding the stick, as it walks every creature in the room.
             foreach (AbstractCreature abstractEnt in room.abstractRoom.creatures)
             {
                 if (abstractEnt.realizedCreature != null)
                 {
-                    portalGun.portals[pci].Teleport(abstractEnt.realizedCreature);
+                    portalGun.portals[portalIndex].Teleport(abstractEnt.realizedCreature);
                 }
             }
         }
@@ -82,7 +82,7 @@ namespace PortalGun
             sLeaser.sprites = new FSprite[1];
             sLeaser.sprites[0] = new FSprite("JokeRifle");
             sLeaser.sprites[0].anchorY = 0.8f;
-            this.AddToContainer(sLeaser, rCam, (FContainer)null);
+            this.AddToContainer(sLeaser, rCam, null);
         }
         public override void ApplyPalette(RoomCamera.SpriteLeaser sLeaser, RoomCamera rCam, RoomPalette palette)
         {

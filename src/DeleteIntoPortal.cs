@@ -12,7 +12,7 @@ namespace PortalGun
     {
         public Vector2 pos;
         public int perpMode;
-        public float color;
+        public float hue;
         public int size = 2;
 
         public DeleteIntoPortal sister = null;
@@ -20,7 +20,7 @@ namespace PortalGun
         /// Passing the first marker as sister links the two both ways; the first one created has a
         /// null sister until the second exists.
         /// </summary>
-        public DeleteIntoPortal(Vector2 pos, DeleteIntoPortal sister, int size, int perpMode, float color)
+        public DeleteIntoPortal(Vector2 pos, DeleteIntoPortal sister, int size, int perpMode, float hue)
         {
             this.pos = pos;
             if (sister != null)
@@ -30,7 +30,7 @@ namespace PortalGun
             }
             this.size = size;
             this.perpMode = perpMode;
-            this.color = color;
+            this.hue = hue;
         }
 
         public override void Update(bool eu)
@@ -46,7 +46,7 @@ namespace PortalGun
                 IntVector2 pointsTilePosition = room.GetTilePosition(this.pos);
                 // Hue is stored in degrees, 0 to 360, and scaled to 0 to 1 for HSVToRGB; 180 gives
                 // cyan.
-                AbstractPortal portalA = new AbstractPortal(room.abstractRoom.world, PortalFisob.Portal, null, new WorldCoordinate(room.abstractRoom.index, pointsTilePosition.x, pointsTilePosition.y, -1), room.abstractRoom.world.game.GetNewID(), Color.HSVToRGB(this.color / 360, 1f, 1f), Vector2.zero, Vector2.zero, false)
+                AbstractPortal portalA = new AbstractPortal(room.abstractRoom.world, PortalFisob.Portal, null, new WorldCoordinate(room.abstractRoom.index, pointsTilePosition.x, pointsTilePosition.y, -1), room.abstractRoom.world.game.GetNewID(), Color.HSVToRGB(this.hue / 360, 1f, 1f), Vector2.zero, Vector2.zero, false)
                 {
                    perpMode = perpMode,
                    size = this.size,
@@ -56,7 +56,7 @@ namespace PortalGun
                 IntVector2 sistersTilePosition = room.GetTilePosition(this.sister.pos);
                 // The coordinate uses this marker's room index, even though the position comes
                 // from the sister.
-                AbstractPortal portalB = new AbstractPortal(this.sister.room.abstractRoom.world, PortalFisob.Portal, null, new WorldCoordinate(room.abstractRoom.index, sistersTilePosition.x, sistersTilePosition.y, -1), this.sister.room.abstractRoom.world.game.GetNewID(), Color.HSVToRGB(this.sister.color / 360, 1f, 1f), Vector2.zero, Vector2.zero, false)
+                AbstractPortal portalB = new AbstractPortal(this.sister.room.abstractRoom.world, PortalFisob.Portal, null, new WorldCoordinate(room.abstractRoom.index, sistersTilePosition.x, sistersTilePosition.y, -1), this.sister.room.abstractRoom.world.game.GetNewID(), Color.HSVToRGB(this.sister.hue / 360, 1f, 1f), Vector2.zero, Vector2.zero, false)
                 {
                     perpMode = perpMode,
                     size = this.sister.size,

@@ -68,7 +68,7 @@ class Mod : BaseUnityPlugin
         IL.AImapper.ctor += mapperIL;
         On.ArenaGameSession.EndSession += endsessionhook;
         On.PathFinder.CheckConnectionCost += portalpathhook;
-        On.RoomRealizer.RealizedRoomTracker.DeletionFactor += DelectionHook;
+        On.RoomRealizer.RealizedRoomTracker.DeletionFactor += DeletionFactorHook;
     }
 
 
@@ -77,7 +77,7 @@ class Mod : BaseUnityPlugin
     /// A room in stayRealized is given a deletion factor of zero, so the realizer never chooses it
     /// for unloading.
     /// </summary>
-    private float DelectionHook(On.RoomRealizer.RealizedRoomTracker.orig_DeletionFactor orig, RoomRealizer.RealizedRoomTracker self)
+    private float DeletionFactorHook(On.RoomRealizer.RealizedRoomTracker.orig_DeletionFactor orig, RoomRealizer.RealizedRoomTracker self)
     {
         if (self.room.realizedRoom != null && stayRealized.Contains(self.room.realizedRoom))
         {
@@ -93,11 +93,11 @@ class Mod : BaseUnityPlugin
         ILCursor c = new ILCursor(il);
         c.Index = 0;
         c.GotoNext(x => x.MatchLdarg(0), x => x.MatchCallOrCallvirt<BodyChunk>("get_bodyChunks"));
-        int it = c.Index;
+        int firstIndex = c.Index;
         Logger.LogDebug("first index: " + c.Index);
         c.Index = 616;
         int j = 0;
-        while (c.Index > it)
+        while (c.Index > firstIndex)
         {
             c.GotoPrev(x => x.MatchLdarg(0), x => x.MatchCallOrCallvirt<BodyChunk>("get_bodyChunks"));
             c.Emit(OpCodes.Ldarg, 0);
@@ -180,7 +180,7 @@ class Mod : BaseUnityPlugin
         return ans;
     }
 
-    private void trythis(On.PathFinder.orig_CheckNeighbours orig, PathFinder self, PathFinder.PathingCell cell)
+    private void checkneighbourshook(On.PathFinder.orig_CheckNeighbours orig, PathFinder self, PathFinder.PathingCell cell)
     {
         orig(self, cell);
     }
@@ -260,11 +260,11 @@ class Mod : BaseUnityPlugin
     /// The per-gun color cache and portal path cells are static, so they are cleared on exit,
     /// restart and arena end to keep entries from a finished session out of the next one.
     /// </summary>
-    private void exitgamehook(On.RainWorldGame.orig_ExitGame orig, RainWorldGame self, bool asD, bool asQ)
+    private void exitgamehook(On.RainWorldGame.orig_ExitGame orig, RainWorldGame self, bool asDeath, bool asQuit)
     {
         ColorArray.Clear();
         cells.Clear();
-        orig(self, asD, asQ);
+        orig(self, asDeath, asQuit);
     }
 
     private void restartgamehook(On.RainWorldGame.orig_RestartGame orig, RainWorldGame self)
@@ -340,9 +340,9 @@ class Mod : BaseUnityPlugin
     {
         // Checked before orig, since orig itself can append the object and the result would then
         // always be true.
-        bool dssR = self.updateList.Contains(obj);
+        bool alreadyListed = self.updateList.Contains(obj);
         orig(self, obj);
-        if (dssR)
+        if (alreadyListed)
         {
             while (self.updateList.Contains(obj))
             {
@@ -428,7 +428,7 @@ class Mod : BaseUnityPlugin
         // Finds the end of the placed-object loop in Room.Loaded by its counter in local 23 being
         // incremented and compared to placedObjects.Count; the matched slot and both patches below
         // depend on that local index.
-        c.GotoNext(x => x.MatchLdloc(23), x => {bool y = x.MatchLdcI4(1); return y; }, x => x.MatchAdd(), x => {bool y = x.MatchStloc(23); return y; }, x => x.MatchLdloc(23),x => x.MatchLdarg(0), x => x.MatchLdfld<Room>("roomSettings"), x => x.MatchLdfld<RoomSettings>("placedObjects"), x => {bool y = x.MatchCallOrCallvirt(typeof(List<PlacedObject>).GetMethod("get_Count")); return y; });
+        c.GotoNext(x => x.MatchLdloc(23), x => x.MatchLdcI4(1), x => x.MatchAdd(), x => x.MatchStloc(23), x => x.MatchLdloc(23),x => x.MatchLdarg(0), x => x.MatchLdfld<Room>("roomSettings"), x => x.MatchLdfld<RoomSettings>("placedObjects"), x => x.MatchCallOrCallvirt(typeof(List<PlacedObject>).GetMethod("get_Count")));
         ILLabel? branchTo = null;
         // Steps back to the "if (!placedObjects[i].active)" test and captures its false target,
         // which is where the loop continues to the next object.

@@ -58,21 +58,21 @@ namespace PortalGun
             for (int i = 1; i <= sandboxPortalPairsCount; i++)
             {
                 portalPairSizes.Add(config.Bind("portalPairSize" + i.ToString(), 2, new ConfigAcceptableRange<int>(1, 20)));
-                Color secondary = Color.blue;
+                Color pairColor = Color.blue;
                 Color.RGBToHSV(Color.blue, out float H, out float S, out float V);
                 // Each pair shifts the hue 50 degrees further from blue. For example, blue is
                 // 240°, so pair 2 gets 290° and pair 3 gets 340°.
                 H += (i - 1) * 50f/360f;
                 while (H < 0) { H++; };
                 while (H > 1) { H--; };
-                secondary = Color.HSVToRGB(H, S, V);
-                portalPairColor.Add(config.Bind("portalPairColor" + i.ToString(), secondary, new ConfigurableInfo("")));
+                pairColor = Color.HSVToRGB(H, S, V);
+                portalPairColor.Add(config.Bind("portalPairColor" + i.ToString(), pairColor, new ConfigurableInfo("")));
                 // The secondary hue is 1 - H, which mirrors the primary hue around 0. For pair 1,
                 // blue at 2/3 (240°) gives a secondary of 1/3 (120°, green).
                 H--;
                 H *= -1;
-                secondary = Color.HSVToRGB(H, S, V);
-                portalPairColorSecondary.Add(config.Bind("portalPairColorSecondary" + i.ToString(), secondary, new ConfigurableInfo("")));
+                pairColor = Color.HSVToRGB(H, S, V);
+                portalPairColorSecondary.Add(config.Bind("portalPairColorSecondary" + i.ToString(), pairColor, new ConfigurableInfo("")));
                 // Only these four strings are accepted. The combo box in Initialize offers the
                 // same set.
                 portalPairPerpMode.Add(config.Bind("portalPairPerpMode" + i.ToString(), "left", new ConfigAcceptableList<string>("left", "right", "clockwise", "counter-clockwise")));

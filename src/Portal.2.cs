@@ -252,25 +252,25 @@ internal class PortalGraphics : GraphicsModule
                         Vector2 pos = new Vector2(sprite.x + camPos.x, sprite.y + camPos.y);
                         if (!noScaleX.Contains(sprite))
                         {
-                            sprite.ScaleAroundPointRelative((owner as Portal).firstChunk.pos, xMult, 1);
+                            sprite.ScaleAroundPointRelative(owner.firstChunk.pos, xMult, 1);
                         }
                         // If the scale is non-positive now or was last frame, it has already been
                         // flipped. Applying the multiplier again restores it, and the sprite is
                         // then excluded from further x scaling so it isn't flipped every frame.
                         if(prevScaleX.Keys.Contains(sprite) && !noScaleX.Contains(sprite) && (sprite.scaleX <= 0 || prevScaleX[sprite] <= 0))
                         {
-                            sprite.ScaleAroundPointRelative((owner as Portal).firstChunk.pos, xMult, 1);
+                            sprite.ScaleAroundPointRelative(owner.firstChunk.pos, xMult, 1);
                             noScaleX.Add(sprite);
                         }
                         if (!noScaleY.Contains(sprite))
                         {
-                            sprite.ScaleAroundPointRelative((owner as Portal).firstChunk.pos, 1, yMult);
+                            sprite.ScaleAroundPointRelative(owner.firstChunk.pos, 1, yMult);
                         }
                         // Same guard for y: the scale is applied again and the sprite is excluded
                         // from further y scaling.
                         if (prevScaleY.Keys.Contains(sprite) && !noScaleY.Contains(sprite) && (sprite.scaleY <= 0 || prevScaleY[sprite] <= 0))
                         {
-                            sprite.ScaleAroundPointRelative((owner as Portal).firstChunk.pos, 1, yMult);
+                            sprite.ScaleAroundPointRelative(owner.firstChunk.pos, 1, yMult);
                             noScaleY.Add(sprite);
                         }
                         
@@ -742,26 +742,26 @@ internal class PortalGun : Weapon
         if (grabbedBy.Count > 0 && grabbedBy[0].grabber is Player)
         {
             Vector2 newAimDir = Vector2.zero;
-            Player.InputPackage playerBool = (grabbedBy[0].grabber as Player).input[0];
+            Player.InputPackage playerInput = (grabbedBy[0].grabber as Player).input[0];
 
             // if hold down throw or not aiming. aim with other mode
-            if (playerBool.thrw || (playerBool.x == 0 && playerBool.y == 0 && !ModOptions.mouseAim.Value))
+            if (playerInput.thrw || (playerInput.x == 0 && playerInput.y == 0 && !ModOptions.mouseAim.Value))
             {
                 newAimDir = aimDir;
             }
             else
             {
                 // if mouse aiming is on and not holding a direction
-                if (ModOptions.mouseAim.Value && playerBool.x == 0 && playerBool.y == 0)
+                if (ModOptions.mouseAim.Value && playerInput.x == 0 && playerInput.y == 0)
                 {
                     Vector2 panning = room.cameraPositions[room.CameraViewingPoint(firstChunk.pos)];
                     // The mouse position is in screen space, so the chunk position is converted
                     // with the camera offset of the room's current view.
                     newAimDir = Vector2.ClampMagnitude((Vector2)Futile.mousePosition - (firstChunk.pos - panning), 1);
                 }
-                else if (playerBool.x != 0 || playerBool.y != 0)
+                else if (playerInput.x != 0 || playerInput.y != 0)
                 {
-                    newAimDir = Vector2.ClampMagnitude(new Vector2(playerBool.x, playerBool.y), 1);
+                    newAimDir = Vector2.ClampMagnitude(new Vector2(playerInput.x, playerInput.y), 1);
                 }
                 else
                 {
@@ -796,7 +796,7 @@ internal class PortalGun : Weapon
 
 
         // man
-        bool facing = true;
+        bool tilesMapped = true;
         int size = (og.abstractPhysicalObject as AbstractPortal).size;
         // Checks size*2 stored tiles, so storedTiles must hold at least that many entries on both
         // portals.
@@ -808,16 +808,16 @@ internal class PortalGun : Weapon
                 if (og.room.aimap.map[og.storedTiles[i].X, og.storedTiles[i].Y] == null
                     || sister.room.aimap.map[sister.storedTiles[i].X, sister.storedTiles[i].Y] == null)
                 {
-                    facing = false;
+                    tilesMapped = false;
                 }
             }
             else
             {
-                facing = false;
+                tilesMapped = false;
             }
         }
 
-        if (facing)
+        if (tilesMapped)
         {
             // initialize lists n stuffs
             PortalMapper ogPathing = new PortalMapper(og.room);

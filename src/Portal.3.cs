@@ -202,18 +202,18 @@ namespace PortalGun
                                     // Splits this tick's movement into steps of about 20 units so
                                     // a fast chunk cannot skip past the portal between frames; a
                                     // speed of 45 gives 3 steps, sampled at j = 0..3.
-                                    int deets = Mathf.CeilToInt(roomObj.bodyChunks[i].vel.magnitude / 20f);
+                                    int steps = Mathf.CeilToInt(roomObj.bodyChunks[i].vel.magnitude / 20f);
                                     // A resting chunk gives zero steps, which would divide by zero
                                     // in the sampling below; one step still tests the current
                                     // position.
-                                    if (deets == 0)
+                                    if (steps == 0)
                                     {
-                                        deets = 1;
+                                        steps = 1;
                                     }
-                                    for (int j = 0; j <= deets; j++)
+                                    for (int j = 0; j <= steps; j++)
                                     {
                                         //calculate movement of the vel do not use lastPos as some bodychunks can pop up to keep out of the collision tile (such as lizards)
-                                        Vector2 calcPos = roomObj.bodyChunks[i].pos + roomObj.bodyChunks[i].vel / deets * j;
+                                        Vector2 calcPos = roomObj.bodyChunks[i].pos + roomObj.bodyChunks[i].vel / steps * j;
                                         for (int k = 0; k < bodyChunks.Length; k++)
                                         {
                                             // The range is generous on purpose (twice the chunk
@@ -233,14 +233,14 @@ namespace PortalGun
                                         // Traces backward from pos to lastPos in roughly 20-unit
                                         // steps, so a chunk that crossed a front tile during the
                                         // last tick still counts.
-                                        int lastDeets = Mathf.CeilToInt((roomObj.firstChunk.lastPos - roomObj.firstChunk.pos).magnitude / 20f);
-                                        if (lastDeets == 0)
+                                        int backSteps = Mathf.CeilToInt((roomObj.firstChunk.lastPos - roomObj.firstChunk.pos).magnitude / 20f);
+                                        if (backSteps == 0)
                                         {
-                                            lastDeets = 1;
+                                            backSteps = 1;
                                         }
-                                        for (int j = 0; j <= lastDeets; j++)
+                                        for (int j = 0; j <= backSteps; j++)
                                         {
-                                            Vector2 calcPos = roomObj.bodyChunks[0].pos + (roomObj.bodyChunks[0].lastPos - roomObj.bodyChunks[0].pos) / lastDeets * j;
+                                            Vector2 calcPos = roomObj.bodyChunks[0].pos + (roomObj.bodyChunks[0].lastPos - roomObj.bodyChunks[0].pos) / backSteps * j;
                                             // Only the front half of storedTiles is tested, so
                                             // entering from behind the portal never teleports.
                                             for(int k = 0; k< storedTiles.Length/2; k++)
@@ -294,8 +294,8 @@ namespace PortalGun
                             {
                                 // Only objects that nobody is holding are taken over; a held
                                 // object is moved together with its holder.
-                                bool gripped = roomObj.grabbedBy.Count == 0;
-                                if (gripped)
+                                bool notHeld = roomObj.grabbedBy.Count == 0;
+                                if (notHeld)
                                 {
                                     if (!objectsHad.Contains(roomObj))
                                     {
@@ -334,10 +334,10 @@ namespace PortalGun
 				if (objectsHad.Count > 0)
 				{
                     //update objectsHad objects within range
-                    Dictionary<IntVector2, Room.Tile.TerrainType> dimensions;
-                    // The original terrain is returned in dimensions and restored by
+                    Dictionary<IntVector2, Room.Tile.TerrainType> originalTerrain;
+                    // The original terrain is returned in originalTerrain and restored by
                     // ReplaceTerrain after every claimed object has updated.
-                    CopyTerrain(out dimensions);
+                    CopyTerrain(out originalTerrain);
                     foreach (PhysicalObject obj in objectsHad)
                     {
                         // Chunks go back to their true side before the update so physics runs on
@@ -348,14 +348,14 @@ namespace PortalGun
                         {
                             // Every other portal holding the same object swaps its terrain in as
                             // well, so the object sees each opening it touches.
-                            Dictionary<Portal, Dictionary<IntVector2, Room.Tile.TerrainType>> bistro = new Dictionary<Portal, Dictionary<IntVector2, Room.Tile.TerrainType>>();
+                            Dictionary<Portal, Dictionary<IntVector2, Room.Tile.TerrainType>> otherPortalsTerrain = new Dictionary<Portal, Dictionary<IntVector2, Room.Tile.TerrainType>>();
                             if (readyToTeleport.Keys.Contains(obj))
                             {
                                 foreach (Portal p in readyToTeleport[obj])
                                 {
-                                    Dictionary<IntVector2, Room.Tile.TerrainType> gridLock;
-                                    p.CopyTerrain(out gridLock);
-                                    bistro.Add(p, gridLock);
+                                    Dictionary<IntVector2, Room.Tile.TerrainType> savedTerrain;
+                                    p.CopyTerrain(out savedTerrain);
+                                    otherPortalsTerrain.Add(p, savedTerrain);
                                 }
                             }
                             obj.Update(eu);
@@ -367,9 +367,9 @@ namespace PortalGun
                             }
                             // The other portals' terrain is put back in the reverse order it was
                             // swapped in, before this portal's own swap is undone.
-                            foreach (Portal p in bistro.Keys.Reverse())
+                            foreach (Portal p in otherPortalsTerrain.Keys.Reverse())
                             {
-                                p.ReplaceTerrain(bistro[p]);
+                                p.ReplaceTerrain(otherPortalsTerrain[p]);
                             }
                         }
                         if (obj.graphicsModule != null)
@@ -389,7 +389,7 @@ namespace PortalGun
                     }
                     // Must come after all claimed objects have updated; the room's real terrain is
                     // back before anything else in the room runs.
-                    ReplaceTerrain(dimensions);
+                    ReplaceTerrain(originalTerrain);
                 }
                 //Restore the position data for objects that need an instant update
                 foreach (PhysicalObject obj in objectsTeleported)
@@ -566,10 +566,9 @@ namespace PortalGun
         /// Collects everything a creature holds, and recursively what held creatures hold, so a
         /// carrier and its load teleport together; the list can contain duplicates.
         /// </summary>
-        public static List<PhysicalObject> GetAllGripObjects(Creature crit)
+        public static List<PhysicalObject> GetAllGripObjects(Creature creature)
         {
             List<PhysicalObject> output = new List<PhysicalObject>();
-            Creature creature = crit as Creature;
             if (creature != null && creature.grasps != null)
             {
                 for (int i = 0; i < creature.grasps.Length; i++)
@@ -631,19 +630,19 @@ namespace PortalGun
             }
             else if (obj.grabbedBy.Count == 0)
             {
-                List<PhysicalObject> objectsTeleported = new List<PhysicalObject>();
+                List<PhysicalObject> toTeleport = new List<PhysicalObject>();
                 //if the gripped by cunter is 0, teleport it, if not also extract objects gripping the creature and teloeort them
                 if (obj is Creature crit)
                 {
-                    objectsTeleported = GetAllGripObjects(crit);
+                    toTeleport = GetAllGripObjects(crit);
                 }
                 else
                 {
-                    objectsTeleported = new List<PhysicalObject>();
+                    toTeleport = new List<PhysicalObject>();
                 }
                 // The creature itself goes last, after everything it holds.
-                objectsTeleported.Add(obj);
-                foreach (PhysicalObject eachObject in objectsTeleported)
+                toTeleport.Add(obj);
+                foreach (PhysicalObject eachObject in toTeleport)
                 {
                     if (!sisterPortal.objectsTeleported.Contains(eachObject))
                     {
@@ -736,16 +735,16 @@ namespace PortalGun
             // treats the opening like the space behind the sister.
             int halfSize = storedTiles.Length / 2;
             // tile copy to ensure the portal doesnt overlap a wall and open a pocket when the room isnt loaded
-            Dictionary<IntVector2, Room.Tile.TerrainType> dimensions;
+            Dictionary<IntVector2, Room.Tile.TerrainType> originalTerrain;
             // The terrain swap is around the accessibility copy, as the existing comment explains.
-            CopyTerrain(out dimensions);
+            CopyTerrain(out originalTerrain);
             for (int i = 0; i < halfSize; i++)
             {
                 // The original accessibility is saved before it is overwritten.
                 storedAcc[i] = Portal.TileToAITile(room, storedTiles[i]).acc;
                 Portal.TileToAITile(room, storedTiles[i]).acc = Portal.TileToAITile(sisterPortal.room, sisterPortal.storedTiles[i + halfSize]).acc;
             }
-            ReplaceTerrain(dimensions);
+            ReplaceTerrain(originalTerrain);
         }
 
         public void CurrentPathfinderUpdate()
@@ -1080,11 +1079,11 @@ namespace PortalGun
         /// </summary>
         public static void RoomWarp(PhysicalObject obj, Room currentRoom, AbstractRoom newRoom, WorldCoordinate coord = default)
         {
-            bool friendP = obj is Player;
+            bool isPlayer = obj is Player;
             // Player graphics positions are saved separately because the room change resets them.
             Vector2[,] tempDrawPos = null;
             Vector2[] tempBodyPartPos = new Vector2[0];
-            if (friendP)
+            if (isPlayer)
             {
                 tempDrawPos = (obj.graphicsModule as PlayerGraphics).drawPositions;
                 tempBodyPartPos = new Vector2[(obj.graphicsModule as PlayerGraphics).bodyParts.Length];
@@ -1095,7 +1094,7 @@ namespace PortalGun
             }
             // Positions are saved before removal and placement, which reset them, and restored
             // afterwards.
-            var pos = StorePoss(obj);
+            var savedPositions = StorePoss(obj);
             currentRoom.RemoveObject(obj);
             if (newRoom.realizedRoom == null)
             {
@@ -1118,8 +1117,8 @@ namespace PortalGun
                 currentRoom.game.cameras[0].virtualMicrophone.AllQuiet();
                 currentRoom.game.cameras[0].MoveCamera(newRoom.realizedRoom, 0);
             }
-            UnstorePoss(pos);
-            if(friendP)
+            UnstorePoss(savedPositions);
+            if(isPlayer)
             {
                 (obj.graphicsModule as PlayerGraphics).drawPositions = tempDrawPos;
                 for (int j = 0; j < (obj.graphicsModule as PlayerGraphics).bodyParts.Length; j++)
@@ -1143,38 +1142,38 @@ namespace PortalGun
             {
                 // Each chunk's offset from this portal's first chunk is rotated and flipped, then
                 // added to the sister's first chunk.
-                List<Vector2> realArray = new List<Vector2>();
+                List<Vector2> chunkOffsets = new List<Vector2>();
                 //transformation data of the two portals
                 TransformationLogic(out float rotate, out int flipX, out int flipY);
                 //use an array of relative teleported positions in respect to this portal
                 for (int i = 0; i < obj.bodyChunks.Count(); i++)
                 {
-                    Vector2 rad1 = new Vector2(obj.bodyChunks[i].pos.x - (firstChunk.pos.x), obj.bodyChunks[i].pos.y - (firstChunk.pos.y));
-                    rad1 = rotateVector(rad1, rotate);
-                    rad1.x *= flipX;
-                    rad1.y *= flipY;
-                    realArray.Add(rad1);
+                    Vector2 posOffset = new Vector2(obj.bodyChunks[i].pos.x - (firstChunk.pos.x), obj.bodyChunks[i].pos.y - (firstChunk.pos.y));
+                    posOffset = rotateVector(posOffset, rotate);
+                    posOffset.x *= flipX;
+                    posOffset.y *= flipY;
+                    chunkOffsets.Add(posOffset);
                 }
 
                 //body chunk teleportation loop
-                for (int i = 0; i < realArray.Count; i++)
+                for (int i = 0; i < chunkOffsets.Count; i++)
                 {
                     // The lastPos and lastLastPos deltas are transformed too and rebuilt around
                     // the new position, so the motion carries over.
-                    Vector2 pRad = obj.bodyChunks[i].lastPos - obj.bodyChunks[i].pos;
-                    pRad = rotateVector(pRad, rotate);
-                    pRad.x *= flipX;
-                    pRad.y *= flipY;
+                    Vector2 lastPosOffset = obj.bodyChunks[i].lastPos - obj.bodyChunks[i].pos;
+                    lastPosOffset = rotateVector(lastPosOffset, rotate);
+                    lastPosOffset.x *= flipX;
+                    lastPosOffset.y *= flipY;
 
-                    Vector2 vRad = obj.bodyChunks[i].lastLastPos - obj.bodyChunks[i].lastPos;
-                    vRad = rotateVector(vRad, rotate);
-                    vRad.x *= flipX;
-                    vRad.y *= flipY;
+                    Vector2 lastLastPosOffset = obj.bodyChunks[i].lastLastPos - obj.bodyChunks[i].lastPos;
+                    lastLastPosOffset = rotateVector(lastLastPosOffset, rotate);
+                    lastLastPosOffset.x *= flipX;
+                    lastLastPosOffset.y *= flipY;
 
                     //setting body chunk position logic
-                    obj.bodyChunks[i].pos = sisterPortal.firstChunk.pos + realArray[i];
-                    obj.bodyChunks[i].lastPos = obj.bodyChunks[i].pos + pRad;
-                    obj.bodyChunks[i].lastLastPos = obj.bodyChunks[i].lastPos + vRad;
+                    obj.bodyChunks[i].pos = sisterPortal.firstChunk.pos + chunkOffsets[i];
+                    obj.bodyChunks[i].lastPos = obj.bodyChunks[i].pos + lastPosOffset;
+                    obj.bodyChunks[i].lastLastPos = obj.bodyChunks[i].lastPos + lastLastPosOffset;
                     // Velocity gets the same rotation and flip, so an object entering at speed
                     // leaves at speed along the transformed direction.
                     obj.bodyChunks[i].vel = rotateVector(obj.bodyChunks[i].vel, rotate);
@@ -1188,8 +1187,8 @@ namespace PortalGun
                     Vector2 flip = new Vector2(flipX, flipY);
                     wep.rotation = rotateVector(wep.rotation, rotate) * flip;
                     wep.lastRotation = rotateVector(wep.lastRotation, rotate) * flip;
-                    Vector2 tempIntVector = rotateVector(wep.throwDir.ToVector2(), rotate) * flip;
-                    wep.throwDir = new IntVector2((int)tempIntVector.x, (int)tempIntVector.y);
+                    Vector2 rotatedThrowDir = rotateVector(wep.throwDir.ToVector2(), rotate) * flip;
+                    wep.throwDir = new IntVector2((int)rotatedThrowDir.x, (int)rotatedThrowDir.y);
                     if (wep.setRotation != null)
                     {
                         wep.setRotation = rotateVector((Vector2)wep.setRotation, rotate) * flip;
@@ -1200,31 +1199,31 @@ namespace PortalGun
                 if (obj is Player)
                 {
                     PlayerGraphics pGraphics = obj.graphicsModule as PlayerGraphics;
-                    List<Vector2> realArray2 = new List<Vector2>();
+                    List<Vector2> bodyPartOffsets = new List<Vector2>();
                     for (int i = 0; i < pGraphics.bodyParts.Length; i++)
                     {
-                        Vector2 normRad2 = new Vector2(pGraphics.bodyParts[i].pos.x - firstChunk.pos.x, pGraphics.bodyParts[i].pos.y - firstChunk.pos.y);
-                        normRad2 = rotateVector(normRad2, rotate);
-                        normRad2.x *= flipX;
-                        normRad2.y *= flipY;
-                        realArray2.Add(normRad2);
+                        Vector2 partOffset = new Vector2(pGraphics.bodyParts[i].pos.x - firstChunk.pos.x, pGraphics.bodyParts[i].pos.y - firstChunk.pos.y);
+                        partOffset = rotateVector(partOffset, rotate);
+                        partOffset.x *= flipX;
+                        partOffset.y *= flipY;
+                        bodyPartOffsets.Add(partOffset);
                     }
-                    for (int i = 0; i < realArray2.Count; i++)
+                    for (int i = 0; i < bodyPartOffsets.Count; i++)
                     {
-                        Vector2 pRad2 = pGraphics.bodyParts[i].lastPos - pGraphics.bodyParts[i].pos;
-                        pRad2 = rotateVector(pRad2, rotate);
-                        pRad2.x *= flipX;
-                        pRad2.y *= flipY;
+                        Vector2 partLastPosOffset = pGraphics.bodyParts[i].lastPos - pGraphics.bodyParts[i].pos;
+                        partLastPosOffset = rotateVector(partLastPosOffset, rotate);
+                        partLastPosOffset.x *= flipX;
+                        partLastPosOffset.y *= flipY;
 
-                        pGraphics.bodyParts[i].pos = sisterPortal.firstChunk.pos + realArray2[i];
-                        pGraphics.bodyParts[i].lastPos = pGraphics.bodyParts[i].pos + pRad2;
+                        pGraphics.bodyParts[i].pos = sisterPortal.firstChunk.pos + bodyPartOffsets[i];
+                        pGraphics.bodyParts[i].lastPos = pGraphics.bodyParts[i].pos + partLastPosOffset;
                     }
                     // Draw positions follow the new chunk positions so the first frame after
                     // teleport is drawn at the exit.
-                    for (int drawPoss = 0; drawPoss < pGraphics.owner.bodyChunks.Length; drawPoss++)
+                    for (int chunkIndex = 0; chunkIndex < pGraphics.owner.bodyChunks.Length; chunkIndex++)
                     {
-                        pGraphics.drawPositions[drawPoss, 0] = pGraphics.owner.bodyChunks[drawPoss].pos;
-                        pGraphics.drawPositions[drawPoss, 1] = pGraphics.owner.bodyChunks[drawPoss].lastPos;
+                        pGraphics.drawPositions[chunkIndex, 0] = pGraphics.owner.bodyChunks[chunkIndex].pos;
+                        pGraphics.drawPositions[chunkIndex, 1] = pGraphics.owner.bodyChunks[chunkIndex].lastPos;
                     }
                     if((obj as Player).feetStuckPos !=null)
                     {
@@ -1260,25 +1259,25 @@ namespace PortalGun
         {
             // Unlike Teleport, lastPos and lastLastPos are mapped as absolute offsets from this
             // portal, so applying the sister's TeleportChunk reverses the move.
-            Vector2 rad1 = bodyChunk.pos - firstChunk.pos;
-            Vector2 pRad = bodyChunk.lastPos - firstChunk.pos;
-            Vector2 vRad = bodyChunk.lastLastPos - firstChunk.pos;
+            Vector2 posOffset = bodyChunk.pos - firstChunk.pos;
+            Vector2 lastPosOffset = bodyChunk.lastPos - firstChunk.pos;
+            Vector2 lastLastPosOffset = bodyChunk.lastLastPos - firstChunk.pos;
             TransformationLogic(out float rotate, out int flipX, out int flipY);
 
 
-            rad1 = rotateVector(rad1, rotate);
-            rad1.x *= flipX;
-            rad1.y *= flipY;
-            pRad = rotateVector(pRad, rotate);
-            pRad.x *= flipX;
-            pRad.y *= flipY;
-            vRad = rotateVector(vRad, rotate);
-            vRad.x *= flipX;
-            vRad.y *= flipY;
+            posOffset = rotateVector(posOffset, rotate);
+            posOffset.x *= flipX;
+            posOffset.y *= flipY;
+            lastPosOffset = rotateVector(lastPosOffset, rotate);
+            lastPosOffset.x *= flipX;
+            lastPosOffset.y *= flipY;
+            lastLastPosOffset = rotateVector(lastLastPosOffset, rotate);
+            lastLastPosOffset.x *= flipX;
+            lastLastPosOffset.y *= flipY;
 
-            bodyChunk.pos = sisterPortal.firstChunk.pos + rad1;
-            bodyChunk.lastPos = sisterPortal.firstChunk.pos + pRad;
-            bodyChunk.lastLastPos = sisterPortal.firstChunk.pos + vRad;
+            bodyChunk.pos = sisterPortal.firstChunk.pos + posOffset;
+            bodyChunk.lastPos = sisterPortal.firstChunk.pos + lastPosOffset;
+            bodyChunk.lastLastPos = sisterPortal.firstChunk.pos + lastLastPosOffset;
             bodyChunk.vel = rotateVector(bodyChunk.vel, rotate);
             bodyChunk.vel.x *= flipX;
             bodyChunk.vel.y *= flipY;
@@ -1292,59 +1291,59 @@ namespace PortalGun
         {
             // At most one PortalGraphics holds each graphics module or drawable, so repeated calls
             // while in range add no copies.
-            PortalGraphics move = null;
+            PortalGraphics newCopy = null;
             if (obj.graphicsModule != null)
             {
-                bool inMove = false;
+                bool alreadyCopied = false;
                 for (int i = 0; i < graphicsDupe.Count; i++)
                 {
                     if (graphicsDupe[i].GraphicsModules.Contains(obj.graphicsModule))
                     {
-                        inMove = true;
+                        alreadyCopied = true;
                     }
                 }
 
                 //ensure graphicsHad doesnt have duplicate elements
-                if (!inMove)
+                if (!alreadyCopied)
                 {
                     PortalGraphics pGraphics = new PortalGraphics(this, false);
                     pGraphics.AddItemToList(obj.graphicsModule);
                     graphicsDupe.Add(pGraphics);
-                    move = pGraphics;
+                    newCopy = pGraphics;
                 }
             }
             //only taken if there is no graphics module
             else if (obj is IDrawable)
             {
-                bool inMove = false;
+                bool alreadyCopied = false;
                 for (int i = 0; i < graphicsDupe.Count; i++)
                 {
                     if (graphicsDupe[i].alternate != null)
                     {
                         if (graphicsDupe[i].alternate == obj)
                         {
-                            inMove = true;
+                            alreadyCopied = true;
                         }
                     }
                 }
-                if (!inMove)
+                if (!alreadyCopied)
                 {
                     PortalGraphics pGraphics = new PortalGraphics(this, false);
                     pGraphics.alternate = obj as IDrawable;
                     graphicsDupe.Add(pGraphics);
                     pGraphics.Load();
-                    move = pGraphics;
+                    newCopy = pGraphics;
                 }
             }
 
 
             // The copy takes this portal's rotation and flips so it is drawn in the exit's frame.
-            if (move != null)
+            if (newCopy != null)
             {
                 TransformationLogic(out float rotate, out int flipX, out int flipY);
-                move.xMult = flipX;
-                move.yMult = flipY;
-                move.rotate = rotate;
+                newCopy.xMult = flipX;
+                newCopy.yMult = flipY;
+                newCopy.rotate = rotate;
             }
         }
 
@@ -1402,9 +1401,9 @@ namespace PortalGun
 			{
 				foreach (List<MovementConnection> list in connectionsToRemove.Keys)
 				{
-					foreach (MovementConnection outDir3 in connectionsToRemove[list])
+					foreach (MovementConnection connection in connectionsToRemove[list])
 					{
-						list.Remove(outDir3);
+						list.Remove(connection);
 					}
 				}
 			}
@@ -1442,100 +1441,100 @@ namespace PortalGun
         {
             // flipX starts at 1 and flipY at 1; each branch below changes them by how the two
             // portals' planes and facings line up.
-            int rotateMult1 = 1;
-            int rotateMult2 = 1;
-            float rotate1 = 0;
+            int flipX = 1;
+            int flipY = 1;
+            float rotate = 0;
             // Branch for portals whose plane runs vertically (planeVec.y > 0); the other two
             // branches cover horizontal planes, by the sign of planeVec.x.
             if (planeVec.y > 0)
             {
                 if (facing.x - sisterPortal.planeVec.x * 10 == 0 || facing.x == sisterPortal.facing.x)
                 {
-                    rotateMult1 = -1;
+                    flipX = -1;
                 }
 
                 if (facing.x > 0)
                 {
-                    rotate1 = 270;
+                    rotate = 270;
                 }
                 else if (facing.x < 0)
                 {
-                    rotate1 = 90;
+                    rotate = 90;
                 }
 
                 if (sisterPortal.facing.y > 0)
                 {
-                    rotateMult1 *= -1;
-                    rotate1 = 360 - rotate1;
+                    flipX *= -1;
+                    rotate = 360 - rotate;
                 }
                 // A sister facing sideways needs no rotation, only flips.
                 if (sisterPortal.facing.y == 0)
                 {
-                    rotate1 = 0;
+                    rotate = 0;
                 }
             }
             else if (planeVec.x > 0)
             {
-                rotate1 = 270;
+                rotate = 270;
                 if (planeVec.x * facing.y - sisterPortal.facing.x == 0)
                 {
-                    rotateMult1 = 1;
+                    flipX = 1;
                 }
                 else if (planeVec.x * facing.y + sisterPortal.facing.x == 0)
                 {
-                    rotateMult1 = -1;
+                    flipX = -1;
                 }
 
                 // When the planes run opposite or alike, rotation is dropped and only the flips
                 // are used.
                 if (planeVec.x + sisterPortal.planeVec.x == 0)
                 {
-                    rotate1 = 0;
-                    rotateMult1 *= -1;
+                    rotate = 0;
+                    flipX *= -1;
                 }
                 else if (planeVec.x - sisterPortal.planeVec.x == 0)
                 {
-                    rotate1 = 0;
-                    rotateMult1 = 1;
+                    rotate = 0;
+                    flipX = 1;
                 }
                 if (facing.y == sisterPortal.facing.y)
                 {
-                    rotateMult2 = -1;
+                    flipY = -1;
                 }
             }
             else if (planeVec.x < 0)
             {
-                rotate1 = 90;
+                rotate = 90;
                 if (planeVec.x * facing.y - sisterPortal.facing.x == 0)
                 {
-                    rotateMult1 = 1;
+                    flipX = 1;
                 }
                 else if (planeVec.x * facing.y + sisterPortal.facing.x == 0)
                 {
-                    rotateMult1 = -1;
+                    flipX = -1;
                 }
 
                 if (planeVec.x + sisterPortal.planeVec.x == 0)
                 {
-                    rotate1 = 0;
-                    rotateMult1 *= -1;
+                    rotate = 0;
+                    flipX *= -1;
                 }
                 else if (planeVec.x - sisterPortal.planeVec.x == 0)
                 {
-                    rotate1 = 0;
-                    rotateMult1 = 1;
+                    rotate = 0;
+                    flipX = 1;
                 }
                 if (facing.y == sisterPortal.facing.y)
                 {
-                    rotateMult2 = -1;
+                    flipY = -1;
                 }
             }
 
             // Written to the struct so TransformationLogic and the sprite code all read the same
             // values.
-            transformationInfo.rotate = rotate1;
-            transformationInfo.flipX = rotateMult1;
-            transformationInfo.flipY = rotateMult2;
+            transformationInfo.rotate = rotate;
+            transformationInfo.flipX = flipX;
+            transformationInfo.flipY = flipY;
         }
 
         /// <summary>
@@ -1578,8 +1577,7 @@ namespace PortalGun
             // Adds the angle in radians to the vector's own angle and rebuilds it with the same
             // length; a zero vector stays zero.
             float rads = RXUtils.GetRadians(vec) + (deg * Mathf.PI / 180);
-            Vector2 newVector = new Vector2(Mathf.Cos(rads), -Mathf.Sin(rads)) * vec.magnitude;
-            return newVector;
+            return new Vector2(Mathf.Cos(rads), -Mathf.Sin(rads)) * vec.magnitude;
         }
 
         /// <summary>
@@ -1595,8 +1593,7 @@ namespace PortalGun
             // is added back.
             Vector2 realPos = vec - pos;
             float rads = RXUtils.GetRadians(realPos) + (deg * Mathf.PI / 180);
-            Vector2 newVector = new Vector2(Mathf.Cos(rads), -Mathf.Sin(rads)) * realPos.magnitude + pos;
-            return newVector;
+            return new Vector2(Mathf.Cos(rads), -Mathf.Sin(rads)) * realPos.magnitude + pos;
         }
     }
 }

@@ -17,16 +17,16 @@ namespace PortalGun
         public PortalSparkHandler owner;
         public float direction;
 
-        public PortalSpark(Vector2 pos, float dir, Color color) : base(pos)
+        public PortalSpark(Vector2 pos, float angle, Color color) : base(pos)
         {
-            // dir is in degrees and is turned into radians. The integer Range gives a speed of 2,
+            // angle is in degrees and is turned into radians. The integer Range gives a speed of 2,
             // 3 or 4.
-            vel = new Vector2(Mathf.Cos(dir/180f*Mathf.PI), Mathf.Sin(dir / 180f * Mathf.PI)) * UnityEngine.Random.Range(2,5);
+            vel = new Vector2(Mathf.Cos(angle/180f*Mathf.PI), Mathf.Sin(angle / 180f * Mathf.PI)) * UnityEngine.Random.Range(2,5);
             this.dir = Vector2.zero;
             col = color;
         }
 
-        public PortalSpark(Vector2 pos, float dir, Color color, PortalSparkHandler owner) : this(pos, dir, color)
+        public PortalSpark(Vector2 pos, float angle, Color color, PortalSparkHandler owner) : this(pos, angle, color)
         {
             this.owner = owner;
         }

@@ -23,9 +23,9 @@ namespace PortalGun
         /// <summary>
         /// Picks one of two variants so that repeated actions alternate sounds.
         /// </summary>
-        public static SoundID portalgun_switch(bool f)
+        public static SoundID portalgun_switch(bool alternator)
         {
-            if(f)
+            if(alternator)
                 return portalgun_switch_1;
             else
                 return portalgun_switch_2;
