@@ -196,7 +196,7 @@ namespace UnityEngine
             shader = source.shader; name = source.name; m_Store = source.m_Store.CopyStore(); m_Keywords = new HashSet<string>(source.m_Keywords);
             m_Tags = new Dictionary<string, string>(source.m_Tags); m_Passes = new Dictionary<string, bool>(source.m_Passes); m_RenderQueue = source.m_RenderQueue;
         }
-        internal override Object CloneAsset() { var m = new Material(this); return m; }
+        internal override Object CloneAsset() => new Material(this);
         public Shader shader { get; set; }
         public int renderQueue { get => m_RenderQueue >= 0 ? m_RenderQueue : shader != null ? shader.renderQueue : 2000; set => m_RenderQueue = value; }
         public int passCount => 1;

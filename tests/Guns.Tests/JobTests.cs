@@ -281,7 +281,7 @@ namespace Guns.Tests
         {
             Game.Start();
             var blue = Game.OpenPair().blue;
-            var target = WhiteKnuckleLevel.Box("Target", new Vector3(0f, 1.6f, -3f), Vector3.one);
+            WhiteKnuckleLevel.Box("Target", new Vector3(0f, 1.6f, -3f), Vector3.one);
             Game.Hold("Item_Rifle");
             Game.ShootAt(blue.transform.position);
             var shot = GameObject.Find("Item_Rifle_Projectile");
@@ -398,7 +398,7 @@ namespace Guns.Tests
         {
             var p = Game.Start();
             var (blue, yellow) = Game.OpenPair();
-            var target = WhiteKnuckleLevel.Box("Target", new Vector3(0f, 1.6f, -3f), Vector3.one);
+            WhiteKnuckleLevel.Box("Target", new Vector3(0f, 1.6f, -3f), Vector3.one);
             var go = new GameObject("Item_GrappleGun");
             go.transform.SetParent(p.camTransform, false);
             var gun = go.AddComponent<HandItem_Shoot_Grapple>();

@@ -4,7 +4,7 @@ using PortalGun;
 using UnityEngine;
 using Xunit;
 
-// Jobs 1 to 4, 7, 9, 13 and 14: the gun, its shots, the portals they open and link, and the hooks around them.
+// The gun, its shots, the portals they open and link, and the hooks around them.
 public class GunTests
 {
     static bool Played(string sound) => Game.Room.soundsPlayed.Any(s => s.soundId.value == sound && s.file != null);

@@ -3,7 +3,7 @@ using PortalGun;
 using UnityEngine;
 using Xunit;
 
-// Jobs 5, 6 and 8: what passes through a linked pair, how the pair draws, and creatures pathing through it.
+// What passes through a linked pair, how the pair draws, and creatures pathing through it.
 public class PortalTests
 {
     static PortalGun.PortalGun Thrown(int x, int y, Vector2 vel)

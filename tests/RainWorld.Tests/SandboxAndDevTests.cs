@@ -5,7 +5,7 @@ using PortalGun;
 using UnityEngine;
 using Xunit;
 
-// Jobs 10 to 12: sandbox portal pairs, the Remix options screen and the dev tools' placed portal pair.
+// Sandbox portal pairs, the Remix options screen and the dev tools' placed portal pair.
 public class SandboxAndDevTests
 {
     static Portal Spawn(SandboxGameSession session, int data, int x, int y)

@@ -32,7 +32,7 @@ namespace MonoMod.Utils
             return reference;
         }
 
-        internal static int ArgIndex(ParameterDefinition p) => p.Index + (((IMethodSignature)p.Method).HasThis ? 1 : 0);
+        internal static int ArgIndex(ParameterDefinition p) => p.Index + (p.Method.HasThis ? 1 : 0);
 
         internal static MemberInfo TryResolve(MemberReference reference)
         {
