@@ -58,7 +58,7 @@ namespace PortalGun
                 // from the sister.
                 AbstractPortal portalB = new AbstractPortal(this.sister.room.abstractRoom.world, PortalFisob.Portal, null, new WorldCoordinate(room.abstractRoom.index, sistersTilePosition.x, sistersTilePosition.y, -1), this.sister.room.abstractRoom.world.game.GetNewID(), Color.HSVToRGB(this.sister.hue / 360, 1f, 1f), Vector2.zero, Vector2.zero, false)
                 {
-                    perpMode = perpMode,
+                    perpMode = PortalRepresentation.IntToPerpMode(this.sister.perpMode),
                     size = this.sister.size,
                     fromDev = true
                 };

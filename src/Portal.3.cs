@@ -564,7 +564,7 @@ namespace PortalGun
         }
         /// <summary>
         /// Collects everything a creature holds, and recursively what held creatures hold, so a
-        /// carrier and its load teleport together; the list can contain duplicates.
+        /// carrier and its load teleport together; an object held twice is listed once.
         /// </summary>
         public static List<PhysicalObject> GetAllGripObjects(Creature creature)
         {
@@ -587,7 +587,7 @@ namespace PortalGun
                     }
                 }
             }
-            return output;
+            return output.Distinct().ToList();
         }
         /// <summary>
         /// Intakes a BodyChunkConnection, and BodyChunk and outputs the adjascent BodyChunk to the parameter BodyChunk
@@ -1011,10 +1011,10 @@ namespace PortalGun
                     IntVector2 tilePos1 = room.GetTilePosition(firstChunk.pos + facing + planeVec * 20 * i);
                     storedTiles[i] = new Room.Tile(tilePos1.x, tilePos1.y, Room.Tile.TerrainType.Solid, false, false, false, -1, 0);
                 }
-                if (storedTiles[i + 1] == null)
+                if (storedTiles[i + bodyChunks.Length] == null)
                 {
                     IntVector2 tilePos2 = room.GetTilePosition(firstChunk.pos - facing + planeVec * 20 * i);
-                    storedTiles[i + 1] = new Room.Tile(tilePos2.x, tilePos2.y, Room.Tile.TerrainType.Solid, false, false, false, -1, 0);
+                    storedTiles[i + bodyChunks.Length] = new Room.Tile(tilePos2.x, tilePos2.y, Room.Tile.TerrainType.Solid, false, false, false, -1, 0);
                 }
             }
         }

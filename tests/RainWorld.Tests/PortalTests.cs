@@ -72,12 +72,15 @@ public class PortalTests
         return (Portal)far.realizedObject;
     }
 
-    [Fact]
-    public void PlayerWalkingIntoAPortalWhoseSisterIsInAnotherRoomTakesWhatItCarriesThere()
+    [Theory]
+    [InlineData(false)]
+    [InlineData(true)]
+    public void PlayerWalkingIntoAPortalWhoseSisterIsInAnotherRoomTakesWhatItCarriesThere(bool bothHands)
     {
         var other = LinkedAcrossRooms().room;
         var gun = Game.Gun;
         var player = Game.Player;
+        if (bothHands) gun.Grabbed(player.grasps[1] = new Creature.Grasp(player, gun, 1));
 
         EngineLoop.Hold("RightArrow", true);
         for (int i = 0; i < 80 && player.room != other; i++) EngineLoop.Frame();
